@@ -1,0 +1,39 @@
+using ClusterDisks.ViewModels;
+using GalaSoft.MvvmLight;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace DiskConfigViews
+{
+    /// <summary>
+    /// Interaction logic for DiskConfigControl.xaml
+    /// </summary>
+    public partial class DiskConfigControl : UserControl
+    {
+        public DiskConfigControl()
+        {
+            InitializeComponent();
+
+            if (!ViewModelBase.IsInDesignModeStatic)
+            {
+                this.DataContext = new ClusterViewModel(CloudTransfer2.TransferManager.GetInstance().GetTasks());
+            }
+        }
+
+        internal void ReloadViewModel()
+        {
+            (this.DataContext as ClusterViewModel).RefreshData();
+        }
+
+        private void OpenFolderButton_Click(object sender, RoutedEventArgs e)
+        {
+            var button = (Button)sender;
+            (this.DataContext as ClusterViewModel).GetOpenFolderCommand().Execute(button.DataContext);
+        }
+
+        internal void ApplyDiskConfig()
+        {
+            (this.DataContext as ClusterViewModel).Apply();
+        }
+    }
+}

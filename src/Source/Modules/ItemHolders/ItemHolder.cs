@@ -1,0 +1,7 @@
+namespace ItemHolders
+{
+    class ItemHolder
+    {
+        public RemoteFileExplorer.PanelExplorer Item { get; private set; }
+    }
+}

@@ -1,0 +1,15 @@
+using System.Windows;
+
+namespace ErrorReport
+{
+    /// <summary>
+    /// Interaction logic for SendErrorWindow.xaml
+    /// </summary>
+    public partial class SendErrorWindow
+    {
+        public SendErrorWindow()
+        {
+            InitializeComponent();
+        }
+    }
+}
