@@ -1,5 +1,11 @@
 using System;
 using Core;
+using Documents2;
+using Download2;
+using HashedFiles;
+using Hashing;
+using Results2;
+using Errors;
 
 namespace FileSystem
 {

@@ -9,7 +9,7 @@ using TransferHost;
 
 namespace CloudDownloads2
 {
-    internal class BatchDownloadTask : O1Lq7J1ScoVcpimYG0J.TransferTask
+    internal class BatchDownloadTask : Transfers.TransferTask
     {
         private StorageNode[] items;
 

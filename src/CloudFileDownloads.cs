@@ -22,7 +22,7 @@ using SizeModel;
 
 namespace CloudFileDownloads
 {
-    internal class SingleFileDownloadTask : O1Lq7J1ScoVcpimYG0J.TransferTask
+    internal class SingleFileDownloadTask : Transfers.TransferTask
     {
         private StreamTransfer transfer;
 
@@ -95,7 +95,7 @@ namespace CloudFileDownloads
                     this.copyResolver = new FileCopyResolver(targetFolder, new List<StorageNode>
 					{
 						this.sourceFile
-					}, wfilUqNo8xMlfcIsChr.ConflictAction.Ask);
+					}, Conflicts.ConflictAction.Ask);
                 }
             }
             if (this.sourceFile == null)
@@ -114,11 +114,11 @@ namespace CloudFileDownloads
                 {
                     switch (this.copyResolver.GetCopyAction(this.sourceFile))
                     {
-                        case wfilUqNo8xMlfcIsChr.ConflictAction.Cancel:
-                        case wfilUqNo8xMlfcIsChr.ConflictAction.Skip:
+                        case Conflicts.ConflictAction.Cancel:
+                        case Conflicts.ConflictAction.Skip:
                             this.State = TaskState.Cancelled;
                             return;
-                        case wfilUqNo8xMlfcIsChr.ConflictAction.Rename:
+                        case Conflicts.ConflictAction.Rename:
                             base.Destination = CommonHelpers.uP1DTiprHwk(base.Destination);
                             break;
                         default:
@@ -155,7 +155,7 @@ namespace CloudFileDownloads
                     }
                     else
                     {
-                        this.HandleError(Localizer.u0lDn6loAXt()["ERRORCONNECTING"]);
+                        this.HandleError(Localizer.GetInstance()["ERRORCONNECTING"]);
                     }
                     return;
                 }
@@ -318,13 +318,13 @@ namespace CloudFileDownloads
                                 if (string.IsNullOrEmpty(password))
                                 {
                                     fileStream.Close();
-                                    Localizer localizer = Localizer.u0lDn6loAXt();
+                                    Localizer localizer = Localizer.GetInstance();
                                     string errorKey = "UNECRYPTERROR";
                                     object[] errorArgs = new object[]
 									{
 										this.sourceFile.Name
 									};
-                                    MessageBox.Show(localizer.otQDnlrv1go(errorKey, errorArgs), CommonHelpers.GetAppName(), MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                                    MessageBox.Show(localizer.Format(errorKey, errorArgs), CommonHelpers.GetAppName(), MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                                     return false;
                                 }
                                 byte[] key = new System.Security.Cryptography.PasswordDeriveBytes(password, salt).GetBytes(32);
@@ -355,7 +355,7 @@ namespace CloudFileDownloads
                                 {
                                     break;
                                 }
-                                MessageBox.Show(Localizer.u0lDn6loAXt().otQDnlrv1go("INVALIDPASSWORD", new object[]
+                                MessageBox.Show(Localizer.GetInstance().Format("INVALIDPASSWORD", new object[]
 								{
 									this.sourceFile.Name
 								}), CommonHelpers.GetAppName());

@@ -4,25 +4,22 @@ namespace CloudDownload
 
     using CloudFileDownloads;
 
-    using O1Lq7J1ScoVcpimYG0J;
 
     using Core;
 
-    using NlX9fD1QZeUy8otbWdo;
+    using Configuration2;
 
     using Folders;
 
     using FileCopyResolution;
 
-    using wfilUqNo8xMlfcIsChr;
+    using Conflicts;
 
-    using O2TdQA1kXQ8XbK7nY0m;
 
     using IconCache;
 
     using AppSettings;
 
-    using xXWsZbNIbBy1P3Be0eN;
 
     using CloudTransfer2;
 
@@ -39,6 +36,7 @@ namespace CloudDownload
     using System;
 
     using System.IO;
+    using Transfers;
 
     internal class FolderDownloadTask : TransferTask
     {

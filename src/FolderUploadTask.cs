@@ -205,7 +205,7 @@ namespace FolderUpload
                     if (State == TaskState.Error)
                         return;
 
-                    ReportError(Localizer.getInstance().GetString("CREATINGFOLDER", str));
+                    ReportError(Localizer.GetInstance().Format("CREATINGFOLDER", str));
                     ReportProgress();
                     success = (Api().GetFolder(str) != null);
                     retryCount++;
@@ -351,7 +351,7 @@ namespace FolderUpload
 
             List<UploadTask> taskList = new List<UploadTask>();
             this.Size = 0;
-            ReportError(Localizer.getInstance()["CALCULATING"]);
+            ReportError(Localizer.GetInstance()["CALCULATING"]);
             ReportProgress();
 
             ListFilesFolders(DestinationItem.GetDisplayPath(), Source, taskList);

@@ -10,9 +10,7 @@ namespace CloudTasks
 
     using CloudFileDownloads;
 
-    using JUhZPm1lmjt3pcDglgy;
 
-    using O1Lq7J1ScoVcpimYG0J;
 
     using CloudUpload2;
 
@@ -20,11 +18,11 @@ namespace CloudTasks
 
     using Transfers.Links;
 
-    using O2TdQA1kXQ8XbK7nY0m;
 
     using System.Collections.Generic;
 
     using System.Linq;
+    using Transfers;
     internal class GroupTask : TransferTask
     {
         public GroupTask(List<TransferTask> subtasks)

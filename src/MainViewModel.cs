@@ -10,8 +10,12 @@ using GalaSoft.MvvmLight.Threading;
 using AppSettings;
 using CloudSearch;
 using CloudTransfer2;
+using Configuration2;
 using Licensing;
 using Shared.Helpers;
+using ExplorerTabs;
+using Imaging2;
+using SizeSource;
 
 public class MainViewModel : ViewModelBase
 {

@@ -9,7 +9,6 @@ using MegaStorage;
 using Results2;
 using Download2;
 using FileDownloads;
-using Utilities2;
 
 namespace fgeVWirEGUpXup9bGVC
 {
@@ -38,9 +37,9 @@ namespace fgeVWirEGUpXup9bGVC
             LoadProperties(properties);
         }
 
-        public override void CopyPropertiesFrom(Core.StorageNode node)
+        public override void CopyFrom(Core.StorageNode node)
         {
-            base.CopyPropertiesFrom(node);
+            base.CopyFrom(node);
             attributes = (node as MegaFile).Attributes;
             encodedKey = (node as MegaFile).GetEncodedKey();
             nodeKey = (node as MegaFile).NodeKey;

@@ -54,7 +54,7 @@ namespace Metadata.Instances
 					{
 						DateTime dateTime = (DateTime)current.Value;
 						dateTime = dateTime.ToLocalTime();
-						text2 = Http.JsonEncoder.EncodeString(dateTime.ToString("yyyy-MM-ddTHH:mm:sszzz"));
+						text2 = Http.JsonEncoder.Quote(dateTime.ToString("yyyy-MM-ddTHH:mm:sszzz"));
 					}
 					else
 					{
@@ -69,14 +69,14 @@ namespace Metadata.Instances
 							{
 								continue;
 							}
-							text2 = Http.JsonEncoder.EncodeString((string)current.Value);
+							text2 = Http.JsonEncoder.Quote((string)current.Value);
 						}
 					}
 					if (!flag)
 					{
 						text += ",";
 					}
-					text = text + "{\"op\": \"add\", \"path\":" + Http.JsonEncoder.EncodeString("/" + current.Key) + ", \"value\": " + text2 + "}";
+					text = text + "{\"op\": \"add\", \"path\":" + Http.JsonEncoder.Quote("/" + current.Key) + ", \"value\": " + text2 + "}";
 					flag = false;
 				}
 			}
@@ -94,7 +94,7 @@ namespace Metadata.Instances
 				{
 					text += ",";
 				}
-				text = text + "{\"op\": \"remove\", \"path\":" + Http.JsonEncoder.EncodeString("/" + current3) + "}";
+				text = text + "{\"op\": \"remove\", \"path\":" + Http.JsonEncoder.Quote("/" + current3) + "}";
 				flag = false;
 			}
 			text += "]";

@@ -3,7 +3,6 @@ using System.IO;
 using System.Net;
 using FileSystem;
 using Downloads2;
-using BoxStorage;
 
 namespace BoxDownloads
 {

@@ -1,15 +1,13 @@
 using FileSystem;
 using Results2;
 using Download2;
-using OYJuN0FieYZd54N10PJ;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using System.Net;
 using Folders;
-using BoxStorage;
-using wqHaVUF6VSUfbOZrAnL;
+using Hashing;
 using Identity;
 using System.Diagnostics;
 using Core;
@@ -70,9 +68,9 @@ namespace BoxFiles
             return this.sharedLink;
         }
 
-        public override void OYeMgusRWIg(StorageNode other)
+        public override void CopyFrom(StorageNode other)
         {
-            base.OYeMgusRWIg(other);
+            base.CopyFrom(other);
             this.isLocked = ((BoxFile)other).GetIsLocked();
             this.sha1 = ((BoxFile)other).GetSha1();
             this.sharedLink = ((BoxFile)other).GetSharedLink();
@@ -221,25 +219,25 @@ namespace BoxFiles
             bool hasLockedBy = !string.IsNullOrEmpty(lockedBy);
             if (hasLockedBy)
             {
-                result = JsonEncoder.Y5ADMYaoZXl("LOCKEDBY", new string[]
+                result = Configuration2.Localizer.GetInstance().Format("LOCKEDBY", new string[]
 				{
 					lockedBy
 				}) + Environment.NewLine;
                 if (downloadPrevented)
                 {
-                    result = result + JsonEncoder.RO7DMwPeqQ4("DOWNLOADLOCKED") + Environment.NewLine;
+                    result = result + Configuration2.Localizer.GetInstance()["DOWNLOADLOCKED"] + Environment.NewLine;
                 }
                 bool expires = expiresAt != DateTime.MaxValue;
                 if (expires)
                 {
-                    result += JsonEncoder.Y5ADMYaoZXl("LOCKEDUNTIL", new string[]
+                    result += Configuration2.Localizer.GetInstance().Format("LOCKEDUNTIL", new string[]
 					{
 						expiresAt.ToLocalTime().ToString()
 					});
                 }
                 else
                 {
-                    result += JsonEncoder.RO7DMwPeqQ4("LOCKEDINDEFINITELY");
+                    result += Configuration2.Localizer.GetInstance()["LOCKEDINDEFINITELY"];
                 }
             }
             return result;
@@ -261,7 +259,7 @@ namespace BoxFiles
                     {
                         JavaScriptSerializer javaScriptSerializer = new JavaScriptSerializer();
                         javaScriptSerializer.MaxJsonLength = 2147483647;
-                        name = JsonEncoder.PVQDMzLcMfP(name);
+                        name = JsonEncoder.Quote(name);
                         string body = "{\"name\": " + name + "}";
                         webClient.Headers.Add(HttpRequestHeader.ContentType, "application/json; charset=utf-8");
                         webClient.Headers.Add("Authorization", "Bearer " + ((BoxProvider)this.GetHost()).GetAccessToken());

@@ -14,13 +14,11 @@ namespace CloudExplorer
     using FileSystem;
     using Folders;
     using IconCache;
-    using IconEvents;
     using ListViewSorting;
     using MergedFileSystem;
     using NameEncoding;
     using Native;
-    using NavigationEvents;
-    using ProviderCapabilities;
+    using Capabilities;
     using RemoteFileExplorer;
     using RemoteFileOpener;
     using Results2;
@@ -40,7 +38,7 @@ namespace CloudExplorer
     using System.Windows.Forms;
     using TextInput;
     using ThumbnailCache;
-    using Ui.Dialogs;
+    using StatusEvents;
 
     internal class FileListView : ListView
     {
@@ -362,22 +360,22 @@ namespace CloudExplorer
 
         public void ApplyMenuText()
         {
-            this.columnName.Text = Localizer.GetStrings()["NAME"];
-            this.columnSize.Text = Localizer.GetStrings()["SIZE"];
-            this.columnDate.Text = Localizer.GetStrings()["DATE"];
-            this.columnType.Text = Localizer.GetStrings()["TYPE"];
-            this.columnCloud.Text = Localizer.GetStrings()["CLOUD"];
-            this.menuItemDelete.Text = Localizer.GetStrings()["DELETE"];
-            this.menuItemCopy.Text = Localizer.GetStrings()["COPY"];
-            this.menuItemPaste.Text = Localizer.GetStrings()["PASTE"];
-            this.menuItemRename.Text = Localizer.GetStrings()["RENAME"];
-            this.menuItemCut.Text = Localizer.GetStrings()["CUT"];
-            this.menuItemNewFolder.Text = Localizer.GetStrings()["NEWFOLDER"];
-            this.menuItemOpenWebBrowser.Text = Localizer.GetStrings()["OPENINBROWSER"];
-            this.menuItemPlay.Text = Localizer.GetStrings()["PLAY"];
-            this.menuItemShareLink.Text = Localizer.GetStrings()["SHARELINK"] + "...";
-            this.menuItemOpen.Text = Localizer.GetStrings()["OPEN"];
-            this.menuItemProperties.Text = Localizer.GetStrings()["PROPERTIES"];
+            this.columnName.Text = Localizer.GetInstance()["NAME"];
+            this.columnSize.Text = Localizer.GetInstance()["SIZE"];
+            this.columnDate.Text = Localizer.GetInstance()["DATE"];
+            this.columnType.Text = Localizer.GetInstance()["TYPE"];
+            this.columnCloud.Text = Localizer.GetInstance()["CLOUD"];
+            this.menuItemDelete.Text = Localizer.GetInstance()["DELETE"];
+            this.menuItemCopy.Text = Localizer.GetInstance()["COPY"];
+            this.menuItemPaste.Text = Localizer.GetInstance()["PASTE"];
+            this.menuItemRename.Text = Localizer.GetInstance()["RENAME"];
+            this.menuItemCut.Text = Localizer.GetInstance()["CUT"];
+            this.menuItemNewFolder.Text = Localizer.GetInstance()["NEWFOLDER"];
+            this.menuItemOpenWebBrowser.Text = Localizer.GetInstance()["OPENINBROWSER"];
+            this.menuItemPlay.Text = Localizer.GetInstance()["PLAY"];
+            this.menuItemShareLink.Text = Localizer.GetInstance()["SHARELINK"] + "...";
+            this.menuItemOpen.Text = Localizer.GetInstance()["OPEN"];
+            this.menuItemProperties.Text = Localizer.GetInstance()["PROPERTIES"];
         }
 
         internal void ShowProperties(object a, EventArgs b)
@@ -509,8 +507,8 @@ namespace CloudExplorer
             }
             if (targetFolder != null)
             {
-                string caption = Localizer.GetStrings().Format("CREATESUBFOLDERFOR", new object[] { targetFolder.Name });
-                if ((TextInputDialog.InputBox(caption, Localizer.GetStrings()["NEWFOLDERNAME"], ref sName) == DialogResult.OK) && (sName.Length > 0))
+                string caption = Localizer.GetInstance().Format("CREATESUBFOLDERFOR", new object[] { targetFolder.Name });
+                if ((TextInputDialog.InputBox(caption, Localizer.GetInstance()["NEWFOLDERNAME"], ref sName) == DialogResult.OK) && (sName.Length > 0))
                 {
                     Result result = this.GetCloud().CreateFolder(targetFolder, sName);
                     if (!(bool) result)
@@ -520,7 +518,7 @@ namespace CloudExplorer
                         {
                             messageBoxText = messageBoxText + ":" + result.GetMessage();
                         }
-                        MessageBox.Show(messageBoxText, Localizer.GetStrings()["NEWFOLDER"], MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                        MessageBox.Show(messageBoxText, Localizer.GetInstance()["NEWFOLDER"], MessageBoxButtons.OK, MessageBoxIcon.Hand);
                     }
                 }
             }
@@ -557,7 +555,7 @@ namespace CloudExplorer
             }
             else
             {
-                MessageBox.Show(Localizer.GetStrings()["OPERATIONNOTALLOWED"] + Environment.NewLine + Localizer.GetStrings()["TARGETISSUBFOLDER"], Localizer.GetStrings()["PASTE"], MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                MessageBox.Show(Localizer.GetInstance()["OPERATIONNOTALLOWED"] + Environment.NewLine + Localizer.GetInstance()["TARGETISSUBFOLDER"], Localizer.GetInstance()["PASTE"], MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
             }
         }
 
@@ -582,7 +580,7 @@ namespace CloudExplorer
             }
             catch
             {
-                MessageBox.Show(Localizer.GetStrings()["FILESNOTCOPIED"]);
+                MessageBox.Show(Localizer.GetInstance()["FILESNOTCOPIED"]);
             }
             base.Cursor = Cursors.Default;
         }
@@ -609,13 +607,13 @@ namespace CloudExplorer
                 string sMessage;
                 if (base.SelectedIndices.Count == 1)
                 {
-                    sMessage = Localizer.GetStrings().Format("DELETESURE", new object[] { base.Items[base.SelectedIndices[0]].Text });
+                    sMessage = Localizer.GetInstance().Format("DELETESURE", new object[] { base.Items[base.SelectedIndices[0]].Text });
                 }
                 else
                 {
-                    sMessage = Localizer.GetStrings().Format("DELETESUREITEMS", new object[] { base.SelectedIndices.Count.ToString() });
+                    sMessage = Localizer.GetInstance().Format("DELETESUREITEMS", new object[] { base.SelectedIndices.Count.ToString() });
                 }
-                if (MessageBox.Show(sMessage, Localizer.GetStrings()["DELETE"], MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation) != DialogResult.No)
+                if (MessageBox.Show(sMessage, Localizer.GetInstance()["DELETE"], MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation) != DialogResult.No)
                 {
                     List<StorageNode> list = new List<StorageNode>();
                     foreach (int num in base.SelectedIndices)

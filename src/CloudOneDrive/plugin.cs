@@ -17,7 +17,6 @@ using CloudSearch;
 using Collaborators;
 using Collaborators2;
 using Core;
-using Dialogs;
 using Errors;
 using Folders;
 using Hashing;
@@ -26,9 +25,8 @@ using Logging;
 using OneDrive;
 using OneDriveItems2;
 using Permissions;
-using Results;
+using SuccessResults;
 using Results2;
-using Searching;
 using VersionHistory;
 
 namespace OneDrive.Plugin
@@ -404,7 +402,7 @@ namespace OneDrive.Plugin
         {
             Dictionary<String, String> loginTokens = new Dictionary<string, string>();
 
-            Dialogs2.ShowLoginBrowser("https://login.microsoftonline.com/common/oauth2/v2.0/authorize?client_id=" + OneDriveProvider.ClientId + "&scope=" + OneDriveProvider.LoginScope + "&response_type=code&prompt=login&redirect_uri=" + OneDriveProvider.RedirectUri, Name, 661, 670, (url) =>
+            UserInterface.Dialogs2.ShowBrowserDialog("https://login.microsoftonline.com/common/oauth2/v2.0/authorize?client_id=" + OneDriveProvider.ClientId + "&scope=" + OneDriveProvider.LoginScope + "&response_type=code&prompt=login&redirect_uri=" + OneDriveProvider.RedirectUri, Name, 661, 670, (url) =>
     {
 
         try
@@ -439,7 +437,7 @@ namespace OneDrive.Plugin
 
                 if (!string.IsNullOrEmpty(error_description))
                 {
-                    Dialogs2.ShowMessage("Error adding account: " + error_description, JsonEncoder.GetAppTitle(), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                    UserInterface.Dialogs2.ShowMessage("Error adding account: " + error_description, JsonEncoder.GetAppTitle(), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                 }
 
                 return false;
@@ -755,7 +753,7 @@ namespace OneDrive.Plugin
             List<CloudProvider> plugins = new List<CloudProvider>();
 
             CollaboratorsProvider collaboratorsProvider = new CollaboratorsProvider();
-            collaboratorsProvider.SetIcon(JsonEncoder.Translate("SHARE") + "...");
+            collaboratorsProvider.SetIcon(Configuration2.Localizer.GetInstance()["SHARE"] + "...");
             plugins.Add(collaboratorsProvider);
             plugins.Add(new VersionHistoryProvider());
 

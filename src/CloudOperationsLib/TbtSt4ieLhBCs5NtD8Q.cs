@@ -31,9 +31,9 @@ namespace DropboxProvider
             ApplyMetadata(properties);
         }
         
-		public override void OYeMgusRWIg(Core.StorageNode a)
+		public override void CopyFrom(Core.StorageNode a)
 		{
-			base.OYeMgusRWIg(a);
+			base.CopyFrom(a);
 			SetContentHash(((a as DropboxFile).GetContentHash()));
 		}
 
@@ -302,14 +302,14 @@ namespace DropboxProvider
 			Id = GetParentFolder().Id + "/" + Name;
 		}
 
-		public override Identity.ScopedKey GetKeyForScope(wqHaVUF6VSUfbOZrAnL.HashAlgorithm a)
+		public override Identity.ScopedKey GetKeyForScope(Hashing.HashAlgorithm a)
         {
-			if(a == wqHaVUF6VSUfbOZrAnL.HashAlgorithm.SHA1 &&
+			if(a == Hashing.HashAlgorithm.SHA1 &&
 				GetContentHash() != null &&
 				!String.IsNullOrEmpty(GetContentHash())
 			)
 			{
-				return new Identity.ScopedKey(wqHaVUF6VSUfbOZrAnL.HashAlgorithm.SHA1, GetContentHash());
+				return new Identity.ScopedKey(Hashing.HashAlgorithm.SHA1, GetContentHash());
 			}
 
             return null;
@@ -319,7 +319,7 @@ namespace DropboxProvider
         {
             List<Actions.ModuleBase> list = new List<Actions.ModuleBase>();
 
-            SDOASuFE4nFlEPGQdaM.VersionsTab versions = new SDOASuFE4nFlEPGQdaM.VersionsTab(Http.JsonEncoder.ToSysString("VERSIONSHISTORY"), this, false);
+            Tabs.VersionsTab versions = new Tabs.VersionsTab(Configuration2.Localizer.GetInstance()["VERSIONSHISTORY"], this, false);
             list.Add(versions as Actions.ModuleBase);
 
             return list;
@@ -345,7 +345,7 @@ namespace DropboxProvider
                     }
                 }
 
-                dLLPXsj3UCpCCxUOg7l.SuccessResult opinfo = new dLLPXsj3UCpCCxUOg7l.SuccessResult();
+                SuccessResults.SuccessResult opinfo = new SuccessResults.SuccessResult();
                 opinfo.SetData(list);
 
                 return opinfo;
@@ -365,7 +365,7 @@ namespace DropboxProvider
                 string urlParameters = "{\"path\": " + DropBoxPlugin.DropBoxStorage.EscapeJsonString(Id) + ",\"rev\": " + DropBoxPlugin.DropBoxStorage.EscapeJsonString(a.Id) + "}";
                 string result = ((GetHost() as DropBoxPlugin.DropBoxStorage).j0lDlix7sVE("files/restore", "POST", urlParameters, false));
 
-                return new dLLPXsj3UCpCCxUOg7l.SuccessResult();
+                return new SuccessResults.SuccessResult();
             }
             catch (Exception ex) { return new Errors.FailureResult(ex.Message); }
         }

@@ -38,9 +38,9 @@ namespace PCloudFiles
 			this.ApplyProperties(properties);
 		}
 
-		public override void CopyPropertiesFrom(StorageNode source)
+		public override void CopyFrom(StorageNode source)
 		{
-			base.CopyPropertiesFrom(source);
+			base.CopyFrom(source);
 			this.details = (source as PCloudFile).GetDetailsInternal();
 		}
 

@@ -16,9 +16,9 @@ using Folders;
 using ProcessState;
 using StatusEvents;
 using TaskEvents;
-using Tasks;
 using TransferHost;
 using Transfers.Copying;
+using Transfers;
 
 namespace CloudTransfer
 {
@@ -108,7 +108,7 @@ namespace CloudTransfer
 				while (!folderSet)
 				{
 					if (cnt > maxRetries) break;
-					setStatusMessage(Localizer.Instance()["CALCULATING"] + " - " + cloudFolder.Name);
+					setStatusMessage(Localizer.GetInstance()["CALCULATING"] + " - " + cloudFolder.Name);
 
 					updateStat();
 
@@ -271,7 +271,7 @@ namespace CloudTransfer
 					if (State == TaskState.Canceled) return;
 					if (State == TaskState.Error) return;
 
-					setStatusMessage(Localizer.Instance().getParam("CREATINGFOLDER", path));
+					setStatusMessage(Localizer.GetInstance().Format("CREATINGFOLDER", path));
 					updateStat();
 					exitSuccess = DestinationProvider.GetFolder(path) != null;
 					k++;
@@ -320,7 +320,7 @@ namespace CloudTransfer
 
 
 			
-				setStatusMessage(Localizer.Instance()["CALCULATING"]);
+				setStatusMessage(Localizer.GetInstance()["CALCULATING"]);
 				updateStat();
 
 				Size = 0;

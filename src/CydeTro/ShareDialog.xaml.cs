@@ -29,7 +29,7 @@ namespace ShareLink
                 }
                 else
                 {
-                    MessageBoxes.Dialogs2.ShowMessage("Shared link could not be generated", CommonHelpers.GetProductName(), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Exclamation);
+                    UserInterface.Dialogs2.ShowMessage("Shared link could not be generated", CommonHelpers.GetProductName(), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Exclamation);
                 }
             });
         }
@@ -117,15 +117,15 @@ namespace ShareLink
                         try
                         {
                             Process.Start("mailto:?subject=" + _storageItem.Name
-                            + "&body=" + Configuration2.Localizer.Translations()["IHAVESHARED"] + ":%0D%0A"
+                            + "&body=" + Configuration2.Localizer.GetInstance()["IHAVESHARED"] + ":%0D%0A"
                             + _storageItem.Name + "%0D%0A%0D%0A"
-                            + Configuration2.Localizer.Translations()["CLICKONLINK"] + ":%0D%0A"
+                            + Configuration2.Localizer.GetInstance()["CLICKONLINK"] + ":%0D%0A"
                             + Link + "%0D%0A%0D%0A"
-                            + Configuration2.Localizer.Translations()["SHAREDUSING"]);
+                            + Configuration2.Localizer.GetInstance()["SHAREDUSING"]);
                         }
                         catch
                         {
-                            MessageBoxes.Dialogs2.ShowMessage("Email could not be sent", CommonHelpers.GetProductName(), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Exclamation);
+                            UserInterface.Dialogs2.ShowMessage("Email could not be sent", CommonHelpers.GetProductName(), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Exclamation);
                         }
                     },
                     () =>

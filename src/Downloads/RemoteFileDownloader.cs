@@ -4,7 +4,6 @@ using System.IO;
 using System.Threading;
 using Download2;
 using FileSystem;
-using gc082E6Qht2o4YbgsWT;
 using Progress;
 using SftpConnector;
 

@@ -10,6 +10,7 @@ using System.Linq;
 using System.Windows;
 using System.IO;
 using System.Windows.Forms;
+using Conflicts;
 
 namespace FileCopyConflicts
 {
@@ -127,14 +128,14 @@ namespace FileCopyConflicts
                         }
                         try
                         {
-                            JsonEncoder.RunOnUiThread(delegate()
+                            CloudTransfer2.TransferManager.GetInstance().RunOnUIThread((System.Action)delegate()
                             {
                                 this.AskUser(conflict, false);
                             });
                         }
                         catch
                         {
-                            JsonEncoder.RunOnUiThread(delegate()
+                            CloudTransfer2.TransferManager.GetInstance().RunOnUIThread((System.Action)delegate()
                             {
                                 this.AskUser(conflict, true);
                             });
@@ -156,19 +157,19 @@ namespace FileCopyConflicts
             string remoteDateNote = "";
             if (fileInfo.Length > existing.Size)
             {
-                localSizeNote = " (" + Localizer.Active["BIGGER"] + ")";
+                localSizeNote = " (" + Localizer.GetInstance()["BIGGER"] + ")";
             }
             else if (fileInfo.Length < existing.Size)
             {
-                remoteSizeNote = " (" + Localizer.Active["BIGGER"] + ")";
+                remoteSizeNote = " (" + Localizer.GetInstance()["BIGGER"] + ")";
             }
             if (fileInfo.LastWriteTime > existing.GetCreatedAt())
             {
-                localDateNote = " (" + Localizer.Active["NEWER"] + ")";
+                localDateNote = " (" + Localizer.GetInstance()["NEWER"] + ")";
             }
             else if (fileInfo.LastWriteTime < existing.GetCreatedAt())
             {
-                remoteDateNote = " (" + Localizer.Active["NEWER"] + ")";
+                remoteDateNote = " (" + Localizer.GetInstance()["NEWER"] + ")";
             }
             string localDetails = string.Concat(new string[]
             {
@@ -176,12 +177,12 @@ namespace FileCopyConflicts
                 "\n",
                 fileInfo.FullName,
                 "\n",
-                Localizer.Active["FILESIZE"],
+                Localizer.GetInstance()["FILESIZE"],
                 ": ",
                 CommonHelpers.FormatByteSize(fileInfo.Length),
                 localSizeNote,
                 "\n",
-                Localizer.Active["FILEDATE"],
+                Localizer.GetInstance()["FILEDATE"],
                 ": ",
                 fileInfo.LastWriteTime.ToString(),
                 localDateNote
@@ -192,22 +193,22 @@ namespace FileCopyConflicts
                 "\n",
                 existing.GetDisplayPath(),
                 "\n",
-                Localizer.Active["FILESIZE"],
+                Localizer.GetInstance()["FILESIZE"],
                 ": ",
                 CommonHelpers.FormatByteSize(existing.Size),
                 remoteSizeNote,
                 "\n",
-                Localizer.Active["FILEDATE"],
+                Localizer.GetInstance()["FILEDATE"],
                 ": ",
                 existing.GetCreatedAt().ToString(),
                 remoteDateNote
             });
             string renamedName = CommonHelpers.GetUniqueItemName(conflict.TargetFolder, fileInfo.Name);
             cTaskDialog.ForceEmulationMode = emulate;
-            int choice = cTaskDialog.ShowCommandBox((IWin32Window)System.Windows.Application.Current.Windows.OfType<AppWindow>().FirstOrDefault<AppWindow>(), Localizer.Active["COPYFILE"], Localizer.Active["ALREADYCONTAINS"], Localizer.Active["CLICKKEEP"], "", "", (this.CountUndecided() > 1) ? Localizer.Active.Format("DOACTIONFORALL", new object[]
+            int choice = cTaskDialog.ShowCommandBox((IWin32Window)System.Windows.Application.Current.Windows.OfType<AppWindow>().FirstOrDefault<AppWindow>(), Localizer.GetInstance()["COPYFILE"], Localizer.GetInstance()["ALREADYCONTAINS"], Localizer.GetInstance()["CLICKKEEP"], "", "", (this.CountUndecided() > 1) ? Localizer.GetInstance().Format("DOACTIONFORALL", new object[]
             {
                 this.CountUndecided().ToString()
-            }) : "", Localizer.Active["COPYANDREPLACE"] + "\n" + localDetails + "|" + Localizer.Active["DONTCOPY"] + "\n" + remoteDetails + "|" + Localizer.Active["COPYKEEP"] + "\n" + Localizer.Active.Format("COPYRENAMETO", new object[]
+            }) : "", Localizer.GetInstance()["COPYANDREPLACE"] + "\n" + localDetails + "|" + Localizer.GetInstance()["DONTCOPY"] + "\n" + remoteDetails + "|" + Localizer.GetInstance()["COPYKEEP"] + "\n" + Localizer.GetInstance().Format("COPYRENAMETO", new object[]
             {
                 renamedName
             }), true, eSysIcons.None, eSysIcons.Warning);

@@ -24,7 +24,6 @@ using LicenseHost;
 using Logging;
 using ProcessState;
 using SessionEvents;
-using ItemEvents;
 using Shared.Helpers;
 using SyncEngine.Changes;
 using SyncEngine.Models;
@@ -32,6 +31,7 @@ using SyncEngine.Statistics;
 using SyncSettings;
 using SyncSettings.Defaults;
 using Transfers;
+using SyncProfiles;
 
 namespace SyncEngine {
 	class SyncSession {
@@ -511,7 +511,7 @@ namespace SyncEngine {
 			while (myMatch.Success) {
 				string s = myMatch.Groups["variable"].ToString();
 				if (!parameters.ContainsKey(s)) {
-					parameters.Add(s, Localizer.GetStrings()[s]);
+					parameters.Add(s, Localizer.GetInstance()[s]);
 				}
 				myMatch = myMatch.NextMatch();
 			}
@@ -527,7 +527,7 @@ namespace SyncEngine {
 
 		public string GenerateReport() {
 			string report = LoadReportTemplate();
-			report = report.Replace("<%=Title%>", Localizer.GetStrings()["SYNCHRONIZATIONREPORT"] + ": " + WebUtility.HtmlEncode(GetSyncName()));
+			report = report.Replace("<%=Title%>", Localizer.GetInstance()["SYNCHRONIZATIONREPORT"] + ": " + WebUtility.HtmlEncode(GetSyncName()));
 			string source = (leftItem is Folder) ? (leftItem as Folder).GetHost().Name : "Local";
 			string destination = (rightItem is Folder) ? (rightItem as Folder).GetHost().Name : "Local";
 			string sourceAccount = (leftItem is Folder) ? 

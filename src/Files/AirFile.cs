@@ -2,6 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Folders;
+using Actions;
+using FileEntries;
+using Hashing;
+using Results2;
 
 namespace Core
 {
@@ -36,6 +40,8 @@ namespace Core
         public virtual string GetDescription() => null;
         protected virtual void SetDescription(string a) { }
         public virtual List<ModuleBase> GetTags() { return null; }
+        public virtual bool IsShared() => false;
+        public virtual bool IsInUse() => false;
         #endregion
         #endregion Properties
 

@@ -8,6 +8,8 @@ using System.Windows.Controls;
 using Core;
 using FileSystem;
 using Folders;
+using Results2;
+using Transfers2;
 
 namespace Folders
 {

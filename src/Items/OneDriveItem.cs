@@ -5,7 +5,6 @@ using Errors;
 using FileSystem;
 using Folders;
 using Results2;
-using rUZKy96WBFS4m59A0pf;
 using SftpConnector;
 using SftpTree;
 

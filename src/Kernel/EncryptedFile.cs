@@ -6,7 +6,7 @@ using FileSystem;
 using Folders;
 using Hashing;
 using Identity;
-using Results;
+using SuccessResults;
 using Results2;
 using Storage.Merged;
 using System;

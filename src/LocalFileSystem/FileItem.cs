@@ -38,9 +38,9 @@ namespace FileModel
             }
         }
 
-        public virtual Identity.ScopedKey GetOrCreateEntry(Hashing.HashAlgorithm type)
+        public virtual Identity.ScopedKey GetKeyForScope(Hashing.HashAlgorithm type)
         {
-            Identity.ScopedKey entry = hashEntries.Find((Identity.ScopedKey h) => h.Algorithm == type);
+            Identity.ScopedKey entry = hashEntries.Find((Identity.ScopedKey h) => h.Scope == type);
             if (entry != null)
             {
                 return entry;

@@ -4,11 +4,12 @@ using System;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
-using LogModels;
+using LogEntries;
 using System.Windows.Forms;
 using Configuration2;
 using Shared.Helpers;
 using System.ComponentModel;
+using LogEntries;
 
 namespace LogsWindows
 {

@@ -7,14 +7,11 @@ using System.IO;
 
 using Folders;
 using NaverResources;
-using Uploads;
 using FileSystem;
 using Results2;
 using System.Web.Script.Serialization;
-using Sessions;
 using Logging;
 using Errors;
-using Dialogs;
 using Http;
 
 namespace NDrive
@@ -397,7 +394,7 @@ namespace NDrive
             try
             {
                 var password = @""; // share links require a "password", which maybe blank
-                if (!Dialogs2.InputBox(@"Enter a password for the shared link", JsonEncoder.GetCaption(), ref password, true))
+                if (!UserInterface.Dialogs2.InputBox(@"Enter a password for the shared link", JsonEncoder.GetCaption(), ref password, true))
                 {
                     return @"";
                 }

@@ -45,10 +45,10 @@ namespace OneDrive
         public String WebUrl() => _webUrl;
 
         //---------------------------------------------------------------
-        public override void SetMov(StorageNode d )
+        public override void CopyFrom(StorageNode d )
         //---------------------------------------------------------------
         {
-            base.SetMov(d);
+            base.CopyFrom(d);
 
             isShared = (d as OneDriveFolder).IsShared();
             _userEmail = (d as OneDriveFolder).DriveName();
@@ -606,7 +606,7 @@ namespace OneDrive
         {
             List<ModuleBase> items = new List<ModuleBase>();
 
-            CollaboratorsSection avHandler = new CollaboratorsSection(JsonEncoder.GetString("SHARE"), new CollaboratorsPanel(this));
+            CollaboratorsSection avHandler = new CollaboratorsSection(Configuration2.Localizer.GetInstance()["SHARE"], new CollaboratorsPanel(this));
             items.Add(avHandler);
 
             return items;

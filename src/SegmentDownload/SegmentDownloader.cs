@@ -7,7 +7,6 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using Progress;
 using Events;
-using jdrrP0NiHwxnIWG2cRq;
 using Status2;
 using System.Collections.Generic;
 
@@ -235,7 +234,7 @@ namespace SegmentDownload
                 int num = responseStream.EndRead(result);
                 if (num > 0)
                 {
-                    BandwidthThrottle.GetInstance().Throttle(num);
+                    AppSettings.BandwidthThrottle.GetInstance().Throttle(num);
                     lock (fileStream)
                     {
                         int num2 = num;

@@ -11,8 +11,8 @@ namespace Sharing {
     {
         public CollaboratorsPanel(StorageNode itemToConfigure)
         {
-            roles.Add(new KeyValuePair<String, String>("write", JsonEncoder.RO7DMwPeqQ4("WRITER")));
-            roles.Add(new KeyValuePair<String, String>("read", JsonEncoder.RO7DMwPeqQ4("READER")));
+            roles.Add(new KeyValuePair<String, String>("write", Configuration2.Localizer.GetInstance()["WRITER"]));
+            roles.Add(new KeyValuePair<String, String>("read", Configuration2.Localizer.GetInstance()["READER"]));
 
             Initialize(itemToConfigure);
         }
@@ -36,11 +36,11 @@ namespace Sharing {
             switch(role)
             {
                 case "write":
-                    return JsonEncoder.RO7DMwPeqQ4("WRITER");
+                    return Configuration2.Localizer.GetInstance()["WRITER"];
                 case "read":
-                    return JsonEncoder.RO7DMwPeqQ4("READER");
+                    return Configuration2.Localizer.GetInstance()["READER"];
                 case "owner":
-                    return JsonEncoder.RO7DMwPeqQ4("OWNER");
+                    return Configuration2.Localizer.GetInstance()["OWNER"];
                 default:
                     return role;
             }

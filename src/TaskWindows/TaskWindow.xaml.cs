@@ -1,7 +1,7 @@
 using TaskViews;
 using GalaSoft.MvvmLight.Threading;
 using TaskViewModels;
-using TransferTasks;
+using Transfers;
 using System.ComponentModel;
 using System.Threading.Tasks;
 using System.Windows;

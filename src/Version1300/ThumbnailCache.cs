@@ -10,6 +10,7 @@ using Folders;
 using FileSystem;
 using IconCache;
 using Shared.Helpers;
+using SizeModel;
 
 namespace ThumbnailCache
 {

@@ -6,7 +6,7 @@ using System.Net;
 using FileSystem;
 using Folders;
 using WebDavClient;
-using Providers;
+using Capabilities;
 using Results2;
 using Errors;
 using Download2;
@@ -271,7 +271,7 @@ namespace WebDavResources
                     ((WebDavProviderBase)GetHost()).setOldServer(true);
                     return CopyTo(folder);
                 }
-                JsonEncoder.LogException(e);
+                Logging.AppLogger.GetInstance().WriteEntry(Logging.AppLogger.LogLevel.Error, e.Message);
                 return new FailureResult(e.Message);
             }
             catch (Exception e)

@@ -1,7 +1,7 @@
 using System.Net;
 using FileSystem;
 using Downloads2;
-using Providers;
+using Capabilities;
 using Http;
 
 namespace WebDavDownload

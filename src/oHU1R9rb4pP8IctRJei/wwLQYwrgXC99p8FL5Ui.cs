@@ -39,9 +39,9 @@ namespace CloudMailProvider
 
         #region MANIPULATION
 
-        public override void Assign(StorageNode node)
+        public override void CopyFrom(StorageNode node)
         {
-            base.Assign(node);
+            base.CopyFrom(node);
             properties = (node as MailRuFolder).GetProperties();
         }
 

@@ -14,7 +14,6 @@ using Core;
 using DiskAccounts;
 using FileExplorer.Lists;
 using Imaging2;
-using SearchEvents;
 using WindowPlacement;
 
 namespace ClusterSearchViews
@@ -71,11 +70,11 @@ namespace ClusterSearchViews
                 progressbar1.Visibility = Visibility.Visible;
                 buttonSearch.IsEnabled = false;
                 buttonConcel.Visibility = Visibility.Visible;
-                buttonConcel.Content = Localizer.GetCurrentStrings()["CANCEL"];//canel
+                buttonConcel.Content = Localizer.GetInstance()["CANCEL"];//canel
                 buttonConcel.IsEnabled = true;
 
                 string path = textBoxSearch.Text;
-                Title = Localizer.GetCurrentStrings()["SEARCH"] + " " + path;
+                Title = Localizer.GetInstance()["SEARCH"] + " " + path;
                 searchOption = new ResultsNotifier(path);
                 searchOption.ResultsReady += searchOption_Progress;
                 await Task.Run(() =>
@@ -117,7 +116,7 @@ namespace ClusterSearchViews
         private void Button2_Click_1(object sender, RoutedEventArgs e)
         {
             buttonConcel.IsEnabled = false;
-            buttonConcel.Content = Localizer.GetCurrentStrings()["CANCELLING"];
+            buttonConcel.Content = Localizer.GetInstance()["CANCELLING"];
             if (searchOption != null)
                 searchOption.Cancelled = true;
         }

@@ -13,13 +13,12 @@ namespace FileExplorer.Lists {
 	using CloudSearch;
 	using CloudTransfer2;
 	using Core;
-	using Dialogs;
 	using FileSystem;
 	using Folders;
 	using IconCache;
 	using Imaging2;
 	using ListViewExtensions;
-	using ListViewSorting2;
+	using ListViewSorting3;
 	using MainWindows;
 	using MergedFileSystem;
 	using Native;
@@ -27,6 +26,7 @@ namespace FileExplorer.Lists {
 	using SizeSource;
 	using Storage.Merged;
 	using ThumbnailCache;
+	using ListViewSorting3;
 
 	internal class FileListView : PersistentListView {
 		private ListViewItemComparer sorter;
@@ -135,20 +135,20 @@ namespace FileExplorer.Lists {
 		}
 
 		public void ApplyLocalizedText() {
-			this.nameColumnHeader.Text = Configuration2.Localizer.GetCurrent()["NAME"];
-			this.sizeColumnHeader.Text = Configuration2.Localizer.GetCurrent()["SIZE"];
-			this.dateColumnHeader.Text = Configuration2.Localizer.GetCurrent()["DATE"];
-			this.folderColumnHeader.Text = Configuration2.Localizer.GetCurrent()["FOLDER"];
-			this.cloudColumnHeader.Text = Configuration2.Localizer.GetCurrent()["CLOUD"];
-			this.typeColumnHeader.Text = Configuration2.Localizer.GetCurrent()["TYPE"];
-			this.toolStripMenuItemDelete.Text = Configuration2.Localizer.GetCurrent()["DELETE"];
-			this.toolStripMenuItemCopy.Text = Configuration2.Localizer.GetCurrent()["COPY"];
-			this.toolStripMenuItemPaste.Text = Configuration2.Localizer.GetCurrent()["PASTE"];
-			this.toolStripMenuItemCut.Text = Configuration2.Localizer.GetCurrent()["CUT"];
-			this.toolStripMenuItemRename.Text = Configuration2.Localizer.GetCurrent()["RENAME"];
-			this.toolStripMenuItemOpenWebBrowser.Text = Configuration2.Localizer.GetCurrent()["OPENINBROWSER"];
-			this.toolStripMenuItemOpenLocation.Text = Configuration2.Localizer.GetCurrent()["OPENLOCATION"];
-			this.toolStripMenuItemPlay.Text = Configuration2.Localizer.GetCurrent()["PLAY"];
+			this.nameColumnHeader.Text = Configuration2.Localizer.GetInstance()["NAME"];
+			this.sizeColumnHeader.Text = Configuration2.Localizer.GetInstance()["SIZE"];
+			this.dateColumnHeader.Text = Configuration2.Localizer.GetInstance()["DATE"];
+			this.folderColumnHeader.Text = Configuration2.Localizer.GetInstance()["FOLDER"];
+			this.cloudColumnHeader.Text = Configuration2.Localizer.GetInstance()["CLOUD"];
+			this.typeColumnHeader.Text = Configuration2.Localizer.GetInstance()["TYPE"];
+			this.toolStripMenuItemDelete.Text = Configuration2.Localizer.GetInstance()["DELETE"];
+			this.toolStripMenuItemCopy.Text = Configuration2.Localizer.GetInstance()["COPY"];
+			this.toolStripMenuItemPaste.Text = Configuration2.Localizer.GetInstance()["PASTE"];
+			this.toolStripMenuItemCut.Text = Configuration2.Localizer.GetInstance()["CUT"];
+			this.toolStripMenuItemRename.Text = Configuration2.Localizer.GetInstance()["RENAME"];
+			this.toolStripMenuItemOpenWebBrowser.Text = Configuration2.Localizer.GetInstance()["OPENINBROWSER"];
+			this.toolStripMenuItemOpenLocation.Text = Configuration2.Localizer.GetInstance()["OPENLOCATION"];
+			this.toolStripMenuItemPlay.Text = Configuration2.Localizer.GetInstance()["PLAY"];
 		}
 
 		private void OnOpenLocationClick(object sender, EventArgs e) {
@@ -174,7 +174,7 @@ namespace FileExplorer.Lists {
 
 			var main = System.Windows.Application.Current.MainWindow as AppWindow;
 			main.NavigateTo(file.GetHost() as AccountProvider, directoryFullPath);
-			Dialogs2.CloseActiveDialogs();
+			UserInterface.Dialogs2.CloseActiveDialogs();
 		}
 
 		private void OnOpenInBrowserClick(object sender, EventArgs e) {
@@ -196,12 +196,12 @@ namespace FileExplorer.Lists {
 
 			string text;
 			if (this.SelectedIndices.Count == 1) {
-				text = Configuration2.Localizer.GetCurrent().Format("DELETESURE", this.Items[this.SelectedIndices[0]].Text);
+				text = Configuration2.Localizer.GetInstance().Format("DELETESURE", this.Items[this.SelectedIndices[0]].Text);
 			} else {
-				text = Configuration2.Localizer.GetCurrent().Format("DELETESUREITEMS", this.SelectedIndices.Count.ToString());
+				text = Configuration2.Localizer.GetInstance().Format("DELETESUREITEMS", this.SelectedIndices.Count.ToString());
 			}
 
-			if (MessageBox.Show(text, Configuration2.Localizer.GetCurrent()["DELETE"], MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.No) {
+			if (MessageBox.Show(text, Configuration2.Localizer.GetInstance()["DELETE"], MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.No) {
 				return;
 			}
 
@@ -355,7 +355,7 @@ namespace FileExplorer.Lists {
 				label = string.Join(", ", folder.EnumerateProviders().Select(f => f.Name + " " + f.GetSession().DisplayName));
 			}
 
-			var item = new ListViewItem(new string[] { node.Name, CommonHelpers.FormatByteSize(node.Size), node.GetCreatedAt().ToString(), node is Folder ? ShellIconProvider.GetInstance().GetDisplayName(".FOLDER") : ShellIconProvider.GetInstance().GetDisplayName(node.Name), label, Configuration2.Localizer.GetCurrent()["VIEWFOLDER"] });
+			var item = new ListViewItem(new string[] { node.Name, CommonHelpers.FormatByteSize(node.Size), node.GetCreatedAt().ToString(), node is Folder ? ShellIconProvider.GetInstance().GetDisplayName(".FOLDER") : ShellIconProvider.GetInstance().GetDisplayName(node.Name), label, Configuration2.Localizer.GetInstance()["VIEWFOLDER"] });
 
 			item.SubItems[5].Text = node.GetParentFolder().GetDisplayPath();
 

@@ -63,19 +63,19 @@ namespace App.Updates
 				string Result = e.Result;
 				if (Result != "ok")
 				{
-					AppLogger.GetInstance().WriteEntry(AppLogger.LogLevel.Info, Localizer.GetStrings()["NEWVERSION"]);
+					AppLogger.GetInstance().WriteEntry(AppLogger.LogLevel.Info, Localizer.GetInstance()["NEWVERSION"]);
 					SettingsStore.GetInstance().settingsFile.SetProperty("LastVersioncheck", DateTime.Now.ToString());
 					SettingsStore.GetInstance().settingsFile.SaveProperties();
 					if (Result.StartsWith(CommonHelpers.GetWebsiteUrl()) || Result.StartsWith(CommonHelpers.GetDownloadUrl()))
 					{
 						UpdateUrl = Result;
 					}
-					string message = Localizer.GetStrings()["NEWVERSION"] + Environment.NewLine + Localizer.GetStrings()["RESTARTTOINSTALL"];
+					string message = Localizer.GetInstance()["NEWVERSION"] + Environment.NewLine + Localizer.GetInstance()["RESTARTTOINSTALL"];
 					DialogService.Instance.ShowMessage(message, CommonHelpers.GetProductName(), false, false);
 				}
 				else
 				{
-					AppLogger.GetInstance().WriteEntry(AppLogger.LogLevel.Status, Localizer.GetStrings()["NONEWVERSION"]);
+					AppLogger.GetInstance().WriteEntry(AppLogger.LogLevel.Status, Localizer.GetInstance()["NONEWVERSION"]);
 				}
 			}
 			ServiceLocator.Current.GetInstance<UpdateViewModel>().RefreshVersionState();
@@ -85,7 +85,7 @@ namespace App.Updates
 		{
 			try
 			{
-				if (!string.IsNullOrEmpty(UpdateUrl) && DialogService.Instance.ShowMessage(Localizer.GetStrings()["NEWVERSION"] + ". " + Localizer.GetStrings()["UPGRADENOW"], CommonHelpers.GetProductName(), true, true))
+				if (!string.IsNullOrEmpty(UpdateUrl) && DialogService.Instance.ShowMessage(Localizer.GetInstance()["NEWVERSION"] + ". " + Localizer.GetInstance()["UPGRADENOW"], CommonHelpers.GetProductName(), true, true))
 				{
 					Uri uri = new Uri(UpdateUrl);
 					string fileName = Path.GetFileName(uri.LocalPath);

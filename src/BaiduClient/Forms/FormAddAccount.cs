@@ -70,7 +70,7 @@ namespace AddDisk
 			{
 				if (!(current == "Mediafire") && !(current == "Baidu"))
 				{
-					CloudSearch.CloudDrive2 cloudDrive = CloudTransfer2.TransferManager.GetInstance().GetTaskEvents().GetCloud(current);
+					CloudSearch.CloudDrive2 cloudDrive = CloudTransfer2.TransferManager.GetInstance().GetTaskEvents().FindDrive(current);
 					if (cloudDrive != null)
 					{
 						imageListDisks.Images.Add(cloudDrive.GetPreviewImage());

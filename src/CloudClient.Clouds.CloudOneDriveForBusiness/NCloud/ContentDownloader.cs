@@ -6,7 +6,6 @@ namespace DownloadStreams
     using Downloads2;
     using FileSystem;
     using Http;
-    using NDriveSessions;
 
     /// <summary>
     /// Handles the downloading of the file

@@ -36,6 +36,12 @@ using TransferHost;
 using Transfers.Copying;
 using Transfers.Deferred;
 using Transfers.Links;
+using Conflicts;
+using Events;
+using ExplorerEvents;
+using Hashing;
+using StatusEvents;
+using Transfers;
 
 namespace CloudDrive.Sync {
 	internal class CloudFileService {

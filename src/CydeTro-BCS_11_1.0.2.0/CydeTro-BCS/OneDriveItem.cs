@@ -15,7 +15,7 @@ using FileSystem;
 using Folders;
 using Http;
 using OneDriveForBusinessClient;
-using Results;
+using SuccessResults;
 using Results2;
 using Tabs;
 
@@ -497,7 +497,7 @@ namespace OneDriveItems
         public override List<ModuleBase> GetTags()
         {
             List<ModuleBase> p = new List<ModuleBase>();
-            VersionsTab u = new VersionsTab(JsonEncoder.GetText("VERSIONSHISTORY"), this, false);
+            VersionsTab u = new VersionsTab(Configuration2.Localizer.GetInstance()["VERSIONSHISTORY"], this, false);
             p.Add(u);
             return p;
         }

@@ -11,14 +11,9 @@ using System.Collections;
 using Transfers2;
 using Folders;
 using Progress;
-using Model;
 using Events;
-using Chunks;
-using Responses;
-using Streams2;
 using BoxFiles;
 using FileSystem;
-using BoxStorage;
 using Http;
 
 namespace BoxUploads {
@@ -57,7 +52,7 @@ namespace BoxUploads {
                             box_url = "https://api.box.com/2.0/files/" + parent.Id + "/content";
                         }
 
-                        string t_title = JsonEncoder.PVQDMzLcMfP(fileName);
+                        string t_title = JsonEncoder.Quote(fileName);
                         string body = "{\"name\": " + t_title +
                                             ", \"parent\": {\"id\": \"" + m_parent.Id + "\"}, " + /* the id of the parent folder */
                                             "\"size\": " + this.fileSize + "}";
@@ -104,7 +99,7 @@ namespace BoxUploads {
                         box_url = "https://upload.box.com/api/2.0/files/" + parent.Id + "/upload_sessions";
                     }
 
-                    string t_title = JsonEncoder.PVQDMzLcMfP(fileName);
+                    string t_title = JsonEncoder.Quote(fileName);
                     string body = "{\"file_name\": " + t_title + ", ";
                     if (parent == null) {
                         body += "\"folder_id\": \"" + m_parent.Id + "\", ";

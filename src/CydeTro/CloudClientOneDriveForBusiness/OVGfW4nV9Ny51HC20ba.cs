@@ -16,9 +16,8 @@ using Folders;
 using gubwBvr62uhnHwnRu8p;
 using Http;
 using OneDriveForBusinessClient;
-using Results;
+using SuccessResults;
 using Results2;
-using SearchResults;
 using VersionHistory;
 
 namespace SharePointPlugin
@@ -196,7 +195,7 @@ namespace SharePointPlugin
 			List<CloudProvider> list = new List<CloudProvider>();
 			List<CloudProvider> list2 = list;
 			CollaboratorsProvider collaboratorsProvider = new CollaboratorsProvider();
-			collaboratorsProvider.SetIcon(JsonEncoder.Translate("SHARE") + "...");
+			collaboratorsProvider.SetIcon(Configuration2.Localizer.GetInstance()["SHARE"] + "...");
 			list2.Add(collaboratorsProvider);
 			list.Add(new VersionHistoryProvider());
 			return list;

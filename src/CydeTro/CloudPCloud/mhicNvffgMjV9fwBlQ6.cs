@@ -12,7 +12,6 @@ using System.Resources;
 using System.Runtime.CompilerServices;
 using System.Web;
 using System.Web.Script.Serialization;
-using Files;
 using Folders;
 using P1kYEIihhq4FEZQEnj1;
 using PCloudFiles;

@@ -11,6 +11,8 @@ using Core;
 using FileSystem;
 using Folders;
 using Results2;
+using Capabilities;
+using Hashing;
 
 namespace CloudSearch
 {

@@ -55,7 +55,7 @@ namespace Download2
 
         protected virtual void LogProgress(int downloaded)
         {
-            BandwidthThrottle.GetInstance().AddBandwidth(downloaded);
+            AppSettings.BandwidthThrottle.GetInstance().Throttle(downloaded);
         }
 
         #endregion

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System;
 using Core;
 
-namespace Search
+namespace Core
 {
     public class ResultsNotifier
     {

@@ -4,7 +4,6 @@ using System.IO;
 using Folders;
 using Events;
 using Progress;
-using Reporting;
 
 namespace Transfers2
 {
@@ -56,7 +55,7 @@ namespace Transfers2
 
         protected virtual void ReportPercent(int percent)
         {
-            ProgressReporter.GetInstance().ShowProgress(percent);
+            AppSettings.ProgressReporter.GetInstance().Throttle(percent);
         }
     }
 }

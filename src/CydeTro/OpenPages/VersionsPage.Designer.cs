@@ -30,18 +30,18 @@ namespace Controls
             SetStyle(ControlStyles.SupportsTransparentBackColor, true);
             BackColor = System.Drawing.Color.Transparent;
 
-            this.columnHeader.Text = Localizer.GetTexts()["NAME"];
-            this.columnHeader1.Text = Localizer.GetTexts()["SIZE"];
-            this.columnHeader2.Text= Localizer.GetTexts()["DATE"];
-            this.columnHeader3.Text= Localizer.GetTexts()["USER"];
+            this.columnHeader.Text = Localizer.GetInstance()["NAME"];
+            this.columnHeader1.Text = Localizer.GetInstance()["SIZE"];
+            this.columnHeader2.Text= Localizer.GetInstance()["DATE"];
+            this.columnHeader3.Text= Localizer.GetInstance()["USER"];
 
             versionSource = dObject;
 
             ContextMenuStrip ctxMenuStrip = new ContextMenuStrip();
-            ctxMenuStrip.Items.Add(Localizer.GetTexts()["OPEN"], null, OpenFile);
-            ctxMenuStrip.Items.Add(Localizer.GetTexts()["DOWNLOAD"], DpiScaler.GetScaledImage("actualizaciones16x16.png", 16, this, null), DownLoad);
+            ctxMenuStrip.Items.Add(Localizer.GetInstance()["OPEN"], null, OpenFile);
+            ctxMenuStrip.Items.Add(Localizer.GetInstance()["DOWNLOAD"], DpiScaler.GetScaledImage("actualizaciones16x16.png", 16, this, null), DownLoad);
 
-            restoreMenuItem = new ToolStripMenuItem(Localizer.GetTexts()["RESTOREVERSION"], DpiScaler.GetScaledImage("revisons16x16.png", 16, this, null), RestoreVersion);
+            restoreMenuItem = new ToolStripMenuItem(Localizer.GetInstance()["RESTOREVERSION"], DpiScaler.GetScaledImage("revisons16x16.png", 16, this, null), RestoreVersion);
             ctxMenuStrip.Items.Add(restoreMenuItem);
             versionList.ContextMenuStrip = ctxMenuStrip;
 
@@ -65,7 +65,7 @@ namespace Controls
             Result err = versionSource.Locate(version);
             if(!(bool)err)
             {
-                MessageBox.Show(Localizer.GetTexts()["ERRORRESTORINGVERSION"] + " " + err.GetMessage());
+                MessageBox.Show(Localizer.GetInstance()["ERRORRESTORINGVERSION"] + " " + err.GetMessage());
             }
             BuildList();
         }

@@ -13,7 +13,6 @@ using Folders;
 using Native;
 using RemoteFileExplorer;
 using Results2;
-using Runtime2;
 using Shared.Helpers;
 using SizeModel;
 using TextInput;

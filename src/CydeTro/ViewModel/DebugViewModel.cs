@@ -67,7 +67,7 @@ namespace ErrorReporting
                             Completed(this, null);
                         if (!String.IsNullOrEmpty(result))
                         {
-                            MessageBoxes.Dialogs2.ShowMessage(result, CommonHelpers.GetProductName(), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk);
+                            UserInterface.Dialogs2.ShowMessage(result, CommonHelpers.GetProductName(), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk);
                         }
                     });
                 }

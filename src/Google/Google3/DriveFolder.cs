@@ -11,10 +11,9 @@ using Errors;
 using FileSystem;
 using Folders;
 using GoogleDrive2;
-using GoogleDrivePlugin;
 using DriveUploads;
 using Logging;
-using Results;
+using SuccessResults;
 using Results2;
 using Transfers2;
 
@@ -33,7 +32,7 @@ internal class DriveFolder : Folder {
 	internal DateTime LastRefreshed() {  return lastRefreshed; } 
 	public override bool IsShared() { return shared; }
 	
-	public override void CopyStateFrom(StorageNode other)
+	public override void CopyFrom(StorageNode other)
 	{
 		shared = (other as DriveFolder).IsShared();
 		alternate = (other as DriveFolder).AlternateLink();

@@ -2,7 +2,6 @@ using System;
 using System.Net;
 using System.ComponentModel;
 using Uploads2;
-using GoogleDrivePlugin;
 using Folders;
 using UploadHelpers;
 using System.IO;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Net;
 using System.IO;
 using FileSystem;
-using DropBoxPlugin;
 using Downloads2;
 
 namespace DropboxDownloads

@@ -1,6 +1,5 @@
 using System;
 using System.Net;
-using GoogleDrivePlugin;
 using System.Threading;
 using System.IO;
 using Microsoft.Win32;

@@ -8,6 +8,7 @@ using Shared.Helpers;
 using SyncModes.Custom;
 using SyncModes.Bidirectional;
 using FileFilter;
+using SyncProfiles;
 
 #endregion
 
@@ -36,28 +37,28 @@ namespace FolderSync.Forms
 
         private void LocalizeControls()
         {
-            this.Text = Configuration2.Localizer.GetStrings()[ "SYNCHRONIZE" ] + " - " + Configuration2.Localizer.GetStrings()[ "OPTIONS" ];
+            this.Text = Configuration2.Localizer.GetInstance()[ "SYNCHRONIZE" ] + " - " + Configuration2.Localizer.GetInstance()[ "OPTIONS" ];
 
-            buttonCancel.Text = Configuration2.Localizer.GetStrings()[ "CANCEL" ];
-            buttonOK.Text = Configuration2.Localizer.GetStrings()[ "OK" ];
+            buttonCancel.Text = Configuration2.Localizer.GetInstance()[ "CANCEL" ];
+            buttonOK.Text = Configuration2.Localizer.GetInstance()[ "OK" ];
 
-            labelOnlyLeft.Text = Configuration2.Localizer.GetStrings()[ "ONLYLEFT" ];
-            labelOnlyRight.Text = Configuration2.Localizer.GetStrings()[ "ONLYRIGHT" ];
-            labelLeftNewer.Text = Configuration2.Localizer.GetStrings()[ "LEFTNEWER" ];
-            labelRightNewer.Text = Configuration2.Localizer.GetStrings()[ "RIGHTNEWER" ];
+            labelOnlyLeft.Text = Configuration2.Localizer.GetInstance()[ "ONLYLEFT" ];
+            labelOnlyRight.Text = Configuration2.Localizer.GetInstance()[ "ONLYRIGHT" ];
+            labelLeftNewer.Text = Configuration2.Localizer.GetInstance()[ "LEFTNEWER" ];
+            labelRightNewer.Text = Configuration2.Localizer.GetInstance()[ "RIGHTNEWER" ];
 
-            radioButtonMirror.Text = Configuration2.Localizer.GetStrings()[ "MIRROR" ];
-            radioButtonMirrorUpdate.Text = Configuration2.Localizer.GetStrings()[ "MIRRORUPDATE" ];
-            radioButtonUpdate.Text = Configuration2.Localizer.GetStrings()[ "UPDATE" ];
-            radioButtonBidirectional.Text = Configuration2.Localizer.GetStrings()[ "BIDIRECTIONAL" ];
-            radioButtonCustomized.Text = Configuration2.Localizer.GetStrings()[ "CUSTOM" ];
-            checkBoxCompare.Text = Configuration2.Localizer.GetStrings()[ "HASHCOMPAREOPTION" ];
+            radioButtonMirror.Text = Configuration2.Localizer.GetInstance()[ "MIRROR" ];
+            radioButtonMirrorUpdate.Text = Configuration2.Localizer.GetInstance()[ "MIRRORUPDATE" ];
+            radioButtonUpdate.Text = Configuration2.Localizer.GetInstance()[ "UPDATE" ];
+            radioButtonBidirectional.Text = Configuration2.Localizer.GetInstance()[ "BIDIRECTIONAL" ];
+            radioButtonCustomized.Text = Configuration2.Localizer.GetInstance()[ "CUSTOM" ];
+            checkBoxCompare.Text = Configuration2.Localizer.GetInstance()[ "HASHCOMPAREOPTION" ];
 
-            buttonFilter.Text = Configuration2.Localizer.GetStrings()[ "FILTER" ];
+            buttonFilter.Text = Configuration2.Localizer.GetInstance()[ "FILTER" ];
 
-            linkLabelHelpHash.Text = Configuration2.Localizer.GetStrings()[ "HELP" ];
+            linkLabelHelpHash.Text = Configuration2.Localizer.GetInstance()[ "HELP" ];
 
-            checkBoxExcludeOldFiles.Text = Configuration2.Localizer.GetStrings()[ "EXCLUDEOLDER" ];
+            checkBoxExcludeOldFiles.Text = Configuration2.Localizer.GetInstance()[ "EXCLUDEOLDER" ];
 
             checkBoxCompare.Height = SyncOptionsForm.CalculateCheckBoxHeight( checkBoxCompare );
         }
@@ -126,11 +127,11 @@ namespace FolderSync.Forms
             comboBoxOnlyRight.Items.Add( CommonHelpers.GetLicenseText( LicenseHost.SyncAction.Delete ) );
 
             List<KeyValuePair<string, SyncConfig.ExcludeAgeUnit>> units = new List<KeyValuePair<string, SyncConfig.ExcludeAgeUnit>>();
-            units.Add( new KeyValuePair<string, SyncConfig.ExcludeAgeUnit>( Configuration2.Localizer.GetStrings()[ "DAYS" ],
+            units.Add( new KeyValuePair<string, SyncConfig.ExcludeAgeUnit>( Configuration2.Localizer.GetInstance()[ "DAYS" ],
                                                                             SyncConfig.ExcludeAgeUnit.Days ) );
-            units.Add( new KeyValuePair<string, SyncConfig.ExcludeAgeUnit>( Configuration2.Localizer.GetStrings()[ "HOURS" ],
+            units.Add( new KeyValuePair<string, SyncConfig.ExcludeAgeUnit>( Configuration2.Localizer.GetInstance()[ "HOURS" ],
                                                                             SyncConfig.ExcludeAgeUnit.Hours ) );
-            units.Add( new KeyValuePair<string, SyncConfig.ExcludeAgeUnit>( Configuration2.Localizer.GetStrings()[ "MINUTES" ],
+            units.Add( new KeyValuePair<string, SyncConfig.ExcludeAgeUnit>( Configuration2.Localizer.GetInstance()[ "MINUTES" ],
                                                                             SyncConfig.ExcludeAgeUnit.Minutes ) );
             comboBoxExcludeOldFiles.DataSource = units;
             comboBoxExcludeOldFiles.DisplayMember = "key";

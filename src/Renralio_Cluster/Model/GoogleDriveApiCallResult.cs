@@ -1,3 +1,4 @@
+using Results2;
 namespace Results2
 {
     public abstract partial class Result

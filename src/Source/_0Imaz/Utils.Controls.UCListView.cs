@@ -3,7 +3,6 @@ using System.Collections;
 using System.ComponentModel;
 using System.Windows.Forms;
 using AppSettings;
-using rNJ4QN11WVn3Bl9uUhg;
 
 namespace ListViewExtensions
 {
@@ -57,17 +56,17 @@ namespace ListViewExtensions
 		{
 			for (int i = 0; i < base.Columns.Count; i++)
 			{
-				SettingsStore.GetInstance().settingsFile.f2uDQhdJVUB(CoulumnsWidthRegString + "ColumnWidth-" + i.ToString(), base.Columns[i].Width);
-				SettingsStore.GetInstance().settingsFile.f2uDQhdJVUB(CoulumnsWidthRegString + "ColumnPosition-" + i.ToString(), base.Columns[i].DisplayIndex);
+				SettingsStore.GetInstance().settingsFile.SetValue(CoulumnsWidthRegString + "ColumnWidth-" + i.ToString(), base.Columns[i].Width);
+				SettingsStore.GetInstance().settingsFile.SetValue(CoulumnsWidthRegString + "ColumnPosition-" + i.ToString(), base.Columns[i].DisplayIndex);
 			}
-			SettingsStore.GetInstance().settingsFile.f3kDux1Bwgm();
+			SettingsStore.GetInstance().settingsFile.Save();
 		}
 
 		protected void RestoreColumnWidths(string CoulumnsWidthRegString)
 		{
 			for (int i = 0; i < base.Columns.Count; i++)
 			{
-				int num = SettingsStore.GetInstance().settingsFile.ibQDu05gtNi(CoulumnsWidthRegString + "ColumnWidth-" + i.ToString(), -1);
+				int num = SettingsStore.GetInstance().settingsFile.GetInt(CoulumnsWidthRegString + "ColumnWidth-" + i.ToString(), -1);
 				if (num != -1 && num < 2000 && num > 0)
 				{
 					base.Columns[i].Width = num;
@@ -81,7 +80,7 @@ namespace ListViewExtensions
 			SortedList sortedList = new SortedList();
 			for (int i = 0; i < base.Columns.Count; i++)
 			{
-				int num = SettingsStore.GetInstance().settingsFile.ibQDu05gtNi(CoulumnsWidthRegString + "ColumnPosition-" + i.ToString(), -1);
+				int num = SettingsStore.GetInstance().settingsFile.GetInt(CoulumnsWidthRegString + "ColumnPosition-" + i.ToString(), -1);
 				if (num < 0)
 				{
 					return;

@@ -1,7 +1,6 @@
 using CloudDrive.Sync;
 using Folders;
-using GjyXr51nAH1KLgnfPGO;
-using NlX9fD1QZeUy8otbWdo;
+using Configuration2;
 using Odyssey.Controls;
 using System;
 using System.Collections.Generic;
@@ -12,7 +11,8 @@ using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using uP19YRNFQJsD06TJWHT;
+using ExplorerEvents;
+using StatusEvents;
 
 namespace BreadcrumbNavigation
 {
@@ -75,7 +75,7 @@ namespace BreadcrumbNavigation
 			this.bookmarkButton = new Button();
 			this.bookmarkButton.Content = this.bookmarkImage;
 			this.bookmarkButton.Name = "Button";
-			this.bookmarkButton.ToolTip = Localizer.u0lDn6loAXt()["ADDTOBOOKMARKS"];
+			this.bookmarkButton.ToolTip = Localizer.GetInstance()["ADDTOBOOKMARKS"];
 			this.bookmarkButton.Click += new RoutedEventHandler(this.OnBookmarkClick);
 			this.forwardIcon = (this.breadcrumbBar.FindResource("IMG_ARROWRIGHT") as Viewbox);
 			this.forwardButton = new Button();

@@ -1,7 +1,7 @@
 namespace SyncEngine.Models
 {
     using System.Xml;
-    using qeGBpZGBwAxHd93ibjv;
+    using SyncProfiles;
 
     internal class SyncTask
     {

@@ -44,7 +44,7 @@ namespace SyncEngine.Tasks
         public void LoadTasks()
         {
             this.tasks = new List<SyncTask>();
-            string text = Path.Combine(dTyREWNby4AasgVj8Yy.AppPaths.fmrDuBn4TMU(), "synctasks.xml");
+            string text = Path.Combine(AppSettings.AppPaths.GetDataFolder(), "synctasks.xml");
             if (!File.Exists(text))
             {
                 return;
@@ -84,7 +84,7 @@ namespace SyncEngine.Tasks
                         current.WriteXml(xmlElement);
                     }
                     xmlDocument.DocumentElement.AppendChild(xmlElement);
-                    FileStream fileStream = new FileStream(Path.Combine(dTyREWNby4AasgVj8Yy.AppPaths.fmrDuBn4TMU(), "synctasks.xml"), FileMode.Create);
+                    FileStream fileStream = new FileStream(Path.Combine(AppSettings.AppPaths.GetDataFolder(), "synctasks.xml"), FileMode.Create);
                     xmlDocument.Save(fileStream);
                     fileStream.Close();
                 }

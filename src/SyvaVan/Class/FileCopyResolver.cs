@@ -7,8 +7,8 @@ namespace FileCopyResolution {
         private List<FileCopyModels.PendingFileCopy> pendingCopies;
         private string destinationPath;
         private List<Core.StorageNode> sourceNodes;
-        private wfilUqNo8xMlfcIsChr.ConflictAction presetAction;
-        public FileCopyResolver(string targetPath, List<Core.StorageNode> sources, wfilUqNo8xMlfcIsChr.ConflictAction defaultAction = wfilUqNo8xMlfcIsChr.ConflictAction.Null) {
+        private Conflicts.ConflictAction presetAction;
+        public FileCopyResolver(string targetPath, List<Core.StorageNode> sources, Conflicts.ConflictAction defaultAction = Conflicts.ConflictAction.Null) {
             destinationPath = targetPath;
             sourceNodes = sources;
             presetAction = defaultAction;
@@ -53,13 +53,13 @@ namespace FileCopyResolution {
         private int CountUnresolved() {
             int num = 0;
             foreach (FileCopyModels.PendingFileCopy iconflict in pendingCopies) {
-                if (iconflict.Status == wfilUqNo8xMlfcIsChr.ConflictAction.Null) {
+                if (iconflict.Status == Conflicts.ConflictAction.Null) {
                     num++;
                 }
             }
             return num;
         }
-        public wfilUqNo8xMlfcIsChr.ConflictAction GetCopyAction(Core.StorageNode node) {
+        public Conflicts.ConflictAction GetCopyAction(Core.StorageNode node) {
             lock (this) {
                 if (pendingCopies == null)
                     BuildConflicts();
@@ -68,25 +68,25 @@ namespace FileCopyResolution {
                     while (enumerator.MoveNext()) {
                         FileCopyModels.PendingFileCopy iconflict = enumerator.Current;
                         if (iconflict.Source == node) {
-                            if (presetAction != wfilUqNo8xMlfcIsChr.ConflictAction.Null)
+                            if (presetAction != Conflicts.ConflictAction.Null)
                                 iconflict.Status = presetAction;
-                            if (iconflict.Status != wfilUqNo8xMlfcIsChr.ConflictAction.Null)
+                            if (iconflict.Status != Conflicts.ConflictAction.Null)
                                 return iconflict.Status;
 
                             try {
-                                xvF8SW4W7P1smhrBiw0.JsonEncoder.hiCDKEE3V7Y(() => {
+                                CloudTransfer2.TransferManager.GetInstance().RunOnUIThread((System.Action)(() => {
                                     ShowConflictDialog(iconflict, false);
-                                });
+                                }));
                             } catch {
-                                xvF8SW4W7P1smhrBiw0.JsonEncoder.hiCDKEE3V7Y(() => {
+                                CloudTransfer2.TransferManager.GetInstance().RunOnUIThread((System.Action)(() => {
                                     ShowConflictDialog(iconflict, true);
-                                });
+                                }));
                             }
                             return iconflict.Status;
                         }
                     }
                 }
-                return wfilUqNo8xMlfcIsChr.ConflictAction.Copy;
+                return Conflicts.ConflictAction.Copy;
             }
         }
         private void ShowConflictDialog(FileCopyModels.PendingFileCopy conflict, bool emulate) {
@@ -96,51 +96,51 @@ namespace FileCopyResolution {
             string text3 = "";
             string text4 = "";
             if (conflict.Source.Size > FileInfo.Length)
-                text = " (" + NlX9fD1QZeUy8otbWdo.Localizer.u0lDn6loAXt()["BIGGER"] + ")";
+                text = " (" + Configuration2.Localizer.GetInstance()["BIGGER"] + ")";
             else if (conflict.Source.Size < FileInfo.Length)
-                text2 = " (" + NlX9fD1QZeUy8otbWdo.Localizer.u0lDn6loAXt()["BIGGER"] + ")";
+                text2 = " (" + Configuration2.Localizer.GetInstance()["BIGGER"] + ")";
 
             if (conflict.Source.GetCreatedAt() > FileInfo.LastWriteTime)
-                text3 = " (" + NlX9fD1QZeUy8otbWdo.Localizer.u0lDn6loAXt()["NEWER"] + ")";
+                text3 = " (" + Configuration2.Localizer.GetInstance()["NEWER"] + ")";
             else if (conflict.Source.GetCreatedAt() < FileInfo.LastWriteTime)
-                text4 = " (" + NlX9fD1QZeUy8otbWdo.Localizer.u0lDn6loAXt()["NEWER"] + ")";
+                text4 = " (" + Configuration2.Localizer.GetInstance()["NEWER"] + ")";
 
             string text6 = conflict.Source.Name
                            + "\n" + conflict.Source.GetDisplayPath()
-                           + "\n" + NlX9fD1QZeUy8otbWdo.Localizer.u0lDn6loAXt()["FILESIZE"] + ": " + Shared.Helpers.CommonHelpers.FormatByteSize(conflict.Source.Size) + text
-                           + "\n" + NlX9fD1QZeUy8otbWdo.Localizer.u0lDn6loAXt()["FILEDATE"] + ": " + conflict.Source.GetCreatedAt() + text3;
+                           + "\n" + Configuration2.Localizer.GetInstance()["FILESIZE"] + ": " + Shared.Helpers.CommonHelpers.FormatByteSize(conflict.Source.Size) + text
+                           + "\n" + Configuration2.Localizer.GetInstance()["FILEDATE"] + ": " + conflict.Source.GetCreatedAt() + text3;
             string text7 = FileInfo.Name
                            + "\n" + FileInfo.Directory.FullName
-                           + "\n" + NlX9fD1QZeUy8otbWdo.Localizer.u0lDn6loAXt()["FILESIZE"] + ": " + Shared.Helpers.CommonHelpers.FormatByteSize(FileInfo.Length) + text2
-                           + "\n" + NlX9fD1QZeUy8otbWdo.Localizer.u0lDn6loAXt()["FILEDATE"] + ": " + FileInfo.LastWriteTime + text4;
+                           + "\n" + Configuration2.Localizer.GetInstance()["FILESIZE"] + ": " + Shared.Helpers.CommonHelpers.FormatByteSize(FileInfo.Length) + text2
+                           + "\n" + Configuration2.Localizer.GetInstance()["FILEDATE"] + ": " + FileInfo.LastWriteTime + text4;
             string text8 = Path.GetFileName(Shared.Helpers.CommonHelpers.uP1DTiprHwk(FileInfo.FullName));
             PSTaskDialog.cTaskDialog.ForceEmulationMode = emulate;
             int num = PSTaskDialog.cTaskDialog.ShowCommandBox(
                 (System.Windows.Forms.IWin32Window)System.Windows.Application.Current.Windows.OfType<AFmkA4QI1RMj7k5UiM.AppWindow>().FirstOrDefault(),
-                NlX9fD1QZeUy8otbWdo.Localizer.u0lDn6loAXt()["COPYFILE"],
-                NlX9fD1QZeUy8otbWdo.Localizer.u0lDn6loAXt()["ALREADYCONTAINS"],
-                NlX9fD1QZeUy8otbWdo.Localizer.u0lDn6loAXt()["CLICKKEEP"],
+                Configuration2.Localizer.GetInstance()["COPYFILE"],
+                Configuration2.Localizer.GetInstance()["ALREADYCONTAINS"],
+                Configuration2.Localizer.GetInstance()["CLICKKEEP"],
                 "", "",
-                this.CountUnresolved() > 1 ? NlX9fD1QZeUy8otbWdo.Localizer.u0lDn6loAXt().otQDnlrv1go("DOACTIONFORALL", new object[] { this.CountUnresolved().ToString() }) : "",
-                NlX9fD1QZeUy8otbWdo.Localizer.u0lDn6loAXt()["COPYANDREPLACE"] + "\n" + text6 + "|" + NlX9fD1QZeUy8otbWdo.Localizer.u0lDn6loAXt()["DONTCOPY"] + "\n" + text7 + "|" + NlX9fD1QZeUy8otbWdo.Localizer.u0lDn6loAXt()["COPYKEEP"] + "\n" + NlX9fD1QZeUy8otbWdo.Localizer.u0lDn6loAXt().otQDnlrv1go("COPYRENAMETO", new object[] { text8 }),
+                this.CountUnresolved() > 1 ? Configuration2.Localizer.GetInstance().Format("DOACTIONFORALL", new object[] { this.CountUnresolved().ToString() }) : "",
+                Configuration2.Localizer.GetInstance()["COPYANDREPLACE"] + "\n" + text6 + "|" + Configuration2.Localizer.GetInstance()["DONTCOPY"] + "\n" + text7 + "|" + Configuration2.Localizer.GetInstance()["COPYKEEP"] + "\n" + Configuration2.Localizer.GetInstance().Format("COPYRENAMETO", new object[] { text8 }),
                 true,
                 (PSTaskDialog.eSysIcons)4,
                 (PSTaskDialog.eSysIcons)2);
             switch (num) {
                 case 0:
-                    conflict.Status = wfilUqNo8xMlfcIsChr.ConflictAction.Replace;
+                    conflict.Status = Conflicts.ConflictAction.Replace;
                     break;
                 case 1:
                 case -1:
-                    conflict.Status = wfilUqNo8xMlfcIsChr.ConflictAction.Cancel;
+                    conflict.Status = Conflicts.ConflictAction.Cancel;
                     break;
                 case 2:
-                    conflict.Status = wfilUqNo8xMlfcIsChr.ConflictAction.Rename;
+                    conflict.Status = Conflicts.ConflictAction.Rename;
                     break;
             }
             if (PSTaskDialog.cTaskDialog.VerificationChecked) {
                 foreach (FileCopyModels.PendingFileCopy fers in pendingCopies) {
-                    if (fers.Status == wfilUqNo8xMlfcIsChr.ConflictAction.Null)
+                    if (fers.Status == Conflicts.ConflictAction.Null)
                         fers.Status = conflict.Status;
                 }
             }

@@ -8,8 +8,8 @@ namespace FolderCopyResolution {
         private List<PendingFolderCopy> pendingCopies;
         private Folder destinationFolder;
         private List<Core.StorageNode> sourceNodes;
-        private wfilUqNo8xMlfcIsChr.ConflictAction presetAction;
-        public FolderCopyResolver(Folder targetFolder, List<Core.StorageNode> sources, wfilUqNo8xMlfcIsChr.ConflictAction defaultAction = wfilUqNo8xMlfcIsChr.ConflictAction.Null) {
+        private Conflicts.ConflictAction presetAction;
+        public FolderCopyResolver(Folder targetFolder, List<Core.StorageNode> sources, Conflicts.ConflictAction defaultAction = Conflicts.ConflictAction.Null) {
             destinationFolder = targetFolder;
             sourceNodes = sources;
             presetAction = defaultAction;
@@ -56,13 +56,13 @@ namespace FolderCopyResolution {
         private int CountUnresolved() {
             int num = 0;
             foreach (PendingFolderCopy obj in pendingCopies) {
-                if (obj.Status == wfilUqNo8xMlfcIsChr.ConflictAction.Null) {
+                if (obj.Status == Conflicts.ConflictAction.Null) {
                     num++;
                 }
             }
             return num;
         }
-        public wfilUqNo8xMlfcIsChr.ConflictAction GetCopyAction(Core.StorageNode node) {
+        public Conflicts.ConflictAction GetCopyAction(Core.StorageNode node) {
             lock (this) {
                 if (pendingCopies == null)
                     BuildConflicts();
@@ -71,25 +71,25 @@ namespace FolderCopyResolution {
                     while (enumerator.MoveNext()) {
                         PendingFolderCopy obj = enumerator.Current;
                         if (obj.Source == node) {
-                            if (presetAction != wfilUqNo8xMlfcIsChr.ConflictAction.Null)
+                            if (presetAction != Conflicts.ConflictAction.Null)
                                 obj.Status = presetAction;
-                            if (obj.Status != wfilUqNo8xMlfcIsChr.ConflictAction.Null)
+                            if (obj.Status != Conflicts.ConflictAction.Null)
                                 return obj.Status;
 
                             try {
-                                xvF8SW4W7P1smhrBiw0.JsonEncoder.hiCDKEE3V7Y(() => {
+                                CloudTransfer2.TransferManager.GetInstance().RunOnUIThread((System.Action)(() => {
                                     ShowConflictDialog(obj, false);
-                                });
+                                }));
                             } catch {
-                                xvF8SW4W7P1smhrBiw0.JsonEncoder.hiCDKEE3V7Y(() => {
+                                CloudTransfer2.TransferManager.GetInstance().RunOnUIThread((System.Action)(() => {
                                     ShowConflictDialog(obj, true);
-                                });
+                                }));
                             }
                             return obj.Status;
                         }
                     }
                 }
-                return wfilUqNo8xMlfcIsChr.ConflictAction.Copy;
+                return Conflicts.ConflictAction.Copy;
             }
         }
         private void ShowConflictDialog(PendingFolderCopy conflict, bool emulate) {
@@ -99,51 +99,51 @@ namespace FolderCopyResolution {
             string text3 = "";
             string text4 = "";
             if (conflict.Source.Size > existing.Size)
-                text = " (" + NlX9fD1QZeUy8otbWdo.Localizer.u0lDn6loAXt()["BIGGER"] + ")";
+                text = " (" + Configuration2.Localizer.GetInstance()["BIGGER"] + ")";
             else if (conflict.Source.Size < existing.Size)
-                text2 = " (" + NlX9fD1QZeUy8otbWdo.Localizer.u0lDn6loAXt()["BIGGER"] + ")";
+                text2 = " (" + Configuration2.Localizer.GetInstance()["BIGGER"] + ")";
 
             if (conflict.Source.GetCreatedAt() > existing.GetCreatedAt())
-                text3 = " (" + NlX9fD1QZeUy8otbWdo.Localizer.u0lDn6loAXt()["NEWER"] + ")";
+                text3 = " (" + Configuration2.Localizer.GetInstance()["NEWER"] + ")";
             else if (conflict.Source.GetCreatedAt() < existing.GetCreatedAt())
-                text4 = " (" + NlX9fD1QZeUy8otbWdo.Localizer.u0lDn6loAXt()["NEWER"] + ")";
+                text4 = " (" + Configuration2.Localizer.GetInstance()["NEWER"] + ")";
 
             string text6 = conflict.Source.Name
                            + "\n" + conflict.Source.GetDisplayPath()
-                           + "\n" + NlX9fD1QZeUy8otbWdo.Localizer.u0lDn6loAXt()["FILESIZE"] + ": " + Shared.Helpers.CommonHelpers.FormatByteSize(conflict.Source.Size) + text
-                           + "\n" + NlX9fD1QZeUy8otbWdo.Localizer.u0lDn6loAXt()["FILEDATE"] + ": " + conflict.Source.GetCreatedAt() + text3;
+                           + "\n" + Configuration2.Localizer.GetInstance()["FILESIZE"] + ": " + Shared.Helpers.CommonHelpers.FormatByteSize(conflict.Source.Size) + text
+                           + "\n" + Configuration2.Localizer.GetInstance()["FILEDATE"] + ": " + conflict.Source.GetCreatedAt() + text3;
             string text7 = existing.Name
                            + "\n" + existing.GetDisplayPath()
-                           + "\n" + NlX9fD1QZeUy8otbWdo.Localizer.u0lDn6loAXt()["FILESIZE"] + ": " + Shared.Helpers.CommonHelpers.FormatByteSize(existing.Size) + text2
-                           + "\n" + NlX9fD1QZeUy8otbWdo.Localizer.u0lDn6loAXt()["FILEDATE"] + ": " + existing.GetCreatedAt() + text4;
+                           + "\n" + Configuration2.Localizer.GetInstance()["FILESIZE"] + ": " + Shared.Helpers.CommonHelpers.FormatByteSize(existing.Size) + text2
+                           + "\n" + Configuration2.Localizer.GetInstance()["FILEDATE"] + ": " + existing.GetCreatedAt() + text4;
             string text8 = Shared.Helpers.CommonHelpers.GetUniqueItemName(conflict.TargetFolder, conflict.Source.Name);
             PSTaskDialog.cTaskDialog.ForceEmulationMode = emulate;
             int num = PSTaskDialog.cTaskDialog.ShowCommandBox(
                 (System.Windows.Forms.IWin32Window)System.Windows.Application.Current.Windows.OfType<AFmkA4QI1RMj7k5UiM.AppWindow>().FirstOrDefault(),
-                NlX9fD1QZeUy8otbWdo.Localizer.u0lDn6loAXt()["COPYFILE"],
-                NlX9fD1QZeUy8otbWdo.Localizer.u0lDn6loAXt()["ALREADYCONTAINS"],
-                NlX9fD1QZeUy8otbWdo.Localizer.u0lDn6loAXt()["CLICKKEEP"],
+                Configuration2.Localizer.GetInstance()["COPYFILE"],
+                Configuration2.Localizer.GetInstance()["ALREADYCONTAINS"],
+                Configuration2.Localizer.GetInstance()["CLICKKEEP"],
                 "", "",
-                this.CountUnresolved() > 1 ? NlX9fD1QZeUy8otbWdo.Localizer.u0lDn6loAXt().otQDnlrv1go("DOACTIONFORALL", new object[] { this.CountUnresolved().ToString() }) : "",
-                NlX9fD1QZeUy8otbWdo.Localizer.u0lDn6loAXt()["COPYANDREPLACE"] + "\n" + text6 + "|" + NlX9fD1QZeUy8otbWdo.Localizer.u0lDn6loAXt()["DONTCOPY"] + "\n" + text7 + "|" + NlX9fD1QZeUy8otbWdo.Localizer.u0lDn6loAXt()["COPYKEEP"] + "\n" + NlX9fD1QZeUy8otbWdo.Localizer.u0lDn6loAXt().otQDnlrv1go("COPYRENAMETO", new object[] { text8 }),
+                this.CountUnresolved() > 1 ? Configuration2.Localizer.GetInstance().Format("DOACTIONFORALL", new object[] { this.CountUnresolved().ToString() }) : "",
+                Configuration2.Localizer.GetInstance()["COPYANDREPLACE"] + "\n" + text6 + "|" + Configuration2.Localizer.GetInstance()["DONTCOPY"] + "\n" + text7 + "|" + Configuration2.Localizer.GetInstance()["COPYKEEP"] + "\n" + Configuration2.Localizer.GetInstance().Format("COPYRENAMETO", new object[] { text8 }),
                 true,
                 (PSTaskDialog.eSysIcons)4,
                 (PSTaskDialog.eSysIcons)2);
             switch (num) {
                 case 0:
-                    conflict.Status = wfilUqNo8xMlfcIsChr.ConflictAction.Replace;
+                    conflict.Status = Conflicts.ConflictAction.Replace;
                     break;
                 case 1:
                 case -1:
-                    conflict.Status = wfilUqNo8xMlfcIsChr.ConflictAction.Cancel;
+                    conflict.Status = Conflicts.ConflictAction.Cancel;
                     break;
                 case 2:
-                    conflict.Status = wfilUqNo8xMlfcIsChr.ConflictAction.Rename;
+                    conflict.Status = Conflicts.ConflictAction.Rename;
                     break;
             }
             if (PSTaskDialog.cTaskDialog.VerificationChecked) {
                 foreach (PendingFolderCopy obj2 in pendingCopies) {
-                    if (obj2.Status == wfilUqNo8xMlfcIsChr.ConflictAction.Null)
+                    if (obj2.Status == Conflicts.ConflictAction.Null)
                         obj2.Status = conflict.Status;
                 }
             }

@@ -171,7 +171,7 @@ namespace Transfers.Copying
                         }
                         else
                         {
-                            SetError(Localizer.GetStrings()["ERRORCONNECTING"]);
+                            SetError(Localizer.GetInstance()["ERRORCONNECTING"]);
                         }
                         return;
                     }
@@ -192,7 +192,7 @@ namespace Transfers.Copying
 
                     if (!uploadOperation.Execute())
                     {
-                        SetError(Localizer.GetStrings()["ERRORCONNECTING"]);
+                        SetError(Localizer.GetInstance()["ERRORCONNECTING"]);
                         if (downloadOperation != null)
                             downloadOperation.Cancel();
                     }

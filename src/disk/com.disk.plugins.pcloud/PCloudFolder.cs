@@ -14,7 +14,6 @@ using FileSystem;
 using Errors;
 using Logging;
 using Transfers2;
-using P9tgLbi7uU8ZoOb5QXm;
 namespace PCloudFolders
 {
     internal class PCloudFolder : Folder

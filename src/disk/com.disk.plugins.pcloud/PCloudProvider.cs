@@ -8,17 +8,16 @@ using System.Web;
 using System.Web.Script.Serialization;
 using System.Text.RegularExpressions;
 using CloudSearch;
-using wqHaVUF6VSUfbOZrAnL;
+using Hashing;
 using App.Labels;
 using App.Metadata;
 using Accounts;
-using F3WmhwjlosmI60fba3D;
 using P1kYEIihhq4FEZQEnj1;
 using Folders;
-using ighNGTjGWUjowUab6dl;
 using Http;
 using PCloudFolders;
 using CloudPCloud.Properties;
+using Capabilities;
 
 namespace P1kYEIihhq4FEZQEnj1
 {
@@ -160,7 +159,7 @@ namespace P1kYEIihhq4FEZQEnj1
             }
             string state = (BitConverter.ToUInt32(stateBytes, 0) & int.MaxValue).ToString();
 
-            Dialogs2.ShowBrowserLogin(@"https://my.pcloud.com/oauth2/authorize?client_id=" + clientId + @"&state=" + state + @"&response_type=token&redirect_uri=" + System.Web.HttpUtility.UrlEncode(redirectUri),
+            UserInterface.Dialogs2.ShowBrowserDialog(@"https://my.pcloud.com/oauth2/authorize?client_id=" + clientId + @"&state=" + state + @"&response_type=token&redirect_uri=" + System.Web.HttpUtility.UrlEncode(redirectUri),
                 this.Name,
                 500,
                 700,

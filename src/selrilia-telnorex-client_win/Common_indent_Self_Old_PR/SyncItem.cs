@@ -11,7 +11,6 @@ using CloudUpload2;
 using Configuration2;
 using Conflicts;
 using Core;
-using DirectTransfers;
 using FileCopyConflicts;
 using FileCopyResolution;
 using FileEntries;
@@ -32,9 +31,10 @@ using ShellCore;
 using StateEvents;
 using SyncSettings;
 using TaskEvents;
-using TaskModel;
+using Transfers;
 using Transfers.Copying;
 using UrlFilters;
+using SyncProfiles;
 
 namespace FileSync.Comparison
 {
@@ -66,7 +66,7 @@ namespace FileSync.Comparison
         public void SetOperation(TransferTask value) { _LocalRemoteProcess4 = value; }
 
         public TaskState State { get { if (_LocalRemoteProcess4 == null) { return _State; } else { return _LocalRemoteProcess4.State; } } set { _State = value; try { if (PropertyChanged != null) { PropertyChanged(this, new PropertyChangedEventArgs("StateStr")); } } catch { } } }
-        public string StateStr { get { if (_LocalRemoteProcess4 != null) { if (_LocalRemoteProcess4.State == TaskState.Working) { string r_Fu = _LocalRemoteProcess4.Progress.ToString() + "%"; if (_LocalRemoteProcess4.GetSpeed() > 0) { r_Fu = r_Fu + " - " + CommonHelpers.FormatSpeed(_LocalRemoteProcess4.GetSpeed()); } return r_Fu; } else if (_LocalRemoteProcess4.State == TaskState.Error) { return CommonHelpers.GetStatusText(State) + " -" + _LocalRemoteProcess4.GetErrorMessage(); } } else if (State == TaskState.Error && !string.IsNullOrEmpty(RemoteErrorMessage)) { return CommonHelpers.GetStatusText(State) + " -" + RemoteErrorMessage; } if (State == TaskState.Done && _SizeDifferenceDetected) { return Localizer.GetStrings()["FILESARESAME"]; } return CommonHelpers.GetStatusText(State); } }
+        public string StateStr { get { if (_LocalRemoteProcess4 != null) { if (_LocalRemoteProcess4.State == TaskState.Working) { string r_Fu = _LocalRemoteProcess4.Progress.ToString() + "%"; if (_LocalRemoteProcess4.GetSpeed() > 0) { r_Fu = r_Fu + " - " + CommonHelpers.FormatSpeed(_LocalRemoteProcess4.GetSpeed()); } return r_Fu; } else if (_LocalRemoteProcess4.State == TaskState.Error) { return CommonHelpers.GetStatusText(State) + " -" + _LocalRemoteProcess4.GetErrorMessage(); } } else if (State == TaskState.Error && !string.IsNullOrEmpty(RemoteErrorMessage)) { return CommonHelpers.GetStatusText(State) + " -" + RemoteErrorMessage; } if (State == TaskState.Done && _SizeDifferenceDetected) { return Localizer.GetInstance()["FILESARESAME"]; } return CommonHelpers.GetStatusText(State); } }
         public string ModifiedLeft { get { if (CpsItemLeft != null && !(CpsItemLeft is FolderItem) && !(CpsItemLeft is Folder)) { DateTime dtimeLastModified = CpsItemLeft.GetCreatedAt(); dtimeLastModified = dtimeLastModified.ToLocalTime(); return dtimeLastModified.ToString(); } return null; } }
         public string ModifiedRight { get { if (CpsItemRight != null && !(CpsItemRight is FolderItem) && !(CpsItemRight is Folder)) { DateTime dtimeLastModified = CpsItemRight.GetCreatedAt(); dtimeLastModified = dtimeLastModified.ToLocalTime(); return dtimeLastModified.ToString(); } return null; } }
         public long GetSize() { if (_SyncAction == SyncAction.SyncToLeft) { if (CpsItemRight != null) { if (CpsItemRight is FileItem || CpsItemRight is FileEntry) { return CpsItemRight.Size; } } } else if (_SyncAction == SyncAction.SyncToRight) { if (CpsItemLeft != null) { if (CpsItemLeft is FileItem || CpsItemLeft is FileEntry) { return CpsItemLeft.Size; } } } return 0; }

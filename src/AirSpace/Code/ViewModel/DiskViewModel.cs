@@ -3,7 +3,6 @@ using System.Windows.Media.Imaging;
 using Accounts;
 using CloudSearch;
 using CloudTransfer2;
-using Dialogs;
 using DiskAccounts;
 using Imaging2;
 using Shared.Helpers;
@@ -60,7 +59,7 @@ namespace ClusterDiskViewModels
             {
                 if (this.cloud != null)
                     return CommonHelpers.ToBitmapImage(cloud?.GetPreviewImage());
-                return CommonHelpers.ToBitmapImage(TransferManager.GetInstance().GetTaskEvents().GetCloudAccountIcon(acount.Provider)?.GetPreviewImage());
+                return CommonHelpers.ToBitmapImage(TransferManager.GetInstance().GetTaskEvents().FindDrive(acount.Provider)?.GetPreviewImage());
             }
         }
 
@@ -133,7 +132,7 @@ namespace ClusterDiskViewModels
 
         void RemoveClusterDisk()
         {
-            if(Dialogs2.ShowMessage("Are you sure you want to remove the disk?", CommonHelpers.GetAppName(), System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question) == System.Windows.Forms.DialogResult.Yes)
+            if(UserInterface.Dialogs2.ShowMessage("Are you sure you want to remove the disk?", CommonHelpers.GetAppName(), System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question) == System.Windows.Forms.DialogResult.Yes)
             {
                 clusterPoolNode.OnDriveRemoved(acount);
                 RaisePropertyChanged("DownButtonVisible");

@@ -8,7 +8,6 @@ using Download2;
 using HiDriveProvider2;
 using FileSystem;
 using Folders;
-using WR1SmBY6Fga1yJOBiMt;
 using HiDriveProvider;
 using System.Collections;
 using System.IO;

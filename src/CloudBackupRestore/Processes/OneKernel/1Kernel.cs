@@ -19,12 +19,8 @@ using DiskAccounts;
 using FolderUpload;
 using GalaSoft.MvvmLight.Threading;
 using Imaging2;
-using JUhZPm1lmjt3pcDglgy;
-using kZo4yv1Lt579ojcFd9K;
 using Licensing;
 using Logging;
-using O1Lq7J1ScoVcpimYG0J;
-using pmswSs1CSLlIe5CHQN6;
 using ProcessState;
 using Transfers.Copying;
 using Transfers.Deferred;
@@ -73,14 +69,14 @@ namespace CloudTransfer2
             taskTree = a;
         }
 
-        private rcuslr18r98rcFqrprn localization;
+        private Configuration2.LanguageManager localization;
 
-        public rcuslr18r98rcFqrprn GetLocalization()
+        public Configuration2.LanguageManager GetLocalization()
         {
             return localization;
         }
 
-        private void SetLocalization(rcuslr18r98rcFqrprn a)
+        private void SetLocalization(Configuration2.LanguageManager a)
         {
             localization = a;
         }
@@ -113,8 +109,8 @@ namespace CloudTransfer2
 
             if (DispatcherHelper.UIDispatcher != null)
             {
-                SetLocalization(new rcuslr18r98rcFqrprn(Application.Current.Resources, "en-US", null, "Language", "strings"));
-                GetLocalization().RsoDnPYqTZg(SettingsStore.GetInstance().settingsFile.o1ADuzUpJiq("Language"), true);
+                SetLocalization(new Configuration2.LanguageManager(Application.Current.Resources, "en-US", null, "Language", "strings"));
+                GetLocalization().SetUserLanguage(SettingsStore.GetInstance().settingsFile.GetString("Language"), true);
             }
         }
 
@@ -252,9 +248,9 @@ namespace CloudTransfer2
 
                 TransferTask nextTask = null;
 
-                int maxdownloads = SettingsStore.GetInstance().settingsFile.ibQDu05gtNi("SimultaneousDownloads", 5);
-                int maxuploads = SettingsStore.GetInstance().settingsFile.LmhDuydk5xT("SimultaneousUploads");
-                int maxretries = SettingsStore.GetInstance().settingsFile.ibQDu05gtNi("Retries", 6);
+                int maxdownloads = SettingsStore.GetInstance().settingsFile.GetInt("ConcurrentDownloads", 5);
+                int maxuploads = SettingsStore.GetInstance().settingsFile.GetInt("ConcurrentUploads");
+                int maxretries = SettingsStore.GetInstance().settingsFile.GetInt("Retries", 6);
 
                 var downloadsThatCanStartOrContinue = new Predicate<TransferTask>(task =>
                 {
@@ -293,7 +289,7 @@ namespace CloudTransfer2
                     nextTask.drvMoakDVDb();
                 }
 
-                if (GetSettings().RemoveDoneTasks(SettingsStore.GetInstance().settingsFile.LmhDuydk5xT("ClearCompleted") == 1) > 0)
+                if (GetSettings().RemoveDoneTasks(SettingsStore.GetInstance().settingsFile.GetInt("ClearCompleted") == 1) > 0)
                 {
                     sleep = 15;
                 }
@@ -302,7 +298,7 @@ namespace CloudTransfer2
             ClearTasks();
             AppLogger.hRODM9C2l7F().CloseWriter();
             GetSettings().RemoveDoneTasks(false);
-            SettingsStore.GetInstance().settingsFile.f3kDux1Bwgm();
+            SettingsStore.GetInstance().settingsFile.Save();
         }
 
         public void ClearTasks()

@@ -6,7 +6,6 @@ namespace NaverResources
     using FileSystem;
     using Folders;
     using NDrive;
-    using NDriveSessions;
     using Results2;
     using System;
     using System.Collections.Generic;

@@ -15,13 +15,11 @@ using CloudProviders;
 using CloudSearch;
 using Collaborators2;
 using Core;
-using Dialogs;
 using Errors;
 using Folders;
 using Http;
 using Logging;
-using Notifications;
-using Results;
+using SuccessResults;
 using Results2;
 
 namespace OneDriveForBusinessClient
@@ -367,7 +365,7 @@ namespace OneDriveForBusinessClient
         {
             Dictionary<string, string> loginTokens = new Dictionary<string, string>();
 
-            Dialogs2.ShowBrowserDialog("https://login.microsoftonline.com/common/oauth2/v2.0/authorize?client_id=" + clientIdV2 + "&scope=" + scopeBasic + "&response_type=code&prompt=login&redirect_uri=" + redirectUriV2, this.Name, 661, 599,
+            UserInterface.Dialogs2.ShowBrowserDialog("https://login.microsoftonline.com/common/oauth2/v2.0/authorize?client_id=" + clientIdV2 + "&scope=" + scopeBasic + "&response_type=code&prompt=login&redirect_uri=" + redirectUriV2, this.Name, 661, 599,
                 delegate (string url)
                 {
                     try
@@ -397,7 +395,7 @@ namespace OneDriveForBusinessClient
                             string error = HttpUtility.ParseQueryString(u.Query).Get("error_description");
                             if (!string.IsNullOrEmpty(error))
                             {
-                                Dialogs2.ShowMessage("Error adding account: " + error, JsonEncoder.GetAppName(), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                                UserInterface.Dialogs2.ShowMessage("Error adding account: " + error, JsonEncoder.GetAppName(), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                             }
                             return false;
                         }
@@ -445,7 +443,7 @@ namespace OneDriveForBusinessClient
         {
             Dictionary<string, string> loginTokens = new Dictionary<string, string>();
 
-            Dialogs2.ShowBrowserDialog("https://login.microsoftonline.com/common/oauth2/authorize?response_type=code&client_id=" + clientIdV1 + "&prompt=login&redirect_uri=" + redirectUriV1, this.Name, 661, 599,
+            UserInterface.Dialogs2.ShowBrowserDialog("https://login.microsoftonline.com/common/oauth2/authorize?response_type=code&client_id=" + clientIdV1 + "&prompt=login&redirect_uri=" + redirectUriV1, this.Name, 661, 599,
                 delegate (string url)
                 {
                     try
@@ -705,7 +703,7 @@ namespace OneDriveForBusinessClient
         {
             List<CloudProvider> providers = new List<CloudProvider>();
             Collaborators.CollaboratorsProvider shareProvider = new Collaborators.CollaboratorsProvider();
-            shareProvider.SetIcon(JsonEncoder.Translate("SHARE") + "...");
+            shareProvider.SetIcon(Configuration2.Localizer.GetInstance()["SHARE"] + "...");
             providers.Add(shareProvider);
             providers.Add(new VersionHistory.VersionHistoryProvider());
             return providers;

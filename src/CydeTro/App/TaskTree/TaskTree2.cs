@@ -8,6 +8,7 @@ using Shared.Helpers;
 using Transfers.Copying;
 using Transfers.Deferred;
 using Transfers.Links;
+using Transfers;
 using TaskState = ProcessState.TaskState;
 
 namespace App.TaskTree

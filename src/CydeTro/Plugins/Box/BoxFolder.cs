@@ -7,7 +7,6 @@ using System.Text;
 using System.Web.Script.Serialization;
 using System.Diagnostics;
 using BoxFiles;
-using BoxStorage;
 using BoxUploads;
 using Core;
 using Errors;
@@ -15,11 +14,9 @@ using FileSystem;
 using Folders;
 using Http;
 using Logging;
-using Outcomes;
 using Results2;
 using Sharing;
 using Transfers2;
-using Uploads;
 
 namespace BoxStorage2
 {
@@ -151,9 +148,9 @@ namespace BoxStorage2
             refreshProps(properties);
         }
 
-        public override void UpdateFrom(StorageNode other)
+        public override void CopyFrom(StorageNode other)
         {
-            base.UpdateFrom(other);
+            base.CopyFrom(other);
             BoxFolder f = other as BoxFolder;
             sharedLink = f.sharedLink;
             url = f.url;
@@ -390,7 +387,7 @@ namespace BoxStorage2
             {
                 try
                 {
-                    newName = JsonEncoder.Encode(newName);
+                    newName = JsonEncoder.Quote(newName);
                     string postData = "{\"name\": " + newName + "}";
                     client.Headers.Add(HttpRequestHeader.ContentType, "application/json");
                     client.Headers.Add("Authorization", "Bearer " + ((BoxProvider)GetHost()).GetAccessToken());
@@ -468,7 +465,7 @@ namespace BoxStorage2
             {
                 try
                 {
-                    name = JsonEncoder.Encode(name);
+                    name = JsonEncoder.Quote(name);
                     string postData = "{\"name\": " + name + ", \"parent\": {\"id\": \"" + Id + "\"}}";
                     client.Headers.Add(HttpRequestHeader.ContentType, "application/json");
                     client.Headers.Add("Authorization", "Bearer " + ((BoxProvider)GetHost()).GetAccessToken());

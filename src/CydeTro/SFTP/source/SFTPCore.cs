@@ -7,12 +7,12 @@ using Accounts;
 using App.Labels;
 using App.Metadata;
 using CloudSearch;
-using Dialogs;
 using Folders;
 using Http;
-using Providers;
+using Capabilities;
 using SftpTree;
 using Ssh;
+using Capabilities;
 
 namespace SftpConnector {
 	[NoteAttribute("SFTP")]
@@ -97,7 +97,7 @@ namespace SftpConnector {
 			ServerAddress = JsonEncoder.Decrypt(Cache.GetStringProperty(Name + ".Server", ""));
 			PrivateKeyPath = JsonEncoder.Decrypt(Cache.GetStringProperty(Name + ".KeyFile", ""));
 			PrivateKeyPassword = JsonEncoder.Decrypt(Cache.GetStringProperty(Name + ".PrivateKeyPassword", ""));
-			if(Dialogs2.GetCloudProvider(ref ServerAddress, ref Login, ref Password, ref Port, ref PrivateKeyPath, ref PrivateKeyPassword)) {
+			if(UserInterface.Dialogs2.GetCloudProvider(ref ServerAddress, ref Login, ref Password, ref Port, ref PrivateKeyPath, ref PrivateKeyPassword)) {
 				GetSession().SetProperty(Name + ".Login", JsonEncoder.Encrypt(Login), false);
 				GetSession().SetProperty(Name + ".Password", JsonEncoder.Encrypt(Password), false);
 				GetSession().SetProperty(Name + ".Server", JsonEncoder.Encrypt(ServerAddress), false);
@@ -150,7 +150,7 @@ namespace SftpConnector {
 			}
 			if(!flag) {
 				bool authorize;
-				if(authorize = Dialogs2.GetCloudProvider(ref ServerAddress, ref Login, ref Password, ref Port, ref PrivateKeyPath, ref PrivateKeyPassword)) {
+				if(authorize = UserInterface.Dialogs2.GetCloudProvider(ref ServerAddress, ref Login, ref Password, ref Port, ref PrivateKeyPath, ref PrivateKeyPassword)) {
 					return ConnectST();
 				}
 				return authorize;

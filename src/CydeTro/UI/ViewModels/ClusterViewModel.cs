@@ -422,7 +422,7 @@ namespace ClusterDisks.ViewModels
             Configuration2.Localizer localizer = Configuration2.Localizer.GetInstance();
             string message = localizer.Format("REMOVEACCOUNT", new object[] { cluster.DisplayName });
 
-            if (MessageDialogs.Dialogs2.ShowMessage(message, Shared.Helpers.CommonHelpers.GetProductName(), MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
+            if (UserInterface.Dialogs2.ShowMessage(message, Shared.Helpers.CommonHelpers.GetProductName(), MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
             {
                 DiskAccounts.DiskCollection selected = CurrentAccount;
                 CloudTransfer2.TransferManager.GetInstance().AddItem(cluster);
@@ -456,7 +456,7 @@ namespace ClusterDisks.ViewModels
             if (string.IsNullOrEmpty(form.GetSelectedDisk()))
                 return;
 
-            Accounts.AccountInfo account = CloudTransfer2.TransferManager.GetInstance().GetTaskEvents().GetProvider(form.GetSelectedDisk()).OpenSession();
+            Accounts.AccountInfo account = CloudTransfer2.TransferManager.GetInstance().GetTaskEvents().FindDrive(form.GetSelectedDisk()).OpenSession();
             if (account == null)
             {
                 System.Windows.MessageBox.Show("Error adding account");

@@ -7,7 +7,6 @@ using System.Net;
 using Actions;
 using CloudDownloads;
 using Core;
-using dLLPXsj3UCpCCxUOg7l;
 using Documents2;
 using Download2;
 using Errors;
@@ -19,8 +18,7 @@ using ogauididSbIbqsPjNNo;
 using OneDrive;
 using OneDrive.Plugin;
 using Results2;
-using SDOASuFE4nFlEPGQdaM;
-using wqHaVUF6VSUfbOZrAnL;
+using Hashing;
 
 namespace OneDriveItems2
 {
@@ -76,9 +74,9 @@ namespace OneDriveItems2
             InitWithDict(properties);
         }
 
-        public override void AAssign(StorageNode a)
+        public override void CopyFrom(StorageNode a)
         {
-            base.AAssign(a);
+            base.CopyFrom(a);
             _driveUrl = (a as OneDriveItem).GetItemPath();
             SetWebUrl((a as OneDriveItem).GetWebUrl());
             SetThumbnailUrl((a as OneDriveItem).GetThumbnailUrl());
@@ -509,7 +507,7 @@ namespace OneDriveItems2
         {
             var items = new List<ModuleBase>();
             VersionsTab wdvdv = new VersionsTab(
-                JsonEncoder.GetLocStr("VERSIONSHISTORY"),
+                Configuration2.Localizer.GetInstance()["VERSIONSHISTORY"],
                 this, false);
             items.Add(wdvdv);
             return items;

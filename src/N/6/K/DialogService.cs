@@ -1,16 +1,13 @@
 using GalaSoft.MvvmLight.Threading;
 using Microsoft.WindowsAPICodePack.Dialogs;
-using O1Lq7J1ScoVcpimYG0J;
 using System;
 using System.Collections.Generic;
 using System.Windows;
 using GalaSoft.MvvmLight;
 using AccountLimits;
 using AutoUpdate;
-using aeKiKEi3xauD3P1yiv;
-using Jng41SYMOIkb8KxKFb;
 using TaskWindows;
-using zpk3ifGtxwx8vrwocYk;
+using Transfers;
 
 namespace Dialogs2
 {

@@ -41,15 +41,15 @@ namespace CollaboratorsUi2
         protected void Initialize(StorageNode host)
         {
             InitializeComponent();
-            columnName.Text = Localizer.GetStrings()["NAME"];
-            columnEmail.Text = Localizer.GetStrings()["EMAIL"];
-            columnPermissions.Text = Localizer.GetStrings()["PERMISSIONS"];
-            columnStatus.Text = Localizer.GetStrings()["STATUS"];
-            buttonRemove.Text = Localizer.GetStrings()["REMOVE"];
-            buttonAdd.Text = Localizer.GetStrings()["ADD"];
-            labelEmail.Text = Localizer.GetStrings()["EMAIL"];
-            labelRole.Text = Localizer.GetStrings()["PERMISSIONS"];
-            groupBoxAdd.Text = Localizer.GetStrings()["ADDCOLLABORATOR"];
+            columnName.Text = Localizer.GetInstance()["NAME"];
+            columnEmail.Text = Localizer.GetInstance()["EMAIL"];
+            columnPermissions.Text = Localizer.GetInstance()["PERMISSIONS"];
+            columnStatus.Text = Localizer.GetInstance()["STATUS"];
+            buttonRemove.Text = Localizer.GetInstance()["REMOVE"];
+            buttonAdd.Text = Localizer.GetInstance()["ADD"];
+            labelEmail.Text = Localizer.GetInstance()["EMAIL"];
+            labelRole.Text = Localizer.GetInstance()["PERMISSIONS"];
+            groupBoxAdd.Text = Localizer.GetInstance()["ADDCOLLABORATOR"];
 
             this.SetStyle(ControlStyles.SupportsTransparentBackColor, true);
             BackColor = Color.Transparent;
@@ -73,7 +73,7 @@ namespace CollaboratorsUi2
             toolStrip.Items.Add(new ToolStripSeparator());
             var removeMenuItem = new ToolStripMenuItem
             {
-                Text = JsonEncoder.GetString("REMOVE")
+                Text = Configuration2.Localizer.GetInstance()["REMOVE"]
             };
             removeMenuItem.Click += (sender, e) => { OnRemoveClick(sender, e); };
             toolStrip.Items.Add(removeMenuItem);

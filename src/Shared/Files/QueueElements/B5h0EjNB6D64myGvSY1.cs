@@ -201,7 +201,7 @@ namespace CloudUpload2
 					if (!m_Transfer.Execute())
 					{
 						if (string.IsNullOrEmpty(GetErrorMessage()))
-							HandleError(Configuration2.Localizer.GetStrings()["ERRORCONNECTING"]);
+							HandleError(Configuration2.Localizer.GetInstance()["ERRORCONNECTING"]);
 						return;
 					}
 

@@ -11,7 +11,7 @@ using Folders;
 using Imaging2;
 using Logging;
 using MergedFileSystem;
-using Results;
+using SuccessResults;
 using Results2;
 using Transfers2;
 using LogLevel = Logging.AppLogger.LogLevel;
@@ -24,6 +24,7 @@ namespace Storage.Merged
         private List<Folder> realfolders;
 
         public IReadOnlyList<Folder> GetReadOnlyChildren() => realfolders.AsReadOnly();
+        public override void Save() => realfolders.First().Save();
 
         public IEnumerable<CloudDrive2> EnumerateProviders()
         {

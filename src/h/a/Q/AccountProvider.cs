@@ -12,8 +12,8 @@ using Storage.Merged;
 using DiskAccounts;
 using CloudSearch;
 using Logging;
-using F3WmhwjlosmI60fba3D;
 using CloudClient.Properties;
+using Capabilities;
 
 namespace Imaging2
 {

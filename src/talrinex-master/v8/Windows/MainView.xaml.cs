@@ -25,7 +25,7 @@ namespace ExplorerTabs
 
         internal ExplorerTab(AccountProvider a)
         {
-            tabPath = Localizer.GetStrings()["NEWTAB"];
+            tabPath = Localizer.GetInstance()["NEWTAB"];
             PanelExplorer = new PanelExplorer();
             accountProvider = a;
 

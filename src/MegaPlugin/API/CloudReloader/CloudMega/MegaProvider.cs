@@ -16,12 +16,8 @@ using KeyDerivation;
 using Logging;
 using MegaHttp;
 using MegaStorage;
-using Numerics;
-using Providers;
-using SearchResults;
-using Storage3;
-using Ui;
-using Utilities2;
+using Capabilities;
+using Capabilities;
 
 namespace MegaPlugin
 {
@@ -318,7 +314,7 @@ namespace MegaPlugin
         private bool PromptLogin(string a, string b)
         {
             string c = "";
-            return Dialogs2.ShowLoginDialog(ref a, ref b, ref c, CloudMega.Properties.Resources.MegaLogo(), Name + " Login", true) && Login(a, b, c);
+            return UserInterface.Dialogs2.ShowLoginDialog(ref a, ref b, ref c, CloudMega.Properties.Resources.MegaLogo(), Name + " Login", true) && Login(a, b, c);
         }
 
         public override bool Initialize()

@@ -87,7 +87,9 @@ namespace Logging
             Detail = 1,
             Normal = 2,
             Status = 3,
-            FileOnly = 4
+            FileOnly = 4,
+            Error = 5,
+            Debug = Detail, Trace = Detail, Verbose = Detail, Finest = Detail, Information = Normal, Info = Normal
         }
 
         public void WriteTaskEntry(LogLevel level, string taskName, string state, string text, string source, string destination)

@@ -15,8 +15,8 @@ namespace CollaboratorsUi
     {
         public CollaboratorsPanel(StorageNode entry)
         {
-            this.roles.Add(new KeyValuePair<string, string>("write", JsonEncoder.Translate("WRITER")));
-            this.roles.Add(new KeyValuePair<string, string>("read", JsonEncoder.Translate("READER")));
+            this.roles.Add(new KeyValuePair<string, string>("write", Configuration2.Localizer.GetInstance()["WRITER"]));
+            this.roles.Add(new KeyValuePair<string, string>("read", Configuration2.Localizer.GetInstance()["READER"]));
 
             this.Initialize(entry);
         }
@@ -36,11 +36,11 @@ namespace CollaboratorsUi
             switch (role)
             {
                 case "write":
-                    return JsonEncoder.Translate("WRITER");
+                    return Configuration2.Localizer.GetInstance()["WRITER"];
                 case "read":
-                    return JsonEncoder.Translate("READER");
+                    return Configuration2.Localizer.GetInstance()["READER"];
                 case "owner":
-                    return JsonEncoder.Translate("OWNER");
+                    return Configuration2.Localizer.GetInstance()["OWNER"];
                 default:
                     return role;
             }

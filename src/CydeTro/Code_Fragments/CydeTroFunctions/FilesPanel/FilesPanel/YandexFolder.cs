@@ -2,17 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using CloudItems;
 using Results2;
 using Folders;
 using Core;
 using Errors;
 using Transfers2;
 using FileSystem;
-using tVwWXKsIqay1KPnQM1h;
 using Logging;
 using System.Web.Script.Serialization;
-using YandexStorage;
 using System.Web;
 
 namespace YandexDisk
@@ -56,9 +53,9 @@ namespace YandexDisk
             return parentFolder2 == null ? Name : parentFolder2.GetDisplayPath() + "/" + Name;
         }
 
-		public override void Assign(StorageNode source)
+		public override void CopyFrom(StorageNode source)
 		{
-			base.Assign(source);
+			base.CopyFrom(source);
 			SetPublicUrl((source as YandexFolder).GetPublicUrl());
 		}
 

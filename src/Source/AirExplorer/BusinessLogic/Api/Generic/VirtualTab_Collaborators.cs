@@ -9,13 +9,13 @@ namespace Collaborators
         public CollaboratorsProvider()
             : base()
         {
-            SetIcon(Configuration2.Localizer.Strings()["COLLABORATORS"]);
+            SetIcon(Configuration2.Localizer.GetInstance()["COLLABORATORS"]);
             SetIconFileName("collaborators16x16.png");
         }
 
         public override Results2.Result CreateQuery(List<Core.StorageNode> cloudItems)
         {
-            Results.SuccessResult result = new Results.SuccessResult();
+            SuccessResults.SuccessResult result = new SuccessResults.SuccessResult();
             result.SetMessage("COLLABORATORS");
             return result;
         }

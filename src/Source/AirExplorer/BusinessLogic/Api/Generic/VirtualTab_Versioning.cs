@@ -8,13 +8,13 @@ namespace VersionHistory
         public VersionHistoryProvider()
             : base()
         {
-            SetIcon(Configuration2.Localizer.Strings()["VERSIONSHISTORY"]);
+            SetIcon(Configuration2.Localizer.GetInstance()["VERSIONSHISTORY"]);
             SetIconFileName("revisons16x16.png");
         }
 
         public override Results2.Result CreateQuery(List<Core.StorageNode> cloudItems)
         {
-            Results.SuccessResult result = new Results.SuccessResult();
+            SuccessResults.SuccessResult result = new SuccessResults.SuccessResult();
             result.SetMessage("VERSIONS");
             return result;
         }
