@@ -58,7 +58,7 @@ namespace CloudDownloads2
             this.Folder = nodes[0].GetParentFolder()?.GetDisplayPath();
             this.Size = 0L;
             this.items = nodes;
-            this.dExDsGmynj0();
+            this.NotifyChanged();
         }
 
         public override void Start()
@@ -66,7 +66,7 @@ namespace CloudDownloads2
             this.Retries++;
             this.cancelRequested = false;
             this.State = TaskState.GettingLink;
-            this.dExDsGmynj0();
+            this.NotifyChanged();
             System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(this.DeleteItems));
         }
 
@@ -78,7 +78,7 @@ namespace CloudDownloads2
         private void DeleteItems(object state)
         {
             this.State = TaskState.Transferring;
-            this.dExDsGmynj0();
+            this.NotifyChanged();
             bool allDeleted = true;
             try
             {
@@ -100,24 +100,24 @@ namespace CloudDownloads2
                     }
                     else
                     {
-                        this.yn7Dsdf9P7o(result.GetMessage());
+                        this.SetErrorMessage(result.GetMessage());
                     }
                     done++;
                     this.Progress = (int)((float)done / (float)this.items.Count<StorageNode>() * 100f);
-                    this.dExDsGmynj0();
+                    this.NotifyChanged();
                 }
-                this.LlwDsgavcXt().ReportBytesTransferred(deletedBytes, null);
+                this.GetService().ReportBytesTransferred(deletedBytes, null);
             }
             catch (Exception ex)
             {
-                this.yn7Dsdf9P7o(ex.Message);
+                this.SetErrorMessage(ex.Message);
                 this.State = TaskState.Error;
                 allDeleted = false;
             }
             if (!this.cancelRequested)
             {
                 this.Progress = 100;
-                this.dExDsGmynj0();
+                this.NotifyChanged();
                 if (allDeleted)
                 {
                     this.State = TaskState.Completed;
@@ -131,7 +131,7 @@ namespace CloudDownloads2
             {
                 this.State = TaskState.Cancelled;
             }
-            this.zBdDsv9tCHw();
+            this.OnCompleted();
         }
 
         public override bool CanRetry()
@@ -143,7 +143,7 @@ namespace CloudDownloads2
             return false;
         }
 
-        public override bool CanDelete()
+        public override bool IsIdle()
         {
             if (this.State != TaskState.Transferring && this.State != TaskState.GettingLink)
             {

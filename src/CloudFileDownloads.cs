@@ -44,6 +44,21 @@ namespace CloudFileDownloads
 
         private string localName;
 
+        public SingleFileDownloadTask(FileEntry file, string destinationFolder, FileCopyResolver resolver, Transfers.TransferTask parent, bool deleteSourceAfter)
+            : base(CloudTransfer2.TransferManager.GetInstance().GetManagerForReference(file), parent)
+        {
+            this.sourceFile = file;
+            this.sourcePath = file.GetDisplayPath();
+            this.copyResolver = resolver;
+            this.enqueueAfterDownload = deleteSourceAfter;
+            this.localName = file.Name;
+            this.Source = this.sourcePath;
+            this.Destination = Path.Combine(destinationFolder, file.Name);
+            this.Size = file.Size;
+            this.Operation = TransferHost.TransferOperation.Download;
+            this.State = TaskState.Queued;
+        }
+
         [System.Runtime.CompilerServices.SpecialName]
         public bool IsCloudEncoded()
         {
@@ -66,7 +81,7 @@ namespace CloudFileDownloads
         {
             this.Retries++;
             this.State = TaskState.GettingLink;
-            this.dExDsGmynj0();
+            this.NotifyChanged();
             System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(this.DownloadWorker), this.sourceFile);
         }
 
@@ -89,7 +104,7 @@ namespace CloudFileDownloads
             }
             if (this.sourceFile == null)
             {
-                this.sourceFile = (FileEntry)this.LlwDsgavcXt().WlxDitpR7cQ(this.sourcePath);
+                this.sourceFile = (FileEntry)this.GetService().getEntity(this.sourcePath);
                 if (this.sourceFile != null)
                 {
                     this.copyResolver = new FileCopyResolver(targetFolder, new List<StorageNode>
@@ -119,7 +134,7 @@ namespace CloudFileDownloads
                             this.State = TaskState.Cancelled;
                             return;
                         case Conflicts.ConflictAction.Rename:
-                            base.Destination = CommonHelpers.uP1DTiprHwk(base.Destination);
+                            base.Destination = CommonHelpers.GetUniqueFilePath(base.Destination);
                             break;
                         default:
                             break;
@@ -145,7 +160,7 @@ namespace CloudFileDownloads
                     this.State = TaskState.Transferring;
                     if (this.transfer.Transfer(this.partStream, resumeOffset))
                     {
-                        this.PvkDeeHJ4ro = DateTime.Now;
+                        this.StartTime = DateTime.Now;
                         this.lastProgressUpdate = DateTime.MinValue;
                     }
                     else if (this.cancelRequested)
@@ -174,25 +189,25 @@ namespace CloudFileDownloads
 
         private void OnProgressChanged(object sender, ProgressEventArgs e)
         {
-            if (this.PvkDeeHJ4ro == DateTime.MinValue)
+            if (this.StartTime == DateTime.MinValue)
             {
-                this.PvkDeeHJ4ro = DateTime.UtcNow;
+                this.StartTime = DateTime.UtcNow;
             }
-            if (DateTime.UtcNow - this.lastProgressUpdate > new TimeSpan(0, 0, 0, 0, 300) || e.rdADKGTUlti == 100 || e.DJVDK6kRqi7 == this.Size)
+            if (DateTime.UtcNow - this.lastProgressUpdate > new TimeSpan(0, 0, 0, 0, 300) || e.ProgressPercentage == 100 || e.BytesReceived == this.Size)
             {
-                this.Progress = e.rdADKGTUlti;
-                if (e.ipWDKt3SXVG > 0L)
+                this.Progress = e.ProgressPercentage;
+                if (e.TotalBytes > 0L)
                 {
-                    this.Size = e.ipWDKt3SXVG;
+                    this.Size = e.TotalBytes;
                 }
-                else if (e.ipWDKt3SXVG == 0L && this.Size > 0L)
+                else if (e.TotalBytes == 0L && this.Size > 0L)
                 {
-                    this.Progress = (int)(100L * e.DJVDK6kRqi7 / this.Size);
+                    this.Progress = (int)(100L * e.BytesReceived / this.Size);
                 }
-                this.zj2DsTBhnNK(e.DJVDK6kRqi7);
-                base.IbJDeVxAaAP = e.vDgDKic3Kal;
-                this.ajjDst1rYBq();
-                this.dExDsGmynj0();
+                this.SetTransferredBytes(e.BytesReceived);
+                base.SessionBytes = e.SessionBytes;
+                this.UpdateSpeed();
+                this.NotifyChanged();
                 this.lastProgressUpdate = DateTime.UtcNow;
             }
         }
@@ -207,7 +222,7 @@ namespace CloudFileDownloads
             {
             }
             this.State = TaskState.Cancelled;
-            this.dExDsGmynj0();
+            this.NotifyChanged();
         }
 
         private void OnTransferCompleted(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
@@ -223,9 +238,9 @@ namespace CloudFileDownloads
             catch
             {
             }
-            this.IbJDeVxAaAP = 0L;
-            base.V8wDesHc8mn.Clear();
-            this.G5dDso08hSb(0.0);
+            this.SessionBytes = 0L;
+            base.SpeedSamples.Clear();
+            this.SetSpeed(0.0);
 
             if (e.Cancelled)
             {
@@ -242,7 +257,7 @@ namespace CloudFileDownloads
                 }
                 File.Move(base.Destination + ".part", base.Destination);
                 this.Progress = 100;
-                this.dExDsGmynj0();
+                this.NotifyChanged();
                 try
                 {
                     File.SetCreationTime(base.Destination, this.sourceFile.GetCreatedAt());
@@ -259,20 +274,20 @@ namespace CloudFileDownloads
                 {
                     if (this.enqueueAfterDownload)
                     {
-                        this.LlwDsgavcXt().EnqueueItems(new StorageNode[]
+                        this.GetService().EnqueueItems(new StorageNode[]
 						{
 							this.sourceFile
 						}, false);
                     }
                     this.State = TaskState.Completed;
-                    this.dExDsGmynj0();
+                    this.NotifyChanged();
                 }
             }
             else
             {
                 this.HandleError(e.Error.Message);
             }
-            this.zBdDsv9tCHw();
+            this.OnCompleted();
             this.transfer = null;
         }
 
@@ -304,7 +319,7 @@ namespace CloudFileDownloads
                         byte[] encryptedHeader = binaryReader.ReadBytes(64);
                         byte[] headerHash = binaryReader.ReadBytes(16);
                         byte[] salt = Encoding.ASCII.GetBytes("SALT_PLACEHOLDER");
-                        string password = this.LlwDsgavcXt().Account.Password;
+                        string password = this.GetService().Account.Password;
                         eGADKxYREdu4yV9mGqg.FileCipher cipher;
                         lock (SingleFileDownloadTask.PasswordLock)
                         {
@@ -313,7 +328,7 @@ namespace CloudFileDownloads
                                 if (string.IsNullOrEmpty(password))
                                 {
                                     password = this.PromptForPassword();
-                                    this.LlwDsgavcXt().Account.Password = password;
+                                    this.GetService().Account.Password = password;
                                 }
                                 if (string.IsNullOrEmpty(password))
                                 {
@@ -359,7 +374,7 @@ namespace CloudFileDownloads
 								{
 									this.sourceFile.Name
 								}), CommonHelpers.GetAppName());
-                                this.LlwDsgavcXt().Account.Password = null;
+                                this.GetService().Account.Password = null;
                                 password = null;
                             }
                         }
@@ -381,7 +396,7 @@ namespace CloudFileDownloads
                             written += (long)plain.Length;
                             fileStream.Seek(readPosition, SeekOrigin.Begin);
                             this.Progress = (int)(readPosition * 100L / fileStream.Length);
-                            this.dExDsGmynj0();
+                            this.NotifyChanged();
                         }
                         fileStream.SetLength(written);
                         fileStream.Close();
@@ -455,14 +470,14 @@ namespace CloudFileDownloads
             if (this.State == TaskState.Queued && this.cancelRequested)
             {
                 this.State = TaskState.Cancelled;
-                this.dExDsGmynj0();
+                this.NotifyChanged();
                 return;
             }
             if (this.State != TaskState.Paused)
             {
-                this.yn7Dsdf9P7o(message);
+                this.SetErrorMessage(message);
                 this.State = TaskState.Error;
-                this.dExDsGmynj0();
+                this.NotifyChanged();
             }
         }
 
@@ -496,17 +511,17 @@ namespace CloudFileDownloads
                 else
                 {
                     this.State = TaskState.Cancelled;
-                    this.dExDsGmynj0();
+                    this.NotifyChanged();
                 }
             }
             else if (this.State == TaskState.Error)
             {
                 this.State = TaskState.Paused;
             }
-            this.dExDsGmynj0();
+            this.NotifyChanged();
         }
 
-        public override bool IsNotCompleted()
+        public override bool IsUnfinished()
         {
             if (this.State != TaskState.Completed)
             {
@@ -515,7 +530,7 @@ namespace CloudFileDownloads
             return false;
         }
 
-        public override bool CanDelete()
+        public override bool IsIdle()
         {
             if (this.State != TaskState.Transferring && this.State != TaskState.GettingLink)
             {
@@ -529,7 +544,7 @@ namespace CloudFileDownloads
             this.Start();
         }
 
-        public override bool CanCancel()
+        public override bool CanPause()
         {
             if (this.State != TaskState.Transferring && this.State != TaskState.GettingLink)
             {
@@ -542,7 +557,7 @@ namespace CloudFileDownloads
             return true;
         }
 
-        public override bool IsPaused()
+        public override bool CanResume()
         {
             if (this.State == TaskState.Paused)
             {
@@ -553,7 +568,7 @@ namespace CloudFileDownloads
 
         public override void Pause()
         {
-            if (this.CanCancel())
+            if (this.CanPause())
             {
                 this.State = TaskState.Paused;
                 if (this.transfer != null)
@@ -565,10 +580,10 @@ namespace CloudFileDownloads
 
         public override void Resume()
         {
-            if (this.IsPaused())
+            if (this.CanResume())
             {
                 this.State = TaskState.Queued;
-                this.dExDsGmynj0();
+                this.NotifyChanged();
             }
         }
 
@@ -608,16 +623,16 @@ namespace CloudFileDownloads
             xmlElement.AppendChild(xmlElement2);
             xmlElement2 = ownerDocument.CreateElement("property");
             xmlAttribute = ownerDocument.CreateAttribute("Account");
-            xmlAttribute.Value = this.LlwDsgavcXt().Account.Name;
+            xmlAttribute.Value = this.GetService().Account.Name;
             xmlElement2.Attributes.Append(xmlAttribute);
             xmlAttribute = ownerDocument.CreateAttribute("Provider");
-            xmlAttribute.Value = this.LlwDsgavcXt().Account.Provider;
+            xmlAttribute.Value = this.GetService().Account.Provider;
             xmlElement2.Attributes.Append(xmlAttribute);
             xmlElement.AppendChild(xmlElement2);
             parent.AppendChild(xmlElement);
         }
 
-        public override System.Drawing.Image GetIcon()
+        public override System.Drawing.Image GetDestinationIcon()
         {
             return ShellIconProvider.GetInstance().GetIcon(".MYCOMPUTER", IconSize.Small).ToBitmap();
         }

@@ -37,6 +37,8 @@ namespace CloudDownload
 
     using System.IO;
     using Transfers;
+    using ProcessState;
+    using SizeModel;
 
     internal class FolderDownloadTask : TransferTask
     {
@@ -51,6 +53,21 @@ namespace CloudDownload
         private List<string> emptyFolders;
 
         private int activeScans;
+
+        public FolderDownloadTask(Folder folder, string destination, FileCopyResolver resolver, bool overwriteExisting)
+            : base(CloudTransfer2.TransferManager.GetInstance().GetManagerForReference(folder), null)
+        {
+            this.sourceFolder = folder;
+            this.sourcePath = folder.GetDisplayPath();
+            this.resolver = resolver;
+            this.overwriteExisting = overwriteExisting;
+            this.emptyFolders = new List<string>();
+            this.SubTasks = new List<TransferTask>();
+            this.Source = this.sourcePath;
+            this.Destination = destination;
+            this.Operation = TransferHost.TransferOperation.Download;
+            this.State = TaskState.Queued;
+        }
 
         public override void Cancel()
         {
@@ -70,7 +87,7 @@ namespace CloudDownload
             }
         }
 
-        public override void StartResolving()
+        public override void Start()
         {
             this.State = TaskState.GettingLink;
             this.NotifyChanged();
@@ -116,7 +133,7 @@ namespace CloudDownload
                         break;
                     }
 
-                    this.SetStatus(Localizer.GetInstance()["CALCULATING"] + " - " + cloudFolder.Name);
+                    this.SetErrorMessage(Localizer.GetInstance()["CALCULATING"] + " - " + cloudFolder.Name);
                     this.NotifyChanged();
                     if (!(loaded = cloudFolder.IsLoaded()))
                     {
@@ -186,7 +203,7 @@ namespace CloudDownload
 
                 this.LoadFolderTree(folder);
 
-                this.SetStatus(string.Empty);
+                this.SetErrorMessage(string.Empty);
                 this.NotifyChanged();
 
                 if (this.State == TaskState.Canceled)
@@ -272,7 +289,7 @@ namespace CloudDownload
             }
             catch (Exception ex)
             {
-                this.SetStatus(ex.ToString());
+                this.SetErrorMessage(ex.ToString());
                 this.State = TaskState.Error;
             }
         }
@@ -302,7 +319,7 @@ namespace CloudDownload
         {
             if (this.sourceFolder == null)
             {
-                this.sourceFolder = GetDrive().GetFolder(this.sourcePath);
+                this.sourceFolder = GetService().GetFolder(this.sourcePath);
             }
 
             if (this.resolver == null)
@@ -321,7 +338,7 @@ namespace CloudDownload
                 return;
             }
 
-            this.SetStatus(Localizer.GetInstance()["CALCULATING"]);
+            this.SetErrorMessage(Localizer.GetInstance()["CALCULATING"]);
             this.NotifyChanged();
 
             List<SingleFileDownloadTask> downloadTasks = new List<SingleFileDownloadTask>();
@@ -334,13 +351,13 @@ namespace CloudDownload
             }
             catch (Exception ex)
             {
-                this.SetStatus(ex.Message);
+                this.SetErrorMessage(ex.Message);
                 this.State = TaskState.Error;
             }
 
             if (this.State != TaskState.Canceled && this.State != TaskState.Error)
             {
-                this.SetStatus(string.Empty);
+                this.SetErrorMessage(string.Empty);
                 this.NotifyChanged();
 
                 bool exists;
@@ -368,7 +385,7 @@ namespace CloudDownload
 
                     foreach (var task in canceledTasks)
                     {
-                        TransferManager.GetInstance().GetSettings().RemoveTask(task);
+                        TransferManager.GetInstance().GetSettings().RemoveTaskEverywhere(task);
                     }
                 }
 
@@ -388,7 +405,7 @@ namespace CloudDownload
 
                     if (!exists)
                     {
-                        TransferManager.GetInstance().GetSettings().AddTask(task, this);
+                        TransferManager.GetInstance().GetSettings().InsertTask(task, this);
                     }
                 }
 
@@ -397,25 +414,25 @@ namespace CloudDownload
             }
         }
 
-        public override bool IsFinished()
+        public override bool CanPause()
         {
             return this.State == TaskState.InProgress ? true : false;
         }
 
-        public override bool IsPaused()
+        public override bool CanResume()
         {
             return this.State == TaskState.Paused ? true : false;
         }
 
         public override void Pause()
         {
-            if (this.IsFinished())
+            if (this.CanPause())
             {
                 lock (this.SubTasks)
                 {
                     foreach (TransferTask task in this.SubTasks)
                     {
-                        if (task.IsFinished())
+                        if (task.CanPause())
                         {
                             task.Pause();
                         }
@@ -426,13 +443,13 @@ namespace CloudDownload
 
         public override void Resume()
         {
-            if (this.IsPaused())
+            if (this.CanResume())
             {
                 lock (this.SubTasks)
                 {
                     foreach (TransferTask task in this.SubTasks)
                     {
-                        if (task.IsPaused())
+                        if (task.CanResume())
                         {
                             task.Resume();
                         }
@@ -441,7 +458,7 @@ namespace CloudDownload
             }
         }
 
-        public override bool IsDone()
+        public override bool IsUnfinished()
         {
             if (this.SubTasks != null && this.SubTasks.Count > 0)
             {
@@ -449,7 +466,7 @@ namespace CloudDownload
                 {
                     foreach (TransferTask task in this.SubTasks)
                     {
-                        if (task.IsDone())
+                        if (task.IsUnfinished())
                         {
                             return true;
                         }
@@ -467,16 +484,16 @@ namespace CloudDownload
             return false;
         }
 
-        public override void Retry()
+        public override void Restart()
         {
             if (this.CanRetry())
             {
                 this.resolver = null;
-                this.StartResolving();
+                this.Start();
             }
         }
 
-        public override void SaveState(XmlElement parent)
+        public override void SaveToXml(XmlElement parent)
         {
             XmlDocument doc = parent.OwnerDocument;
             XmlAttribute attr;
@@ -527,10 +544,10 @@ namespace CloudDownload
             // save drive
             element = doc.CreateElement("property");
             attr = doc.CreateAttribute("Account");
-            attr.Value = this.GetDrive().Account.Name;
+            attr.Value = this.GetService().Account.Name;
             element.Attributes.Append(attr);
             attr = doc.CreateAttribute("Provider");
-            attr.Value = this.GetDrive().Account.Provider;
+            attr.Value = this.GetService().Account.Provider;
             element.Attributes.Append(attr);
             taskElement.AppendChild(element);
 
@@ -543,7 +560,7 @@ namespace CloudDownload
                 {
                     foreach (TransferTask task in this.SubTasks)
                     {
-                        task.SaveState(subtasksElement);
+                        task.SaveToXml(subtasksElement);
                     }
                 }
             }
@@ -553,7 +570,7 @@ namespace CloudDownload
             parent.AppendChild(taskElement);
         }
 
-        public override Image GetIcon()
+        public override Image GetDestinationIcon()
         {
             return ShellIconProvider.GetInstance().GetIcon(@".MYCOMPUTER", IconSize.Small).ToBitmap();
         }

@@ -61,7 +61,7 @@ namespace FolderUpload
 
             directorycreatehelparray = new List<string>();
 
-            ReportProgress();
+            NotifyChanged();
         }
 
         /// <summary>
@@ -70,7 +70,7 @@ namespace FolderUpload
         public override void Cancel()
         {
             State = TaskState.Canceled;
-            ReportProgress();
+            NotifyChanged();
 
             if (SubTasks != null)
             {
@@ -91,7 +91,7 @@ namespace FolderUpload
         public override void Start()
         {
             State = TaskState.GettingLink;
-            ReportProgress();
+            NotifyChanged();
 
             System.Threading.ThreadPool.QueueUserWorkItem(new WaitCallback(Execute), DestinationItem);
         }
@@ -111,7 +111,7 @@ namespace FolderUpload
                     String Rootfolder = split[split.Length - 1];
                     string destinationfolder = Destination + "/" + Rootfolder;
 
-                    Folder contentDestination = Api().GetFile(destinationfolder);
+                    Folder contentDestination = GetService().GetFile(destinationfolder);
 
                     DirectoryInfo thisDir = new DirectoryInfo(Source);
 
@@ -139,10 +139,10 @@ namespace FolderUpload
 
                         UploadTask subtask;
                         if (contentDestination != null)
-                            subtask = new UploadTask(contentDestination, file.FullName, this.ThisAccount, Api(), this, overWriteData, resume, calculateChecksum, null);
+                            subtask = new UploadTask(contentDestination, file.FullName, this.ThisAccount, GetService(), this, overWriteData, resume, calculateChecksum, null);
                         else
-                            subtask = new UploadTask(null, file.FullName, this.ThisAccount, Api(), this, overWriteData, resume, calculateChecksum, destinationfolder);
-                        subtask.UpdateStatusEvent += OnSubtaskStatusChanged;
+                            subtask = new UploadTask(null, file.FullName, this.ThisAccount, GetService(), this, overWriteData, resume, calculateChecksum, destinationfolder);
+                        subtask.StatusChanged += OnSubtaskStatusChanged;
 
                         //add to list
                         uploadFileTasks.Add(subtask);
@@ -152,7 +152,7 @@ namespace FolderUpload
 
                         hasChilds = true;
                     }
-                    ReportProgress();
+                    NotifyChanged();
 
                     foreach (DirectoryInfo dir in subDirs)
                     {
@@ -178,9 +178,9 @@ namespace FolderUpload
             }
             catch (Exception ex)
             {
-                ReportError(GetErrorTitle() + ": " + ex.Message);
+                SetErrorMessage(GetErrorTitle() + ": " + ex.Message);
                 State = TaskState.Error;
-                ReportProgress();
+                NotifyChanged();
             }
         }
 
@@ -205,9 +205,9 @@ namespace FolderUpload
                     if (State == TaskState.Error)
                         return;
 
-                    ReportError(Localizer.GetInstance().Format("CREATINGFOLDER", str));
-                    ReportProgress();
-                    success = (Api().GetFolder(str) != null);
+                    SetErrorMessage(Localizer.GetInstance().Format("CREATINGFOLDER", str));
+                    NotifyChanged();
+                    success = (GetService().GetFolder(str) != null);
                     retryCount++;
 
                     if (success == false && retryCount <= retries)
@@ -227,7 +227,7 @@ namespace FolderUpload
                     String[] split = Source.Split(new Char[] { Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries);
                     String Rootfolder = split[split.Length - 1];
                     string destinationfolder = Destination + "/" + Rootfolder;
-                    Folder contentDestination = Api().GetFile(destinationfolder);
+                    Folder contentDestination = GetService().GetFile(destinationfolder);
 
                     string[] subDirs = Directory.GetDirectories(Source);
                     string[] files = Directory.GetFiles(Source);
@@ -243,11 +243,11 @@ namespace FolderUpload
 
                         UploadTask subtask;
                         if (contentDestination != null)
-                            subtask = new UploadTask(contentDestination, file, this.ThisAccount, Api(), this, overWriteData, resume, calculateChecksum, null);                    
+                            subtask = new UploadTask(contentDestination, file, this.ThisAccount, GetService(), this, overWriteData, resume, calculateChecksum, null);                    
                         else     
-                            subtask= new UploadTask(null, file, this.ThisAccount, Api(), this, overWriteData, resume, calculateChecksum, destinationfolder);
+                            subtask= new UploadTask(null, file, this.ThisAccount, GetService(), this, overWriteData, resume, calculateChecksum, destinationfolder);
                   
-                        subtask.UpdateStatusEvent += OnSubtaskStatusChanged;
+                        subtask.StatusChanged += OnSubtaskStatusChanged;
 
                         //add to list
                         uploadFileTasks.Add(subtask);
@@ -257,7 +257,7 @@ namespace FolderUpload
 
                         hasChilds = true;
                     }
-                    ReportProgress();
+                    NotifyChanged();
 
                     foreach (string folder in subDirs)
                     {
@@ -304,7 +304,7 @@ namespace FolderUpload
             catch
             {
                 State = TaskState.Error;
-                ReportProgress();
+                NotifyChanged();
             }
         }
 
@@ -330,14 +330,14 @@ namespace FolderUpload
         {
             UploadTask File = task as UploadTask;
             if (TaskStateChanged != null)
-                TaskStateChanged(File.getTarget(), null, true);
+                TaskStateChanged(File.GetParentFolder(), null, true);
         }
 
         private void Execute(object data)
         {
             if (DestinationItem == null)
             {
-                DestinationItem = Api().GetFile(Destination) ?? Api().GetFolder(Destination);
+                DestinationItem = GetService().GetFile(Destination) ?? GetService().GetFolder(Destination);
             }
 
             if (ThisAccount == null)
@@ -351,8 +351,8 @@ namespace FolderUpload
 
             List<UploadTask> taskList = new List<UploadTask>();
             this.Size = 0;
-            ReportError(Localizer.GetInstance()["CALCULATING"]);
-            ReportProgress();
+            SetErrorMessage(Localizer.GetInstance()["CALCULATING"]);
+            NotifyChanged();
 
             ListFilesFolders(DestinationItem.GetDisplayPath(), Source, taskList);
 
@@ -364,8 +364,8 @@ namespace FolderUpload
 
             //Create folder that does not contain any file to make directory trees identical
             CreateFoldersDirectoryCreateHelper();
-            ReportError("");
-            ReportProgress();
+            SetErrorMessage("");
+            NotifyChanged();
 
             if (SubTasks == null)
                 SubTasks = new List<TransferTask>();
@@ -379,11 +379,11 @@ namespace FolderUpload
                             cancelTasks.Add(t);
                 }
                 foreach (TransferTask p in cancelTasks)
-                    TransferManager.GetInstance().GetSettings().RemoveTask(p);
+                    TransferManager.GetInstance().GetSettings().RemoveTaskEverywhere(p);
             }
 
             State = TaskState.Queued;
-            ReportProgress();
+            NotifyChanged();
 
             TransferTask Task1 = null;
             foreach (UploadTask T in taskList)
@@ -400,7 +400,7 @@ namespace FolderUpload
 
                 if (Task1 == null)
                 {
-                    TransferManager.GetInstance().GetSettings().AddTask(T, this);
+                    TransferManager.GetInstance().GetSettings().InsertTask(T, this);
                 }
                 else
                     Task1.Resume();
@@ -460,7 +460,7 @@ namespace FolderUpload
             }
         }
 
-        public override bool HasActiveWork()
+        public override bool IsUnfinished()
         {
             if (this.SubTasks == null || this.SubTasks.Count == 0)
                 return true;
@@ -469,7 +469,7 @@ namespace FolderUpload
             {
                 foreach (TransferTask T in SubTasks)
                 {
-                    if (T.HasActiveWork() == true)
+                    if (T.IsUnfinished() == true)
                         return true;
                 }
             }
@@ -478,17 +478,17 @@ namespace FolderUpload
 
         }
 
-        public override bool IsRetryable()
+        public override bool CanRetry()
         {
             return false;
         }
 
-        public override void Retry()
+        public override void Restart()
         {
             this.Start();
         }
 
-        public override void SerializeToXml(XmlElement element)
+        public override void SaveToXml(XmlElement element)
         {
             XmlDocument doc = element.OwnerDocument;
 
@@ -523,10 +523,10 @@ namespace FolderUpload
 
             property = doc.CreateElement("property");
             attr = doc.CreateAttribute("Account");
-            attr.Value = Api().Account.Name;
+            attr.Value = GetService().Account.Name;
             property.Attributes.Append(attr);
             attr = doc.CreateAttribute("Provider");
-            attr.Value = Api().Account.Provider;
+            attr.Value = GetService().Account.Provider;
             property.Attributes.Append(attr);
             Task.AppendChild(property);
 
@@ -536,7 +536,7 @@ namespace FolderUpload
                 lock (SubTasks)
                 {
                     foreach (TransferTask T in SubTasks)
-                        T.SerializeToXml(subs);
+                        T.SaveToXml(subs);
                 }
             }
             Task.AppendChild(subs);
@@ -544,15 +544,15 @@ namespace FolderUpload
             element.AppendChild(Task);
         }
 
-        public override System.Drawing.Image GetProviderIcon()
+        public override System.Drawing.Image GetDestinationIcon()
         {
-            if (Api() != null)
-                return Api().Provider.GetIcon();
+            if (GetService() != null)
+                return GetService().Provider.GetThumbnail();
 
             return null;
         }
 
-        public override System.Drawing.Image GetComputerIcon()
+        public override System.Drawing.Image GetSourceIcon()
         {
             return ShellIconProvider.GetInstance().GetIcon(".MYCOMPUTER", IconSize.Small).ToBitmap();
         }

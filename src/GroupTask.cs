@@ -23,6 +23,7 @@ namespace CloudTasks
 
     using System.Linq;
     using Transfers;
+    using ProcessState;
     internal class GroupTask : TransferTask
     {
         public GroupTask(List<TransferTask> subtasks)
@@ -31,7 +32,7 @@ namespace CloudTasks
             this.SubTasks = subtasks;
             this.Operation = subtasks[0].Operation;
 
-            this.InitializeTask();
+            this.UpdateProgress();
             if (!(subtasks[0] is FolderDownloadTask)
                 && !(subtasks[0] is FolderUploadTask)
                 && !(subtasks[0] is FolderTransferTask))
@@ -54,7 +55,7 @@ namespace CloudTasks
                 }
                 else if (subtasks[0] is BasicTaskVariantB)
                 {
-                    this.Source = (subtasks[0] as BasicTaskVariantB).GetSourceFolder().GetDisplayPath();
+                    this.Source = (subtasks[0] as BasicTaskVariantB).GetParentFolder().GetDisplayPath();
                     this.Destination = (subtasks[0] as BasicTaskVariantB).GetDestinationFolder().GetDisplayPath();
                 }
                 else if (subtasks[0] is LinkDownloadTask)
@@ -96,17 +97,17 @@ namespace CloudTasks
             return false;
         }
 
-        public override void StartResolving()
+        public override void Start()
         {
         }
 
-        public override bool IsDone()
+        public override bool IsUnfinished()
         {
             if (this.SubTasks != null && this.SubTasks.Count > 0)
             {
                 lock (this.SubTasks)
                 {
-                    return this.SubTasks.Any(t => t.IsDone());
+                    return this.SubTasks.Any(t => t.IsUnfinished());
                 }
             }
 
@@ -132,17 +133,17 @@ namespace CloudTasks
             }
         }
 
-        public override void Retry()
+        public override void Restart()
         {
         }
 
-        public override bool IsPaused()
+        public override bool CanResume()
         {
             if (this.SubTasks != null && this.SubTasks.Count > 0)
             {
                 lock (this.SubTasks)
                 {
-                    return this.SubTasks.Any(t => t.IsPaused());
+                    return this.SubTasks.Any(t => t.CanResume());
                 }
             }
 
@@ -151,13 +152,13 @@ namespace CloudTasks
 
         public override void Resume()
         {
-            if (this.IsPaused())
+            if (this.CanResume())
             {
                 lock (this.SubTasks)
                 {
                     foreach (TransferTask task in this.SubTasks)
                     {
-                        if (task.IsPaused())
+                        if (task.CanResume())
                         {
                             task.Resume();
                         }
@@ -166,13 +167,13 @@ namespace CloudTasks
             }
         }
 
-        public override bool IsFinished()
+        public override bool CanPause()
         {
             if (this.SubTasks != null && this.SubTasks.Count > 0)
             {
                 lock (this.SubTasks)
                 {
-                    return this.SubTasks.Any(t => t.IsFinished());
+                    return this.SubTasks.Any(t => t.CanPause());
                 }
             }
 
@@ -181,13 +182,13 @@ namespace CloudTasks
 
         public override void Pause()
         {
-            if (this.IsFinished())
+            if (this.CanPause())
             {
                 lock (this.SubTasks)
                 {
                     foreach (TransferTask task in this.SubTasks)
                     {
-                        if (task.IsFinished())
+                        if (task.CanPause())
                         {
                             task.Pause();
                         }

@@ -166,7 +166,7 @@ namespace CloudClipboard
                     CloudFileService service = TransferManager.GetInstance().GetManagerByName(entry.AccountDisplayName);
                     if (service != null)
                     {
-                        node = service.FindNode(entry.Path);
+                        node = service.getEntity(entry.Path);
                     }
                     if (node != null)
                     {

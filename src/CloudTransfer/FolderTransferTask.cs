@@ -45,14 +45,14 @@ namespace CloudTransfer
             : base(_sourceService, null)
         {
 			resolver = _resolver;
-			State = TaskState.Stopped;
+			State = TaskState.Queued;
             Operation = TransferOperation.Move;
             
             SourceFolder = _sourceFolder;
             DestinationFolder = _destinationFolder;
             Source = _sourceFolder.GetDisplayPath();
             Destination = _destinationFolder.GetDisplayPath();
-            updateStat();
+            NotifyChanged();
 			Size = _sourceFolder.Size;
             _backgroundJob = backgroundJob;
 			sourceService = TransferManager.GetInstance().GetManagerForReference(SourceFolder);
@@ -61,7 +61,7 @@ namespace CloudTransfer
 		public override void Cancel()
 		{
 			State = TaskState.Canceled;
-			updateStat();
+			NotifyChanged();
 			if (SubTasks == null) return;
 
 			lock (SubTasks)
@@ -76,7 +76,7 @@ namespace CloudTransfer
         public override void Start()
 		{
 			State = TaskState.GettingLink;
-			updateStat();
+			NotifyChanged();
 			ThreadPool.QueueUserWorkItem(new WaitCallback(InternalFolderStart), DestinationFolder);
 		}
 
@@ -108,9 +108,9 @@ namespace CloudTransfer
 				while (!folderSet)
 				{
 					if (cnt > maxRetries) break;
-					setStatusMessage(Localizer.GetInstance()["CALCULATING"] + " - " + cloudFolder.Name);
+					SetErrorMessage(Localizer.GetInstance()["CALCULATING"] + " - " + cloudFolder.Name);
 
-					updateStat();
+					NotifyChanged();
 
 					if (!(folderSet = cloudFolder.IsLoaded()))					
 						Thread.Sleep((int)Math.Pow(3, cnt) * 300); 
@@ -169,14 +169,14 @@ namespace CloudTransfer
 
 				populateFoldersRecursive(_srcFolder);
 
-				setStatusMessage("");
-				updateStat();
+				SetErrorMessage("");
+				NotifyChanged();
 				if (State == TaskState.Canceled) return;
 
 				mapFolderrsTaskToFoldFlat(_srcFolder, _path, transferFileTasks);
 			}
 			catch(Exception e) {
-				setStatusMessage(e.ToString());				
+				SetErrorMessage(e.ToString());				
 				State = TaskState.Error;
 			}
 		}
@@ -188,12 +188,12 @@ namespace CloudTransfer
 				if (State == TaskState.Canceled) return;
 				string currentPath = _path + "/" + _srcFolder.Name;
 
-				Folder destinationFolder = DestinationProvider.GetFile(currentPath);
+				Folder destinationFolder = GetService().GetFile(currentPath);
 				
 				if (!_srcFolder.IsReady())
 				{
 					State = TaskState.Error;
-					updateStat();
+					NotifyChanged();
 					return;
 				}
 
@@ -211,16 +211,16 @@ namespace CloudTransfer
 					
 					FileTransferTask tf;
 					if (destinationFolder != null)
-						tf = new FileTransferTask(SourceFile, destinationFolder, resolver, DestinationProvider, this, _backgroundJob, null);
+						tf = new FileTransferTask(SourceFile, destinationFolder, resolver, GetService(), this, _backgroundJob, null);
 					else
-						tf = new FileTransferTask(SourceFile, null, resolver, DestinationProvider, this, _backgroundJob, currentPath);
+						tf = new FileTransferTask(SourceFile, null, resolver, GetService(), this, _backgroundJob, currentPath);
 
-					tf.FileCompletedEvent += HandleFileCompleted ;
+					tf.Completed += HandleFileCompleted ;
 
 					transferFileTasks.Add(tf);
 					Size += tf.Size;
 				}
-				updateStat();
+				NotifyChanged();
 
 
 				List<Folder> subFolders;
@@ -250,7 +250,7 @@ namespace CloudTransfer
 				}
 			}
 			catch (Exception e) {
-				setStatusMessage(e.ToString());
+				SetErrorMessage(e.ToString());
 				State = TaskState.Error;
             }
         }
@@ -271,9 +271,9 @@ namespace CloudTransfer
 					if (State == TaskState.Canceled) return;
 					if (State == TaskState.Error) return;
 
-					setStatusMessage(Localizer.GetInstance().Format("CREATINGFOLDER", path));
-					updateStat();
-					exitSuccess = DestinationProvider.GetFolder(path) != null;
+					SetErrorMessage(Localizer.GetInstance().Format("CREATINGFOLDER", path));
+					NotifyChanged();
+					exitSuccess = GetService().GetFolder(path) != null;
 					k++;
 
 					if (!exitSuccess && k<= maxRetries) Thread.Sleep((int)Math.Pow(3, k) * 300);
@@ -302,8 +302,8 @@ namespace CloudTransfer
 			
 			if (DestinationFolder == null)
             {
-				DestinationFolder = DestinationProvider.GetFile(Destination);
-				if(DestinationFolder == null) DestinationFolder = DestinationProvider.GetFolder(Destination);
+				DestinationFolder = GetService().GetFile(Destination);
+				if(DestinationFolder == null) DestinationFolder = GetService().GetFolder(Destination);
             }
 			if (resolver == null)
 				resolver = new FolderCopyResolver(DestinationFolder, new List<StorageNode>() { SourceFolder }, ConflictAction.Ask);
@@ -320,8 +320,8 @@ namespace CloudTransfer
 
 
 			
-				setStatusMessage(Localizer.GetInstance()["CALCULATING"]);
-				updateStat();
+				SetErrorMessage(Localizer.GetInstance()["CALCULATING"]);
+				NotifyChanged();
 
 				Size = 0;
 
@@ -330,20 +330,20 @@ namespace CloudTransfer
 				if (State == TaskState.Error) return;
 
 				createFoldersForTask();
-				setStatusMessage("");
-				updateStat();
+				SetErrorMessage("");
+				NotifyChanged();
 				
 				SubTasks = new List<TransferTask>();
 
 				foreach (FileTransferTask task in transferFileTasks)
 				{
-					TransferManager.GetInstance().GetSettings().add(task, this);
+					TransferManager.GetInstance().GetSettings().InsertTask(task, this);
 				}
 				State = TaskState.Running;
-				updateStat();				
+				NotifyChanged();				
 		}
 
-		public override bool AreSubTasksComplete()
+		public override bool IsUnfinished()
 		{
 			if (SubTasks!=null && SubTasks.Count > 0)
 			{
@@ -351,7 +351,7 @@ namespace CloudTransfer
 				{
 					foreach (TransferTask child in SubTasks)
 					{
-						if (child.AreSubTasksComplete()) return true;
+						if (child.IsUnfinished()) return true;
 					}
 				}
 
@@ -364,29 +364,29 @@ namespace CloudTransfer
 			return false;
 		}
 
-		public override void Retry()
+		public override void Restart()
 		{
 			Start();
 		}
-		public override bool IsRunning()
+		public override bool CanPause()
 		{
 			if (State == TaskState.Running) return true;
 			return false;
 		}
-		public override bool IsPaused()
+		public override bool CanResume()
 		{
 			if (State == TaskState.Paused) return true;
 			return false;
 		}
 		public override void Pause()
 		{
-			if (IsRunning())
+			if (CanPause())
 			{
 				lock (SubTasks)
 				{
 					foreach (TransferTask task in SubTasks)
 					{
-						if (task.IsRunning())
+						if (task.CanPause())
 							task.Pause();
 					}
 				}
@@ -395,20 +395,20 @@ namespace CloudTransfer
 
 		public override void Resume()
 		{
-			if (IsPaused())
+			if (CanResume())
 			{
 				lock (SubTasks)
 				{
 					foreach (TransferTask task in SubTasks)
 					{
-						if (task.IsPaused())
+						if (task.CanResume())
 							task.Resume();
 					}
 				}
 			}
 		}
 
-		public override void WriteTo(XmlElement tasks)
+		public override void SaveToXml(XmlElement tasks)
 		{
 			XmlDocument taskDoc = tasks.OwnerDocument;
 			XmlAttribute taskType = null;
@@ -445,11 +445,11 @@ namespace CloudTransfer
 
 			taskProperty = taskDoc.CreateElement("property");
 			taskType = taskDoc.CreateAttribute("DestAccount");
-			taskType.Value = DestinationProvider.Account.Name;
+			taskType.Value = GetService().Account.Name;
 			taskProperty.Attributes.Append(taskType);
 
 			taskType = taskDoc.CreateAttribute("DestProvider");
-			taskType.Value = DestinationProvider.Account.Provider;
+			taskType.Value = GetService().Account.Provider;
 			taskProperty.Attributes.Append(taskType);
 
 			taskRoot.AppendChild(taskProperty);
@@ -473,7 +473,7 @@ namespace CloudTransfer
 				{
 					foreach (TransferTask subtask in SubTasks)
 					{
-						subtask.WriteTo(taskOwn);
+						subtask.SaveToXml(taskOwn);
 					}
 				}
 			}
@@ -484,15 +484,15 @@ namespace CloudTransfer
 			tasks.AppendChild(taskRoot);
 		}
 
-		public override Image SourceIcon() 
+		public override Image GetSourceIcon() 
 		{
-			if (sourceService != null) return sourceService.Provider.GetImage();
+			if (sourceService != null) return sourceService.Provider.GetThumbnail();
 			return null;
 		}
 
-        public override Image DestinationIcon()
+        public override Image GetDestinationIcon()
         {
-            if (DestinationProvider != null) return DestinationProvider.Provider.GetImage();
+            if (GetService() != null) return GetService().Provider.GetThumbnail();
             return null;
         }
     }

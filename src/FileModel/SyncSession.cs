@@ -212,7 +212,7 @@ namespace SyncEngine {
 				List<ComparisonItem> snapshot;
 				lock(activeItems) { snapshot = new List<ComparisonItem>(activeItems); }
 				foreach(ComparisonItem item in snapshot) {
-					if(item.GetOperation() != null && item.GetOperation().IsActive())
+					if(item.GetOperation() != null && item.GetOperation().CanPause())
 						item.GetOperation().Cancel();
 				}
 			}
@@ -432,7 +432,7 @@ namespace SyncEngine {
 		private void OnItemStateChanged(ComparisonItem item) {
 			if (item.State == TaskState.Done) {
 				if (item.GetOperation() != null) {
-					item.GetOperation().GetManager().RemoveTask(item.GetOperation());
+					item.GetOperation().GetService().RemoveTask(item.GetOperation());
 					item.CompleteOperation();
 				}
 

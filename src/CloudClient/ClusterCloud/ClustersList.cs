@@ -86,7 +86,7 @@ namespace CloudClient.ClusterCloud
         /// <returns>Disk object.</returns>
         public AccountProvider FindByAccount(DiskCollection account)
         {
-            return this.clusters.FirstOrDefault(c => (object)c.GetAccount() == (object)account);
+            return this.clusters.FirstOrDefault(c => (object)c.GetSession() == (object)account);
         }
 
         /// <summary>
@@ -99,15 +99,15 @@ namespace CloudClient.ClusterCloud
 
             AccountProvider cluster = new AccountProvider();
             cluster.Id = this.AllocateId();
-            newName = cluster.GetAccount().DisplayName;
+            newName = cluster.GetSession().DisplayName;
             int x = 1;
-            while (this.clusters.Any(c => c.GetAccount().DisplayName == newName))
+            while (this.clusters.Any(c => c.GetSession().DisplayName == newName))
             {
-                newName = cluster.GetAccount().DisplayName + "_" + x.ToString();
+                newName = cluster.GetSession().DisplayName + "_" + x.ToString();
                 x++;
             }
 
-            cluster.GetAccount().DisplayName = newName;
+            cluster.GetSession().DisplayName = newName;
 
             this.clusters.Add(cluster);
             return cluster;
@@ -137,7 +137,7 @@ namespace CloudClient.ClusterCloud
         /// <returns>Disk object.</returns>
         public AccountProvider FindByName(string name)
         {
-            return this.clusters.FirstOrDefault(c => c.GetAccount().DisplayName == name);
+            return this.clusters.FirstOrDefault(c => c.GetSession().DisplayName == name);
         }
 
         /// <summary>
@@ -170,7 +170,7 @@ namespace CloudClient.ClusterCloud
         /// <param name="account">Account to search by.</param>
         internal void RemoveAccount(DiskCollection account)
         {
-            this.clusters.RemoveAll(c => (object)c.GetAccount() == (object)account);
+            this.clusters.RemoveAll(c => (object)c.GetSession() == (object)account);
         }
 
         /// <summary>
@@ -240,7 +240,7 @@ namespace CloudClient.ClusterCloud
             List<DiskCollection> accounts = new List<DiskCollection>();
             foreach (AccountProvider d in this.clusters)
             {
-                accounts.Add(d.GetAccount() as DiskCollection);
+                accounts.Add(d.GetSession() as DiskCollection);
             }
 
             return accounts;

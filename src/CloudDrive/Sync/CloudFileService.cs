@@ -42,6 +42,8 @@ using ExplorerEvents;
 using Hashing;
 using StatusEvents;
 using Transfers;
+using TaskEvents;
+using CloudClipboard;
 
 namespace CloudDrive.Sync {
 	internal class CloudFileService {
@@ -158,7 +160,7 @@ namespace CloudDrive.Sync {
 				return;
 			BatchDownloadTask task = new BatchDownloadTask(sources, this);
 			task.StatusChanged += new TaskEventHandler(addTaskChangedStatus);
-            TransferManager.GetInstance().GetSettings().AddTask(task, null);
+            TransferManager.GetInstance().GetSettings().InsertTask(task, null);
 			if (callAll) {
 				List<TransferTask> addedTasks = new List<TransferTask> {
 					task
@@ -170,13 +172,13 @@ namespace CloudDrive.Sync {
 		public void CreateFolderAt(StorageNode source, string destination) {
 			DeferredTransferTask task = new DeferredTransferTask(source, destination, this);
 			task.StatusChanged += new TaskEventHandler(addTaskChangedStatus);
-            TransferManager.GetInstance().GetSettings().AddTask(task, null);
+            TransferManager.GetInstance().GetSettings().InsertTask(task, null);
 		}
 
 		private TransferTask createCopyFileTask(StorageNode source, Folder destination) {
 			BasicTaskVariantB task = new BasicTaskVariantB(source, destination, this);
 			task.StatusChanged += new TaskEventHandler(addTaskChangedStatus);
-            TransferManager.GetInstance().GetSettings().AddTask(task, null);
+            TransferManager.GetInstance().GetSettings().InsertTask(task, null);
 			return task;
 		}
 
@@ -184,7 +186,7 @@ namespace CloudDrive.Sync {
 		{
 			LinkDownloadTask task = new LinkDownloadTask (source, destination, this);
 			task.StatusChanged += new TaskEventHandler(addTaskChangedStatus);
-            TransferManager.GetInstance().GetSettings().AddTask(task, null);
+            TransferManager.GetInstance().GetSettings().InsertTask(task, null);
 			return task;
 		}
 
@@ -199,13 +201,13 @@ namespace CloudDrive.Sync {
 						if (!CommonHelpers.IsDirectory(path)) {
                             var subTask = new UploadTask(destination, path, transaction, this, null, isMoving, overwrite, keepboth, null);
                             subTask.StatusChanged += new TaskEventHandler(addTaskChangedStatus);
-                            TransferManager.GetInstance().GetSettings().AddTask(subTask, null);
+                            TransferManager.GetInstance().GetSettings().InsertTask(subTask, null);
                             localTasks.Add(subTask);
 						} else {
                             var subTask = new FolderUploadTask(destination, path, transaction, this, isMoving, overwrite, keepboth);
                             subTask.StatusChanged += new TaskEventHandler(addTaskChangedStatus);
                             subTask.TaskStateChanged += new ChildStatusHandler(task_completed);
-                            TransferManager.GetInstance().GetSettings().AddTask(subTask, null);
+                            TransferManager.GetInstance().GetSettings().InsertTask(subTask, null);
 							localTasks.Add(subTask);
 						}
 					}
@@ -224,12 +226,12 @@ namespace CloudDrive.Sync {
 			foreach (var source in sources) {
                 if (source is FileEntry) {
                     var task = new SingleFileDownloadTask(source as FileEntry, destination, transaction, null, keepboth);
-                    TransferManager.GetInstance().GetSettings().AddTask(task, null);
+                    TransferManager.GetInstance().GetSettings().InsertTask(task, null);
 					addedTasks.Add(task);
 				}
 				else if (source is Folder) {
 					var task = new FolderDownloadTask(source as Folder, destination, transaction, keepboth);
-					TransferManager.GetInstance().GetSettings().AddTask(task, null);
+					TransferManager.GetInstance().GetSettings().InsertTask(task, null);
 					addedTasks.Add(task);
 				}
 			}
@@ -246,14 +248,14 @@ namespace CloudDrive.Sync {
 				if (source is FileEntry) {
 					var task = new FileTransferTask(source as FileEntry, destination, transaction, this, null, keepboth, null);
 					task.StatusChanged += new TaskEventHandler(addTaskChangedStatus);
-					TransferManager.GetInstance().GetSettings().AddTask(task, null);
+					TransferManager.GetInstance().GetSettings().InsertTask(task, null);
 					addedTasks.Add(task);
 				}
 				else if (source is Folder) {
 					var task = new FolderTransferTask(source as Folder, destination, transaction, this, keepboth);
                     task.StatusChanged += new TaskEventHandler(addTaskChangedStatus);
                     task.ChildStatusChanged += new ChildStatusHandler(task_completed);
-                    TransferManager.GetInstance().GetSettings().AddTask(task, null);
+                    TransferManager.GetInstance().GetSettings().InsertTask(task, null);
 					addedTasks.Add(task);
 				}
 			}
@@ -307,7 +309,7 @@ namespace CloudDrive.Sync {
 			else if (status.Operation == TransferOperation.MoveDown) {
 				if (ItemChanged != null) {
 					var data = status is UploadTask ?
-						((UploadTask)status).GetDestinationFolder() :
+						((UploadTask)status).GetParentFolder() :
 						((FolderUploadTask)status).GetRootFolder();
 					var done = status.State == TaskState.Completed;
 					ItemChanged(data, done, new object[] { status.Source, status.State });
@@ -604,8 +606,8 @@ namespace CloudDrive.Sync {
 					CloudFileBundle _data = (CloudFileBundle)Clipboard.GetData("cloudfiles");
 					if (_data != null) {
 						var s2 = TransferManager.GetInstance().GetManagerForReference(destination);
-                        foreach (CloudFileEntry ssfile in _data.Entries) {
-							var s1 = TransferManager.GetInstance().GetManagerByName(ssfile.ManagerName);
+                        foreach (CloudFileEntry ssfile in _data.Files) {
+							var s1 = TransferManager.GetInstance().GetManagerByName(ssfile.AccountDisplayName);
 
 							if (s1 == s2) {
 								var node = s2.getEntity(ssfile.Path);
@@ -663,9 +665,9 @@ namespace CloudDrive.Sync {
 			List<TransferTask> listTasks = new List<TransferTask> ();
 			var currentStorage = TransferManager.GetInstance().GetManagerForReference(dest);
 
-            foreach (var item in _data.Entries)
+            foreach (var item in _data.Files)
             {
-                var itemStorage = TransferManager.GetInstance().GetManagerByName(item.ManagerName);
+                var itemStorage = TransferManager.GetInstance().GetManagerByName(item.AccountDisplayName);
                 if (itemStorage == currentStorage)
                 {
                     var file = currentStorage.getEntity(item.Path);
@@ -754,7 +756,7 @@ namespace CloudDrive.Sync {
                 }
 		    }
 
-            TransferManager.GetInstance().GetSettings().AddTask(subTask, null);
+            TransferManager.GetInstance().GetSettings().InsertTask(subTask, null);
 		}
 		
 		private long notifyBytes = 0;

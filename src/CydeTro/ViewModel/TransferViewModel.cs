@@ -29,8 +29,8 @@ namespace TransferProgress
 
         void _transfer_OnProgressChanged(TransferTask transfer)
         {
-            _transfer.InCallback();
-            _group.Task.InCallback();
+            _transfer.UpdateProgress();
+            _group.Task.UpdateProgress();
             _group.Task.UpdateProgress();
             GetThings();
         }

@@ -90,7 +90,7 @@ namespace SyncEngine.Tasks
                 }
                 catch (Exception ex)
                 {
-                    AppLogger.hRODM9C2l7F().WriteEntry(AppLogger.LogLevel.Normal, "Sync tasks could not be saved: " + ex.ToString());
+                    AppLogger.GetInstance().WriteEntry(AppLogger.LogLevel.Normal, "Sync tasks could not be saved: " + ex.ToString());
                 }
             }
         }

@@ -58,14 +58,14 @@ namespace Transfers.Links
 
             Size = 0L;
 
-            OnStateChanged();
+            NotifyChanged();
         }
 
         public override void Restart()
         {
             Retries++;
             State = TaskState.GettingLink;
-            OnStateChanged();
+            NotifyChanged();
 
             ThreadPool.QueueUserWorkItem(new WaitCallback(RunMove));
         }
@@ -77,7 +77,7 @@ namespace Transfers.Links
         private void RunMove(object state)
         {
             State = TaskState.Running;
-            OnStateChanged();
+            NotifyChanged();
 
             try
             {
@@ -88,7 +88,7 @@ namespace Transfers.Links
                 }
                 else
                 {
-                    SetShortErrorMessage(result.GetMessage());
+                    SetErrorMessage(result.GetMessage());
                     State = TaskState.Error;
                 }
             }
@@ -98,18 +98,18 @@ namespace Transfers.Links
             }
 
             Progress = 100;
-            OnStateChanged();
+            NotifyChanged();
             OnCompleted();
         }
 
-        public override bool IsIncomplete()
+        public override bool IsUnfinished()
         {
             if ((State != TaskState.Completed) && (State != TaskState.Running) && (State != TaskState.GettingLink))
                 return true;
             return false;
         }
 
-        public override bool IsStarted()
+        public override bool IsIdle()
         {
             if ((State != TaskState.Running) && (State != TaskState.GettingLink))
                 return true;

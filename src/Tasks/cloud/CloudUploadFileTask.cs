@@ -38,14 +38,14 @@ namespace Transfers.Deferred
 
             this.sourceItem = item;
 
-            OnStateChanged();
+            NotifyChanged();
         }
 
         public override void Restart()
         {
             Retries++;
             State = TaskState.GettingLink;
-            OnStateChanged();
+            NotifyChanged();
 
             ThreadPool.QueueUserWorkItem(new WaitCallback(RunRename));
         }
@@ -57,7 +57,7 @@ namespace Transfers.Deferred
         private void RunRename(object state)
         {
             State = TaskState.Running;
-            OnStateChanged();
+            NotifyChanged();
 
             try
             {
@@ -68,7 +68,7 @@ namespace Transfers.Deferred
                 }
                 else
                 {
-                    SetShortErrorMessage(result.GetMessage());
+                    SetErrorMessage(result.GetMessage());
                     State = TaskState.Error;
                 }
             }
@@ -78,18 +78,18 @@ namespace Transfers.Deferred
             }
 
             Progress = 100;
-            OnStateChanged();
+            NotifyChanged();
             OnCompleted();
         }
 
-        public override bool IsIncomplete()
+        public override bool IsUnfinished()
         {
             if ((State != TaskState.Completed) && (State != TaskState.Running) && (State != TaskState.GettingLink))
                 return true;
             return false;
         }
 
-        public override bool IsStarted()
+        public override bool IsIdle()
         {
             if ((State != TaskState.Running) && (State != TaskState.GettingLink))
                 return true;

@@ -54,7 +54,7 @@ namespace Transfers.Copying
             return destinationFolder;
         }
 
-        public override CloudDrive2 GetResultItem()
+        public override CloudDrive2 GetTargetDrive()
         {
             if (uploadOperation != null && uploadOperation.GetOwner() != null)
                 return uploadOperation.GetOwner().GetHost();
@@ -79,7 +79,7 @@ namespace Transfers.Copying
             else if (destinationPath != null)
                 Destination = destinationPath;
 
-            OnStateChanged();
+            NotifyChanged();
 
             this.deleteAfterTransfer = deleteAfterTransfer;
 
@@ -93,10 +93,10 @@ namespace Transfers.Copying
         {
             Retries++;
             State = TaskState.GettingLink;
-            OnStateChanged();
+            NotifyChanged();
             ThreadPool.QueueUserWorkItem(new WaitCallback((a) =>
             {
-                SetShortErrorMessage("");
+                SetErrorMessage("");
 
                 writer = new TransferStream(262144);
                 long restartAt = 0;
@@ -105,7 +105,7 @@ namespace Transfers.Copying
                 try
                 {
                     if (sourceFile == null)
-                        sourceFile = sourceService.FindItem(Source) as FileEntry;
+                        sourceFile = sourceService.getEntity(Source) as FileEntry;
 
                     if (sourceFile == null)
                     {
@@ -115,7 +115,7 @@ namespace Transfers.Copying
 
                     if (destinationFolder == null)
                     {
-                        lock (GetDestinationProvider())
+                        lock (GetService())
                         {
                             if (Destination == null)
                             {
@@ -123,9 +123,9 @@ namespace Transfers.Copying
                                 return;
                             }
 
-                            destinationFolder = GetDestinationProvider().GetFile(Destination);
+                            destinationFolder = GetService().GetFile(Destination);
                             if (destinationFolder == null)
-                                destinationFolder = GetDestinationProvider().GetFolder(Destination);
+                                destinationFolder = GetService().GetFolder(Destination);
                         }
 
                         if (destinationFolder != null)
@@ -159,7 +159,7 @@ namespace Transfers.Copying
                         destFileName = CommonHelpers.GetUniqueItemName(destinationFolder, destFileName);
 
                     State = TaskState.Running;
-                    startTime = DateTime.Now;
+                    StartTime = DateTime.Now;
                     previousDataNotifyTime = DateTime.MinValue;
 
                     if (!downloadOperation.Transfer(writer, restartAt))
@@ -207,17 +207,17 @@ namespace Transfers.Copying
 
         void handleTransferNotify(object sender, ProgressEventArgs e)
         {
-            if (startTime == DateTime.MinValue)
-                startTime = DateTime.UtcNow;
+            if (StartTime == DateTime.MinValue)
+                StartTime = DateTime.UtcNow;
 
-            if ((DateTime.UtcNow - previousDataNotifyTime > new TimeSpan(0, 0, 0, 0, 300)) || (e.percentage == 100))
+            if ((DateTime.UtcNow - previousDataNotifyTime > new TimeSpan(0, 0, 0, 0, 300)) || (e.ProgressPercentage == 100))
             {
-                Progress = e.percentage;
-                Size = e.bytes;
-                AddSpeedSample(e.speed);
-                TimeLeft = e.estimatedTime;
-                OnStateChanged();
-                savePartialTransfer();
+                Progress = e.ProgressPercentage;
+                Size = e.TotalBytes;
+                SetTransferredBytes(e.BytesReceived);
+                SessionBytes = e.SessionBytes;
+                NotifyChanged();
+                UpdateSpeed();
                 previousDataNotifyTime = DateTime.UtcNow;
             }
         }
@@ -227,21 +227,21 @@ namespace Transfers.Copying
             if (State == TaskState.Ready && cancelling)
             {
                 State = TaskState.Cancelled;
-                OnStateChanged();
+                NotifyChanged();
                 return;
             }
 
             if ((State != TaskState.Paused) && (State != TaskState.Cancelled))
             {
-                SetShortErrorMessage(message);
+                SetErrorMessage(message);
                 State = TaskState.Error;
-                OnStateChanged();
+                NotifyChanged();
             }
         }
 
         private void handleUploadCompleted(object sender, AsyncCompletedEventArgs e)
         {
-            TimeLeft = 0L;
+            SessionBytes = 0L;
             SpeedSamples.Clear();
             SetSpeed(0d);
 
@@ -256,7 +256,7 @@ namespace Transfers.Copying
                     State = TaskState.Cancelled;
                     OnCompleted();
                 }
-                OnStateChanged();
+                NotifyChanged();
             }
             else
             {
@@ -287,7 +287,7 @@ namespace Transfers.Copying
                         sourceService.EnqueueItems(new StorageNode[] { sourceFile }, false);
                     }
 
-                    OnStateChanged();
+                    NotifyChanged();
                 }
                 else
                 {
@@ -300,7 +300,7 @@ namespace Transfers.Copying
                 OnCompleted();
 
                 if (uploadOperation.GetOwner() != null)
-                    GetDestinationProvider().ReportBytesTransferred(Size, uploadOperation.GetOwner().GetHost());
+                    GetService().ReportBytesTransferred(Size, uploadOperation.GetOwner().GetHost());
             }
 
             uploadOperation = null;
@@ -324,7 +324,7 @@ namespace Transfers.Copying
                 {
                     State = TaskState.Cancelled;
                 }
-                OnStateChanged();
+                NotifyChanged();
             }
             else if (e.Error != null)
             {
@@ -358,21 +358,21 @@ namespace Transfers.Copying
                 else
                 {
                     State = TaskState.Cancelled;
-                    OnStateChanged();
+                    NotifyChanged();
                 }
             }
 
-            OnStateChanged();
+            NotifyChanged();
         }
 
-        public override bool IsRunning()
+        public override bool CanPause()
         {
             if ((State == TaskState.Running) || (State == TaskState.GettingLink) || (State == TaskState.Ready))
                 return true;
             return false;
         }
 
-        public override bool IsPaused()
+        public override bool CanResume()
         {
             if (State == TaskState.Paused)
                 return true;
@@ -381,10 +381,10 @@ namespace Transfers.Copying
 
         public override void Pause()
         {
-            if (IsRunning())
+            if (CanPause())
             {
                 State = TaskState.Paused;
-                OnStateChanged();
+                NotifyChanged();
                 if (downloadOperation != null)
                     downloadOperation.Cancel();
             }
@@ -393,21 +393,21 @@ namespace Transfers.Copying
 
         public override void Resume()
         {
-            if (IsPaused())
+            if (CanResume())
             {
                 State = TaskState.Ready;
-                OnStateChanged();
+                NotifyChanged();
             }
         }
 
-        public override bool IsIncomplete()
+        public override bool IsUnfinished()
         {
             if (State != TaskState.Completed)
                 return true;
             return false;
         }
 
-        public override bool IsStarted()
+        public override bool IsIdle()
         {
             if ((State != TaskState.Running) && (State != TaskState.GettingLink))
                 return true;
@@ -419,7 +419,7 @@ namespace Transfers.Copying
             Restart();
         }
 
-        public override void WriteXml(XmlElement parameter)
+        public override void SaveToXml(XmlElement parameter)
         {
             try
             {
@@ -457,10 +457,10 @@ namespace Transfers.Copying
 
                 prop = doc.CreateElement("property");
                 attr = doc.CreateAttribute("DestAccount");
-                attr.Value = GetDestinationProvider().Account.Name;
+                attr.Value = GetService().Account.Name;
                 prop.Attributes.Append(attr);
                 attr = doc.CreateAttribute("DestProvider");
-                attr.Value = GetDestinationProvider().Account.Provider;
+                attr.Value = GetService().Account.Provider;
                 prop.Attributes.Append(attr);
                 node.AppendChild(prop);
 
@@ -482,8 +482,8 @@ namespace Transfers.Copying
 
         public override Image GetDestinationIcon()
         {
-            if (GetDestinationProvider() != null)
-                return GetDestinationProvider().Provider.GetThumbnail();
+            if (GetService() != null)
+                return GetService().Provider.GetThumbnail();
             return null;
         }
 

@@ -22,6 +22,7 @@ using Imaging2;
 using Licensing;
 using Logging;
 using ProcessState;
+using Transfers;
 using Transfers.Copying;
 using Transfers.Deferred;
 using Transfers.Links;
@@ -129,32 +130,32 @@ namespace CloudTransfer2
 
         public AccountProvider GetTasks()
         {
-            return clusters.JNlD3mT4PYe();
+            return clusters.GetDefault();
         }
 
         public AccountProvider GetTaskById(uint a)
         {
-            return clusters.VceD3dgj7GP(a);
+            return clusters.FindById(a);
         }
 
         public List<DiskCollection> GetQueuedItems()
         {
-            return clusters.rU8D3AYq0Wb();
+            return clusters.GetAccounts();
         }
 
         public AccountProvider GetPendingTasks()
         {
-            return clusters.pGjD3U3Bxjc();
+            return clusters.AddCluster();
         }
 
         public void AddItem(DiskCollection a)
         {
-            clusters.JgDD391na3O(a);
+            clusters.RemoveAccount(a);
         }
 
         public AccountProvider GetTaskForItem(DiskCollection a)
         {
-            return clusters.Y1lD3IoW6Q5(a);
+            return clusters.FindByAccount(a);
         }
 
         public void Stop()
@@ -191,7 +192,7 @@ namespace CloudTransfer2
                 }
             }
 
-            var b = clusters.PwlD3ypmPeQ(a);
+            var b = clusters.FindByName(a);
             if (b != null)
             {
                 var c = new CloudFileService(b);
@@ -223,7 +224,7 @@ namespace CloudTransfer2
             {
                 return GetSettings().FlatTasks.Sum((TransferTask task) =>
                 {
-                    if ((task is UploadTask || task is FileTransferTask) && task.G0KMwDee6p0() == a &&
+                    if ((task is UploadTask || task is FileTransferTask) && task.GetTargetDrive() == a &&
                         (task.State == TaskState.GettingLink || task.State == TaskState.Running || task.State == TaskState.Paused))
                     {
                         return task.Size;
@@ -254,7 +255,7 @@ namespace CloudTransfer2
 
                 var downloadsThatCanStartOrContinue = new Predicate<TransferTask>(task =>
                 {
-                    if (task.State == TaskState.Paused)
+                    if (task.State == TaskState.Queued)
                     {
                         return task is FolderDownloadTask || task is FolderUploadTask || task is FolderTransferTask ||
                             task is BatchDownloadTask || task is DeferredTransferTask || task is LinkDownloadTask ||
@@ -265,7 +266,7 @@ namespace CloudTransfer2
 
                     if (task.State == TaskState.Failed)
                     {
-                        if (task.Retries >= maxretries || !(DateTime.UtcNow - task.qADDsfUBgxX() > new TimeSpan(0, 0, (40 * task.Retries))))
+                        if (task.Retries >= maxretries || !(DateTime.UtcNow - task.GetErrorTime() > new TimeSpan(0, 0, (40 * task.Retries))))
                         {
                             return false;
                         }
@@ -286,7 +287,7 @@ namespace CloudTransfer2
 
                 if (nextTask != null)
                 {
-                    nextTask.drvMoakDVDb();
+                    nextTask.Start();
                 }
 
                 if (GetSettings().RemoveDoneTasks(SettingsStore.GetInstance().settingsFile.GetInt("ClearCompleted") == 1) > 0)
@@ -296,14 +297,14 @@ namespace CloudTransfer2
             }
 
             ClearTasks();
-            AppLogger.hRODM9C2l7F().CloseWriter();
+            AppLogger.GetInstance().CloseWriter();
             GetSettings().RemoveDoneTasks(false);
             SettingsStore.GetInstance().settingsFile.Save();
         }
 
         public void ClearTasks()
         {
-            clusters.GtOD3rcC5my();
+            clusters.Save();
         }
     }
 }

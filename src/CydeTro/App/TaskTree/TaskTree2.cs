@@ -218,7 +218,7 @@ namespace App.TaskTree
         internal TransferTask GetParentTask(TransferTask t)
         {
             TransferTask par = t.ParentTask();
-            par?.FilesDownloaded();
+            par?.UpdateProgress();
             return par;
         }
 
@@ -240,7 +240,7 @@ namespace App.TaskTree
                                         this.RootTasks.Remove(i);
                                 }
                                 else
-                                    i.FilesDownloaded();
+                                    i.UpdateProgress();
                                 RebuildFlatList();
                                 if (TasksChanged != null) TasksChanged(TaskCount);
                                 return;
@@ -277,7 +277,7 @@ namespace App.TaskTree
                         if (item.SubTasks.Count == 0)
                             emptyParents.Add(item);
                         else
-                            item.FilesDownloaded();
+                            item.UpdateProgress();
                     }
                     else if (conditionMethod(item))
                     {
@@ -341,9 +341,9 @@ namespace App.TaskTree
             lock (list)
             {
                 TotalSize = list.Sum(t => t.Size);
-                CompletedSize = list.Sum(t => t.GetTransferredSize());
-                SecondaryProgress = list.Where(t => t is SingleFileDownloadTask || t is FileTransferTask).Sum(t => t.GetAverageTransferSpeed());
-                PrimaryProgress = list.Where(t => t is UploadTask || t is FileTransferTask).Sum(t => t.GetAverageTransferSpeed());
+                CompletedSize = list.Sum(t => t.GetTransferredBytes());
+                SecondaryProgress = list.Where(t => t is SingleFileDownloadTask || t is FileTransferTask).Sum(t => t.GetSpeed());
+                PrimaryProgress = list.Where(t => t is UploadTask || t is FileTransferTask).Sum(t => t.GetSpeed());
             }
         }
 

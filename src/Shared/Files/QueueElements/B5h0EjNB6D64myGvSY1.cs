@@ -3,7 +3,7 @@ namespace CloudUpload2
 	/// <summary>
 	/// A task for uploading a file to a cloud folder.
 	/// </summary>
-	class UploadTask : TaskQueue.TransferTask
+	class UploadTask : Transfers.TransferTask
 	{
 		private Transfers2.FileTransferBase m_Transfer;
 		private System.DateTime m_LastProgressUpdate;
@@ -31,7 +31,7 @@ namespace CloudUpload2
 			return m_Folder;
 		}
 
-		public override CloudSearch.CloudDrive2 GetTaskInfo()
+		public override CloudSearch.CloudDrive2 GetTargetDrive()
 		{
 			if (m_Transfer != null && m_Transfer.GetOwner() != null)
 			{
@@ -41,7 +41,7 @@ namespace CloudUpload2
 			return null;
 		}
 
-		public UploadTask(Folders.Folder folder, string source, FileCopyConflicts.CopyBatch batch, CloudDrive.Sync.CloudFileService service, TaskQueue.TransferTask owner, bool bDeleteSource, bool bCipher, bool bEncryptFileNames, string destination = null)
+		public UploadTask(Folders.Folder folder, string source, FileCopyConflicts.CopyBatch batch, CloudDrive.Sync.CloudFileService service, Transfers.TransferTask owner, bool bDeleteSource, bool bCipher, bool bEncryptFileNames, string destination = null)
 			: base(service, owner)
 		{
 			m_Batch = batch;
@@ -72,7 +72,7 @@ namespace CloudUpload2
 					Size += 96; // bytes of the encryption header
 			}
 
-			SaveToDom();
+			NotifyChanged();
 		}
 
 		/// <summary>
@@ -101,7 +101,7 @@ namespace CloudUpload2
 			}
 
 			State = ProcessState.TaskState.GettingLink;
-			SaveToDom();
+			NotifyChanged();
 			System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(PrepareUpload), m_Folder);
 		}
 
@@ -148,7 +148,7 @@ namespace CloudUpload2
 							Conflicts.ConflictAction.none);
 					}
 					else
-						m_Batch.SetFolder(m_Folder);
+						m_Batch.SetTargetFolder(m_Folder);
 				}
 
 				if (m_Folder == null)
@@ -161,13 +161,13 @@ namespace CloudUpload2
 				if (bAction == Conflicts.ConflictAction.Cancel)
 				{
 					State = ProcessState.TaskState.Cancelled;
-					UpdateQueue();
+					OnCompleted();
 					return;
 				}
 				if (bAction == Conflicts.ConflictAction.Skip)
 				{
 					State = ProcessState.TaskState.Cancelled;
-					UpdateQueue();
+					OnCompleted();
 					return;
 				}
 
@@ -214,7 +214,7 @@ namespace CloudUpload2
 					if (State != ProcessState.TaskState.Finished && State != ProcessState.TaskState.Error)
 					{
 						State = ProcessState.TaskState.Running;
-						SaveToDom();
+						NotifyChanged();
 					}
 				}
 			}
@@ -226,16 +226,16 @@ namespace CloudUpload2
 
 		private void streamlinedTransferProgress_event(object sender, Progress.ProgressEventArgs status)
 		{
-			if (UploadStart == System.DateTime.MinValue)
-				UploadStart = System.DateTime.UtcNow;
-			if ((System.DateTime.UtcNow - m_LastProgressUpdate) > new System.TimeSpan(0, 0, 0, 0, 300) || status.PercentComplete == 100)
+			if (StartTime == System.DateTime.MinValue)
+				StartTime = System.DateTime.UtcNow;
+			if ((System.DateTime.UtcNow - m_LastProgressUpdate) > new System.TimeSpan(0, 0, 0, 0, 300) || status.ProgressPercentage == 100)
 			{
-				Progress = status.PercentComplete;
-				Size = status.BytesTotal;
-				PercentageSummary(status.EtaSecs);
-				SpeedBitsPerSec = status.SpeedBitsPerSec;
-				SaveToDom();
-				ProvideSpeed();
+				Progress = status.ProgressPercentage;
+				Size = status.TotalBytes;
+				SetTransferredBytes(status.BytesReceived);
+				SessionBytes = status.SessionBytes;
+				NotifyChanged();
+				UpdateSpeed();
 				m_LastProgressUpdate = System.DateTime.UtcNow;
 			}
 		}
@@ -248,18 +248,18 @@ namespace CloudUpload2
 
 			if (m_Transfer != null)
 				m_TaskState = m_Transfer.State;
-			SpeedBitsPerSec = 0;
-			m_SnapshotSpeedBuffer.Clear();
-			UpdateSpeedHistoryAverage(0);
+			SessionBytes = 0;
+			SpeedSamples.Clear();
+			SetSpeed(0);
 
 			if (e.Cancelled)
 			{
 				if (State != ProcessState.TaskState.Paused)
 				{
 					State = ProcessState.TaskState.Cancelled;
-					UpdateQueue();
+					OnCompleted();
 				}
-				SaveToDom();
+				NotifyChanged();
 			}
 			else
 			{
@@ -300,7 +300,7 @@ namespace CloudUpload2
 					}
 
 					State = ProcessState.TaskState.Finished;
-					SaveToDom();
+					NotifyChanged();
 
 					GetService().ReportBytesTransferred(Size, m_Transfer.GetOwner().GetHost());
 				}
@@ -310,7 +310,7 @@ namespace CloudUpload2
 					HandleError(e.Error.Message);
 				}
 
-				UpdateQueue();
+				OnCompleted();
 			}
 
 			m_Transfer = null;
@@ -328,13 +328,13 @@ namespace CloudUpload2
 			{
 				// The user cancelled the task
 				State = ProcessState.TaskState.Cancelled;
-				SaveToDom();
+				NotifyChanged();
 			}
 			else if (State != ProcessState.TaskState.Paused && State != ProcessState.TaskState.Cancelled)
 			{
-				WriteMessage(err);
+				SetErrorMessage(err);
 				State = ProcessState.TaskState.Error;
-				SaveToDom();
+				NotifyChanged();
 			}
 
 			if (m_Stream != null)
@@ -363,7 +363,7 @@ namespace CloudUpload2
 				else
 				{
 					State = ProcessState.TaskState.Cancelled;
-					SaveToDom();
+					NotifyChanged();
 				}
 			}
 			else if (State == ProcessState.TaskState.Error)
@@ -371,10 +371,10 @@ namespace CloudUpload2
 				State = ProcessState.TaskState.Paused;
 			}
 
-			SaveToDom();
+			NotifyChanged();
 		}
 
-		public override bool IsNotFinished()
+		public override bool IsUnfinished()
 		{
 			if (State != ProcessState.TaskState.Finished)
 			{
@@ -384,7 +384,7 @@ namespace CloudUpload2
 			return false;
 		}
 
-		public override bool HasStarted()
+		public override bool IsIdle()
 		{
 			if (State != ProcessState.TaskState.Running && State != ProcessState.TaskState.GettingLink)
 			{
@@ -400,7 +400,7 @@ namespace CloudUpload2
 			Start();
 		}
 
-		public override bool CanCancel()
+		public override bool CanPause()
 		{
 			if (State == ProcessState.TaskState.Running || State == ProcessState.TaskState.GettingLink || State == ProcessState.TaskState.Queued)
 			{
@@ -419,11 +419,11 @@ namespace CloudUpload2
 
 		public override void Pause()
 		{
-			if (CanCancel())
+			if (CanPause())
 			{
 				// Pause it
 				State = ProcessState.TaskState.Paused;
-				SaveToDom();
+				NotifyChanged();
 				// Kill it. It'll be restarted when Resume() is called
 				if (m_Transfer != null)
 				{
@@ -437,11 +437,11 @@ namespace CloudUpload2
 			if (CanResume())
 			{
 				State = ProcessState.TaskState.Queued;
-				SaveToDom();
+				NotifyChanged();
 			}
 		}
 
-		public override void SaveState(System.Xml.XmlElement parent)
+		public override void SaveToXml(System.Xml.XmlElement parent)
 		{
 			System.Xml.XmlDocument doc = parent.OwnerDocument;
 
@@ -505,7 +505,7 @@ namespace CloudUpload2
 			parent.AppendChild(task);
 		}
 
-		public override System.Drawing.Image GetProviderIcon()
+		public override System.Drawing.Image GetDestinationIcon()
 		{
 			if (GetService() != null)
 			{
@@ -515,7 +515,7 @@ namespace CloudUpload2
 			return null;
 		}
 
-		public override System.Drawing.Image GetComputerIcon()
+		public override System.Drawing.Image GetSourceIcon()
 		{
 			return IconCache.ShellIconProvider.GetInstance().GetIcon(".MYCOMPUTER", SizeModel.IconSize.Small).ToBitmap();
 		}

@@ -352,7 +352,7 @@ namespace Storage.Merged
                     exceptionMessage += e.Message + Environment.NewLine;
                 }
                 
-                AppLogger.Instance().WriteEntry(LogLevel.Normal, "Can not create shared link " + exceptionMessage);
+                AppLogger.GetInstance().WriteEntry(LogLevel.Normal, "Can not create shared link " + exceptionMessage);
                 return "";
             }
         }

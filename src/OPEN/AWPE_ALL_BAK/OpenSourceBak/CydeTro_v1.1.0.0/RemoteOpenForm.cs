@@ -108,7 +108,7 @@ namespace RemoteFileOpener
                 }
 
                 progressBar1.Value = sender.Progress;
-                labelProgress.Text = CommonHelpers.FormatSizeProgress(sender.GetTransferredSize(), sender.Size);
+                labelProgress.Text = CommonHelpers.FormatSizeProgress(sender.GetTransferredBytes(), sender.Size);
             }
             catch
             {
