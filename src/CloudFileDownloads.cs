@@ -320,7 +320,7 @@ namespace CloudFileDownloads
                         byte[] headerHash = binaryReader.ReadBytes(16);
                         byte[] salt = Encoding.ASCII.GetBytes("SALT_PLACEHOLDER");
                         string password = this.GetService().Account.Password;
-                        eGADKxYREdu4yV9mGqg.FileCipher cipher;
+                        Encryption.FileCipher cipher;
                         lock (SingleFileDownloadTask.PasswordLock)
                         {
                             while (true)
@@ -362,8 +362,8 @@ namespace CloudFileDownloads
 									0,
 									0
 								};
-                                cipher = new eGADKxYREdu4yV9mGqg.FileCipher(key, iv);
-                                byte[] decryptedHeader = cipher.QFrDlglpyk4(encryptedHeader);
+                                cipher = new Encryption.FileCipher(key, iv);
+                                byte[] decryptedHeader = cipher.Transform(encryptedHeader);
                                 System.Security.Cryptography.MD5CryptoServiceProvider md5 = new System.Security.Cryptography.MD5CryptoServiceProvider();
                                 byte[] computedHash = md5.ComputeHash(decryptedHeader, 0, encryptedHeader.Length);
                                 if (Enumerable.SequenceEqual<byte>(computedHash, headerHash))
@@ -390,7 +390,7 @@ namespace CloudFileDownloads
                                 Buffer.BlockCopy(buffer, 0, lastBlock, 0, read);
                                 buffer = lastBlock;
                             }
-                            byte[] plain = cipher.QFrDlglpyk4(buffer);
+                            byte[] plain = cipher.Transform(buffer);
                             fileStream.Seek(written, SeekOrigin.Begin);
                             fileStream.Write(plain, 0, plain.Length);
                             written += (long)plain.Length;
@@ -410,7 +410,7 @@ namespace CloudFileDownloads
                             string text2 = Path.GetFileName(base.Destination);
                             string directoryName = Path.GetDirectoryName(base.Destination);
                             text2 = text2.Replace("_", "+").Replace("-", "/").Replace(".cloudencoded2", "");
-                            text2 = Gg6ABLNGl0OGvXsB5gV.NameDecoder.jiHDGA65pSD(text2, password);
+                            text2 = Encryption.NameDecoder.Decrypt(text2, password);
                             if (text2.EndsWith("-vrfy-"))
                             {
                                 text2 = text2.Remove(text2.Length - 6);

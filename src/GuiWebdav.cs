@@ -74,7 +74,7 @@ namespace WebDavClient
             XmlNamespaceManager nsmgr = new XmlNamespaceManager(node.OwnerDocument.NameTable);
             nsmgr.AddNamespace("d", "DAV:");
             XmlNode n = node.SelectSingleNode("d:href", nsmgr);
-            Id = ((WebDavProviderBase) GetHost()).GetRelativeFolder(n.InnerText);
+            Id = ((WebDavProviderBase) GetHost()).GetRelativePath(n.InnerText);
             if (!Id.EndsWith("/"))
             {
                 Id += "/";
@@ -93,7 +93,7 @@ namespace WebDavClient
                 SetName(fold.Substring(0, fold.LastIndexOf("/") + 1));
             }
             XmlNode d = node.SelectSingleNode(".//d:displayname", nsmgr);
-            if (!((WebDavProviderBase) GetHost()).IsSeafile() && d != null && !string.IsNullOrEmpty(d.InnerText))
+            if (!((WebDavProviderBase) GetHost()).IgnoresDisplayName() && d != null && !string.IsNullOrEmpty(d.InnerText))
             {
                 Name = d.InnerText;
                 if (Name.StartsWith("/"))
@@ -169,7 +169,7 @@ namespace WebDavClient
                     lock (this)
                     {
                         client.Encoding = System.Text.Encoding.UTF8;
-                        string ret = client.UploadString(((WebDavProviderBase) GetHost()).GetServerName() + Id, "PROPFIND", "");
+                        string ret = client.UploadString(((WebDavProviderBase) GetHost()).BaseUri() + Id, "PROPFIND", "");
                         List<FileEntry> fil = new List<FileEntry>();
                         List<Folder> fol = new List<Folder>();
                         XmlDocument doc = new XmlDocument();
@@ -180,7 +180,7 @@ namespace WebDavClient
                         foreach (XmlNode node in nodes)
                         {
                             XmlNode n = node.SelectSingleNode("d:href", nsmgr);
-                            String p = ((WebDavProviderBase) GetHost()).GetRelativeFolder(n.InnerText);
+                            String p = ((WebDavProviderBase) GetHost()).GetRelativePath(n.InnerText);
                             if (Id == p || Id == p + "/")
                             {
                                 // this entry is the folder itself, so just update ourself
@@ -247,9 +247,9 @@ namespace WebDavClient
                     string relativename = Id.Remove(Id.Length - 1);
                     relativename = relativename.Substring(0, relativename.LastIndexOf("/")) + "/" +
                                    Uri.EscapeUriString(newName).Replace("#", "%23");
-                    if (((WebDavProviderBase) GetHost()).HasSeafileParameter())
+                    if (((WebDavProviderBase) GetHost()).IsOldServer())
                     {
-                        string sname = ((WebDavProviderBase) GetHost()).GetServerName();
+                        string sname = ((WebDavProviderBase) GetHost()).BaseUri();
                         if (sname.EndsWith("/"))
                         {
                             sname = sname.Substring(0, sname.Length - 1);
@@ -258,14 +258,14 @@ namespace WebDavClient
                     }
                     else
                     {
-                        relativename = ((WebDavProviderBase) GetHost()).ServerUrl() + relativename;
+                        relativename = ((WebDavProviderBase) GetHost()).DestinationPrefix() + relativename;
                     }
                     ServicePointManager.Expect100Continue = false;
                     client.Credentials = ((WebDavProviderBase) GetHost()).Credentials();
                     client.Headers.Add("Destination", relativename);
                     client.Headers.Add("Accept", "*/*");
                     client.Headers.Add("Overwrite", "T");
-                    client.UploadString(((WebDavProviderBase) GetHost()).GetServerName() + Id, "MOVE", "");
+                    client.UploadString(((WebDavProviderBase) GetHost()).BaseUri() + Id, "MOVE", "");
                     Name = newName;
                     Id = relativename + "/";
                     UpdatePaths();
@@ -273,9 +273,9 @@ namespace WebDavClient
                 }
                 catch (WebException e)
                 {
-                    if (e.Message.Contains("400") && (!((WebDavProviderBase) GetHost()).HasSeafileParameter()))
+                    if (e.Message.Contains("400") && (!((WebDavProviderBase) GetHost()).IsOldServer()))
                     {
-                        ((WebDavProviderBase) GetHost()).AddParameter(true);
+                        ((WebDavProviderBase) GetHost()).SetOldServer(true);
                         return Rename(newName);
                     }
                     return new FailureResult(e.Message);
@@ -302,9 +302,9 @@ namespace WebDavClient
                 try
                 {
                     string relativename = target.Id + Uri.EscapeUriString(Name).Replace("#", "%23");
-                    if (((WebDavProviderBase) GetHost()).HasSeafileParameter())
+                    if (((WebDavProviderBase) GetHost()).IsOldServer())
                     {
-                        string sname = ((WebDavProviderBase) GetHost()).GetServerName();
+                        string sname = ((WebDavProviderBase) GetHost()).BaseUri();
                         if (sname.EndsWith("/"))
                         {
                             sname = sname.Substring(0, sname.Length - 1);
@@ -313,7 +313,7 @@ namespace WebDavClient
                     }
                     else
                     {
-                        relativename = ((WebDavProviderBase) GetHost()).ServerUrl() + relativename;
+                        relativename = ((WebDavProviderBase) GetHost()).DestinationPrefix() + relativename;
                     }
 
                     ServicePointManager.Expect100Continue = false;
@@ -321,7 +321,7 @@ namespace WebDavClient
                     client.Headers.Add("Destination", relativename);
                     client.Headers.Add("Accept", "*/*");
                     client.Headers.Add("Overwrite", "T");
-                    client.UploadString(((WebDavProviderBase) GetHost()).GetServerName() + Id, "MOVE", "");
+                    client.UploadString(((WebDavProviderBase) GetHost()).BaseUri() + Id, "MOVE", "");
                     Id = relativename;
                     if (parentFolder2 != null && parentFolder2.GetSubFolders() != null)
                     {
@@ -338,9 +338,9 @@ namespace WebDavClient
                 }
                 catch (WebException e)
                 {
-                    if (e.Message.Contains("400") && (!((WebDavProviderBase) GetHost()).HasSeafileParameter()))
+                    if (e.Message.Contains("400") && (!((WebDavProviderBase) GetHost()).IsOldServer()))
                     {
-                        ((WebDavProviderBase) GetHost()).AddParameter(true);
+                        ((WebDavProviderBase) GetHost()).SetOldServer(true);
                         return MoveTo(target);
                     }
                     return new FailureResult(e.Message);
@@ -366,7 +366,7 @@ namespace WebDavClient
                     ServicePointManager.Expect100Continue = false;
                     client.Credentials = ((WebDavProviderBase) GetHost()).Credentials();
                     client.Headers.Add("Accept", "*/*");
-                    client.UploadString(((WebDavProviderBase) GetHost()).GetServerName() + relativename, "MKCOL", "");
+                    client.UploadString(((WebDavProviderBase) GetHost()).BaseUri() + relativename, "MKCOL", "");
                     IsLoaded();
                     return (Result) true;
                 }
@@ -390,7 +390,7 @@ namespace WebDavClient
                     ServicePointManager.Expect100Continue = false;
                     client.Credentials = ((WebDavProviderBase) GetHost()).Credentials();
                     client.Headers.Add("Accept", "*/*");
-                    client.UploadString(((WebDavProviderBase) GetHost()).GetServerName() + Id, "DELETE", "");
+                    client.UploadString(((WebDavProviderBase) GetHost()).BaseUri() + Id, "DELETE", "");
                     if (parentFolder2 != null && parentFolder2.GetSubFolders() != null)
                     {
                         parentFolder2.GetSubFolders().Remove(this);
@@ -414,10 +414,10 @@ namespace WebDavClient
                     using (WebClient client = new WebClient())
                     {
                         string relativename = target.Id + Uri.EscapeUriString(Name).Replace("#", "%23");
-                        if (((WebDavProviderBase) GetHost()).HasSeafileParameter())
+                        if (((WebDavProviderBase) GetHost()).IsOldServer())
                         {
-                            string sname = ((WebDavProviderBase) GetHost()).GetServerName() +
-                                           ((WebDavProviderBase) GetHost()).ServerUrl();
+                            string sname = ((WebDavProviderBase) GetHost()).BaseUri() +
+                                           ((WebDavProviderBase) GetHost()).DestinationPrefix();
                             if (sname.EndsWith("/"))
                             {
                                 sname = sname.Substring(0, sname.Length - 1);
@@ -426,14 +426,14 @@ namespace WebDavClient
                         }
                         else
                         {
-                            relativename = ((WebDavProviderBase) GetHost()).ServerUrl() + relativename;
+                            relativename = ((WebDavProviderBase) GetHost()).DestinationPrefix() + relativename;
                         }
                             ServicePointManager.Expect100Continue = false;
                         client.Credentials = ((WebDavProviderBase) GetHost()).Credentials();
                         client.Headers.Add("Destination", relativename);
                         client.Headers.Add("Accept", "*/*");
                         client.Headers.Add("Overwrite", "T");
-                        string erlFrom = ((WebDavProviderBase) GetHost()).GetServerName() + Id;
+                        string erlFrom = ((WebDavProviderBase) GetHost()).BaseUri() + Id;
                         client.UploadString(erlFrom, "COPY", "");
                         target.IsLoaded();
                         res = (Result) true;
@@ -446,9 +446,9 @@ namespace WebDavClient
             }
             catch (WebException e)
             {
-                if (e.Message.Contains("400") && (!((WebDavProviderBase) GetHost()).HasSeafileParameter()))
+                if (e.Message.Contains("400") && (!((WebDavProviderBase) GetHost()).IsOldServer()))
                 {
-                    ((WebDavProviderBase) GetHost()).AddParameter(true);
+                    ((WebDavProviderBase) GetHost()).SetOldServer(true);
                     res = CopyTo(target);
                 }
                 else

@@ -167,11 +167,11 @@ namespace App.ImageScaling
             }
             else if (pixels < 32)
             {
-                return ResizeImage(drive.GetIcon(), pixels, pixels);
+                return ResizeImage(drive.GetThumbnailLarge(), pixels, pixels);
             }
             else if (pixels == 32)
             {
-                return drive.GetIcon();
+                return drive.GetThumbnailLarge();
             }
             else if (pixels > 32 && pixels < 48)
             {

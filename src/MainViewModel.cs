@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows.Input;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
+using GalaSoft.MvvmLight.Ioc;
 using GalaSoft.MvvmLight.Messaging;
 using GalaSoft.MvvmLight.Threading;
 using AppSettings;
@@ -16,6 +17,10 @@ using Shared.Helpers;
 using ExplorerTabs;
 using Imaging2;
 using SizeSource;
+using AccountLimits;
+using Dialogs2;
+
+namespace MainWindowModels;
 
 public class MainViewModel : ViewModelBase
 {
@@ -46,6 +51,7 @@ public class MainViewModel : ViewModelBase
     public RelayCommand OpenAboutCommand { get; set; }
     public RelayCommand ShareLinkCommand { get; set; }
 
+    [PreferredConstructor]
     public MainViewModel()
     {
         title = "";
@@ -145,7 +151,7 @@ public class MainViewModel : ViewModelBase
                 RaisePropertyChanged(null);
                 if (SelectedTab != null)
                 {
-                    SelectedTab.NotifyOmnicientApp();
+                    SelectedTab.BroadcastState();
                 }
             }
         }
@@ -291,7 +297,7 @@ public class MainViewModel : ViewModelBase
     private void CloseTab(ExplorerTab a)
     {
         a.PropertyChanged -= new System.ComponentModel.PropertyChangedEventHandler(OnTabPropertyChanged);
-        a.GoOffline();
+        a.Close();
         ItemCollection.Remove(a);
     }
 
@@ -302,10 +308,10 @@ public class MainViewModel : ViewModelBase
 
         foreach (ExplorerTab tab in ItemCollection)
         {
-            if (tab.GetClusterId().HasValue)
+            if (tab.GetAccountId().HasValue)
             {
-                cloudList.Add(tab.GetClusterId().ToString());
-                pathList.Add(tab.GetPath());
+                cloudList.Add(tab.GetAccountId().ToString());
+                pathList.Add(tab.GetCurrentPath());
             }
         }
 
@@ -363,15 +369,15 @@ public class MainViewModel : ViewModelBase
         ExplorerTab tab = this.CreateTab(a);
 
         ItemCollection.Add(tab);
-        tab.NavigateTo(b);
+        tab.Connect(b);
         SelectedTab = tab;
     }
 
-    internal void Cleanup()
+    public override void Cleanup()
     {
         foreach (ExplorerTab tab in ItemCollection)
         {
-            tab.GoOffline();
+            tab.Close();
         }
 
         Messenger.Default.Unregister(this);
@@ -382,7 +388,7 @@ public class MainViewModel : ViewModelBase
         StatusTotalSize = "...";
         if (SelectedTab != null)
         {
-            SelectedTab.Refresh();
+            SelectedTab.RefreshExplorer();
         }
     }
 
@@ -604,7 +610,7 @@ public class MainViewModel : ViewModelBase
                 BackstageIsOpen = true;
                 BackStageDiskConfigSelected = true;
 
-                if (TransferManager.GetInstance().GetQueuedItems().Count == 1 && TransferManager.GetInstance().GetQueuedItems()[0].GetAccounts().Count == 0)
+                if (TransferManager.GetInstance().GetQueuedItems().Count == 1 && TransferManager.GetInstance().GetQueuedItems()[0].GetAccountsView().Count == 0)
                 {
                     Messenger.Default.Send(new NotificationMessage(this, "addAccount"));
                 }
@@ -620,9 +626,9 @@ public class MainViewModel : ViewModelBase
         {
             if (SelectedTab != null)
             {
-                if (SelectedTab.GetClusterId() != null && message.Content != null)
+                if (SelectedTab.GetAccountId() != null && message.Content != null)
                 {
-                    if (SelectedTab.GetClusterId() == message.Content.GetSession().Id)
+                    if (SelectedTab.GetAccountId() == message.Content.GetSession().Id)
                     {
                         StatusTotalSize = Localizer.GetInstance().Format("FREE", new object[] { CommonHelpers.FormatByteSize(message.Content.Available) });
                     }

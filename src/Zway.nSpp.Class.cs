@@ -40,7 +40,7 @@ namespace ListViewSorting3
                 result = itemAItemData.Size.CompareTo(itemBItemData.Size);               
                 break;
             case 2: //Date
-                result = itemAItemData.Date().CompareTo(itemBItemData.Date());
+                result = itemAItemData.GetCreatedAt().CompareTo(itemBItemData.GetCreatedAt());
                 break;
             case 3:
                 string a1 = IconCache.ShellIconProvider.GetInstance().GetDisplayName(itemAItemData.Name);
@@ -56,7 +56,7 @@ namespace ListViewSorting3
             case 5: //Progress
                 try
                 {
-                    result = itemAItemData.Progress().CompareTo(itemBItemData.Progress());
+                    result = itemA.SubItems[5].Text.CompareTo(itemB.SubItems[5].Text);
                 }
                 catch (Exception) { return 0; }
                 

@@ -121,7 +121,7 @@ namespace Shared.Helpers
 				return;
 			}
 			string user = AppSettings.SettingsStore.GetInstance().settingsFile.GetString("ProxyUser");
-			string password = Http.JsonEncoder.Decode(AppSettings.SettingsStore.GetInstance().settingsFile.GetString("ProxyPass"));
+			string password = Http.JsonEncoder.DecodeString(AppSettings.SettingsStore.GetInstance().settingsFile.GetString("ProxyPass"));
 			if (user.Length > 0)
 			{
 				WebRequest.DefaultWebProxy.Credentials = new NetworkCredential(user, password);

@@ -87,8 +87,6 @@ namespace AppSettings
             return e.Value == null ? def : Convert.ToString(e.Value, CultureInfo.InvariantCulture);
         }
 
-        public string GetValue(string key) => GetString(key);
-        public string Get(string key, string def) => GetString(key, def);
 
         public int GetInt(string key, int def = 0)
         {
@@ -102,7 +100,6 @@ namespace AppSettings
             return bool.TryParse(GetString(key), out v) ? v : def;
         }
 
-        public bool IsEnabled(string key) => GetBool(key);
 
         public void SetValue(string key, object value)
         {
@@ -119,8 +116,6 @@ namespace AppSettings
             SettingChanged?.Invoke(this, new SettingChangedArgs(key, value));
         }
 
-        public void Set(string key, string value) => SetValue(key, value);
-        public void SetProperty(string key, object value) => SetValue(key, value);
 
         public string[] ReadStringArray(string key)
         {
@@ -147,6 +142,5 @@ namespace AppSettings
             }
         }
 
-        public void SaveProperties() => Save();
     }
 }

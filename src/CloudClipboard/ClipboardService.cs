@@ -83,7 +83,7 @@ namespace CloudClipboard
             List<StorageNode> list = this.dragData.GetData(typeof(List<StorageNode>)) as List<StorageNode>;
             if (list != null && list.Count > 0)
             {
-                CloudFileService.BuildTasks(list, targetPath, false, ConflictAction.Undefined);
+                CloudFileService.BuildTasks(list, targetPath, false, Conflicts.ConflictAction.Undefined);
             }
         }
 
@@ -175,7 +175,7 @@ namespace CloudClipboard
                 }
                 if (list.Count > 0)
                 {
-                    CloudFileService.BuildTasks(list, targetPath, isMove, ConflictAction.Undefined);
+                    CloudFileService.BuildTasks(list, targetPath, isMove, Conflicts.ConflictAction.Undefined);
                 }
             }
         }

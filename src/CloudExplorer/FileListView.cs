@@ -16,7 +16,7 @@ namespace CloudExplorer
     using IconCache;
     using ListViewSorting;
     using MergedFileSystem;
-    using NameEncoding;
+    using Encryption;
     using Native;
     using Capabilities;
     using RemoteFileExplorer;
@@ -576,7 +576,7 @@ namespace CloudExplorer
             try
             {
                 List<StorageNode> list = this.GetSelectedNodes();
-                ClipboardService.GetInstance().Copy(list);
+                ClipboardService.Instance.CopyToClipboard(list);
             }
             catch
             {
@@ -591,7 +591,7 @@ namespace CloudExplorer
             try
             {
                 List<StorageNode> list = this.GetSelectedNodes();
-                ClipboardService.GetInstance().Cut(list);
+                ClipboardService.Instance.CutToClipboard(list);
             }
             catch
             {
@@ -709,7 +709,7 @@ namespace CloudExplorer
             ListViewItem item = new ListViewItem(new string[] { name, size, text, (a is Folder) ? ShellIconProvider.GetInstance().GetDisplayName(".FOLDER") : ShellIconProvider.GetInstance().GetDisplayName(a.Name), cloud }) {
                 Tag = a
             };
-            if (a.GetKind() != StorageNodeKind.None)
+            if (a.GetKind() != CollaborationRole.None)
             {
                 item.ImageIndex = (int) a.GetKind();
             }
@@ -796,7 +796,7 @@ namespace CloudExplorer
                     ListViewItem item = base.Items[num];
                     collection.Add(item.Tag as StorageNode);
                 }
-                object dataObject = ClipboardService.GetInstance().CreateDataObject(collection);
+                object dataObject = ClipboardService.Instance.CreateDragData(collection);
                 if (dataObject != null)
                 {
                     base.DoDragDrop(dataObject, DragDropEffects.Copy | DragDropEffects.Move);

@@ -50,7 +50,7 @@ namespace OneDrive.Plugin
                 if (GetSession() != null && GetSession().GetHidden())
                 {
                     GetSession().SetHidden(false);
-                    _accesToken = JsonEncoder.Decode(GetSession().GetStringProperty("OneDrive.AccessToken", ""));
+                    _accesToken = JsonEncoder.DecodeString(GetSession().GetStringProperty("OneDrive.AccessToken", ""));
                     tokenExpiry = (DateTime)GetSession().GetOrAddProperty("OneDrive.ExpireTime", DateTime.MinValue);
                 }
 
@@ -202,7 +202,7 @@ namespace OneDrive.Plugin
 
         internal static Exception ToGraphException(WebException ex)
         {
-            string errorResp = JsonEncoder.ReadErrorResponse(ex);
+            string errorResp = JsonEncoder.ReadErrorBody(ex);
 
             if (!string.IsNullOrEmpty(errorResp))
             {
@@ -307,9 +307,9 @@ namespace OneDrive.Plugin
                     int expiration = int.Parse(Dictionary["expires_in"].ToString());
                     tokenExpiry = DateTime.Now + new TimeSpan(0, 0, expiration);
 
-                    GetSession().SetProperty("OneDrive.AccessToken", JsonEncoder.Encode(GetAccessToken()), false);
+                    GetSession().SetProperty("OneDrive.AccessToken", JsonEncoder.EncodeString(GetAccessToken()), false);
                     GetSession().SetProperty("OneDrive.ExpireTime", tokenExpiry, false);
-                    GetSession().SetProperty("OneDrive.RefreshToken", JsonEncoder.Encode(new_refreshToken), true);
+                    GetSession().SetProperty("OneDrive.RefreshToken", JsonEncoder.EncodeString(new_refreshToken), true);
                 }
 
                 return true;
@@ -343,9 +343,9 @@ namespace OneDrive.Plugin
                     int expiration = int.Parse(Dictionary["expires_in"].ToString());
                     tokenExpiry = DateTime.Now + new TimeSpan(0, 0, expiration);
 
-                    GetSession().SetProperty("OneDriveV2.AccessToken", JsonEncoder.Encode(GetAccessToken()), false);
+                    GetSession().SetProperty("OneDriveV2.AccessToken", JsonEncoder.EncodeString(GetAccessToken()), false);
                     GetSession().SetProperty("OneDriveV2.ExpireTime", tokenExpiry, false);
-                    GetSession().SetProperty("OneDriveV2.RefreshToken", JsonEncoder.Encode(new_refreshToken), true);
+                    GetSession().SetProperty("OneDriveV2.RefreshToken", JsonEncoder.EncodeString(new_refreshToken), true);
                 }
 
                 return true;
@@ -367,15 +367,15 @@ namespace OneDrive.Plugin
         {
             apiBaseUrl = "https://api.onedrive.com/v1.0";
             SetSession(container);
-            _accesToken = JsonEncoder.Decode(container.GetStringProperty("OneDriveV2.AccessToken", ""));
+            _accesToken = JsonEncoder.DecodeString(container.GetStringProperty("OneDriveV2.AccessToken", ""));
             tokenExpiry = (DateTime)container.GetOrAddProperty("OneDriveV2.ExpireTime", DateTime.MinValue);
-            String _refreshToken = JsonEncoder.Decode(container.GetStringProperty("OneDriveV2.RefreshToken", ""));
+            String _refreshToken = JsonEncoder.DecodeString(container.GetStringProperty("OneDriveV2.RefreshToken", ""));
 
             if (_accesToken.Length == 0)
             {
-                _accesToken = JsonEncoder.Decode(container.GetStringProperty("OneDrive.AccessToken", ""));
+                _accesToken = JsonEncoder.DecodeString(container.GetStringProperty("OneDrive.AccessToken", ""));
                 tokenExpiry = (DateTime)container.GetOrAddProperty("OneDrive.ExpireTime", DateTime.MinValue);
-                _refreshToken = JsonEncoder.Decode(container.GetStringProperty("OneDrive.RefreshToken", ""));
+                _refreshToken = JsonEncoder.DecodeString(container.GetStringProperty("OneDrive.RefreshToken", ""));
                 _useV2 = false;
             }
             else
@@ -437,7 +437,7 @@ namespace OneDrive.Plugin
 
                 if (!string.IsNullOrEmpty(error_description))
                 {
-                    UserInterface.Dialogs2.ShowMessage("Error adding account: " + error_description, JsonEncoder.GetAppTitle(), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                    UserInterface.Dialogs2.ShowMessage("Error adding account: " + error_description, JsonEncoder.GetAppName(), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                 }
 
                 return false;
@@ -477,9 +477,9 @@ namespace OneDrive.Plugin
 
                 tokenExpiry = DateTime.Now + new TimeSpan(0, 0, expiration);
 
-                GetSession().SetProperty("OneDriveV2.AccessToken", JsonEncoder.Encode(_accesToken), false);
+                GetSession().SetProperty("OneDriveV2.AccessToken", JsonEncoder.EncodeString(_accesToken), false);
                 GetSession().SetProperty("OneDriveV2.ExpireTime", tokenExpiry, false);
-                GetSession().SetProperty("OneDriveV2.RefreshToken", JsonEncoder.Encode(refresh_token), false);
+                GetSession().SetProperty("OneDriveV2.RefreshToken", JsonEncoder.EncodeString(refresh_token), false);
 
                 apiBaseUrl = "https://graph.microsoft.com/v1.0/me";
 

@@ -72,7 +72,7 @@ namespace SftpTransfers
 					this.DestinationStream.EndWrite(asyncResult);
 					this.BytesTransferred += (long)this.ChunkLength;
 					this.BytesWrittenTotal += (long)this.ChunkLength;
-					this.LogProgress(this.ChunkLength);
+					this.ReportPercent(this.ChunkLength);
 					this.OnProgress(this, new ProgressEventArgs(this.BytesTransferred, (double)this.fileSize, this.BytesWrittenTotal));
 					int num = this.ReadChunk();
 					if (num > 0)

@@ -61,7 +61,7 @@ namespace CydeTro {
 				ThemeManager.AddTheme(new Uri("pack://application:,,,/Resources/Colorful.Red.xaml"));
 				ThemeManager.ChangeTheme(
 					Current,
-					AppSettings.SettingsStore.GetInstance().settingsFile.GetValue("Theme")
+					AppSettings.SettingsStore.GetInstance().settingsFile.GetString("Theme")
 				);
 				
 				Messenger.Default.Register<NotificationMessage<string>>(
@@ -115,7 +115,7 @@ namespace CydeTro {
 			isShowingError = true;
 
 			ErrorReportViewModel vm = new ErrorReportViewModel();
-			vm.Exception = a;
+			vm.Ex = a;
 			
 			DispatcherHelper.UIDispatcher.Invoke(() => {
 				ErrorReport.SendErrorWindow sendErrorWindow =

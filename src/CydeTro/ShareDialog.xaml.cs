@@ -78,9 +78,9 @@ namespace ShareLink
             get
             {
                 if (_storageItem is MergedFolder)
-                    return CommonHelpers.ToBitmapImage((System.Drawing.Bitmap)_storageItem.GetHost().Icon());
+                    return CommonHelpers.ToBitmapImage((System.Drawing.Bitmap)_storageItem.GetHost().GetThumbnail());
                 else
-                    return CommonHelpers.ToBitmapImage((System.Drawing.Bitmap)(_storageItem as MergedFile).EnumerateSources().ToList<CloudDrive2>()[0].Icon());
+                    return CommonHelpers.ToBitmapImage((System.Drawing.Bitmap)(_storageItem as MergedFile).EnumerateSources().ToList<CloudDrive2>()[0].GetThumbnail());
             }
         }
 

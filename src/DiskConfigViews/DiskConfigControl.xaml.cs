@@ -22,18 +22,18 @@ namespace DiskConfigViews
 
         internal void ReloadViewModel()
         {
-            (this.DataContext as ClusterViewModel).RefreshData();
+            (this.DataContext as ClusterViewModel).refreshClustersList();
         }
 
         private void OpenFolderButton_Click(object sender, RoutedEventArgs e)
         {
             var button = (Button)sender;
-            (this.DataContext as ClusterViewModel).GetOpenFolderCommand().Execute(button.DataContext);
+            (this.DataContext as ClusterViewModel).CurrentAccount = (DiskAccounts.DiskCollection)button.DataContext;
         }
 
         internal void ApplyDiskConfig()
         {
-            (this.DataContext as ClusterViewModel).Apply();
+            (this.DataContext as ClusterViewModel).storageChanged();
         }
     }
 }

@@ -6,12 +6,13 @@ using Download2;
 using FileSystem;
 using Progress;
 using SftpConnector;
+using Renci.SshNet.Sftp;
 
 namespace Downloads {
 internal class RemoteFileDownloader: StreamTransfer
 {
     private FileEntry _oneDriveFile;
-    private ContentStream _oneDriveDownloadStream;
+    private SftpFileStream _oneDriveDownloadStream;
 
     protected Byte[] buffer;
     protected Int64 bytesRead;
@@ -33,7 +34,7 @@ internal class RemoteFileDownloader: StreamTransfer
 
             var session = (_oneDriveFile.GetHost() as SftpPlugin).GetSftpSession();
 
-            _oneDriveDownloadStream = session.wGrnwUTlON(_oneDriveFile.Id);
+            _oneDriveDownloadStream = session.OpenRead(_oneDriveFile.Id);
 
             if (offset > 0)
             {

@@ -11,6 +11,7 @@ using System.Windows;
 using System.IO;
 using System.Windows.Forms;
 using Conflicts;
+using MainWindows;
 
 namespace FileCopyConflicts
 {

@@ -28,8 +28,7 @@ using Shared.Helpers;
 using SyncEngine.Changes;
 using SyncEngine.Models;
 using SyncEngine.Statistics;
-using SyncSettings;
-using SyncSettings.Defaults;
+using MirrorProfiles;
 using Transfers;
 using SyncProfiles;
 
@@ -343,7 +342,7 @@ namespace SyncEngine {
 					if (cancelled) {
 						return true;
 					}
-					foreach (FileItem file in folder.GetFiles()) {
+					foreach (FileItem file in folder.Files()) {
 						lock (items) {
 							items.AddChange(file, root, isLeft);
 						}
@@ -432,7 +431,7 @@ namespace SyncEngine {
 		private void OnItemStateChanged(ComparisonItem item) {
 			if (item.State == TaskState.Done) {
 				if (item.GetOperation() != null) {
-					item.GetOperation().GetService().RemoveTask(item.GetOperation());
+					TransferManager.GetInstance().GetSettings().RemoveTaskEverywhere(item.GetOperation());
 					item.CompleteOperation();
 				}
 
@@ -504,7 +503,7 @@ namespace SyncEngine {
 		}
 
 		private string LoadReportTemplate() {
-			StringBuilder b = new StringBuilder(Resources.SyncSummary());
+			StringBuilder b = new StringBuilder(SyncReportTemplate.Load());
 			Regex myRegex = new Regex("<%=LBL_(?<variable>.[^%]+)%>", RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Compiled | RegexOptions.IgnorePatternWhitespace);
 			Match myMatch = myRegex.Match(b.ToString());
 			StringDictionary parameters = new StringDictionary();

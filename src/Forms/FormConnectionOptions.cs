@@ -46,7 +46,7 @@ namespace ProxyOptions
 			radioButtonProxyUseDefault.Checked = AppSettings.SettingsStore.GetInstance().settingsFile.GetBool("DefailtProxyAuth");
 			radioButtonProxyEnterUser.Checked = !radioButtonProxyUseDefault.Checked;
 			textBoxProxyUser.Text = AppSettings.SettingsStore.GetInstance().settingsFile.GetString("ProxyUser");
-			textBoxProxyPassword.Text = Http.JsonEncoder.Decode(AppSettings.SettingsStore.GetInstance().settingsFile.GetString("ProxyPass"));
+			textBoxProxyPassword.Text = Http.JsonEncoder.DecodeString(AppSettings.SettingsStore.GetInstance().settingsFile.GetString("ProxyPass"));
 			buttonOK.Text = Configuration2.Localizer.GetInstance()["OK"];
 			buttonCancel.Text = Configuration2.Localizer.GetInstance()["CANCEL"];
 		}
@@ -78,7 +78,7 @@ namespace ProxyOptions
 		{
 			AppSettings.SettingsStore.GetInstance().settingsFile.SetValue("DefailtProxyAuth", radioButtonProxyUseDefault.Checked);
 			AppSettings.SettingsStore.GetInstance().settingsFile.SetValue("ProxyUser", textBoxProxyUser.Text);
-			AppSettings.SettingsStore.GetInstance().settingsFile.SetValue("ProxyPass", Http.JsonEncoder.Encode(textBoxProxyPassword.Text));
+			AppSettings.SettingsStore.GetInstance().settingsFile.SetValue("ProxyPass", Http.JsonEncoder.EncodeString(textBoxProxyPassword.Text));
 			AppSettings.SettingsStore.GetInstance().settingsFile.Save();
 		}
 

@@ -36,11 +36,11 @@ namespace LicenseHost
 {
     public enum SyncAction
     {
-        NoAction = 0, Nothing = NoAction, NoChange = NoAction, DoNothing = NoAction, NoSyncAction = NoAction, Skip = NoAction, SelectAction = NoAction,
+        NoAction = 0, Nothing = NoAction, NoChange = NoAction, NoSyncAction = NoAction, Skip = NoAction, SelectAction = NoAction,
         CopyRight = 1, CopyLeftToRight = CopyRight, SyncToRight = CopyRight, Upload = CopyRight, UploadFile = CopyRight, LeftNewer = CopyRight, Copy = CopyRight,
         CopyToLeft = 2, CopyRightToLeft = CopyToLeft, SyncToLeft = CopyToLeft, DownloadFile = CopyToLeft, RightNewer = CopyToLeft, Update = CopyToLeft,
         DeleteRight = 3, Delete = DeleteRight, Replace = DeleteRight,
-        DeleteLeft = 4
+        DeleteLeft = 4, DoNothing = DeleteLeft
     }
 }
 

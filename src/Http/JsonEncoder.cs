@@ -37,21 +37,11 @@ namespace Http
             return data;
         }
 
-        public static string Encode(string text) => EncodeString(text);
-        public static string Decode(string text) => DecodeString(text);
-        public static string Encrypt(string text) => EncodeString(text);
-        public static string Decrypt(string text) => DecodeString(text);
-        public static string Protect(string text) => EncodeString(text);
-        public static string Unprotect(string text) => DecodeString(text);
-
         // Asks for the bytes from 'from' on (resuming a download).
         public static void AddRange(long from, HttpWebRequest request)
         {
             request.AddRange(from);
         }
-
-        public static void SeekStream(long from, HttpWebRequest request) => AddRange(from, request);
-        public static void ResumeDownload(long from, HttpWebRequest request) => AddRange(from, request);
 
         // The body of the server's error answer, or "" when there is none.
         public static string ReadErrorBody(WebException e)
@@ -69,8 +59,6 @@ namespace Http
             }
         }
 
-        public static string ReadErrorResponse(WebException e) => ReadErrorBody(e);
-
         public static string Version
         {
             get { return CommonHelpers.GetVersion(); }
@@ -80,10 +68,6 @@ namespace Http
         {
             return CommonHelpers.GetAppName();
         }
-
-        public static string GetAppTitle() => GetAppName();
-        public static string GetApplicationName() => GetAppName();
-        public static string GetCaption() => GetAppName();
 
         public static string GetUserAgent()
         {

@@ -7,13 +7,14 @@ using Folders;
 using Results2;
 using SftpConnector;
 using SftpTree;
+using Renci.SshNet.Sftp;
 
 namespace Items {
 internal class OneDriveItem: FileEntry
 {
     private Byte[] buffer;
 
-    public OneDriveItem(ItemInfo apiItem, Folder parentItem)
+    public OneDriveItem(ISftpFile apiItem, Folder parentItem)
     {
         parentFolder2 = parentItem;
         SetName(parentItem.Id);
@@ -21,7 +22,7 @@ internal class OneDriveItem: FileEntry
         LoadFrom(apiItem);
     }
 
-    public OneDriveItem(ItemInfo apiItem, SftpPlugin parentFS)
+    public OneDriveItem(ISftpFile apiItem, SftpPlugin parentFS)
     {
         parentFolder2 = null;
         SetHost(parentFS);
@@ -47,13 +48,13 @@ internal class OneDriveItem: FileEntry
         return Name;
     }
 
-    private void LoadFrom(ItemInfo graphItem)
+    private void LoadFrom(ISftpFile graphItem)
     {
         Name = graphItem.Name;
-        En8DfQrBEVC(graphItem.YhZV9eOxte());
-        SetCreatedAt(graphItem.YhZV9eOxte());
-        Size = graphItem.MDjVAluPUO();
-        Id = graphItem.StWVO2AEUK();
+        SetModifiedAt(graphItem.LastWriteTime);
+        SetCreatedAt(graphItem.LastWriteTime);
+        Size = graphItem.Length;
+        Id = graphItem.FullName;
     }
 
     public override Result Rename(String newName)
@@ -67,7 +68,7 @@ internal class OneDriveItem: FileEntry
         {
             var newId = Id;
             newId = newId.Substring(0, newId.LastIndexOf("/")) + "/" + newName;
-            (GetHost() as SftpPlugin).GetSftpSession().A1DnsAlp4y(Id, newId);
+            (GetHost() as SftpPlugin).GetSftpSession().RenameFile(Id, newId);
             Name = newName;
             Id = newId;
 
@@ -83,7 +84,7 @@ internal class OneDriveItem: FileEntry
     {
         try
         {
-            (GetHost() as SftpPlugin).GetSftpSession().SvrR6Xmr6D(Id, modifyTimeUtc);
+            (GetHost() as SftpPlugin).GetSftpSession().SetLastWriteTime(Id, modifyTimeUtc);
 
             return true;
         }
@@ -102,7 +103,7 @@ internal class OneDriveItem: FileEntry
 
         try
         {
-            (GetHost() as SftpPlugin).GetSftpSession().O83nacyEa0(Id);
+            (GetHost() as SftpPlugin).GetSftpSession().DeleteFile(Id);
 
             if (parentFolder2 != null && parentFolder2.GetFiles() != null)
             {
@@ -133,7 +134,7 @@ internal class OneDriveItem: FileEntry
         try
         {
             var newPath = newFolder.Id + "/" + Name;
-            (GetHost() as SftpPlugin).GetSftpSession().A1DnsAlp4y(Id, newPath);
+            (GetHost() as SftpPlugin).GetSftpSession().RenameFile(Id, newPath);
             Id = newPath;
 
             if (parentFolder2 != null && parentFolder2.GetFiles() != null)
@@ -159,13 +160,13 @@ internal class OneDriveItem: FileEntry
 
     public override Result CopyTo(Folder targetItem)
     {
-        var clipResult = (GetHost() as SftpPlugin).GetScpSession().m5Psa12Llt("cp " + QuoteArgument(Id) + " " + QuoteArgument(targetItem.Id));
+        var clipResult = (GetHost() as SftpPlugin).GetScpSession().RunCommand("cp " + QuoteArgument(Id) + " " + QuoteArgument(targetItem.Id));
 
-        Boolean copyResult = clipResult.sLtswBJrys() == 0;
+        Boolean copyResult = clipResult.ExitStatus == 0;
         
         if (!copyResult)
         {
-            throw new Exception(clipResult.H6oevaac29());
+            throw new Exception(clipResult.Error);
         }
 
         targetItem.IsLoaded();

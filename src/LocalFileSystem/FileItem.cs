@@ -17,7 +17,7 @@ namespace FileModel
             Name = fileInfo.Name;
             Size = fileInfo.Length;
             SetCreatedAt(fileInfo.LastWriteTime);
-            SetCreationTime(fileInfo.CreationTime);
+            SetModifiedAt(fileInfo.CreationTime);
             hashEntries = new List<Identity.ScopedKey>();
         }
 

@@ -54,7 +54,7 @@ namespace FolderModel
             }
             parent = parentFolder;
             path = folderPath;
-            Name = GetDisplayPath().Substring(GetDisplayPath().LastIndexOf('\\') + 1);
+            Name = GetDisplayPath().Substring(GetDisplayPath().LastIndexOf(Path.DirectorySeparatorChar) + 1);
         }
 
         public FolderItem(Environment.SpecialFolder specialFolder, FolderItem parentFolder) : base(parentFolder)

@@ -58,7 +58,7 @@ namespace ShellCore
                 };
                 operation.Operation = ShellFileOperation.FileOperationType.Delete;
                 operation.Flags = ShellFileOperation.FileOperationFlags.NoConnectedElements | ShellFileOperation.FileOperationFlags.NoConfirmation;
-                if (!AppSettings.SettingsStore.GetInstance().settingsFile.IsEnabled("DeleteNoBin"))
+                if (!AppSettings.SettingsStore.GetInstance().settingsFile.GetBool("DeleteNoBin"))
                 {
                     operation.Flags |= ShellFileOperation.FileOperationFlags.AllowUndo;
                 }

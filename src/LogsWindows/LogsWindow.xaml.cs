@@ -4,7 +4,6 @@ using System;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
-using LogEntries;
 using System.Windows.Forms;
 using Configuration2;
 using Shared.Helpers;

@@ -394,7 +394,7 @@ namespace NDrive
             try
             {
                 var password = @""; // share links require a "password", which maybe blank
-                if (!UserInterface.Dialogs2.InputBox(@"Enter a password for the shared link", JsonEncoder.GetCaption(), ref password, true))
+                if (!UserInterface.Dialogs2.InputBox(@"Enter a password for the shared link", JsonEncoder.GetAppName(), ref password, true))
                 {
                     return @"";
                 }

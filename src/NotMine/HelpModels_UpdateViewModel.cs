@@ -69,7 +69,7 @@ namespace HelpModels
         {
             get
             {
-					return TransferManager.GetInstance().GetScheduler().HasNewVersion();
+					return TransferManager.GetInstance().GetScheduler().HasUpdate;
 			}
         }
 

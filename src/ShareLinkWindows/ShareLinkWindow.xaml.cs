@@ -21,7 +21,7 @@ namespace ShareLinkWindows
 
         private void EmailButton_Click(object sender, RoutedEventArgs e)
         {
-            (this.DataContext as ShareLinkViewModel).GetEmailLinkCommand().Execute(null);
+            (this.DataContext as ShareLinkViewModel).GetShareEmailCommand().Execute(null);
         }
 
         private void CloseButton_Click(object sender, RoutedEventArgs e)

@@ -28,7 +28,7 @@ namespace TaskWindows
             taskControl.DataContext = context;
             this.Title = context.Operation;
 
-            if (context.GetTask() == null)
+            if (context.GetFinishAction() == null)
                 context.Finish(() => DispatcherHelper.CheckBeginInvokeOnUI(() =>
                 {
                     closeAllowed = true;
@@ -59,10 +59,10 @@ namespace TaskWindows
             }
             else
             {
-                if (this.DataContext != null)
+                if (taskControl.DataContext != null)
                 {
-                    (this.DataContext as ITransferTaskHolder).ProgressChanged -= Context_ProgressChanged;
-                    CloudTransfer2.TransferManager.GetInstance().GetSettings().Update((this.taskControl.DataContext as ITransferTaskHolder).Task, null);
+                    (taskControl.DataContext as ITransferTaskHolder).ProgressChanged -= Context_ProgressChanged;
+                    CloudTransfer2.TransferManager.GetInstance().GetSettings().RemoveFromParent((this.taskControl.DataContext as ITransferTaskHolder).Task, null);
                 }
             }
         }

@@ -12,6 +12,7 @@ using Errors;
 using Download2;
 using Http;
 using WebDavDownload;
+using WebDavProviders;
 
 namespace WebDavResources
 {
@@ -48,7 +49,7 @@ namespace WebDavResources
             xmlnsManager.AddNamespace("d", "DAV:");
 
             XmlNode item = node.SelectSingleNode("d:href", xmlnsManager);
-            Id = ((WebDavProviderBase)GetHost()).FullUri(item.InnerText);
+            Id = ((WebDavProviderBase)GetHost()).GetRelativePath(item.InnerText);
             
             if (Id == "/")
                 SetName(null);
@@ -100,7 +101,7 @@ namespace WebDavResources
                         destination = baseUri + destination;
                     }
                     else
-                        destination = ((WebDavProviderBase)GetHost()).AbsoluteBaseUri() + destination;
+                        destination = ((WebDavProviderBase)GetHost()).DestinationPrefix() + destination;
                     ServicePointManager.Expect100Continue = false;
                     webclient.Credentials = ((WebDavProviderBase)GetHost()).Credentials();
                     webclient.Headers.Add("Destination", destination);
@@ -108,14 +109,14 @@ namespace WebDavResources
                     webclient.Headers.Add("Overwrite", "T");
                     string response = webclient.UploadString(((WebDavProviderBase)GetHost()).BaseUri() + Id, "MOVE", "");
                     Name = name;
-                    Id = destination;
+                    Id = ((WebDavProviderBase)GetHost()).GetRelativePath(destination);
                     return true;
                 }
                 catch (WebException e)
                 {
                     if (e.Message.Contains("400") && !((WebDavProviderBase)GetHost()).IsOldServer())
                     {
-                        ((WebDavProviderBase)GetHost()).setOldServer(true);
+                        ((WebDavProviderBase)GetHost()).SetOldServer(true);
                         return Rename(name);
                     }
                     return new FailureResult(e.Message);
@@ -142,7 +143,7 @@ namespace WebDavResources
                     webclient.Credentials = ((WebDavProviderBase)GetHost()).Credentials();
                     webclient.Headers.Add("Depth", "0");
                     webclient.Headers.Add("Accept", "*/*");
-                    string body = "<D:propertyupdate xmlns:D=\"DAV:\">\r\n  <D:set>\r\n   <D:prop>\r\n    <DAV:lastmodified xmlns=\"http://webdav.org/cadaver/custom-properties/\">" + seconds + "</DAV:lastmodified>\r\n   </D:prop>\r\n </D:set>\r\n</D:propertyupdate>";
+                    string body = "<D:propertyupdate xmlns:D=\"DAV:\">\r\n  <D:set>\r\n   <D:prop>\r\n    <lastmodified xmlns=\"http://webdav.org/cadaver/custom-properties/\">" + seconds + "</lastmodified>\r\n   </D:prop>\r\n </D:set>\r\n</D:propertyupdate>";
 
                     string response = webclient.UploadString(((WebDavProviderBase)GetHost()).BaseUri() + Id, "PROPPATCH", body);
                     XmlDocument xmlResponse = new XmlDocument();
@@ -204,7 +205,7 @@ namespace WebDavResources
                         destination = baseUri + path;
                     }
                     else
-                        destination = ((WebDavProviderBase)GetHost()).AbsoluteBaseUri() + path;
+                        destination = ((WebDavProviderBase)GetHost()).DestinationPrefix() + path;
                     ServicePointManager.Expect100Continue = false;
                     webclient.Credentials = ((WebDavProviderBase)GetHost()).Credentials();
                     webclient.Headers.Add("Destination", destination);
@@ -224,7 +225,7 @@ namespace WebDavResources
                 {
                     if (e.Message.Contains("400") && !((WebDavProviderBase)GetHost()).IsOldServer())
                     {
-                        ((WebDavProviderBase)GetHost()).setOldServer(true);
+                        ((WebDavProviderBase)GetHost()).SetOldServer(true);
                         return MoveTo(folder);
                     }
                     return new FailureResult(e.Message);
@@ -248,12 +249,12 @@ namespace WebDavResources
                     string destination = folder.Id + Uri.EscapeUriString(Name).Replace("#", "%23");
                     if (((WebDavProviderBase)GetHost()).IsOldServer())
                     {
-                        string baseUri = ((WebDavProviderBase)GetHost()).BaseUri() + ((WebDavProviderBase)GetHost()).AbsoluteBaseUri();
+                        string baseUri = ((WebDavProviderBase)GetHost()).BaseUri() + ((WebDavProviderBase)GetHost()).DestinationPrefix();
                         if (baseUri.EndsWith("/")) baseUri = baseUri.Substring(0, baseUri.Length - 1);
                         destination = baseUri + destination;
                     }
                     else
-                        destination = ((WebDavProviderBase)GetHost()).AbsoluteBaseUri() + destination; 
+                        destination = ((WebDavProviderBase)GetHost()).DestinationPrefix() + destination; 
                     ServicePointManager.Expect100Continue = false;
                     webclient.Credentials = ((WebDavProviderBase)GetHost()).Credentials();
                     webclient.Headers.Add("Destination", destination);
@@ -268,7 +269,7 @@ namespace WebDavResources
             {
                 if (e.Message.Contains("400") && !((WebDavProviderBase)GetHost()).IsOldServer())
                 {
-                    ((WebDavProviderBase)GetHost()).setOldServer(true);
+                    ((WebDavProviderBase)GetHost()).SetOldServer(true);
                     return CopyTo(folder);
                 }
                 Logging.AppLogger.GetInstance().WriteEntry(Logging.AppLogger.LogLevel.Error, e.Message);
@@ -302,7 +303,7 @@ namespace WebDavResources
 
         public override string GetDisplayName()
         {
-            return ((WebDavProviderBase)GetHost()).Parent(this);
+            return ((WebDavProviderBase)GetHost()).GetUrl(this);
         }
 
         internal void UpdatePathFromParent()

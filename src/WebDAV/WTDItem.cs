@@ -3,6 +3,7 @@ using FileSystem;
 using Downloads2;
 using Capabilities;
 using Http;
+using WebDavProviders;
 
 namespace WebDavDownload
 {
@@ -26,7 +27,7 @@ namespace WebDavDownload
                 request.Credentials = ((WebDavProviderBase)resource.GetHost()).Credentials();
                 if (startFrom > 0)
                 {
-                    JsonEncoder.ResumeDownload(startFrom, request);
+                    JsonEncoder.AddRange(startFrom, request);
                 }
                 request.Method = "GET";
                 request.KeepAlive = true;

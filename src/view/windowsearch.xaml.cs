@@ -79,7 +79,7 @@ namespace ClusterSearchViews
                 searchOption.ResultsReady += searchOption_Progress;
                 await Task.Run(() =>
                 {
-                    if (TransferManager.GetInstance().GetManagerForProvider(searchClient).IsAvailable())
+                    if (TransferManager.GetInstance().GetManagerForProvider(searchClient).Connect())
                         searchClient.Search(searchOption);
                 });
                 searchOption.ResultsReady -= searchOption_Progress;
@@ -135,12 +135,12 @@ namespace ClusterSearchViews
             closed = true;
             if(buttonConcel.IsEnabled)
                 Button2_Click_1(sender, null);
-            SettingsStore.GetInstance().settingsFile.Set("SearchWindowPlacement", WindowPlacementPersistence.SavePlacement(this));
+            SettingsStore.GetInstance().settingsFile.SetValue("SearchWindowPlacement", WindowPlacementPersistence.SavePlacement(this));
         }
 
         private void dialog_Loaded(object sender, RoutedEventArgs e)
         {
-            string placement = SettingsStore.GetInstance().settingsFile.Get("SearchWindowPlacement", "");
+            string placement = SettingsStore.GetInstance().settingsFile.GetString("SearchWindowPlacement", "");
             if(!string.IsNullOrEmpty(placement))
             {
                 WindowPlacementPersistence.RestorePlacement(this, placement);

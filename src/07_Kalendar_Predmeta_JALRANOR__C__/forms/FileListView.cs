@@ -305,7 +305,7 @@ namespace FileExplorer.Lists {
 			Cursor = Cursors.WaitCursor;
 			try {
 				List<StorageNode> items = GetSelectedFiles();
-				ClipboardService.GetInstance().Cut(items);
+				ClipboardService.Instance.CutToClipboard(items);
 			}
 			catch {
 				MessageBox.Show("Files could not be cut");
@@ -317,7 +317,7 @@ namespace FileExplorer.Lists {
 			Cursor = Cursors.WaitCursor;
 			try {
 				List<StorageNode> items = this.GetSelectedFiles();
-				ClipboardService.GetInstance().Copy(items);
+				ClipboardService.Instance.CopyToClipboard(items);
 			} catch {
 				MessageBox.Show("Files could not be coiped");
 			}
@@ -336,7 +336,7 @@ namespace FileExplorer.Lists {
 		}
 
 		private void InitializeImageLists() {
-			this.iconCache = new IconCache2(CommonHelpers.GetIconSizeForViewMode(this.viewMode));
+			this.iconCache = new IconCache2(CommonHelpers.GetIconSize(this.viewMode));
 			DpiScaler.ScaleImageList(this.iconCache.Images, this);
 			if (this.View != System.Windows.Forms.View.Details && this.View != System.Windows.Forms.View.List && this.View != System.Windows.Forms.View.SmallIcon) {
 				this.LargeImageList = this.iconCache.Images;
@@ -532,7 +532,7 @@ namespace FileExplorer.Lists {
 				items.Add(item.Tag as StorageNode);
 			}
 
-			object dataObj = ClipboardService.GetInstance().CreateDataObject(items);
+			object dataObj = ClipboardService.Instance.CreateDragData(items);
 			if (dataObj != null) {
 				this.DoDragDrop(dataObj, DragDropEffects.Copy | DragDropEffects.Move);
 			}

@@ -64,8 +64,8 @@ namespace App.Updates
 				if (Result != "ok")
 				{
 					AppLogger.GetInstance().WriteEntry(AppLogger.LogLevel.Info, Localizer.GetInstance()["NEWVERSION"]);
-					SettingsStore.GetInstance().settingsFile.SetProperty("LastVersioncheck", DateTime.Now.ToString());
-					SettingsStore.GetInstance().settingsFile.SaveProperties();
+					SettingsStore.GetInstance().settingsFile.SetValue("LastVersioncheck", DateTime.Now.ToString());
+					SettingsStore.GetInstance().settingsFile.Save();
 					if (Result.StartsWith(CommonHelpers.GetWebsiteUrl()) || Result.StartsWith(CommonHelpers.GetDownloadUrl()))
 					{
 						UpdateUrl = Result;

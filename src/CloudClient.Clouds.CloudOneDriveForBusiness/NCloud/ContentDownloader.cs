@@ -37,7 +37,7 @@ namespace DownloadStreams
 
                     if (position > 0)
                     {
-                        JsonEncoder.SeekStream(position, this.request);
+                        JsonEncoder.AddRange(position, this.request);
                     }
 
                     this.request.Method = "GET";

@@ -51,6 +51,11 @@ namespace CloudSFTP.Properties
 			return (Bitmap)Resources.LocalizedResources.GetObject("favicon_48_sftp", Resources.resourceCulture);
 		}
 
+		internal static Bitmap GetFavicon64()
+		{
+			return (Bitmap)Resources.LocalizedResources.GetObject("favicon_64_sftp", Resources.resourceCulture);
+		}
+
 		private static ResourceManager resourceMan;
 
 		private static CultureInfo resourceCulture;

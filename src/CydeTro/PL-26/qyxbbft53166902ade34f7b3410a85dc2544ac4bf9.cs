@@ -89,7 +89,6 @@ namespace FileExplorer {
 
         public FileTreeView()
         {
-            Bootstrap.EnsureInitialized();
             lastAutoScroll = DateTime.MinValue;
             InitializeComponent();
             placeholderFont = new Font("Microsoft Sans Serif", 8.25f, FontStyle.Underline);
@@ -173,7 +172,7 @@ namespace FileExplorer {
             StorageNode storageNode = (StorageNode)nodeAt.Tag;
             List<StorageNode> list = new List<StorageNode>();
             list.Add(storageNode);
-            ClipboardService.GetInstance().Copy(list);
+            ClipboardService.Instance.CopyToClipboard(list);
         }
 
         private void OnCutClick(object a, EventArgs b)
@@ -186,7 +185,7 @@ namespace FileExplorer {
             StorageNode storageNode = (StorageNode)nodeAt.Tag;
             List<StorageNode> list = new List<StorageNode>();
             list.Add(storageNode);
-            ClipboardService.GetInstance().Cut(list);
+            ClipboardService.Instance.CutToClipboard(list);
         }
 
         private void OnExpandClick(object a, EventArgs b)
@@ -342,9 +341,9 @@ namespace FileExplorer {
             }
             if (ImageList.Images.Count <= 1)
             {
-                ImageList.Images.Add(a.GetHost().GetIcon());
+                ImageList.Images.Add(a.GetHost().GetThumbnail());
             }
-            TreeNode treeNode = new TreeNode(a.Name + " - " + a.GetHost().GetAccount().DisplayName);
+            TreeNode treeNode = new TreeNode(a.Name + " - " + a.GetHost().GetSession().DisplayName);
             treeNode.ContextMenuStrip = contextMenu;
             treeNode.Tag = a;
             treeNode.ImageIndex = 1;
@@ -428,7 +427,7 @@ namespace FileExplorer {
         {
             List<StorageNode> list = new List<StorageNode>();
             list.Add(((TreeNode)a.Item).Tag as StorageNode);
-            object obj = ClipboardService.GetInstance().CreateDataObject(list);
+            object obj = ClipboardService.Instance.CreateDragData(list);
             if (obj != null)
             {
                 DoDragDrop(obj, DragDropEffects.Copy | DragDropEffects.Move);

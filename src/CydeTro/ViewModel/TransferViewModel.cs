@@ -1,7 +1,7 @@
 using GalaSoft.MvvmLight;
 using Shared.Helpers;
 using System;
-using TransferHolders;
+using TaskViewModels;
 using Transfers;
 
 namespace TransferProgress

@@ -9,6 +9,9 @@ using SyncModes.Custom;
 using SyncModes.Bidirectional;
 using FileFilter;
 using SyncProfiles;
+using MirrorProfiles;
+using MirrorUpdateProfiles;
+using UpdateProfiles;
 
 #endregion
 
@@ -128,11 +131,11 @@ namespace FolderSync.Forms
 
             List<KeyValuePair<string, SyncConfig.ExcludeAgeUnit>> units = new List<KeyValuePair<string, SyncConfig.ExcludeAgeUnit>>();
             units.Add( new KeyValuePair<string, SyncConfig.ExcludeAgeUnit>( Configuration2.Localizer.GetInstance()[ "DAYS" ],
-                                                                            SyncConfig.ExcludeAgeUnit.Days ) );
+                                                                            SyncConfig.ExcludeAgeUnit.Day ) );
             units.Add( new KeyValuePair<string, SyncConfig.ExcludeAgeUnit>( Configuration2.Localizer.GetInstance()[ "HOURS" ],
-                                                                            SyncConfig.ExcludeAgeUnit.Hours ) );
+                                                                            SyncConfig.ExcludeAgeUnit.Hour ) );
             units.Add( new KeyValuePair<string, SyncConfig.ExcludeAgeUnit>( Configuration2.Localizer.GetInstance()[ "MINUTES" ],
-                                                                            SyncConfig.ExcludeAgeUnit.Minutes ) );
+                                                                            SyncConfig.ExcludeAgeUnit.Minute ) );
             comboBoxExcludeOldFiles.DataSource = units;
             comboBoxExcludeOldFiles.DisplayMember = "key";
             comboBoxExcludeOldFiles.ValueMember = "value";
@@ -157,10 +160,10 @@ namespace FolderSync.Forms
                 comboBoxOnlyRight.Enabled = false;
             }
 
-            comboBoxLeftNewer.SelectedItem = CommonHelpers.GetLicenseText( CurrentMethod.LeftNewerAction );
-            comboBoxRightNewer.SelectedItem = CommonHelpers.GetLicenseText( CurrentMethod.RightNewerAction );
-            comboBoxOnlyLeft.SelectedItem = CommonHelpers.GetLicenseText( CurrentMethod.OnlyLeftAction );
-            comboBoxOnlyRight.SelectedItem = CommonHelpers.GetLicenseText( CurrentMethod.OnlyRightAction );
+            comboBoxLeftNewer.SelectedItem = CommonHelpers.GetLicenseText( CurrentMethod.LeftIsNewer );
+            comboBoxRightNewer.SelectedItem = CommonHelpers.GetLicenseText( CurrentMethod.RightIsNewer );
+            comboBoxOnlyLeft.SelectedItem = CommonHelpers.GetLicenseText( CurrentMethod.OnlyExistsOnLeft );
+            comboBoxOnlyRight.SelectedItem = CommonHelpers.GetLicenseText( CurrentMethod.OnlyExistsOnRight );
 
             labelFilter.Text = CurrentMethod.Filter.Replace( System.Environment.NewLine, "; " );
             if (checkBoxCompare.Enabled)
@@ -168,9 +171,9 @@ namespace FolderSync.Forms
                 checkBoxCompare.Checked = CurrentMethod.CompareHash;
             }
 
-            checkBoxExcludeOldFiles.Checked = CurrentMethod.ExcludeOldFiles;
-            numericUpDownExcludeOldFiles.Value = CurrentMethod.ExcludeOlderThan;
-            comboBoxExcludeOldFiles.SelectedValue = CurrentMethod.ExcludeOlderThanUnit;
+            checkBoxExcludeOldFiles.Checked = CurrentMethod.DontSyncOldFiles;
+            numericUpDownExcludeOldFiles.Value = CurrentMethod.OldFilesValue;
+            comboBoxExcludeOldFiles.SelectedValue = CurrentMethod.OldFilesUnit;
         }
 
         private void buttonCancel_Click( object sender,
@@ -185,9 +188,9 @@ namespace FolderSync.Forms
             RadioButton radioButton = (RadioButton)sender;
             string filter = CurrentMethod.Filter;
             bool compareHash = CurrentMethod.CompareHash;
-            bool excludeOldFiles = CurrentMethod.ExcludeOldFiles;
-            int excludeOlderThan = CurrentMethod.ExcludeOlderThan;
-            SyncConfig.ExcludeAgeUnit excludeOlderThanUnit = CurrentMethod.ExcludeOlderThanUnit;
+            bool excludeOldFiles = CurrentMethod.DontSyncOldFiles;
+            int excludeOlderThan = CurrentMethod.OldFilesValue;
+            SyncConfig.ExcludeAgeUnit excludeOlderThanUnit = CurrentMethod.OldFilesUnit;
 
             switch ((string)(radioButton.Tag))
             {
@@ -210,9 +213,9 @@ namespace FolderSync.Forms
 
             CurrentMethod.Filter = filter;
             CurrentMethod.CompareHash = compareHash;
-            CurrentMethod.ExcludeOldFiles = excludeOldFiles;
-            CurrentMethod.ExcludeOlderThan = excludeOlderThan;
-            CurrentMethod.ExcludeOlderThanUnit = excludeOlderThanUnit;
+            CurrentMethod.DontSyncOldFiles = excludeOldFiles;
+            CurrentMethod.OldFilesValue = excludeOlderThan;
+            CurrentMethod.OldFilesUnit = excludeOlderThanUnit;
 
             UpdateMethodControls();
         }
@@ -222,16 +225,16 @@ namespace FolderSync.Forms
         {
             if (radioButtonCustomized.Checked)
             {
-                CurrentMethod.LeftNewerAction = CommonHelpers.ParseLicenseType( comboBoxLeftNewer.Text );
-                CurrentMethod.RightNewerAction = CommonHelpers.ParseLicenseType( comboBoxRightNewer.Text );
-                CurrentMethod.OnlyLeftAction = CommonHelpers.ParseLicenseType( comboBoxOnlyLeft.Text );
-                CurrentMethod.OnlyRightAction = CommonHelpers.ParseLicenseType( comboBoxOnlyRight.Text );
+                CurrentMethod.LeftIsNewer = CommonHelpers.ParseLicenseType( comboBoxLeftNewer.Text );
+                CurrentMethod.RightIsNewer = CommonHelpers.ParseLicenseType( comboBoxRightNewer.Text );
+                CurrentMethod.OnlyExistsOnLeft = CommonHelpers.ParseLicenseType( comboBoxOnlyLeft.Text );
+                CurrentMethod.OnlyExistsOnRight = CommonHelpers.ParseLicenseType( comboBoxOnlyRight.Text );
             }
 
             CurrentMethod.CompareHash = checkBoxCompare.Checked;
-            CurrentMethod.ExcludeOldFiles = checkBoxExcludeOldFiles.Checked;
-            CurrentMethod.ExcludeOlderThan = (int)numericUpDownExcludeOldFiles.Value;
-            CurrentMethod.ExcludeOlderThanUnit = (SyncConfig.ExcludeAgeUnit)comboBoxExcludeOldFiles.SelectedValue;
+            CurrentMethod.DontSyncOldFiles = checkBoxExcludeOldFiles.Checked;
+            CurrentMethod.OldFilesValue = (int)numericUpDownExcludeOldFiles.Value;
+            CurrentMethod.OldFilesUnit = (SyncConfig.ExcludeAgeUnit)comboBoxExcludeOldFiles.SelectedValue;
 
             Close();
         }

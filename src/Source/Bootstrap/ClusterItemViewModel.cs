@@ -56,7 +56,7 @@ namespace ClusterSelection
             if (!LicenseManager.IsActivated() && clusterViewModel != null && clusterViewModel.GetAccountsView() != null && clusterViewModel.GetAccountsView().Count > CommonHelpers.GetNumberThree())            {
 
                 LicenseActivationViewModel mbox = new LicenseActivationViewModel(Localizer.GetInstance()["PROACCOUNTSLIMIT"]);
-                DialogService.Current.ShowViewModel(mbox, null);
+                DialogService.Instance.ShowViewModel(mbox, null);
 
                 return;
             }

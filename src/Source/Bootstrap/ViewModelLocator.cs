@@ -49,7 +49,7 @@ namespace ServiceLocation
         public static void InvokeStartup()
         {
             var viewModel = ServiceLocator.Current.GetInstance<MainViewModel>();
-            viewModel.Shutdown();
+            viewModel.Cleanup();
         }
     }
 }

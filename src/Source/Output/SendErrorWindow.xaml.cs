@@ -5,7 +5,7 @@ namespace ErrorReport
     /// <summary>
     /// Interaction logic for SendErrorWindow.xaml
     /// </summary>
-    public partial class SendErrorWindow
+    public partial class SendErrorWindow : Window
     {
         public SendErrorWindow()
         {

@@ -12,7 +12,7 @@ namespace ListViewExtensions
 		{
 			this.InitializeComponent();
 			this.DoubleBuffered = true;
-			NativeMethods.r6oDRAaS0PL(base.Handle, 295, 65537, 0);
+			Native.NativeMethods.SendMessage(base.Handle, 295, 65537, 0);
 		}
 
 		public PersistentListView(IContainer container)
@@ -27,7 +27,7 @@ namespace ListViewExtensions
 			base.InitLayout();
 			try
 			{
-				NativeMethods.aVZDRgFY89T(base.Handle, "explorer", null);
+				Native.NativeMethods.SetWindowTheme(base.Handle, "explorer", null);
 			}
 			catch
 			{
@@ -37,19 +37,19 @@ namespace ListViewExtensions
 		protected override void OnGotFocus(EventArgs e)
 		{
 			base.OnGotFocus(e);
-			NativeMethods.r6oDRAaS0PL(base.Handle, 295, 65537, 0);
+			Native.NativeMethods.SendMessage(base.Handle, 295, 65537, 0);
 		}
 
 		protected override void OnSelectedIndexChanged(EventArgs e)
 		{
 			base.OnSelectedIndexChanged(e);
-			NativeMethods.r6oDRAaS0PL(base.Handle, 295, 65537, 0);
+			Native.NativeMethods.SendMessage(base.Handle, 295, 65537, 0);
 		}
 
 		protected override void OnEnter(EventArgs e)
 		{
 			base.OnEnter(e);
-			NativeMethods.r6oDRAaS0PL(base.Handle, 295, 65537, 0);
+			Native.NativeMethods.SendMessage(base.Handle, 295, 65537, 0);
 		}
 
 		public void SaveColumnLayout(string CoulumnsWidthRegString)

@@ -63,7 +63,6 @@ namespace BreadcrumbNavigation
 			button.Content = obj;
 			button.Name = "Button";
 			button.Click += new RoutedEventHandler(this.OnRefreshClick);
-			this.breadcrumbBar.Buttons.Add(button);
 			this.bookmarkImage = new Image
 			{
 				Stretch = Stretch.None
@@ -214,11 +213,11 @@ namespace BreadcrumbNavigation
 				if (this.breadcrumbBar.GetDisplayPath() != this.breadcrumbBar.Path)
 				{
 					this.breadcrumbBar.RootItem.Items.Clear();
-					for (int i = 0; i < this.fileService.Provider.jGpDr0sXPH8().Count; i++)
+					for (int i = 0; i < this.fileService.Provider.GetChildren().Count; i++)
 					{
-						if (!this.breadcrumbBar.RootItem.Items.Contains(this.fileService.Provider.jGpDr0sXPH8()[i]))
+						if (!this.breadcrumbBar.RootItem.Items.Contains(this.fileService.Provider.GetChildren()[i]))
 						{
-							this.breadcrumbBar.RootItem.Items.Add(this.fileService.Provider.jGpDr0sXPH8()[i]);
+							this.breadcrumbBar.RootItem.Items.Add(this.fileService.Provider.GetChildren()[i]);
 						}
 					}
 					this.breadcrumbBar.Path = value;

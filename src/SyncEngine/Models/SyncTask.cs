@@ -36,7 +36,7 @@ namespace SyncEngine.Models
             this.RightProvider = a.SelectSingleNode("property/@RightProvider").Value;
             this.RightAlias = a.SelectSingleNode("property/@RightAlias")?.Value;
             this.LeftAlias = a.SelectSingleNode("property/@LeftAlias")?.Value;
-            this.Properties = SyncConfig.cbEDmtUva0D(a);
+            this.Properties = SyncConfig.LoadFromXml(a);
             this.RightPath = Shared.Helpers.CommonHelpers.NormalizeCloudName(this.RightProvider, this.RightPath);
             this.LeftPath = Shared.Helpers.CommonHelpers.NormalizeCloudName(this.LeftProvider, this.LeftPath);
         }
@@ -91,7 +91,7 @@ namespace SyncEngine.Models
                 xmlElement2.Attributes.Append(xmlAttribute);
             }
             xmlElement.AppendChild(xmlElement2);
-            this.Properties.i7oDm6EW3k4(xmlElement);
+            this.Properties.SaveToXml(xmlElement);
             a.AppendChild(xmlElement);
         }
     }

@@ -113,10 +113,10 @@ namespace FileCopyResolution {
                            + "\n" + FileInfo.Directory.FullName
                            + "\n" + Configuration2.Localizer.GetInstance()["FILESIZE"] + ": " + Shared.Helpers.CommonHelpers.FormatByteSize(FileInfo.Length) + text2
                            + "\n" + Configuration2.Localizer.GetInstance()["FILEDATE"] + ": " + FileInfo.LastWriteTime + text4;
-            string text8 = Path.GetFileName(Shared.Helpers.CommonHelpers.uP1DTiprHwk(FileInfo.FullName));
+            string text8 = Path.GetFileName(Shared.Helpers.CommonHelpers.GetUniqueFilePath(FileInfo.FullName));
             PSTaskDialog.cTaskDialog.ForceEmulationMode = emulate;
             int num = PSTaskDialog.cTaskDialog.ShowCommandBox(
-                (System.Windows.Forms.IWin32Window)System.Windows.Application.Current.Windows.OfType<AFmkA4QI1RMj7k5UiM.AppWindow>().FirstOrDefault(),
+                (System.Windows.Forms.IWin32Window)System.Windows.Application.Current.Windows.OfType<MainWindows.AppWindow>().FirstOrDefault(),
                 Configuration2.Localizer.GetInstance()["COPYFILE"],
                 Configuration2.Localizer.GetInstance()["ALREADYCONTAINS"],
                 Configuration2.Localizer.GetInstance()["CLICKKEEP"],

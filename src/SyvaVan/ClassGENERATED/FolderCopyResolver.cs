@@ -119,7 +119,7 @@ namespace FolderCopyResolution {
             string text8 = Shared.Helpers.CommonHelpers.GetUniqueItemName(conflict.TargetFolder, conflict.Source.Name);
             PSTaskDialog.cTaskDialog.ForceEmulationMode = emulate;
             int num = PSTaskDialog.cTaskDialog.ShowCommandBox(
-                (System.Windows.Forms.IWin32Window)System.Windows.Application.Current.Windows.OfType<AFmkA4QI1RMj7k5UiM.AppWindow>().FirstOrDefault(),
+                (System.Windows.Forms.IWin32Window)System.Windows.Application.Current.Windows.OfType<MainWindows.AppWindow>().FirstOrDefault(),
                 Configuration2.Localizer.GetInstance()["COPYFILE"],
                 Configuration2.Localizer.GetInstance()["ALREADYCONTAINS"],
                 Configuration2.Localizer.GetInstance()["CLICKKEEP"],

@@ -123,7 +123,7 @@ namespace P1kYEIihhq4FEZQEnj1
                 if (result.Contains(@"Log in failed"))
                 {
                     authToken = "";
-                    GetSession().SetProperty(@"PCLoud.Token", JsonEncoder.Encode(authToken), false);
+                    GetSession().SetProperty(@"PCLoud.Token", JsonEncoder.EncodeString(authToken), false);
                     Connect(GetSession());
                 }
 
@@ -168,7 +168,7 @@ namespace P1kYEIihhq4FEZQEnj1
             if ((l.loginTokens != null) && l.loginTokens.ContainsKey(@"access_token"))
             {
                 this.accessToken = l.loginTokens[@"access_token"];
-                GetSession().SetProperty(@"PCLoud.OauthToken", JsonEncoder.Encode(this.accessToken), false);
+                GetSession().SetProperty(@"PCLoud.OauthToken", JsonEncoder.EncodeString(this.accessToken), false);
                 return true;
             }
             return false;
@@ -221,9 +221,9 @@ namespace P1kYEIihhq4FEZQEnj1
                     this.authToken = r["auth"] as string;
                     this.authExpires = DateTime.Now + new TimeSpan(31536000 * TimeSpan.TicksPerSecond);
                     this.inactiveExpires = DateTime.Now + new TimeSpan(2678400 * TimeSpan.TicksPerSecond);
-                    GetSession().SetProperty(@"PCLoud.Login", JsonEncoder.Encode(username), false);
-                    GetSession().SetProperty(@"PCLoud.Password", JsonEncoder.Encode(password), false);
-                    GetSession().SetProperty(@"PCLoud.Token", JsonEncoder.Encode(authToken), false);
+                    GetSession().SetProperty(@"PCLoud.Login", JsonEncoder.EncodeString(username), false);
+                    GetSession().SetProperty(@"PCLoud.Password", JsonEncoder.EncodeString(password), false);
+                    GetSession().SetProperty(@"PCLoud.Token", JsonEncoder.EncodeString(authToken), false);
                     GetSession().SetProperty(@"PCLoud.ExpireTime", this.authExpires, false);
                     GetSession().SetProperty(@"PCLoud.ExpireTimeInactive", this.inactiveExpires, false);
 
@@ -240,7 +240,7 @@ namespace P1kYEIihhq4FEZQEnj1
         public override bool Connect(AccountInfo i)
         {
             SetSession(i);
-            this.authToken = JsonEncoder.Decode(i.GetStringProperty(@"PCLoud.Token", ""));
+            this.authToken = JsonEncoder.DecodeString(i.GetStringProperty(@"PCLoud.Token", ""));
             this.authExpires = (DateTime)i.GetOrAddProperty(@"PCLoud.ExpireTime", DateTime.MinValue);
             this.inactiveExpires = (DateTime)i.GetOrAddProperty(@"PCLoud.ExpireTimeInactive", DateTime.MinValue);
             // Check whether the existing token is still active
@@ -248,8 +248,8 @@ namespace P1kYEIihhq4FEZQEnj1
             {
                 return true;
             }
-            String username = JsonEncoder.Decode(i.GetStringProperty(@"PCLoud.Login", ""));
-            String password = JsonEncoder.Decode(i.GetStringProperty(@"PCLoud.Password", ""));
+            String username = JsonEncoder.DecodeString(i.GetStringProperty(@"PCLoud.Login", ""));
+            String password = JsonEncoder.DecodeString(i.GetStringProperty(@"PCLoud.Password", ""));
             bool loginOK=false;
             if ((username.Length>0) && (password.Length>0))
             {
@@ -257,7 +257,7 @@ namespace P1kYEIihhq4FEZQEnj1
             }
             if (!loginOK)    // If use username/password fails -> try to reauth
             {
-                this.accessToken =  JsonEncoder.Decode(i.GetStringProperty(@"PCLoud.OauthToken", ""));
+                this.accessToken =  JsonEncoder.DecodeString(i.GetStringProperty(@"PCLoud.OauthToken", ""));
                 if (!String.IsNullOrEmpty(this.accessToken))
                 {
                     loginOK = LoadAccountInfo();

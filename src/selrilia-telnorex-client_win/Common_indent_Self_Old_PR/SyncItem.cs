@@ -29,7 +29,6 @@ using Results2;
 using Shared.Helpers;
 using ShellCore;
 using StateEvents;
-using SyncSettings;
 using TaskEvents;
 using Transfers;
 using Transfers.Copying;
@@ -158,7 +157,7 @@ namespace FileSync.Comparison
 
         public void Compare(SyncConfig syncsettings_a)
         {
-            WildcardFilter compareexceptionfilter = new WildcardFilter(syncsettings_a.ExcludePatterns);
+            WildcardFilter compareexceptionfilter = new WildcardFilter(syncsettings_a.Filter);
             if (CpsItemLeft != null && compareexceptionfilter.MatchesAny(RelativePathLeft))
             {
                 _Equal = true;
@@ -173,14 +172,14 @@ namespace FileSync.Comparison
                 _State = TaskState.Done;
                 return;
             }
-            else if (CpsItemLeft != null && syncsettings_a.SkipOlderFiles && (DateTime.Now - CpsItemLeft.GetCreatedAt()) > syncsettings_a.GetMaxAge())
+            else if (CpsItemLeft != null && syncsettings_a.DontSyncOldFiles && (DateTime.Now - CpsItemLeft.GetCreatedAt()) > syncsettings_a.GetOldFilesSpan())
             {
                 _Equal = true;
                 _SyncAction = SyncAction.NoSyncAction;
                 _State = TaskState.Done;
                 return;
             }
-            else if (CpsItemRight != null && syncsettings_a.SkipOlderFiles && (DateTime.Now - CpsItemRight.GetCreatedAt()) > syncsettings_a.GetMaxAge())
+            else if (CpsItemRight != null && syncsettings_a.DontSyncOldFiles && (DateTime.Now - CpsItemRight.GetCreatedAt()) > syncsettings_a.GetOldFilesSpan())
             {
                 _Equal = true;
                 _SyncAction = SyncAction.NoSyncAction;
@@ -189,15 +188,15 @@ namespace FileSync.Comparison
             }
             else if ((CpsItemLeft != null) && (CpsItemRight == null))
             {
-                _SyncAction = syncsettings_a.ActionLeftOnly;
+                _SyncAction = syncsettings_a.OnlyExistsOnLeft;
             }
             else if ((CpsItemLeft == null) && (CpsItemRight != null))
             {
-                _SyncAction = syncsettings_a.ActionRightOnly;
+                _SyncAction = syncsettings_a.OnlyExistsOnRight;
             }
             else if (!HasLinkItem())
             {
-                if ((syncsettings_a.CompareHashes) && (CpsItemLeft.Size == CpsItemRight.Size))
+                if ((syncsettings_a.CompareHash) && (CpsItemLeft.Size == CpsItemRight.Size))
                 {
                     HashAlgorithm? compeare_mode = CloudFileService.FindCommonParentId(CpsItemLeft, CpsItemRight);
                     if (compeare_mode != null)
@@ -214,11 +213,11 @@ namespace FileSync.Comparison
                 }
                 if ((CpsItemLeft.GetCreatedAt().AddTicks(-(CpsItemLeft.GetCreatedAt().Ticks % TimeSpan.TicksPerSecond))).ToLocalTime() > (CpsItemRight.GetCreatedAt().AddTicks(-(CpsItemRight.GetCreatedAt().Ticks % TimeSpan.TicksPerSecond))).ToLocalTime())
                 {
-                    _SyncAction = syncsettings_a.ActionLeftNewer;
+                    _SyncAction = syncsettings_a.LeftIsNewer;
                 }
                 else if ((CpsItemRight.GetCreatedAt().AddTicks(-(CpsItemRight.GetCreatedAt().Ticks % TimeSpan.TicksPerSecond))).ToLocalTime() > (CpsItemLeft.GetCreatedAt().AddTicks(-(CpsItemLeft.GetCreatedAt().Ticks % TimeSpan.TicksPerSecond))).ToLocalTime())
                 {
-                    _SyncAction = syncsettings_a.ActionRightNewer;
+                    _SyncAction = syncsettings_a.RightIsNewer;
                 }
                 else
                 {

@@ -58,8 +58,8 @@ namespace ClusterDiskViewModels
             get
             {
                 if (this.cloud != null)
-                    return CommonHelpers.ToBitmapImage(cloud?.GetPreviewImage());
-                return CommonHelpers.ToBitmapImage(TransferManager.GetInstance().GetTaskEvents().FindDrive(acount.Provider)?.GetPreviewImage());
+                    return CommonHelpers.ToBitmapImage(cloud?.GetPreviewImage() as System.Drawing.Bitmap);
+                return CommonHelpers.ToBitmapImage(TransferManager.GetInstance().GetTaskEvents().FindDrive(acount.Provider)?.GetPreviewImage() as System.Drawing.Bitmap);
             }
         }
 

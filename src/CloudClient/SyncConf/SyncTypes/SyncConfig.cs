@@ -10,6 +10,11 @@ namespace SyncProfiles
     internal abstract partial class SyncConfig
     {
         /// <summary>
+        /// Unit of the age limit of old files (persisted as int).
+        /// </summary>
+        public enum ExcludeAgeUnit { Day, Hour, Minute }
+
+        /// <summary>
         /// Action when a file exists only on the left side.
         /// </summary>
         public SyncAction OnlyExistsOnLeft;

@@ -265,9 +265,9 @@ namespace OneDriveForBusinessClient
 
                     this.tokenExpiry = System.DateTime.Now + new System.TimeSpan(0, 0, expiresSeconds);
 
-                    this.GetSession().SetProperty("OneDriveForBusiness.AccessToken", JsonEncoder.Protect(this.GetValidAccessToken()), false);
+                    this.GetSession().SetProperty("OneDriveForBusiness.AccessToken", JsonEncoder.EncodeString(this.GetValidAccessToken()), false);
                     this.GetSession().SetProperty("OneDriveForBusiness.ExpireTime", this.tokenExpiry, false);
-                    this.GetSession().SetProperty("OneDriveForBusiness.RefreshToken", JsonEncoder.Protect(newRefreshToken), false);
+                    this.GetSession().SetProperty("OneDriveForBusiness.RefreshToken", JsonEncoder.EncodeString(newRefreshToken), false);
 
                     this.GetSession().SetProperty("OneDriveForBusiness.serviceEndpointUri", this.serviceEndpointUri, false);
                     this.GetSession().SetProperty("OneDriveForBusiness.serviceResourceId", this.serviceResourceId, true);
@@ -298,9 +298,9 @@ namespace OneDriveForBusinessClient
 
                     this.tokenExpiry = System.DateTime.Now + new System.TimeSpan(0, 0, expiresSeconds);
 
-                    this.GetSession().SetProperty("OneDriveForBusinessV2.AccessToken", JsonEncoder.Protect(this.GetValidAccessToken()), false);
+                    this.GetSession().SetProperty("OneDriveForBusinessV2.AccessToken", JsonEncoder.EncodeString(this.GetValidAccessToken()), false);
                     this.GetSession().SetProperty("OneDriveForBusinessV2.ExpireTime", this.tokenExpiry, false);
-                    this.GetSession().SetProperty("OneDriveForBusinessV2.RefreshToken", JsonEncoder.Protect(newRefreshToken), true);
+                    this.GetSession().SetProperty("OneDriveForBusinessV2.RefreshToken", JsonEncoder.EncodeString(newRefreshToken), true);
                 }
                 return true;
             }
@@ -321,18 +321,18 @@ namespace OneDriveForBusinessClient
         {
             this.SetSession(account);
 
-            this.accessToken = JsonEncoder.Unprotect((string)account.GetStringProperty("OneDriveForBusiness.AccessToken", ""));
+            this.accessToken = JsonEncoder.DecodeString((string)account.GetStringProperty("OneDriveForBusiness.AccessToken", ""));
             this.tokenExpiry = (DateTime)account.GetOrAddProperty("OneDriveForBusiness.ExpireTime", DateTime.MinValue);
             this.serviceEndpointUri = (string)account.GetStringProperty("OneDriveForBusiness.serviceEndpointUri", "");
             this.serviceResourceId = (string)account.GetStringProperty("OneDriveForBusiness.serviceResourceId", "");
-            string refreshToken = JsonEncoder.Unprotect((string)account.GetStringProperty("OneDriveForBusiness.RefreshToken", ""));
+            string refreshToken = JsonEncoder.DecodeString((string)account.GetStringProperty("OneDriveForBusiness.RefreshToken", ""));
             this.useV2Auth = true;
 
             if (this.accessToken.Length == 0)
             {
-                this.accessToken = JsonEncoder.Unprotect((string)account.GetStringProperty("OneDriveForBusinessV2.AccessToken", ""));
+                this.accessToken = JsonEncoder.DecodeString((string)account.GetStringProperty("OneDriveForBusinessV2.AccessToken", ""));
                 this.tokenExpiry = (DateTime)account.GetOrAddProperty("OneDriveForBusinessV2.ExpireTime", DateTime.MinValue);
-                refreshToken = JsonEncoder.Unprotect((string)account.GetStringProperty("OneDriveForBusinessV2.RefreshToken", ""));
+                refreshToken = JsonEncoder.DecodeString((string)account.GetStringProperty("OneDriveForBusinessV2.RefreshToken", ""));
                 this.serviceEndpointUri = "https://graph.microsoft.com/v1.0";
             }
             else
@@ -430,9 +430,9 @@ namespace OneDriveForBusinessClient
                 string refreshToken = loginTokens["refresh_token"];
                 int expiresSeconds = int.Parse(loginTokens["expires_in"].Replace("expires_in=", ""));
                 this.tokenExpiry = System.DateTime.Now + new System.TimeSpan(0, 0, expiresSeconds);
-                this.GetSession().SetProperty("OneDriveForBusinessV2.AccessToken", JsonEncoder.Protect(this.accessToken), false);
+                this.GetSession().SetProperty("OneDriveForBusinessV2.AccessToken", JsonEncoder.EncodeString(this.accessToken), false);
                 this.GetSession().SetProperty("OneDriveForBusinessV2.ExpireTime", this.tokenExpiry, false);
-                this.GetSession().SetProperty("OneDriveForBusinessV2.RefreshToken", JsonEncoder.Protect(refreshToken), false);
+                this.GetSession().SetProperty("OneDriveForBusinessV2.RefreshToken", JsonEncoder.EncodeString(refreshToken), false);
                 this.serviceEndpointUri = "https://graph.microsoft.com/v1.0";
                 return true;
             }
@@ -512,9 +512,9 @@ namespace OneDriveForBusinessClient
 
                 int expiresSeconds = int.Parse(loginTokens["expires_in"].Replace("expires_in=", ""));
                 this.tokenExpiry = System.DateTime.Now + new System.TimeSpan(0, 0, expiresSeconds);
-                this.GetSession().SetProperty("OneDriveForBusiness.AccessToken", JsonEncoder.Protect(this.accessToken), false);
+                this.GetSession().SetProperty("OneDriveForBusiness.AccessToken", JsonEncoder.EncodeString(this.accessToken), false);
                 this.GetSession().SetProperty("OneDriveForBusiness.ExpireTime", this.tokenExpiry, false);
-                this.GetSession().SetProperty("OneDriveForBusiness.RefreshToken", JsonEncoder.Protect(refreshToken), false);
+                this.GetSession().SetProperty("OneDriveForBusiness.RefreshToken", JsonEncoder.EncodeString(refreshToken), false);
 
                 this.GetSession().SetProperty("OneDriveForBusiness.serviceEndpointUri", this.serviceEndpointUri, false);
                 this.GetSession().SetProperty("OneDriveForBusiness.serviceResourceId", this.serviceResourceId, false);

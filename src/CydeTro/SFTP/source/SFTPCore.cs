@@ -11,7 +11,8 @@ using Folders;
 using Http;
 using Capabilities;
 using SftpTree;
-using Ssh;
+using Renci.SshNet;
+using Renci.SshNet.Sftp;
 using Capabilities;
 
 namespace SftpConnector {
@@ -25,8 +26,8 @@ namespace SftpConnector {
 		string PrivateKeyPath;
 		string PrivateKeyPassword;
 
-		ContentService sftpClient;
-		ScpSession shellClient;
+		SftpClient sftpClient;
+		SshClient shellClient;
 
 		public SftpPlugin() {
 			Name = "SFTP";
@@ -35,10 +36,10 @@ namespace SftpConnector {
 			SetPreviewImage(CloudSFTP.Properties.Resources.GetFavicon64());
 		}
 
-		SftpConnectionInfo GetConnectionInfo() {
-			List<IAuthMethod> authenticationMethod = new List<IAuthMethod>();
+		ConnectionInfo GetConnectionInfo() {
+			List<AuthenticationMethod> authenticationMethod = new List<AuthenticationMethod>();
 			if(!string.IsNullOrEmpty(Password)) {
-				authenticationMethod.Add(new PasswordAuthMethod(Login, Password));
+				authenticationMethod.Add(new PasswordAuthenticationMethod(Login, Password));
 			}
 			if(!string.IsNullOrEmpty(PrivateKeyPath) && File.Exists(PrivateKeyPath)) {
 				PrivateKeyFile privateKeyFile;
@@ -48,15 +49,15 @@ namespace SftpConnector {
 					privateKeyFile = new PrivateKeyFile(PrivateKeyPath);
 				}
 				PrivateKeyFile[] keyFiles = new PrivateKeyFile[] { privateKeyFile };
-				authenticationMethod.Add(new PrivateKeyAuthMethod(Login, keyFiles));
+				authenticationMethod.Add(new PrivateKeyAuthenticationMethod(Login, keyFiles));
 			}
 
-			return new SftpConnectionInfo(ServerAddress, Port, Login, authenticationMethod.ToArray());
+			return new ConnectionInfo(ServerAddress, Port, Login, authenticationMethod.ToArray());
 		}
 
-		public ContentService GetSftpSession() {
+		public SftpClient GetSftpSession() {
 			if(sftpClient != null) {
-				if(!sftpClient.IsConnected()) {
+				if(!sftpClient.IsConnected) {
 					sftpClient.Dispose();
 					sftpClient = null;
 				} else {
@@ -64,16 +65,16 @@ namespace SftpConnector {
 				}
 			}
 			if(sftpClient == null) {
-				SftpConnectionInfo connectionInfo = GetConnectionInfo();
-				sftpClient = new ContentService(connectionInfo);
+				ConnectionInfo connectionInfo = GetConnectionInfo();
+				sftpClient = new SftpClient(connectionInfo);
 				sftpClient.Connect();
 			}
 			return sftpClient;
 		}
 
-		public ScpSession GetScpSession() {
+		public SshClient GetScpSession() {
 			if(shellClient != null) {
-				if(!shellClient.IsConnected()) {
+				if(!shellClient.IsConnected) {
 					shellClient.Dispose();
 					shellClient = null;
 				} else {
@@ -81,8 +82,8 @@ namespace SftpConnector {
 				}
 			}
 			if(shellClient == null) {
-				SftpConnectionInfo connectionInfo = GetConnectionInfo();
-				shellClient = new ScpSession(connectionInfo);
+				ConnectionInfo connectionInfo = GetConnectionInfo();
+				shellClient = new SshClient(connectionInfo);
 				shellClient.Connect();
 			}
 			return shellClient;
@@ -90,18 +91,18 @@ namespace SftpConnector {
 
 		public override void Disconnect(AccountInfo Cache) {
 			SetSession(Cache);
-			Login = JsonEncoder.Decrypt(Cache.GetStringProperty(Name + ".Login", ""));
-			Password = JsonEncoder.Decrypt(Cache.GetStringProperty(Name + ".Password", ""));
-			ServerAddress = JsonEncoder.Decrypt(Cache.GetStringProperty(Name + ".Server", ""));
+			Login = JsonEncoder.DecodeString(Cache.GetStringProperty(Name + ".Login", ""));
+			Password = JsonEncoder.DecodeString(Cache.GetStringProperty(Name + ".Password", ""));
+			ServerAddress = JsonEncoder.DecodeString(Cache.GetStringProperty(Name + ".Server", ""));
 			Port = int.Parse(Cache.GetStringProperty(Name + ".Port", "22"));
-			ServerAddress = JsonEncoder.Decrypt(Cache.GetStringProperty(Name + ".Server", ""));
-			PrivateKeyPath = JsonEncoder.Decrypt(Cache.GetStringProperty(Name + ".KeyFile", ""));
-			PrivateKeyPassword = JsonEncoder.Decrypt(Cache.GetStringProperty(Name + ".PrivateKeyPassword", ""));
+			ServerAddress = JsonEncoder.DecodeString(Cache.GetStringProperty(Name + ".Server", ""));
+			PrivateKeyPath = JsonEncoder.DecodeString(Cache.GetStringProperty(Name + ".KeyFile", ""));
+			PrivateKeyPassword = JsonEncoder.DecodeString(Cache.GetStringProperty(Name + ".PrivateKeyPassword", ""));
 			if(UserInterface.Dialogs2.GetCloudProvider(ref ServerAddress, ref Login, ref Password, ref Port, ref PrivateKeyPath, ref PrivateKeyPassword)) {
-				GetSession().SetProperty(Name + ".Login", JsonEncoder.Encrypt(Login), false);
-				GetSession().SetProperty(Name + ".Password", JsonEncoder.Encrypt(Password), false);
-				GetSession().SetProperty(Name + ".Server", JsonEncoder.Encrypt(ServerAddress), false);
-				GetSession().SetProperty(Name + ".KeyFile", JsonEncoder.Encrypt(PrivateKeyPath), false);
+				GetSession().SetProperty(Name + ".Login", JsonEncoder.EncodeString(Login), false);
+				GetSession().SetProperty(Name + ".Password", JsonEncoder.EncodeString(Password), false);
+				GetSession().SetProperty(Name + ".Server", JsonEncoder.EncodeString(ServerAddress), false);
+				GetSession().SetProperty(Name + ".KeyFile", JsonEncoder.EncodeString(PrivateKeyPath), false);
 				GetSession().SetProperty(Name + ".Port", Port.ToString(), false);
 			}
 		}
@@ -122,11 +123,11 @@ namespace SftpConnector {
 		bool ConnectST() {
 			try {
 				GetSftpSession();
-				GetSession().SetProperty(Name + ".Login", JsonEncoder.Encrypt(Login), false);
-				GetSession().SetProperty(Name + ".Password", JsonEncoder.Encrypt(Password), false);
-				GetSession().SetProperty(Name + ".Server", JsonEncoder.Encrypt(ServerAddress), false);
-				GetSession().SetProperty(Name + ".KeyFile", JsonEncoder.Encrypt(PrivateKeyPath), false);
-				GetSession().SetProperty(Name + ".PrivateKeyPassword", JsonEncoder.Encrypt(PrivateKeyPassword), false);
+				GetSession().SetProperty(Name + ".Login", JsonEncoder.EncodeString(Login), false);
+				GetSession().SetProperty(Name + ".Password", JsonEncoder.EncodeString(Password), false);
+				GetSession().SetProperty(Name + ".Server", JsonEncoder.EncodeString(ServerAddress), false);
+				GetSession().SetProperty(Name + ".KeyFile", JsonEncoder.EncodeString(PrivateKeyPath), false);
+				GetSession().SetProperty(Name + ".PrivateKeyPassword", JsonEncoder.EncodeString(PrivateKeyPassword), false);
 				GetSession().SetProperty(Name + ".Port", Port.ToString(), false);
 				return true;
 			} catch {
@@ -137,12 +138,12 @@ namespace SftpConnector {
 
 		public override bool Connect(AccountInfo Cache) {
 			SetSession(Cache);
-			Login = JsonEncoder.Decrypt(Cache.GetStringProperty(Name + ".Login", ""));
-			Password = JsonEncoder.Decrypt(Cache.GetStringProperty(Name + ".Password", ""));
-			ServerAddress = JsonEncoder.Decrypt(Cache.GetStringProperty(Name + ".Server", ""));
+			Login = JsonEncoder.DecodeString(Cache.GetStringProperty(Name + ".Login", ""));
+			Password = JsonEncoder.DecodeString(Cache.GetStringProperty(Name + ".Password", ""));
+			ServerAddress = JsonEncoder.DecodeString(Cache.GetStringProperty(Name + ".Server", ""));
 			Port = int.Parse(Cache.GetStringProperty(Name + ".Port", "22"));
-			PrivateKeyPath = JsonEncoder.Decrypt(Cache.GetStringProperty(Name + ".KeyFile", ""));
-			PrivateKeyPassword = JsonEncoder.Decrypt(Cache.GetStringProperty(Name + ".PrivateKeyPassword", ""));
+			PrivateKeyPath = JsonEncoder.DecodeString(Cache.GetStringProperty(Name + ".KeyFile", ""));
+			PrivateKeyPassword = JsonEncoder.DecodeString(Cache.GetStringProperty(Name + ".PrivateKeyPassword", ""));
 
 			bool flag = false;
 			if(Login.Length > 0 && ServerAddress.Length > 0) {
@@ -178,13 +179,13 @@ namespace SftpConnector {
 
 		public override bool IsOnline() {
 			try {
-				VolumeStats fs = sftpClient.GetStatus("/");
-				SetUsedSpace((long)(fs.GetTotalBlocks() * fs.GetFragmentSize()));
-				Available = (long)(fs.GetAvailableBlocks() * fs.GetFragmentSize());
+				SftpFileSystemInformation fs = sftpClient.GetStatus("/");
+				SetUsedSpace((long)(fs.TotalBlocks * fs.BlockSize));
+				Available = (long)(fs.AvailableBlocks * fs.BlockSize);
 			} catch {
 				return false;
 			}
-			return false;
+			return true;
 		}
 
 		public override bool ValidateToken(ProviderCapability Feature) {

@@ -9,7 +9,8 @@ using Logging;
 using Results2;
 using SftpConnector;
 using SftpTransfers;
-using Ssh;
+using Renci.SshNet;
+using Renci.SshNet.Sftp;
 using Transfers2;
 
 namespace SftpTree {
@@ -49,7 +50,7 @@ namespace SftpTree {
 		/// <summary>
 		/// SftpDirectory
 		/// </summary>
-		public SftpDirectory (ItemInfo FileInformation, Folder Parent) {
+		public SftpDirectory (ISftpFile FileInformation, Folder Parent) {
 			this.parentFolder2 = Parent;
 			SetName (Parent.Id);
 			SetHost (((SftpDirectory) Parent).GetHost ());
@@ -69,7 +70,7 @@ namespace SftpTree {
 			}
 		}
 
-		void SetData (ItemInfo FileInformation) {
+		void SetData (ISftpFile FileInformation) {
 			if (this.Id == "/") {
 				SetName (null);
 				this.Size = 0;
@@ -80,10 +81,10 @@ namespace SftpTree {
 				return;
 			}
 			Name = FileInformation.Name;
-			SetModifiedAt (FileInformation.GetLastWriteTime ());
-			SetCreatedAt (FileInformation.GetLastWriteTime ());
-			Size = FileInformation.GetLength ();
-			Id = FileInformation.GetFullName ();
+			SetModifiedAt (FileInformation.LastWriteTime);
+			SetCreatedAt (FileInformation.LastWriteTime);
+			Size = FileInformation.Length;
+			Id = FileInformation.FullName;
 		}
 
 		public override bool IsLoaded () {
@@ -100,7 +101,7 @@ namespace SftpTree {
 						}
 
 						// 拆分文件
-						if (file.IsDirectory ()) {
+						if (file.IsDirectory) {
 							SftpDirectory fd = new SftpDirectory (file, this);
 							folderList.Add (fd);
 							continue;
@@ -246,10 +247,10 @@ namespace SftpTree {
 		}
 
 		public override Result CopyTo (Folder Target) {
-			CommandResult Result = ((SftpPlugin) GetHost ()).GetScpSession ().RunCommand ("cp -r " + QuoteArgument (Id) + " " + QuoteArgument (Target.Id));
-			bool Value = Result.GetExitStatus () == 0 ? true : false;
+			SshCommand Result = ((SftpPlugin) GetHost ()).GetScpSession ().RunCommand ("cp -r " + QuoteArgument (Id) + " " + QuoteArgument (Target.Id));
+			bool Value = Result.ExitStatus == 0 ? true : false;
 			if (!Value) {
-				throw new Exception (Result.GetError ());
+				throw new Exception (Result.Error);
 			}
 			Target.IsLoaded ();
 			return Value;

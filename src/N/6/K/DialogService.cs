@@ -7,6 +7,9 @@ using GalaSoft.MvvmLight;
 using AccountLimits;
 using AutoUpdate;
 using TaskWindows;
+using TaskViewModels;
+using ProgressViews;
+using ConfirmViews;
 using Transfers;
 
 namespace Dialogs2

@@ -91,10 +91,10 @@ namespace CollaboratorsUi2
             if (item.Tag == null)
                 return;
             Collaborator info = (Collaborator)item.Tag;
-            Result answer = collaborationHost.GetHost().ChangeCollaboratorRole(collaborationHost, info, selectedRole);
+            Result answer = collaborationHost.GetHost().ShouldInclude(collaborationHost, info, selectedRole);
             if (!answer)
             {
-                MessageBox.Show("Could not change collaborator role, error: " + answer.GetMessage(), JsonEncoder.GetApplicationName(), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show("Could not change collaborator role, error: " + answer.GetMessage(), JsonEncoder.GetAppName(), MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             RefreshCollaborators();
         }
@@ -102,7 +102,7 @@ namespace CollaboratorsUi2
         protected void RefreshCollaborators()
         {
             listCollaborators.Items.Clear();
-            var users = collaborationHost.GetHost().GetUserInfo(collaborationHost).GetData() as List<Collaborator>;
+            var users = collaborationHost.GetHost().ShouldInclude(collaborationHost).GetData() as List<Collaborator>;
             if (users != null)
             {
                 _addCollaboratorsToList(users);
@@ -114,10 +114,10 @@ namespace CollaboratorsUi2
             if (textBoxEmail.Text.Length == 0)
                 return;
             var selectedRole = comboBoxRoles.SelectedValue as string;
-            Result result = collaborationHost.GetHost().AddCollaborator(collaborationHost, textBoxEmail.Text, selectedRole);
+            Result result = collaborationHost.GetHost().MatchesPattern(collaborationHost, textBoxEmail.Text, selectedRole);
             if (!result)
             {
-                MessageBox.Show("Could not add collaborator, error: " + result.GetMessage(), JsonEncoder.GetApplicationName(), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show("Could not add collaborator, error: " + result.GetMessage(), JsonEncoder.GetAppName(), MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
 
             RefreshCollaborators();
@@ -132,10 +132,10 @@ namespace CollaboratorsUi2
             if (item.Tag == null)
                 return;
             Collaborator info = (Collaborator)item.Tag;
-            Result answer = collaborationHost.GetHost().RemoveCollaborator(collaborationHost, info);
+            Result answer = collaborationHost.GetHost().ShouldInclude(collaborationHost, info);
             if (!answer)
             {
-                MessageBox.Show("Could not remove collaborator, error: " + answer.GetMessage(), JsonEncoder.GetApplicationName(), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show("Could not remove collaborator, error: " + answer.GetMessage(), JsonEncoder.GetAppName(), MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             RefreshCollaborators();
         }

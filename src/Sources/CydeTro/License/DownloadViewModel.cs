@@ -96,7 +96,7 @@ namespace AutoUpdate
             }
             else if (e.Error != null)
             {
-                DialogService.Current.ShowMessage("Error downloading the newer version: " + e.Error.Message, CommonHelpers.GetProductName(), false,false);
+                DialogService.Instance.ShowMessage("Error downloading the newer version: " + e.Error.Message, CommonHelpers.GetProductName(), false,false);
             }
             else if (!e.Cancelled && e.Error == null)
             {
@@ -109,7 +109,7 @@ namespace AutoUpdate
                 catch { }
             }
 
-            DialogService.Current.CloseViewModel(this, false);
+            DialogService.Instance.CloseViewModel(this, false);
         }
 
         private void CancelUpdateExecute()

@@ -29,9 +29,9 @@ namespace Imaging2
         public AccountProvider()
         {
             SetSession(new DiskCollection());
-            SetThumbnail(Resources.CydeTroLogo16());
-            SetThumbnailLarge(Resources.CydeTroLogo32());
-            SetPreviewImage(Resources.CydeTroLogo48());
+            SetThumbnail(Resources.CydeTroLogo16);
+            SetThumbnailLarge(Resources.CydeTroLogo32);
+            SetPreviewImage(Resources.CydeTroLogo48);
         }
 
         public override AccountInfo OpenSession()

@@ -50,7 +50,7 @@ namespace ExplorerTabs
         }
 
 
-        void RefreshExplorer()
+        internal void RefreshExplorer()
         {
             PanelExplorer.RefreshFileList();
         }

@@ -275,10 +275,10 @@ namespace MegaPlugin
                 BigNumber[] array = CryptoUtils.DecryptRsaPrivateKey(Base64Helper.FromBase64(dictionary["privk"] as string), GetMasterKey());
                 byte[] value = CryptoUtils.RsaDecrypt(Base64Helper.FromMpi(Base64Helper.FromBase64(dictionary["csid"] as string)), array[0], array[1], array[2]);
                 sessionId = Base64Helper.ToBase64(Base64Helper.SubArray(value, 43, 0));
-                GetSession().SetProperty("Mega.Login", JsonEncoder.Encrypt(a), false);
-                GetSession().SetProperty("Mega.Password", JsonEncoder.Encrypt(b), false);
-                GetSession().SetProperty("Mega.Ses", JsonEncoder.Encrypt(sessionId), false);
-                GetSession().SetProperty("Mega.Mkey", JsonEncoder.Encrypt(Convert.ToBase64String(GetMasterKey())), false);
+                GetSession().SetProperty("Mega.Login", JsonEncoder.EncodeString(a), false);
+                GetSession().SetProperty("Mega.Password", JsonEncoder.EncodeString(b), false);
+                GetSession().SetProperty("Mega.Ses", JsonEncoder.EncodeString(sessionId), false);
+                GetSession().SetProperty("Mega.Mkey", JsonEncoder.EncodeString(Convert.ToBase64String(GetMasterKey())), false);
                 GetSession().Name = a;
                 userName = a;
             }
@@ -295,10 +295,10 @@ namespace MegaPlugin
         public override bool Connect(AccountInfo a)
         {
             SetSession(a);
-            string text = JsonEncoder.Decrypt(a.GetStringProperty("Mega.Login", ""));
-            string b = JsonEncoder.Decrypt(a.GetStringProperty("Mega.Password", ""));
-            sessionId = JsonEncoder.Decrypt(a.GetStringProperty("Mega.Ses", ""));
-            string text2 = JsonEncoder.Decrypt(a.GetStringProperty("Mega.Mkey", ""));
+            string text = JsonEncoder.DecodeString(a.GetStringProperty("Mega.Login", ""));
+            string b = JsonEncoder.DecodeString(a.GetStringProperty("Mega.Password", ""));
+            sessionId = JsonEncoder.DecodeString(a.GetStringProperty("Mega.Ses", ""));
+            string text2 = JsonEncoder.DecodeString(a.GetStringProperty("Mega.Mkey", ""));
             if (!string.IsNullOrEmpty(text2))
             {
                 SetMasterKey(Convert.FromBase64String(text2));

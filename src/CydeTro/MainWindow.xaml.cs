@@ -1,0 +1,59 @@
+// The main window (missing from the first commit): the tabs, commands, status bar and backstage pages of MainViewModel.
+using System;
+using System.ComponentModel;
+using System.Globalization;
+using System.Windows;
+using System.Windows.Data;
+using System.Windows.Interop;
+using Imaging2;
+using CommonServiceLocator;
+using MainWindowModels;
+using SizeSource;
+
+namespace MainWindows
+{
+    public partial class AppWindow : Window, System.Windows.Forms.IWin32Window
+    {
+        public AppWindow()
+        {
+            InitializeComponent();
+            viewModes.ItemsSource = Enum.GetValues(typeof(ExplorerViewMode));
+            DataContext = ServiceLocator.Current.GetInstance<MainViewModel>();
+        }
+
+        public IntPtr Handle => new WindowInteropHelper(this).Handle;
+
+        private MainViewModel Model => (MainViewModel)DataContext;
+
+        internal void NavigateTo(AccountProvider disk, string path)
+        {
+            Model.OpenTab(disk, path);
+            Activate();
+        }
+
+        private void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            Model.RestoreOpenTabs();
+        }
+
+        private void Window_Closing(object sender, CancelEventArgs e)
+        {
+            Model.SaveOpenTabs();
+            Model.Cleanup();
+        }
+    }
+
+    // Visible when both values are the same object: shows the explorer of the selected tab only.
+    public class SameItemToVisibility : IMultiValueConverter
+    {
+        public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
+        {
+            return values.Length == 2 && ReferenceEquals(values[0], values[1]) ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
+        {
+            throw new NotSupportedException();
+        }
+    }
+}

@@ -1,0 +1,26 @@
+using System;
+using System.IO;
+using ProductServer;
+
+namespace CydeTro.Tests
+{
+    // One settings folder and one product web server for the whole test run.
+    internal static class Sandbox
+    {
+        public static readonly string Folder = Path.Combine(Path.GetTempPath(), "cydetro-tests-" + Guid.NewGuid().ToString("N"));
+        public static readonly ProductWebServer Web;
+
+        static Sandbox()
+        {
+            Directory.CreateDirectory(Folder);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Folder);
+            Environment.SetEnvironmentVariable("APPDATA", Folder);
+            Web = new ProductWebServer();
+            Web.Redirect("www.filesync-app.example", "download.filesync-app.example");
+        }
+
+        public static void Ensure()
+        {
+        }
+    }
+}
