@@ -616,6 +616,12 @@ namespace Shared.Helpers
 			{
 				size = App.ImageScaling.DpiScaler.ScaleInt(size, control);
 			}
+			// WPF draws the vector icons; where it doesn't exist (Mono), the icon is a blank placeholder.
+			return Type.GetType("System.Windows.Controls.Viewbox, PresentationFramework, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35") == null ? new System.Drawing.Bitmap(size, size) : RenderWpfIcon(key, size);
+		}
+
+		private static System.Drawing.Bitmap RenderWpfIcon(string key, int size)
+		{
 			Viewbox viewbox = GetViewboxIcon(key);
 			viewbox.Measure(new System.Windows.Size(size, size));
 			viewbox.Arrange(new Rect(0.0, 0.0, size, size));
