@@ -17,7 +17,7 @@ namespace FolderModel
 
         private List<FolderItem> subFolders;
         private List<FileItem> files;
-        private ImageSource icon;
+        private object icon;
 
         public List<FolderItem> SubFolders()
         {

@@ -151,6 +151,8 @@ namespace DiskAccounts
             try
             {
                 BaseFolder = element.GetAttribute("BaseFolder");
+                bool.TryParse(element.GetAttribute("UseBaseFolder"), out useBaseFolder);
+                Enum.TryParse(element.GetAttribute("WritePolicy"), out writePolicy);
                 foreach (XmlElement child in element.ChildNodes)
                 {
                     if (child.Name == "account")
@@ -197,6 +199,8 @@ namespace DiskAccounts
             XmlAttribute xattr = element.OwnerDocument.CreateAttribute("BaseFolder");
             xattr.Value = BaseFolder;
             element.Attributes.Append(xattr);
+            element.SetAttribute("UseBaseFolder", UseBaseFolder.ToString());
+            element.SetAttribute("WritePolicy", WritePolicy.ToString());
             XmlElement accountsElement = element.OwnerDocument.CreateElement("accounts");
             foreach (KeyValuePair<CloudDrive2, AccountInfo> kv in accounts)
             {

@@ -110,9 +110,15 @@ namespace CloudTransfer2
 
             if (DispatcherHelper.UIDispatcher != null)
             {
+                LoadLanguage();
+            }
+        }
+
+        // WPF's resources, apart so that Mono (no WPF) can compile the constructor.
+        private void LoadLanguage()
+        {
                 SetLocalization(new Configuration2.LanguageManager(Application.Current.Resources, "en-US", null, "Language", "strings"));
                 GetLocalization().SetUserLanguage(SettingsStore.GetInstance().settingsFile.GetString("Language"), true);
-            }
         }
 
         public void Start()

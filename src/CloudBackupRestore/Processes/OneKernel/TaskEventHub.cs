@@ -13,7 +13,17 @@ namespace CloudTransfer2
 
         public TaskEventHub()
         {
-            foreach (Type type in typeof(CloudDrive2).Assembly.GetTypes().Where(t => t.IsSubclassOf(typeof(CloudDrive2)) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null))
+            Type[] types;
+            try
+            {
+                types = typeof(CloudDrive2).Assembly.GetTypes();
+            }
+            catch (System.Reflection.ReflectionTypeLoadException e)
+            {
+                // Where WPF doesn't exist (Mono) the types built on it don't load; the providers do.
+                types = e.Types;
+            }
+            foreach (Type type in types.Where(t => t != null && t.IsSubclassOf(typeof(CloudDrive2)) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null))
             {
                 var drive = (CloudDrive2)Activator.CreateInstance(type);
                 if (!string.IsNullOrEmpty(drive.Name)) clouds[drive.Name] = type;

@@ -169,7 +169,7 @@ namespace Imaging2
                 if (provider.Key.Available - pending > maxAvailable)
                 {
                     best = provider.Key;
-                    maxAvailable = provider.Key.Available;
+                    maxAvailable = provider.Key.Available - pending;
                 }
             }
             return best;
