@@ -9,6 +9,9 @@ using Imaging2;
 using CommonServiceLocator;
 using MainWindowModels;
 using SizeSource;
+using CloudTransfer2;
+using ProcessState;
+using Transfers;
 
 namespace MainWindows
 {
@@ -34,6 +37,27 @@ namespace MainWindows
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             Model.RestoreOpenTabs();
+        }
+
+        // Searches the selected tab's disk (the first disk when no disk is open).
+        private void Search_Click(object sender, RoutedEventArgs e)
+        {
+            new ClusterSearchViews.SearchWindow(Model.SelectedTab?.GetAccountId()) { Owner = this }.Show();
+        }
+
+        // Shows the progress of the first running or queued transfer (closing that window cancels it).
+        private void Task_Click(object sender, RoutedEventArgs e)
+        {
+            TransferTask task;
+            lock (TransferManager.GetInstance().GetSettings().FlatTasks)
+                task = TransferManager.GetInstance().GetSettings().FlatTasks.Find(t => t.State == TaskState.Running || t.State == TaskState.Queued);
+            if (task != null)
+                Dialogs2.DialogService.Instance.ShowTaskWindow(task);
+        }
+
+        private void Logs_Click(object sender, RoutedEventArgs e)
+        {
+            new LogsWindows.LogsWindow { Owner = this }.Show();
         }
 
         private void Window_Closing(object sender, CancelEventArgs e)

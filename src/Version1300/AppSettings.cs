@@ -83,10 +83,10 @@ namespace AppSettings
                     e.Value = CultureInfo.CurrentCulture.Name;
                     break;
                 case "ConcurrentDownloads":
-                    e.Value = 9;
+                    e.Value = 5;
                     break;
                 case "ConcurrentUploads":
-                    e.Value = 9;
+                    e.Value = 5;
                     break;
                 case "DeleteNoBin":
                     e.Value = false;

@@ -17,6 +17,7 @@ namespace CydeTro.Tests
             Environment.SetEnvironmentVariable("APPDATA", Folder);
             Web = new ProductWebServer();
             Web.Redirect("www.filesync-app.example", "download.filesync-app.example");
+            new ServiceLocation.ViewModelLocator(); // as App.xaml's resources do at start: the update check's answer goes to the locator's UpdateViewModel
         }
 
         public static void Ensure()

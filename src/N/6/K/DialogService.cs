@@ -20,9 +20,10 @@ namespace Dialogs2
         /// Singleton instance
         /// </summary>
         public static readonly DialogService Instance = new DialogService();
+        static DialogService() { } // made on first use, not when a method that names it is compiled (Mono would fail those methods without WPF)
         List<ITransferTaskHolder> transferTaskHolders = new List<ITransferTaskHolder>();
         Dictionary<Type, Type> viewModelWindowTypes = new Dictionary<Type, Type>();
-        Dictionary<ViewModelBase, Window> openWindows = new Dictionary<ViewModelBase, Window>();
+        Dictionary<ViewModelBase, object> openWindows = new Dictionary<ViewModelBase, object>();
 
         public DialogService()
         {
@@ -70,7 +71,7 @@ namespace Dialogs2
 
         public void CloseViewModel(ViewModelBase viewModel, bool? res)
         {
-            var window = openWindows[viewModel];
+            var window = (Window)openWindows[viewModel];
             window.DialogResult = res;
             window.Close();
             openWindows.Remove(viewModel);
