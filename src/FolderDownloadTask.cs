@@ -62,7 +62,6 @@ namespace CloudDownload
             this.resolver = resolver;
             this.overwriteExisting = overwriteExisting;
             this.emptyFolders = new List<string>();
-            this.SubTasks = new List<TransferTask>();
             this.Source = this.sourcePath;
             this.Destination = destination;
             this.Operation = TransferHost.TransferOperation.Download;
@@ -123,7 +122,7 @@ namespace CloudDownload
             System.Threading.ThreadPool.QueueUserWorkItem((object x) =>
             {
                 bool loaded = false;
-                int maxRetries = SettingsStore.GetInstance().settingsFile.GetInt("MaxRetries", 6);
+                int maxRetries = SettingsStore.GetInstance().settingsFile.GetInt("Retries", 6);
                 int attempt = 1;
 
                 while (!loaded)

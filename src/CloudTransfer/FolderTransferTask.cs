@@ -46,7 +46,7 @@ namespace CloudTransfer
         {
 			resolver = _resolver;
 			State = TaskState.Queued;
-            Operation = TransferOperation.Move;
+            Operation = TransferOperation.Copy;
             
             SourceFolder = _sourceFolder;
             DestinationFolder = _destinationFolder;
@@ -101,7 +101,7 @@ namespace CloudTransfer
 			Interlocked.Increment(ref activeFolderThreads);
 			ThreadPool.QueueUserWorkItem(state =>
 			{
-				int maxRetries = SettingsStore.GetInstance().settingsFile.GetInt("MaxRetries", 6);
+				int maxRetries = SettingsStore.GetInstance().settingsFile.GetInt("Retries", 6);
 
 				bool folderSet = false;
 				int cnt = 1;

@@ -246,7 +246,7 @@ namespace SyncEngine {
 			Interlocked.Increment(ref runningRefreshes);
 			ThreadPool.QueueUserWorkItem(x => {
 				bool success = false;
-				int Retries = SettingsStore.GetInstance().settingsFile.GetInt("MaxRetries", 6);
+				int Retries = SettingsStore.GetInstance().settingsFile.GetInt("Retries", 6);
 				int i = 1;
 				while (!success && i <= Retries) {
 					success = folder.IsLoaded();
@@ -384,7 +384,7 @@ namespace SyncEngine {
 				bool shouldSleep = true;
 				int count = 0;
 				lock(activeItems) { count = activeItems.Count(taskitem => taskitem.State == TaskState.Waiting || taskitem.State == TaskState.GettingLink); }
-				if (count < SettingsStore.GetInstance().settingsFile.GetInt("SimultaneousUploads", 5)) {
+				if (count < SettingsStore.GetInstance().settingsFile.GetInt("ConcurrentUploads", 5)) {
 					ComparisonItem next = items.Values.FirstOrDefault(item => item.State == TaskState.Active);
 					if (next == null) {
 						lock(activeItems) { next = activeItems.FirstOrDefault(taskitem => taskitem.State == TaskState.ActiveError); }

@@ -27,8 +27,8 @@ namespace Conflicts
 {
     public enum ConflictAction
     {
-        Null = 0, Undefined = Null, None = Null, none = Null, Any = Null,
-        Ask, Copy, Never = Copy, Replace, Overwrite = Replace, Rename, KeepOld = Rename, Skip, Cancel
+        Null = 0, Undefined = Null, None = Null, none = Null, Any = Null, Ask = Null,
+        Copy = 2, Never = Copy, Replace, Overwrite = Replace, Rename, KeepOld = Rename, Skip, Cancel
     }
 }
 

@@ -118,7 +118,7 @@ namespace SegmentDownload
 
         public SegmentDownloader(long rangeStart, long rangeEnd, long currentPosition, HttpWebRequest request, HttpWebResponse response, FileStream fileStream, Dictionary<string, string> headers)
         {
-            Status = DownloadStatus.Idle;
+            Status = DownloadStatus.Downloading;
             cancelled = false;
             this.rangeEnd = rangeEnd;
             this.rangeStart = rangeStart;

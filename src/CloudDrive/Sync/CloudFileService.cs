@@ -306,7 +306,7 @@ namespace CloudDrive.Sync {
 					return;
 				}
 			}
-			else if (status.Operation == TransferOperation.MoveDown) {
+			else if (status.Operation == TransferOperation.Upload) {
 				if (ItemChanged != null) {
 					var data = status is UploadTask ?
 						((UploadTask)status).GetParentFolder() :
@@ -317,7 +317,7 @@ namespace CloudDrive.Sync {
 					return;
 				}
 			}
-			else if (status.Operation == TransferOperation.MoveUp) {
+			else if (status.Operation == TransferOperation.Copy) {
 				if (ItemChanged != null) {
 					var data = status is FileTransferTask ?
 						((FileTransferTask)status).GetDestinationFolder() :

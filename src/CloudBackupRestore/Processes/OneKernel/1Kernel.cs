@@ -110,9 +110,15 @@ namespace CloudTransfer2
 
             if (DispatcherHelper.UIDispatcher != null)
             {
+                LoadLanguage();
+            }
+        }
+
+        // Kept out of the constructor so that the queue loads without WPF (Mono).
+        private void LoadLanguage()
+        {
                 SetLocalization(new Configuration2.LanguageManager(Application.Current.Resources, "en-US", null, "Language", "strings"));
                 GetLocalization().SetUserLanguage(SettingsStore.GetInstance().settingsFile.GetString("Language"), true);
-            }
         }
 
         public void Start()
