@@ -13,21 +13,18 @@ namespace CloudTransfer2
 
         public TaskEventHub()
         {
-            Type[] types;
-            try
-            {
-                types = typeof(CloudDrive2).Assembly.GetTypes();
-            }
-            catch (System.Reflection.ReflectionTypeLoadException e)
-            {
-                // Where WPF doesn't exist (Mono) the types built on it don't load; the providers do.
-                types = e.Types;
-            }
-            foreach (Type type in types.Where(t => t != null && t.IsSubclassOf(typeof(CloudDrive2)) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null))
+            foreach (Type type in LoadableTypes().Where(t => t.IsSubclassOf(typeof(CloudDrive2)) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null))
             {
                 var drive = (CloudDrive2)Activator.CreateInstance(type);
                 if (!string.IsNullOrEmpty(drive.Name)) clouds[drive.Name] = type;
             }
+        }
+
+        // The program's types; under Mono those that need WPF don't load and are left out.
+        private static IEnumerable<Type> LoadableTypes()
+        {
+            try { return typeof(CloudDrive2).Assembly.GetTypes(); }
+            catch (System.Reflection.ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); } // where WPF doesn't exist (Mono), the types built on it don't load
         }
 
         public Dictionary<string, Type> GetCloudNames() => clouds;
