@@ -2,6 +2,9 @@ using System;
 using System.IO;
 using ProductServer;
 
+// The program keeps one settings file and one transfer queue per process: the tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace CydeTro.Tests
 {
     // One settings folder and one product web server for the whole test run.

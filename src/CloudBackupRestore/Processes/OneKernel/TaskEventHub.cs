@@ -24,7 +24,7 @@ namespace CloudTransfer2
         private static IEnumerable<Type> LoadableTypes()
         {
             try { return typeof(CloudDrive2).Assembly.GetTypes(); }
-            catch (System.Reflection.ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); } // where WPF doesn't exist (Mono), the types built on it don't load
+            catch (System.Reflection.ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); }
         }
 
         public Dictionary<string, Type> GetCloudNames() => clouds;
