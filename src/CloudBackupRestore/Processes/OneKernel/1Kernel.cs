@@ -110,7 +110,7 @@ namespace CloudTransfer2
 
             if (DispatcherHelper.UIDispatcher != null)
             {
-                SetLocalization(new Configuration2.LanguageManager(Application.Current.Resources, "en-US", null, "Language", "strings"));
+                ((Action)(() => SetLocalization(new Configuration2.LanguageManager(Application.Current.Resources, "en-US", null, "Language", "strings"))))();
                 GetLocalization().SetUserLanguage(SettingsStore.GetInstance().settingsFile.GetString("Language"), true);
             }
         }

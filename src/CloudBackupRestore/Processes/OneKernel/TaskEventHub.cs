@@ -13,11 +13,18 @@ namespace CloudTransfer2
 
         public TaskEventHub()
         {
-            foreach (Type type in typeof(CloudDrive2).Assembly.GetTypes().Where(t => t.IsSubclassOf(typeof(CloudDrive2)) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null))
+            foreach (Type type in LoadableTypes().Where(t => t.IsSubclassOf(typeof(CloudDrive2)) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null))
             {
                 var drive = (CloudDrive2)Activator.CreateInstance(type);
                 if (!string.IsNullOrEmpty(drive.Name)) clouds[drive.Name] = type;
             }
+        }
+
+        // The program's types; under Mono those that need WPF don't load, the providers do.
+        private static IEnumerable<Type> LoadableTypes()
+        {
+            try { return typeof(CloudDrive2).Assembly.GetTypes(); }
+            catch (System.Reflection.ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); }
         }
 
         public Dictionary<string, Type> GetCloudNames() => clouds;
