@@ -136,7 +136,7 @@ namespace WebDavResources
                 {
                     DateTime baseDate = new DateTime(1970, 1, 1, 0, 0, 0, System.DateTimeKind.Utc);
 
-                    long seconds = Convert.ToInt64((GetCreatedAt() - baseDate).TotalSeconds);
+                    long seconds = Convert.ToInt64((to.ToUniversalTime() - baseDate).TotalSeconds);
 
                     ServicePointManager.Expect100Continue = false;
 

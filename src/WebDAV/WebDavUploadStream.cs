@@ -46,10 +46,11 @@ namespace WebDavUploads
             return true;
         }
 
-        // The PUT reply has no item: list the folder again to get the new file.
+        // The PUT reply has no item: list the folder again to get the new file, then set its modified time (PROPPATCH).
         protected override bool IsValidResponse(string response)
         {
             folder.IsLoaded();
+            folder.FindFile(fileName)?.IsChangedBetween(createdDate, modifiedDate);
             SetActive(false);
             return true;
         }

@@ -8,6 +8,7 @@ using CloudDrive.Sync;
 using CloudTransfer2;
 using Core;
 using CydeTro.Tests.Servers;
+using FileSystem;
 using Folders;
 using Http;
 using Imaging2;
@@ -71,7 +72,7 @@ namespace CydeTro.Tests
         {
             service.SubscribeTask(task);
             for (int i = 0; i < 300 && task.State != TaskState.Completed && task.State != TaskState.Error; i++) Thread.Sleep(100);
-            Assert.Equal(TaskState.Completed, task.State);
+            Assert.True(task.State == TaskState.Completed, task.State + " " + task.GetErrorMessage());
         }
 
         // A fresh folder on the WebDAV server, listed in the disk; its path on disk under f.Dav.Root.
@@ -84,15 +85,191 @@ namespace CydeTro.Tests
             return dav.GetFolder("root/" + name);
         }
 
+        private static void WaitFor(Func<bool> done)
+        {
+            for (int i = 0; i < 300 && !done(); i++) Thread.Sleep(100);
+            Assert.True(done());
+        }
+
+        // Files the test writes belong to the server's user, as if uploaded.
+        private static void Own(string path, string user) => Processes.Run("chown", "-R " + user + " " + path);
+
+        private static string Put(string folder, string name, int size)
+        {
+            string path = Path.Combine(folder, name);
+            File.WriteAllBytes(path, Enumerable.Range(0, size).Select(i => (byte)(i * 7)).ToArray());
+            return path;
+        }
+
+        // A fresh folder on the SFTP server, and its merged folder in the SFTP disk.
+        private Folder NewSftpFolder(out string path)
+        {
+            path = f.Ssh.NewFolder("x");
+            Assert.True(sftp.GetFolder("root/home/cydetro").IsLoaded());
+            return sftp.GetFolder("root" + path);
+        }
+
         [Fact]
-        public void UploadDownloadRenameDelete()
+        public void CreateFolderListsServerItems()
         {
             Folder folder = NewDavFolder(out string path);
-            string local = Path.Combine(Sandbox.Folder, "up-" + Guid.NewGuid().ToString("N"));
-            File.WriteAllBytes(local, Enumerable.Range(0, 70000).Select(i => (byte)i).ToArray());
-            File.SetLastWriteTimeUtc(local, new DateTime(2020, 5, 6, 7, 8, 9, DateTimeKind.Utc));
+            Directory.CreateDirectory(Path.Combine(path, "sub dir"));
+            Put(path, "a b.txt", 10);
+            Own(path, "www-data");
+            Assert.True(folder.IsLoaded());
+            Assert.Equal(new[] { "sub dir" }, folder.GetSubFolders().Select(d => d.Name));
+            Assert.Equal(10, Assert.Single(folder.GetFiles(), x => x.Name == "a b.txt").Size);
+        }
+
+        [Fact]
+        public void UploadPutsFileAndSetsModifiedTime()
+        {
+            Folder folder = NewDavFolder(out string path);
+            string local = Put(Sandbox.Folder, "up-" + Guid.NewGuid().ToString("N"), 70000);
+            var time = new DateTime(2020, 5, 6, 7, 8, 9, DateTimeKind.Utc);
+            File.SetLastWriteTimeUtc(local, time);
             Run(dav, new CloudUpload2.UploadTask(folder, local, new FileCopyConflicts.CopyBatch(folder, new List<string> { local }), dav, null, false, false, false, null));
-            Assert.Equal(File.ReadAllBytes(local), File.ReadAllBytes(Path.Combine(path, Path.GetFileName(local))));
+            string name = Path.GetFileName(local);
+            Assert.Equal(File.ReadAllBytes(local), File.ReadAllBytes(Path.Combine(path, name)));
+            using (var client = new System.Net.WebClient { Credentials = new System.Net.NetworkCredential(DavServer.User, DavServer.Password) })
+            {
+                client.Headers.Add("Depth", "0");
+                string props = client.UploadString(f.Dav.Url + Path.GetFileName(path) + "/" + name, "PROPFIND", "");
+                Assert.Contains(">" + (long)(time - new DateTime(1970, 1, 1)).TotalSeconds + "</", props);
+            }
+        }
+
+        [Fact]
+        public void DownloadResumesPartWithRange()
+        {
+            Folder folder = NewDavFolder(out string path);
+            byte[] data = File.ReadAllBytes(Put(path, "big.bin", 200000));
+            Own(path, "www-data");
+            Assert.True(folder.IsLoaded());
+            string target = Path.Combine(Sandbox.Folder, "down-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(target);
+            File.WriteAllBytes(Path.Combine(target, "big.bin.part"), new byte[5000]); // a download stopped after 5000 bytes
+            var file = (FileEntry)dav.getEntity("root/" + Path.GetFileName(path) + "/big.bin");
+            Run(dav, new CloudFileDownloads.SingleFileDownloadTask(file, target, new FileCopyResolution.FileCopyResolver(target, new List<StorageNode> { file }), null, false));
+            byte[] got = File.ReadAllBytes(Path.Combine(target, "big.bin"));
+            Assert.Equal(new byte[5000].Concat(data.Skip(5000)), got); // only the rest was fetched
+        }
+
+        [Fact]
+        public void RenameFileAndFolder()
+        {
+            Folder folder = NewDavFolder(out string path);
+            Directory.CreateDirectory(Path.Combine(path, "d"));
+            Put(path, "f.txt", 5);
+            Own(path, "www-data");
+            Assert.True(folder.IsLoaded());
+            dav.CreateFolderAt(folder.FindFile("f.txt"), "g #1.txt");
+            dav.CreateFolderAt(folder.FindSubFolder("d"), "e 2");
+            WaitFor(() => File.Exists(Path.Combine(path, "g #1.txt")) && Directory.Exists(Path.Combine(path, "e 2")));
+            Assert.False(File.Exists(Path.Combine(path, "f.txt")) || Directory.Exists(Path.Combine(path, "d")));
+        }
+
+        [Fact]
+        public void MoveAndCopyWithinAccount()
+        {
+            Folder folder = NewDavFolder(out string path);
+            Directory.CreateDirectory(Path.Combine(path, "to"));
+            Directory.CreateDirectory(Path.Combine(path, "d"));
+            Put(Path.Combine(path, "d"), "in.txt", 3);
+            Put(path, "m.txt", 4);
+            Put(path, "c.txt", 5);
+            Own(path, "www-data");
+            Assert.True(folder.IsLoaded());
+            Folder to = folder.FindSubFolder("to");
+            Run(dav, new Transfers.Links.LinkDownloadTask(folder.FindFile("m.txt"), to, dav));
+            Run(dav, new Transfers.Copying.BasicTaskVariantB(folder.FindFile("c.txt"), to, dav));
+            Run(dav, new Transfers.Copying.BasicTaskVariantB(folder.FindSubFolder("d"), to, dav));
+            Assert.False(File.Exists(Path.Combine(path, "m.txt")));
+            Assert.Equal(4, new FileInfo(Path.Combine(path, "to/m.txt")).Length);
+            Assert.Equal(5, new FileInfo(Path.Combine(path, "to/c.txt")).Length);
+            Assert.True(File.Exists(Path.Combine(path, "c.txt")) && File.Exists(Path.Combine(path, "to/d/in.txt")) && File.Exists(Path.Combine(path, "d/in.txt")));
+        }
+
+        [Fact]
+        public void DeleteFileAndFolder()
+        {
+            Folder folder = NewDavFolder(out string path);
+            Directory.CreateDirectory(Path.Combine(path, "d"));
+            Put(Path.Combine(path, "d"), "in.txt", 3);
+            Put(path, "f.txt", 3);
+            Own(path, "www-data");
+            Assert.True(folder.IsLoaded());
+            Run(dav, new CloudDownloads2.BatchDownloadTask(new StorageNode[] { folder.FindFile("f.txt"), folder.FindSubFolder("d") }, dav));
+            WaitFor(() => !File.Exists(Path.Combine(path, "f.txt")) && !Directory.Exists(Path.Combine(path, "d")));
+        }
+
+        [Fact]
+        public void WrongPasswordIsRefused()
+        {
+            var drive = TransferManager.GetInstance().GetTaskEvents().FindDrive("WebDav");
+            Assert.False(drive.Connect(DavAccount(f.Dav.Url, "wrong")));
+            Assert.True(drive.Connect(DavAccount(f.Dav.Url, DavServer.Password)));
+        }
+
+        [Fact]
+        public void CopyFileWebDavToSftp()
+        {
+            Folder from = NewDavFolder(out string davPath);
+            byte[] data = File.ReadAllBytes(Put(davPath, "c.bin", 30000));
+            Own(davPath, "www-data");
+            Assert.True(from.IsLoaded());
+            Folder to = NewSftpFolder(out string sshPath);
+            FileEntry file = from.FindFile("c.bin");
+            Run(sftp, new Transfers.Copying.FileTransferTask(file, to, new FolderCopyResolution.FolderCopyResolver(to, new List<StorageNode> { file }), sftp, null, false, null));
+            Assert.Equal(data, File.ReadAllBytes(Path.Combine(sshPath, "c.bin")));
+            Assert.True(File.Exists(Path.Combine(davPath, "c.bin")));
+        }
+
+        [Fact]
+        public void MoveFileSftpToWebDav()
+        {
+            Folder from = NewSftpFolder(out string sshPath);
+            byte[] data = File.ReadAllBytes(Put(sshPath, "m.bin", 30000));
+            Own(sshPath, SshServer.User);
+            Assert.True(from.IsLoaded());
+            Folder to = NewDavFolder(out string davPath);
+            FileEntry file = from.FindFile("m.bin");
+            Run(dav, new Transfers.Copying.FileTransferTask(file, to, new FolderCopyResolution.FolderCopyResolver(to, new List<StorageNode> { file }), dav, null, true, null));
+            Assert.Equal(data, File.ReadAllBytes(Path.Combine(davPath, "m.bin")));
+            WaitFor(() => !File.Exists(Path.Combine(sshPath, "m.bin")));
+        }
+
+        // A folder with a file and a subfolder with a file, copied (or moved) into another account's folder.
+        private void TransferFolder(Folder from, string fromPath, CloudFileService target, Folder to, string toPath, bool move)
+        {
+            Directory.CreateDirectory(Path.Combine(fromPath, "tree/sub"));
+            Put(Path.Combine(fromPath, "tree"), "a.txt", 11);
+            Put(Path.Combine(fromPath, "tree/sub"), "b.txt", 12);
+            Own(fromPath, fromPath.StartsWith(f.Dav.Root) ? "www-data" : SshServer.User);
+            Assert.True(from.IsLoaded());
+            Folder tree = from.FindSubFolder("tree");
+            var task = new CloudTransfer.FolderTransferTask(tree, to, new FolderCopyResolution.FolderCopyResolver(to, new List<StorageNode> { tree }), target, move);
+            target.SubscribeTask(task);
+            WaitFor(() => task.SubTasks != null && !task.IsUnfinished()); // the folder task is done when its file tasks are
+            Assert.Equal(11, new FileInfo(Path.Combine(toPath, "tree/a.txt")).Length);
+            Assert.Equal(12, new FileInfo(Path.Combine(toPath, "tree/sub/b.txt")).Length);
+            WaitFor(() => Directory.Exists(Path.Combine(fromPath, "tree")) != move);
+        }
+
+        [Fact]
+        public void CopyFolderSftpToWebDav()
+        {
+            Folder from = NewSftpFolder(out string sshPath);
+            Folder to = NewDavFolder(out string davPath);
+            TransferFolder(from, sshPath, dav, to, davPath, false);
+        }
+
+        [Fact]
+        public void MoveFolderWebDavToSftp()
+        {
+            Folder from = NewDavFolder(out string davPath);
+            Folder to = NewSftpFolder(out string sshPath);
+            TransferFolder(from, davPath, sftp, to, sshPath, true);
         }
     }
 }
