@@ -253,7 +253,7 @@ namespace CydeTro.Tests
             WaitFor(() => task.SubTasks != null && !task.IsUnfinished()); // the folder task is done when its file tasks are
             Assert.Equal(11, new FileInfo(Path.Combine(toPath, "tree/a.txt")).Length);
             Assert.Equal(12, new FileInfo(Path.Combine(toPath, "tree/sub/b.txt")).Length);
-            WaitFor(() => Directory.Exists(Path.Combine(fromPath, "tree")) != move);
+            WaitFor(() => File.Exists(Path.Combine(fromPath, "tree/a.txt")) != move && File.Exists(Path.Combine(fromPath, "tree/sub/b.txt")) != move);
         }
 
         [Fact]
@@ -270,6 +270,40 @@ namespace CydeTro.Tests
             Folder from = NewDavFolder(out string davPath);
             Folder to = NewSftpFolder(out string sshPath);
             TransferFolder(from, davPath, sftp, to, sshPath, true);
+        }
+
+        // The SFTP disk pools a second WebDAV account (rooted at the server's "pool/") for this test.
+        [Fact]
+        public void PooledDiskListsPlacesAndDeletesOnEveryMember()
+        {
+            Folder sshFolder = NewSftpFolder(out string sshPath);
+            string davPath = Path.Combine(f.Dav.Root, "pool" + sshPath);
+            Directory.CreateDirectory(davPath);
+            Put(sshPath, "s.txt", 1);
+            Put(davPath, "d.txt", 2);
+            Put(sshPath, "both.txt", 3);
+            Put(davPath, "both.txt", 3);
+            Own(f.Dav.Root, "www-data");
+            Own(sshPath, SshServer.User);
+            AccountProvider disk = (AccountProvider)sftp.Provider;
+            AccountInfo pooled = DavAccount(f.Dav.Url + "pool/", DavServer.Password);
+            disk.OnDriveAdded(pooled);
+            try
+            {
+                Folder merged = sftp.GetFolder("root" + sshPath);
+                Assert.True(merged.IsLoaded());
+                Assert.Equal(new[] { "both.txt", "d.txt", "s.txt" }, merged.GetFiles().Select(x => x.Name).OrderBy(n => n));
+                string local = Put(Sandbox.Folder, "new-" + Guid.NewGuid().ToString("N"), 100);
+                Run(sftp, new CloudUpload2.UploadTask(merged, local, new FileCopyConflicts.CopyBatch(merged, new List<string> { local }), sftp, null, false, false, false, null));
+                Assert.True(File.Exists(Path.Combine(sshPath, Path.GetFileName(local)))); // FirstDisk: the first member with room
+                Assert.False(File.Exists(Path.Combine(davPath, Path.GetFileName(local))));
+                Run(sftp, new CloudDownloads2.BatchDownloadTask(new StorageNode[] { merged.FindFile("both.txt") }, sftp));
+                Assert.False(File.Exists(Path.Combine(sshPath, "both.txt")) || File.Exists(Path.Combine(davPath, "both.txt")));
+            }
+            finally
+            {
+                disk.OnDriveRemoved(pooled);
+            }
         }
     }
 }
