@@ -1,0 +1,121 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using CloudDrive.Sync;
+using CloudTransfer2;
+using CydeTro.Tests.Servers;
+using FolderModel;
+using Folders;
+using LicenseHost;
+using SyncEngine;
+using SyncProfiles;
+using Xunit;
+
+namespace CydeTro.Tests
+{
+    // Folder sync between a local folder and a WebDAV folder through SyncSession, ComparisonItem, the modes and the tasks.
+    [Collection("Servers")]
+    public class SyncTests
+    {
+        private static CloudFileService dav;
+        private readonly ServersFixture f;
+        private static readonly DateTime Old = new DateTime(2020, 1, 1, 12, 0, 0, DateTimeKind.Utc), Newer = Old.AddDays(1);
+
+        public SyncTests(ServersFixture f)
+        {
+            this.f = f;
+            Sandbox.Ensure();
+            lock (typeof(WebDavTests))
+            {
+                if (dav != null) return;
+                TransferManager.GetInstance().Start();
+                // as WebDavTests: the WebDAV account joins the default disk (unless that test class did it already), the disk's service connects
+                var disk = TransferManager.GetInstance().GetTasks();
+                if (!((DiskAccounts.DiskCollection)disk.GetSession()).GetAccountsView().Any()) disk.OnDriveAdded(WebDavTests.DavAccount(f.Dav.Url, DavServer.Password));
+                dav = TransferManager.GetInstance().GetManagerForProvider(disk);
+                Assert.True((bool)dav.Connect());
+            }
+        }
+
+        // Writes a file with a side's own content and modified time.
+        private static void Put(string folder, string name, string side, DateTime time)
+        {
+            string path = Path.Combine(folder, name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, side + name);
+            File.SetLastWriteTimeUtc(path, time);
+        }
+
+        // A local folder and a WebDAV folder holding: a file only left, one only right, one newer left, one newer right, one equal,
+        // a folder with a file only left.
+        private SyncSession Tree(out string left, out string right)
+        {
+            string name = "s" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            left = Path.Combine(Sandbox.Folder, name);
+            right = Path.Combine(f.Dav.Root, name);
+            Assert.True((bool)dav.CreateFolder(dav.GetFolder("root"), name));
+            Put(left, "onlyL.txt", "L", Old); Put(left, "dirL/a.txt", "L", Old);
+            Put(right, "onlyR.txt", "R", Old);
+            Put(left, "newL.txt", "L", Newer); Put(right, "newL.txt", "R", Old);
+            Put(left, "newR.txt", "L", Old); Put(right, "newR.txt", "R", Newer);
+            Put(left, "same.txt", "L", Old); Put(right, "same.txt", "L", Old);
+            Processes.Run("chown", "-R www-data " + right);
+            Folder cloud = dav.GetFolder("root/" + name);
+            return new SyncSession(new FolderItem(left, null), cloud, name);
+        }
+
+        private static SyncAction Action(SyncSession session, string path) => session.items["/" + path].SyncActionValue;
+
+        private static void Run(SyncSession session)
+        {
+            var done = new ManualResetEvent(false);
+            session.Finished += s => done.Set();
+            session.Start();
+            Assert.True(done.WaitOne(60000));
+        }
+
+        private static SyncConfig Mode(string name)
+        {
+            switch (name)
+            {
+                case "Mirror": return new MirrorProfiles.DefaultSyncConfig();
+                case "MirrorUpdate": return new MirrorUpdateProfiles.MirrorUpdateSyncMethod();
+                case "Update": return new UpdateProfiles.UpdateSyncMethod();
+                case "Bidirectional": return new SyncModes.Bidirectional.BidirectionalMode();
+                default: return new SyncModes.Custom.CustomMode();
+            }
+        }
+
+        [Theory]
+        [InlineData("Mirror", SyncAction.CopyRight, SyncAction.DeleteRight, SyncAction.CopyRight, SyncAction.CopyRight)]
+        [InlineData("MirrorUpdate", SyncAction.CopyRight, SyncAction.DeleteRight, SyncAction.CopyRight, SyncAction.NoAction)]
+        [InlineData("Update", SyncAction.CopyRight, SyncAction.NoAction, SyncAction.CopyRight, SyncAction.NoAction)]
+        [InlineData("Bidirectional", SyncAction.CopyRight, SyncAction.CopyToLeft, SyncAction.CopyRight, SyncAction.CopyToLeft)]
+        [InlineData("Custom", SyncAction.CopyRight, SyncAction.DeleteRight, SyncAction.CopyRight, SyncAction.CopyRight)]
+        public void ModeComparesAndRunsBothSides(string mode, SyncAction onlyLeft, SyncAction onlyRight, SyncAction leftNewer, SyncAction rightNewer)
+        {
+            SyncAction[] expected = { onlyLeft, onlyRight, leftNewer, rightNewer };
+            SyncSession session = Tree(out string left, out string right);
+            session.SetSyncOptions(Mode(mode), false);
+            Assert.False(session.RunComparison());
+            string[] names = { "onlyL.txt", "onlyR.txt", "newL.txt", "newR.txt" };
+            Assert.Equal(expected, names.Select(n => Action(session, n)).ToArray());
+            Assert.Equal(SyncAction.NoAction, Action(session, "same.txt"));
+            Run(session);
+            for (int i = 0; i < names.Length; i++)
+            {
+                string l = Path.Combine(left, names[i]), r = Path.Combine(right, names[i]);
+                switch (expected[i])
+                {
+                    case SyncAction.CopyRight: Assert.Equal("L" + names[i], File.ReadAllText(r)); break;
+                    case SyncAction.CopyToLeft: Assert.Equal("R" + names[i], File.ReadAllText(l)); break;
+                    case SyncAction.DeleteRight: Assert.False(File.Exists(r)); break;
+                }
+            }
+            Assert.Equal("Lonly" + "L.txt", File.ReadAllText(Path.Combine(right, "onlyL.txt")));
+            Assert.Equal("LdirL/a.txt", File.ReadAllText(Path.Combine(right, "dirL", "a.txt")));
+        }
+    }
+}
