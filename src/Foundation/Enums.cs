@@ -11,7 +11,7 @@ namespace ProcessState
         Error = 5, Failed = Error, ActiveError = Error,
         Cancelled = 6, Canceled = Cancelled, Interrupted = Cancelled,
         NotStarted = 7, Waiting = 8, Active = NotStarted,
-        Identical = 9, Different = 10, Stopped = 11
+        Identical = Error, Different = Completed, Stopped = 11
     }
 }
 

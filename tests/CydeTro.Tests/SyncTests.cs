@@ -117,5 +117,71 @@ namespace CydeTro.Tests
             Assert.Equal("Lonly" + "L.txt", File.ReadAllText(Path.Combine(right, "onlyL.txt")));
             Assert.Equal("LdirL/a.txt", File.ReadAllText(Path.Combine(right, "dirL", "a.txt")));
         }
+
+        // The user turns an item's action (Update leaves the newer right file alone; one click copies it to the left); the report counts what ran.
+        [Fact]
+        public void ChangedActionRunsAndReportCountsIt()
+        {
+            SyncSession session = Tree(out string left, out string right);
+            session.SetSyncOptions(new UpdateProfiles.UpdateSyncMethod(), false);
+            Assert.False(session.RunComparison());
+            session.items["/newR.txt"].CycleSyncAction();
+            Assert.Equal(SyncAction.CopyToLeft, Action(session, "newR.txt"));
+            Run(session);
+            Assert.Equal("RnewR.txt", File.ReadAllText(Path.Combine(left, "newR.txt")));
+            Assert.True(File.Exists(Path.Combine(right, "onlyR.txt")));
+            // files: 6 in all, 3 copied right, 1 copied left, 0 deleted, 2 ignored, 0 errors; folders: dirL copied right
+            string report = session.GenerateReport();
+            Assert.Contains("<td>6</td><td>3</td><td>1</td><td>0</td><td>2</td><td>0</td></tr>", report);
+            Assert.Contains("<td>1</td><td>1</td><td>0</td><td>0</td><td>0</td><td>0</td></tr>", report);
+        }
+
+        // Excluded names and files older than the age limit get no action and stay where they are.
+        [Fact]
+        public void ExcludeAndAgeFilterKeepItemsOut()
+        {
+            SyncSession session = Tree(out string left, out string right);
+            Put(left, "x.tmp", "L", DateTime.UtcNow); Put(left, "fresh.txt", "L", DateTime.UtcNow);
+            SyncConfig mirror = new MirrorProfiles.DefaultSyncConfig { Filter = "*.tmp", DontSyncOldFiles = true, OldFilesValue = 2, OldFilesUnit = SyncConfig.ExcludeAgeUnit.Hour };
+            session.SetSyncOptions(mirror, false);
+            Assert.False(session.RunComparison());
+            Assert.Equal(new[] { SyncAction.CopyRight, SyncAction.NoAction, SyncAction.NoAction, SyncAction.NoAction }, new[] { "fresh.txt", "x.tmp", "onlyL.txt", "onlyR.txt" }.Select(n => Action(session, n)).ToArray());
+            Run(session);
+            Assert.Equal(new[] { "fresh.txt", "newL.txt", "newR.txt", "onlyR.txt", "same.txt" }, Directory.GetFiles(right).Select(Path.GetFileName).OrderBy(n => n).ToArray());
+        }
+
+        // A paused run starts nothing; cancelling ends it without the finished event.
+        [Fact]
+        public void PausedRunWaitsAndCancelStopsIt()
+        {
+            SyncSession session = Tree(out string left, out string right);
+            Assert.False(session.RunComparison());
+            bool finished = false;
+            session.Finished += s => finished = true;
+            session.IsPaused = true;
+            session.Start();
+            Thread.Sleep(1500);
+            Assert.True(session.IsRunning);
+            Assert.False(File.Exists(Path.Combine(right, "onlyL.txt")));
+            session.Cancel();
+            for (int i = 0; i < 50 && session.IsRunning; i++) Thread.Sleep(100);
+            Assert.False(session.IsRunning || finished);
+            Assert.False(File.Exists(Path.Combine(right, "onlyL.txt")));
+        }
+
+        // A sync job saved to synctasks.xml loads back, in a fresh manager, with its sides and options.
+        [Fact]
+        public void SavedJobLoadsBackWithOptions()
+        {
+            SyncSession session = Tree(out string left, out string right);
+            session.SetSyncOptions(new SyncModes.Custom.CustomMode { OnlyExistsOnRight = SyncAction.CopyToLeft, Filter = "*.bak", DontSyncOldFiles = true, OldFilesValue = 5, OldFilesUnit = SyncConfig.ExcludeAgeUnit.Minute, CompareHash = false }, false);
+            SyncEngine.Tasks.SyncTaskManager.GetInstance().AddOrReplaceTask(session.CreateSyncReport("job " + Path.GetFileName(left)));
+            SyncEngine.Models.SyncTask job = new SyncEngine.Tasks.SyncTaskManager().FindTask("job " + Path.GetFileName(left));
+            Assert.Equal(new[] { left, "Local", "root/" + Path.GetFileName(left), "CydeTro" }, new[] { job.LeftPath, job.LeftProvider, job.RightPath, job.RightProvider });
+            SyncConfig o = job.Properties;
+            Assert.IsType<SyncModes.Custom.CustomMode>(o);
+            Assert.Equal(new object[] { SyncAction.CopyRight, SyncAction.CopyToLeft, SyncAction.CopyRight, SyncAction.CopyRight, "*.bak", false, true, 5, SyncConfig.ExcludeAgeUnit.Minute },
+                new object[] { o.OnlyExistsOnLeft, o.OnlyExistsOnRight, o.LeftIsNewer, o.RightIsNewer, o.Filter, o.CompareHash, o.DontSyncOldFiles, o.OldFilesValue, o.OldFilesUnit });
+        }
     }
 }
