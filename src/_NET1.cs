@@ -701,6 +701,7 @@ namespace Shared.Helpers
 
 		internal static void ApplyThemeToForm(System.Windows.Forms.Form form)
 		{
+			if (Type.GetType("System.Windows.Application, PresentationFramework, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35") == null) return; // the theme colours are WPF's; where it doesn't exist (Mono) the form keeps its default look
 			form.BackColor = GetThemeColor("IdealForegroundColor");
 			ApplyThemeToControls(form.Controls);
 		}

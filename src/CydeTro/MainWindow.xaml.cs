@@ -60,6 +60,12 @@ namespace MainWindows
             new LogsWindows.LogsWindow { Owner = this }.Show();
         }
 
+        // Opens the sync window (WinForms) over this window.
+        private void Sync_Click(object sender, RoutedEventArgs e)
+        {
+            new SyncEngine.SyncWindow().Show(this);
+        }
+
         private void Window_Closing(object sender, CancelEventArgs e)
         {
             Model.SaveOpenTabs();

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
 using CloudDrive.Sync;
 using CloudTransfer2;
 using CydeTro.Tests.Servers;
@@ -182,6 +183,70 @@ namespace CydeTro.Tests
             Assert.IsType<SyncModes.Custom.CustomMode>(o);
             Assert.Equal(new object[] { SyncAction.CopyRight, SyncAction.CopyToLeft, SyncAction.CopyRight, SyncAction.CopyRight, "*.bak", false, true, 5, SyncConfig.ExcludeAgeUnit.Minute },
                 new object[] { o.OnlyExistsOnLeft, o.OnlyExistsOnRight, o.LeftIsNewer, o.RightIsNewer, o.Filter, o.CompareHash, o.DontSyncOldFiles, o.OldFilesValue, o.OldFilesUnit });
+        }
+
+        // The options dialog as the user works it: Custom and an age limit; OK gives a Custom mode whose actions are those the dialog's lists show.
+        [Fact]
+        public void OptionsDialogTakesCustomModeAndAgeLimit()
+        {
+            using (var form = new FolderSync.Forms.SyncOptionsForm())
+            {
+                form.SetOptions(new MirrorProfiles.DefaultSyncConfig(), true);
+                form.Show();
+                Application.DoEvents();
+                T C<T>(string name) where T : Control => (T)form.Controls.Find(name, true)[0];
+                C<RadioButton>("radioButtonCustomized").PerformClick();
+                C<CheckBox>("checkBoxExcludeOldFiles").Checked = true;
+                C<NumericUpDown>("numericUpDownExcludeOldFiles").Value = 3;
+                C<ComboBox>("comboBoxExcludeOldFiles").SelectedIndex = 1;
+                C<Button>("buttonOK").PerformClick();
+                SyncConfig o = form.CurrentMethod;
+                Assert.IsType<SyncModes.Custom.CustomMode>(o);
+                Assert.Equal(new object[] { SyncAction.CopyRight, SyncAction.DeleteRight, SyncAction.CopyRight, SyncAction.CopyRight, true, 3, SyncConfig.ExcludeAgeUnit.Hour },
+                    new object[] { o.OnlyExistsOnLeft, o.OnlyExistsOnRight, o.LeftIsNewer, o.RightIsNewer, o.DontSyncOldFiles, o.OldFilesValue, o.OldFilesUnit });
+            }
+        }
+
+        private static void Pump(Func<bool> done)
+        {
+            for (int i = 0; i < 1200 && !done(); i++) { Application.DoEvents(); Thread.Sleep(50); }
+            Assert.True(done());
+        }
+
+        // The sync window from the main window's Sync button: local folder against the disk's WebDAV folder, compare, one action turned, run, job saved and loaded.
+        [Fact]
+        public void SyncWindowComparesRunsAndKeepsJob()
+        {
+            Tree(out string left, out string right);
+            string name = Path.GetFileName(left);
+            using (var window = new SyncWindow())
+            {
+                window.Show();
+                T C<T>(string control) where T : Control => (T)window.Controls.Find(control, true)[0];
+                C<TextBox>("leftPath").Text = left;
+                C<ComboBox>("rightSide").SelectedIndex = 1;
+                C<TextBox>("rightPath").Text = "root/" + name;
+                C<ComboBox>("jobs").Text = name;
+                C<Button>("compare").PerformClick();
+                ListView list = C<ListView>("list");
+                Pump(() => list.Items.Count == 7);
+                list.Items.Cast<ListViewItem>().First(r => r.Text == "/onlyR.txt").Selected = true; // Mirror would delete it: turned to copy left
+                C<Button>("action").PerformClick();
+                C<Button>("run").PerformClick();
+                Pump(() => C<Label>("status").Text == "Finished");
+                Assert.Equal("RonlyR.txt", File.ReadAllText(Path.Combine(left, "onlyR.txt")));
+                Assert.Equal("LnewR.txt", File.ReadAllText(Path.Combine(right, "newR.txt")));
+                C<Button>("save").PerformClick();
+            }
+            using (var window = new SyncWindow())
+            {
+                window.Show();
+                T C<T>(string control) where T : Control => (T)window.Controls.Find(control, true)[0];
+                C<ComboBox>("jobs").Text = name;
+                C<Button>("load").PerformClick();
+                Assert.Equal(new[] { left, "root/" + name }, new[] { C<TextBox>("leftPath").Text, C<TextBox>("rightPath").Text });
+                Assert.Equal(1, C<ComboBox>("rightSide").SelectedIndex);
+            }
         }
     }
 }
