@@ -7,6 +7,7 @@ namespace SyncEngine
 	using System.Linq;
 	using System.Windows.Forms;
 	using CloudTransfer2;
+	using DiskAccounts;
 	using FileEntries;
 	using FileSync.Comparison;
 	using FolderModel;
@@ -41,7 +42,8 @@ namespace SyncEngine
 			foreach (ComboBox side in new[] { leftSide, rightSide })
 			{
 				side.Items.Add(Local);
-				side.Items.AddRange(TransferManager.GetInstance().GetQueuedItems().Select(d => (object)d.DisplayName).ToArray());
+				side.Items.AddRange(TransferManager.GetInstance().GetQueuedItems().ToArray());
+				side.DisplayMember = "DisplayName";
 				side.SelectedIndex = 0;
 			}
 			top.Controls.AddRange(new Control[] { leftSide, leftPath, Button("leftBrowse", "...", (s, e) => Browse(leftPath)) });
@@ -76,8 +78,8 @@ namespace SyncEngine
 		// A local folder, or the folder at the path of the chosen disk (created when missing).
 		private StorageEntry Side(ComboBox side, TextBox path)
 		{
-			if (side.SelectedIndex <= 0) return Directory.Exists(path.Text) ? new FolderItem(path.Text, null) : null;
-			return TransferManager.GetInstance().FindOrCreateManager((string)side.SelectedItem)?.GetFolder(path.Text);
+			if (!(side.SelectedItem is DiskCollection disk)) return Directory.Exists(path.Text) ? new FolderItem(path.Text, null) : null;
+			return TransferManager.GetInstance().GetManagerForProvider(TransferManager.GetInstance().GetTaskForItem(disk)).GetFolder(path.Text);
 		}
 
 		private void EditOptions()
@@ -163,7 +165,7 @@ namespace SyncEngine
 
 		private static void Pick(ComboBox side, string provider, string account)
 		{
-			side.SelectedItem = provider == Local ? Local : TransferManager.GetInstance().GetQueuedItems().FirstOrDefault(d => d.Name == account)?.DisplayName;
+			side.SelectedItem = provider == Local ? Local : (object)TransferManager.GetInstance().GetQueuedItems().FirstOrDefault(d => d.Name == account);
 		}
 	}
 }

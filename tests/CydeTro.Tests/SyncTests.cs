@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using CloudDrive.Sync;
@@ -20,7 +19,7 @@ namespace CydeTro.Tests
     [Collection("Servers")]
     public class SyncTests
     {
-        private static CloudFileService dav;
+        private readonly CloudFileService dav;
         private readonly ServersFixture f;
         private static readonly DateTime Old = new DateTime(2020, 1, 1, 12, 0, 0, DateTimeKind.Utc), Newer = Old.AddDays(1);
 
@@ -28,16 +27,9 @@ namespace CydeTro.Tests
         {
             this.f = f;
             Sandbox.Ensure();
-            lock (typeof(WebDavTests))
-            {
-                if (dav != null) return;
-                TransferManager.GetInstance().Start();
-                // as WebDavTests: the WebDAV account joins the default disk (unless that test class did it already), the disk's service connects
-                var disk = TransferManager.GetInstance().GetTasks();
-                if (!((DiskAccounts.DiskCollection)disk.GetSession()).GetAccountsView().Any()) disk.OnDriveAdded(WebDavTests.DavAccount(f.Dav.Url, DavServer.Password));
-                dav = TransferManager.GetInstance().GetManagerForProvider(disk);
-                Assert.True((bool)dav.Connect());
-            }
+            // WebDavTests' setup (the WebDAV account joins the default disk, its service connects) once for both classes, as that class adds the account unconditionally
+            new WebDavTests(f);
+            dav = TransferManager.GetInstance().GetManagerForProvider(TransferManager.GetInstance().GetTasks());
         }
 
         // Writes a file with a side's own content and modified time.
