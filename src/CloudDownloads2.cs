@@ -15,7 +15,7 @@ namespace CloudDownloads2
 
         private bool cancelRequested;
 
-        private List<StorageNode> completedFiles;
+        private List<StorageNode> completedFiles = new List<StorageNode>();
 
         private string folder;
 

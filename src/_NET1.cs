@@ -701,6 +701,8 @@ namespace Shared.Helpers
 
 		internal static void ApplyThemeToForm(System.Windows.Forms.Form form)
 		{
+			// The theme's colours are WPF resources; where WPF doesn't exist (Mono), the form keeps its default colours.
+			if (Type.GetType("System.Windows.Application, PresentationFramework, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35") == null) return;
 			form.BackColor = GetThemeColor("IdealForegroundColor");
 			ApplyThemeToControls(form.Controls);
 		}

@@ -109,8 +109,15 @@ namespace Native
         [DllImport("user32.dll", EntryPoint = "SendMessage")]
         public static extern IntPtr SendMessageLVITEMPOS(HandleRef hWnd, int msg, int wParam, ref LVITEMPOS lParam);
 
-        [DllImport("uxtheme.dll", CharSet = CharSet.Unicode)]
-        public static extern int SetWindowTheme(IntPtr hWnd, string pszSubAppName, string pszSubIdList);
+        [DllImport("uxtheme.dll", EntryPoint = "SetWindowTheme", CharSet = CharSet.Unicode)]
+        private static extern int SetWindowThemeNative(IntPtr hWnd, string pszSubAppName, string pszSubIdList);
+
+        // The explorer look is a Windows theme: where uxtheme is missing (Mono) the views keep the default look.
+        public static int SetWindowTheme(IntPtr hWnd, string pszSubAppName, string pszSubIdList)
+        {
+            try { return SetWindowThemeNative(hWnd, pszSubAppName, pszSubIdList); }
+            catch (DllNotFoundException) { return 0; }
+        }
 
         [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
         public static extern IntPtr SHGetFileInfo(string pszPath, uint dwFileAttributes, ref ShellFileInfo psfi, uint cbFileInfo, uint uFlags);
