@@ -33,7 +33,7 @@ namespace RemoteFileExplorer
         private readonly SynchronizationContext ui;
         private readonly List<Folder> history = new List<Folder>();
         private int historyIndex = -1;
-        private PathNavigator navigator;
+        private object navigator; // the PathNavigator (WPF), untyped so that the pane's type loads where WPF is missing
         private Control navigatorHost;
         private CloudFileService cloud;
         private bool connecting;
@@ -193,7 +193,7 @@ namespace RemoteFileExplorer
         // Loads a folder in the background; the list and tree show it when cloud.Completed reports back.
         internal void NavigateTo(Folder a, object b)
         {
-            navigator?.StartProgressAnimation();
+            if (navigator != null) ShowNavigatorProgress(true);
             cloud.RunInBackground(a, b);
         }
 
@@ -215,11 +215,24 @@ namespace RemoteFileExplorer
             treeView.SelectItem(a);
             if (navigator != null)
             {
-                navigator.Path = a.GetDisplayPath();
-                navigator.SetBackEnabled(historyIndex > 0);
-                navigator.SetForwardEnabled(historyIndex < history.Count - 1);
+                SetNavigatorPath(a);
             }
             StatusChanged?.Invoke(this, GetCurrentPath());
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void SetNavigatorPath(Folder a)
+        {
+            PathNavigator pathNavigator = (PathNavigator)navigator;
+            pathNavigator.Path = a.GetDisplayPath();
+            pathNavigator.SetBackEnabled(historyIndex > 0);
+            pathNavigator.SetForwardEnabled(historyIndex < history.Count - 1);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void ShowNavigatorProgress(bool a)
+        {
+            if (a) ((PathNavigator)navigator).StartProgressAnimation(); else ((PathNavigator)navigator).StopProgressAnimation();
         }
 
         private void GoBack()
@@ -247,7 +260,7 @@ namespace RemoteFileExplorer
                     listView.OnFolderChanged(a, b);
                 }
                 treeView.RefreshTreeNode(a, b);
-                navigator?.StopProgressAnimation();
+                if (navigator != null) ShowNavigatorProgress(false);
             }, null);
         }
 
