@@ -8,7 +8,7 @@ namespace Configuration2
     // Language choice: lists the languages the Localizer has and switches between them.
     public class LanguageManager
     {
-        private readonly ResourceDictionary resources;
+        private readonly object resources; // object, so that the class loads where WPF is absent (Mono)
         private readonly string defaultLanguage;
 
         public LanguageManager(ResourceDictionary resources, string defaultLanguage, string path, string folder, string prefix)

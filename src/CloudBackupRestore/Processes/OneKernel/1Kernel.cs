@@ -110,10 +110,14 @@ namespace CloudTransfer2
 
             if (DispatcherHelper.UIDispatcher != null)
             {
-                SetLocalization(new Configuration2.LanguageManager(Application.Current.Resources, "en-US", null, "Language", "strings"));
+                SetLocalization(CreateLocalization());
                 GetLocalization().SetUserLanguage(SettingsStore.GetInstance().settingsFile.GetString("Language"), true);
             }
         }
+
+        // The WPF resources are touched only when called, so that the constructor also runs where WPF is absent (Mono).
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private Configuration2.LanguageManager CreateLocalization() => new Configuration2.LanguageManager(Application.Current.Resources, "en-US", null, "Language", "strings");
 
         public void Start()
         {

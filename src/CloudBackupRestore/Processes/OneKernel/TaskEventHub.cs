@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using CloudSearch;
 
 namespace CloudTransfer2
@@ -13,11 +14,18 @@ namespace CloudTransfer2
 
         public TaskEventHub()
         {
-            foreach (Type type in typeof(CloudDrive2).Assembly.GetTypes().Where(t => t.IsSubclassOf(typeof(CloudDrive2)) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null))
+            foreach (Type type in LoadableTypes().Where(t => t.IsSubclassOf(typeof(CloudDrive2)) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null))
             {
                 var drive = (CloudDrive2)Activator.CreateInstance(type);
                 if (!string.IsNullOrEmpty(drive.Name)) clouds[drive.Name] = type;
             }
+        }
+
+        // Where WPF is absent (Mono) the WPF classes don't load; the providers still do.
+        private static IEnumerable<Type> LoadableTypes()
+        {
+            try { return typeof(CloudDrive2).Assembly.GetTypes(); }
+            catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); }
         }
 
         public Dictionary<string, Type> GetCloudNames() => clouds;
