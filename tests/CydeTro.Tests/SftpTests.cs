@@ -3,6 +3,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Accounts;
@@ -23,7 +25,14 @@ namespace CydeTro.Tests
     [Collection("Servers")]
     public class SftpTests
     {
-        private static readonly Lazy<bool> queue = new Lazy<bool>(() => { TransferManager.GetInstance().Start(); return true; });
+        // The queue runs as the program starts it. The update check's reply handler needs WPF (DialogService) and the app's
+        // ServiceLocator, which don't exist here, so the check is marked as already under way.
+        private static readonly Lazy<bool> queue = new Lazy<bool>(() =>
+        {
+            typeof(App.Updates.UpdateChecker).GetField("webClient", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(TransferManager.GetInstance().GetScheduler(), new WebClient());
+            TransferManager.GetInstance().Start();
+            return true;
+        });
         private readonly ServersFixture f;
         private readonly string dir;
 
@@ -38,6 +47,7 @@ namespace CydeTro.Tests
         // A disk holding one SFTP account with the login a sign-in stores, connected as the explorer connects it.
         private CloudFileService Connect(string password = SshServer.Password, string keyFile = "")
         {
+            Processes.Run("chown", "-R " + SshServer.User + ": " + dir);
             var account = new AccountInfo { Provider = "SFTP", Name = SshServer.User };
             account.SetProperty("SFTP.Server", JsonEncoder.EncodeString("127.0.0.1"));
             account.SetProperty("SFTP.Port", f.Ssh.Port.ToString());
@@ -64,18 +74,20 @@ namespace CydeTro.Tests
             return folder;
         }
 
-        // Runs an explorer action and waits (bounded) for the tasks it put on the queue to finish.
+        // Runs an explorer action and waits (bounded) for the tasks it put on the queue to finish. After queueing, the
+        // explorer shows the task window, which is WPF (DialogService) and fails to load here: that failure is let pass.
         private static void Queued(Action action)
         {
             var tree = TransferManager.GetInstance().GetSettings();
             List<TransferTask> before;
             lock (tree.RootTasks) before = tree.RootTasks.ToList();
-            action();
+            try { action(); }
+            catch (Exception e) when (e.Message.Contains("PresentationFramework")) { }
             List<TransferTask> added;
             lock (tree.RootTasks) added = tree.RootTasks.Except(before).ToList();
             Assert.NotEmpty(added);
             var until = DateTime.UtcNow.AddSeconds(30);
-            while (added.Any(t => t.State != TaskState.Completed) && DateTime.UtcNow < until) Thread.Sleep(100);
+            while (added.Any(t => t.State != TaskState.Completed && t.State != TaskState.Error) && DateTime.UtcNow < until) Thread.Sleep(100);
             Assert.All(added, t => Assert.True(t.State == TaskState.Completed, t.GetType().Name + " " + t.State + " " + t.GetErrorMessage()));
         }
 
@@ -96,6 +108,133 @@ namespace CydeTro.Tests
             var disk = new DriveInfo(dir);
             Assert.Equal(disk.TotalSize, service.Provider.GetUsedSpace());
             Assert.InRange(service.Provider.Available, disk.AvailableFreeSpace - (1 << 26), disk.AvailableFreeSpace + (1 << 26));
+        }
+
+        [Fact]
+        public void CreatesAFolder()
+        {
+            var service = Connect();
+            Assert.True((bool)service.CreateFolder(Open(service, dir), "made"));
+            Assert.True(Directory.Exists(dir + "/made"));
+        }
+
+        // A folder renamed twice (its Id then ends in "/"), and a file in it.
+        [Fact]
+        public void RenamesFoldersAndFiles()
+        {
+            Directory.CreateDirectory(dir + "/one");
+            File.WriteAllText(dir + "/one/f.txt", "x");
+            var service = Connect();
+            Folder folder = Open(service, dir).FindSubFolder("one");
+            Queued(() => service.CreateFolderAt(folder, "two"));
+            Queued(() => service.CreateFolderAt(folder, "three"));
+            Queued(() => service.CreateFolderAt(service.getEntity("root" + dir + "/three/f.txt"), "g.txt"));
+            Assert.Equal(new[] { dir + "/three" }, Directory.GetDirectories(dir));
+            Assert.Equal("x", File.ReadAllText(dir + "/three/g.txt"));
+        }
+
+        [Fact]
+        public void MovesAndCopiesFilesAndFolders()
+        {
+            Directory.CreateDirectory(dir + "/src/sub");
+            Directory.CreateDirectory(dir + "/moved");
+            Directory.CreateDirectory(dir + "/copied");
+            File.WriteAllText(dir + "/src/f.txt", "file");
+            File.WriteAllText(dir + "/src/sub/g.txt", "sub");
+            var service = Connect();
+            Folder root = Open(service, dir), src = Open(service, dir + "/src");
+            var items = new List<StorageNode> { src.FindFile("f.txt"), src.FindSubFolder("sub") };
+            Queued(() => Drop(root.FindSubFolder("copied"), (DataObject)ClipboardService.Instance.CreateDragData(items), DragDropEffects.Copy));
+            Queued(() => Drop(root.FindSubFolder("moved"), (DataObject)ClipboardService.Instance.CreateDragData(items), DragDropEffects.Move));
+            Assert.Equal("file", File.ReadAllText(dir + "/copied/f.txt"));
+            Assert.Equal("sub", File.ReadAllText(dir + "/copied/sub/g.txt"));
+            Assert.Equal("file", File.ReadAllText(dir + "/moved/f.txt"));
+            Assert.Equal("sub", File.ReadAllText(dir + "/moved/sub/g.txt"));
+            Assert.Empty(Directory.GetFileSystemEntries(dir + "/src"));
+        }
+
+        [Fact]
+        public void DeletesAFileAndAFolderTree()
+        {
+            Directory.CreateDirectory(dir + "/tree/deeper");
+            File.WriteAllText(dir + "/tree/deeper/a.txt", "a");
+            File.WriteAllText(dir + "/b.txt", "b");
+            var service = Connect();
+            Folder root = Open(service, dir);
+            Queued(() => service.EnqueueItems(new StorageNode[] { root.FindSubFolder("tree"), root.FindFile("b.txt") }));
+            Assert.Empty(Directory.GetFileSystemEntries(dir));
+        }
+
+        // Uploads keep the local modified time on the server.
+        [Fact]
+        public void UploadsAFileAndAFolder()
+        {
+            string local = Path.Combine(Sandbox.Folder, "up-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(local + "/tree/inner");
+            var bytes = Enumerable.Range(0, 200000).Select(i => (byte)i).ToArray();
+            File.WriteAllBytes(local + "/big.bin", bytes);
+            File.WriteAllText(local + "/tree/inner/c.txt", "c");
+            var stamp = new DateTime(2020, 5, 6, 7, 8, 9, DateTimeKind.Utc);
+            File.SetLastWriteTimeUtc(local + "/big.bin", stamp);
+            var service = Connect();
+            var data = new DataObject(DataFormats.FileDrop, new[] { local + "/big.bin", local + "/tree" });
+            Queued(() => Drop(Open(service, dir), data, DragDropEffects.Copy));
+            Assert.Equal(bytes, File.ReadAllBytes(dir + "/big.bin"));
+            Assert.Equal(stamp, File.GetLastWriteTimeUtc(dir + "/big.bin"));
+            Assert.Equal("c", File.ReadAllText(dir + "/tree/inner/c.txt"));
+        }
+
+        [Fact]
+        public void DownloadsAFileAndAFolder()
+        {
+            var bytes = Enumerable.Range(0, 150000).Select(i => (byte)(i * 7)).ToArray();
+            File.WriteAllBytes(dir + "/d.bin", bytes);
+            Directory.CreateDirectory(dir + "/tree/inner");
+            File.WriteAllText(dir + "/tree/inner/e.txt", "e");
+            string local = Path.Combine(Sandbox.Folder, "down-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(local);
+            var service = Connect();
+            Folder root = Open(service, dir);
+            Queued(() => CloudFileService.BuildTasks(new List<StorageNode> { root.FindFile("d.bin"), root.FindSubFolder("tree") }, local, false));
+            Assert.Equal(bytes, File.ReadAllBytes(local + "/d.bin"));
+            Assert.Equal("e", File.ReadAllText(local + "/tree/inner/e.txt"));
+        }
+
+        [Fact]
+        public void LogsInWithAKeyFile()
+        {
+            File.WriteAllText(dir + "/k.txt", "k");
+            var service = Connect("", f.Ssh.KeyFile);
+            Assert.True(service.Connected);
+            Assert.Equal("k.txt", Open(service, dir).GetFiles().Single().Name);
+        }
+
+        // The server refuses the password; the login dialog then comes up, the user cancels, and the account stays offline.
+        [Fact]
+        public void RefusesAWrongPassword()
+        {
+            bool asked = false;
+            var cancel = new Thread(() =>
+            {
+                while (true)
+                {
+                    foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+                    {
+                        if (form is App.Sftp.SftpLoginForm)
+                        {
+                            asked = true;
+                            form.BeginInvoke((Action)(() => form.DialogResult = DialogResult.Cancel));
+                        }
+                    }
+                    Thread.Sleep(100);
+                }
+            }) { IsBackground = true };
+            cancel.Start();
+            var service = Connect("wrong-password");
+            cancel.Abort();
+            Assert.True(asked);
+            Assert.False(service.Connected);
+            Assert.Null(service.GetFile("root" + dir));
         }
     }
 }

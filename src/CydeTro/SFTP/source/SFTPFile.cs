@@ -122,7 +122,7 @@ namespace SftpTree {
 
 		internal void UpdatePaths () {
 			SetName (GetParentFolder ().Id);
-			Id = GetParentFolder ().Id + Name + "/";
+			Id = GetParentFolder ().Id.TrimEnd ('/') + "/" + Name + "/";
 
 			if (GetFiles () != null) {
 				foreach (FileEntry d in GetFiles ()) {
@@ -142,7 +142,7 @@ namespace SftpTree {
 				if (parentFolder2 == null) {
 					return false;
 				}
-				string path = Id.Substring (0, Id.LastIndexOf ("/")) + "/" + name;
+				string path = Id.Substring (0, Id.TrimEnd ('/').LastIndexOf ("/")) + "/" + name;
 				((SftpPlugin) GetHost ()).GetSftpSession ().RenameFile (Id, path);
 				Name = name;
 				Id = path + "/";
