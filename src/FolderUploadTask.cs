@@ -49,7 +49,7 @@ namespace FolderUpload
         {
             ThisAccount = Account;
             Operation = TransferOperation.Upload;
-            State = TaskState.GettingLink;
+            State = TaskState.Queued;
 
             this.Destination = Destination.GetDisplayPath();
             this.Source = Source;

@@ -25,14 +25,7 @@ namespace CydeTro.Tests
     [Collection("Servers")]
     public class SftpTests
     {
-        // The queue runs as the program starts it. The update check's reply handler needs WPF (DialogService) and the app's
-        // ServiceLocator, which don't exist here, so the check is marked as already under way.
-        private static readonly Lazy<bool> queue = new Lazy<bool>(() =>
-        {
-            typeof(App.Updates.UpdateChecker).GetField("webClient", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(TransferManager.GetInstance().GetScheduler(), new WebClient());
-            TransferManager.GetInstance().Start();
-            return true;
-        });
+        private static readonly Lazy<bool> queue = new Lazy<bool>(() => { TransferManager.GetInstance().Start(); return true; });
         private readonly ServersFixture f;
         private readonly string dir;
 
@@ -82,13 +75,15 @@ namespace CydeTro.Tests
             List<TransferTask> before;
             lock (tree.RootTasks) before = tree.RootTasks.ToList();
             try { action(); }
-            catch (Exception e) when (e.Message.Contains("PresentationFramework")) { }
+            catch (TypeInitializationException e) when (e.TypeName == "Dialogs2.DialogService") { } // the WPF task window, opened after the tasks are queued
             List<TransferTask> added;
             lock (tree.RootTasks) added = tree.RootTasks.Except(before).ToList();
             Assert.NotEmpty(added);
             var until = DateTime.UtcNow.AddSeconds(30);
-            while (added.Any(t => t.State != TaskState.Completed && t.State != TaskState.Error) && DateTime.UtcNow < until) Thread.Sleep(100);
-            Assert.All(added, t => Assert.True(t.State == TaskState.Completed, t.GetType().Name + " " + t.State + " " + t.GetErrorMessage()));
+            // a folder task is done when its file tasks are (IsUnfinished), the others when they end
+            Func<TransferTask, bool> done = t => t.SubTasks != null ? !t.IsUnfinished() : t.State == TaskState.Completed || t.State == TaskState.Error;
+            while (!added.All(done) && DateTime.UtcNow < until) Thread.Sleep(100);
+            Assert.All(added, t => Assert.True(done(t) && t.State != TaskState.Error, t.GetType().Name + " " + t.State + " " + t.GetErrorMessage()));
         }
 
         private static void Drop(Folder target, DataObject data, DragDropEffects effect) =>
@@ -211,25 +206,35 @@ namespace CydeTro.Tests
             Assert.Equal("k.txt", Open(service, dir).GetFiles().Single().Name);
         }
 
-        // The server refuses the password; the login dialog then comes up, the user cancels, and the account stays offline.
-        [Fact(Skip = "hangs: the login dialog shown from the connect task (ConnectAllProviders) is not closed by Application.Idle under Mono")]
-        public void RefusesAWrongPassword()
+        // Adding the account: its login is typed into SftpLoginForm. A refused password adds no account; the right one
+        // gives the account, named "user - server", with its login stored.
+        [Fact]
+        public void AddingTheAccountRefusesAWrongPasswordAndKeepsTheRightOne()
         {
-            bool asked = false;
-            EventHandler cancel = (s, e) =>
+            var answers = new Queue<string>(new[] { "wrong-password", SshServer.Password });
+            EventHandler answer = (s, e) =>
             {
-                foreach (var form in Application.OpenForms.OfType<App.Sftp.SftpLoginForm>().ToList())
-                {
-                    asked = true;
-                    form.DialogResult = DialogResult.Cancel;
-                }
+                var form = Application.OpenForms.OfType<App.Sftp.SftpLoginForm>().FirstOrDefault(x => x.Visible && x.DialogResult == DialogResult.None);
+                if (form == null) return;
+                string password = answers.Dequeue();
+                foreach (var box in form.Controls.OfType<TextBox>())
+                    box.Text = box.Name == "textBoxServer" ? "127.0.0.1" : box.Name == "textBoxUser" ? SshServer.User : box.Name == "textBoxPassword" ? password : "";
+                form.Controls.OfType<NumericUpDown>().Single().Value = f.Ssh.Port;
+                form.Controls.OfType<Button>().Single(b => b.Name == "buttonOK").PerformClick();
             };
-            Application.Idle += cancel;
-            var service = Connect("wrong-password");
-            Application.Idle -= cancel;
-            Assert.True(asked);
-            Assert.False(service.Connected);
-            Assert.Null(service.GetFile("root" + dir));
+            Application.Idle += answer;
+            try
+            {
+                Assert.Null(TransferManager.GetInstance().GetTaskEvents().FindDrive("SFTP").OpenSession());
+                Assert.Single(answers);
+                AccountInfo account = TransferManager.GetInstance().GetTaskEvents().FindDrive("SFTP").OpenSession();
+                Assert.Equal(SshServer.User + " - 127.0.0.1", account.Name);
+                Assert.Equal(SshServer.Password, JsonEncoder.DecodeString(account.GetStringProperty("SFTP.Password", "")));
+            }
+            finally
+            {
+                Application.Idle -= answer;
+            }
         }
     }
 }
