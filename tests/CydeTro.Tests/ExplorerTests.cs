@@ -36,9 +36,7 @@ namespace CydeTro.Tests
             var manager = TransferManager.GetInstance();
             lock (typeof(ExplorerTests))
             {
-                Func<string, object> field = name => typeof(TransferManager).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager);
-                if (field("workerThread") == null || (bool)field("stopRequested"))
-                    manager.Start(); // unless another test class has started the queue (and not stopped it)
+                Sandbox.StartQueue();
                 if (disk == null)
                 {
                     // as ClusterViewModel.addDisk does: a disk with the SFTP account, whose service connects

@@ -26,5 +26,18 @@ namespace CydeTro.Tests
         public static void Ensure()
         {
         }
+
+        private static bool queueStarted;
+
+        // The program starts TransferManager (disks and the queue thread) once, at its start; so do the tests.
+        public static void StartQueue()
+        {
+            Ensure();
+            lock (Folder)
+            {
+                if (!queueStarted) CloudTransfer2.TransferManager.GetInstance().Start();
+                queueStarted = true;
+            }
+        }
     }
 }

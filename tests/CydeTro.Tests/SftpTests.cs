@@ -25,7 +25,6 @@ namespace CydeTro.Tests
     [Collection("Servers")]
     public class SftpTests
     {
-        private static readonly Lazy<bool> queue = new Lazy<bool>(() => { TransferManager.GetInstance().Start(); return true; });
         private readonly ServersFixture f;
         private readonly string dir;
 
@@ -33,7 +32,7 @@ namespace CydeTro.Tests
         {
             this.f = f;
             Sandbox.Ensure();
-            _ = queue.Value;
+            Sandbox.StartQueue();
             dir = f.Ssh.NewFolder("sftp");
         }
 

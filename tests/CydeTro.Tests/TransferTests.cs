@@ -86,12 +86,12 @@ namespace CydeTro.Tests
             var paused = new DeferredTransferTask(new Node("p.txt"), "q.txt", null) { State = TaskState.Paused };
             var failing = new Node("f.txt") { Failures = 100 };
             var failed = new DeferredTransferTask(failing, "g.txt", null);
-            var tree = TransferManager.GetInstance().GetSettings();
-            foreach (var t in new[] { ok, paused, failed }) tree.InsertTask(t, null);
             var errorTime = typeof(TransferTask).GetField("errorTime", BindingFlags.NonPublic | BindingFlags.Instance);
             failed.StatusChanged += t => { if (t.State == TaskState.Error) errorTime.SetValue(t, DateTime.UtcNow.AddHours(-1)); };
+            var tree = TransferManager.GetInstance().GetSettings();
+            foreach (var t in new[] { ok, paused, failed }) tree.InsertTask(t, null);
 
-            TransferManager.GetInstance().Start();
+            Sandbox.StartQueue();
 
             Assert.True(WaitFor(() => failing.Renames == 3 && failed.State == TaskState.Error));
             Thread.Sleep(1500);
@@ -100,7 +100,6 @@ namespace CydeTro.Tests
             Assert.Equal(1, ((Node)ok.GetSourceItem()).Renames);
             Assert.Equal(TaskState.Paused, paused.State);
             Assert.Equal(0, ((Node)paused.GetSourceItem()).Renames);
-            TransferManager.GetInstance().Stop();
         }
 
         // Serves `data`, honouring "Range: bytes=a-" and "bytes=a-b"; a range starting at `slowFrom` is answered late.

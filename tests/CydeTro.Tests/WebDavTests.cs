@@ -33,7 +33,7 @@ namespace CydeTro.Tests
             lock (typeof(WebDavTests))
             {
                 if (dav != null) return;
-                TransferManager.GetInstance().Start();
+                Sandbox.StartQueue();
                 // two disks (the unlicensed limit): the default one with the WebDAV account, one with the SFTP account
                 dav = Disk(TransferManager.GetInstance().GetTasks(), DavAccount(f.Dav.Url, DavServer.Password));
                 sftp = Disk(TransferManager.GetInstance().GetPendingTasks(), SftpAccount());
