@@ -3,7 +3,11 @@ using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading;
+using Accounts;
 using AppSettings;
+using ClusterSelection;
+using DiskAccounts;
+using GalaSoft.MvvmLight.CommandWpf;
 using App.Updates;
 using ErrorReporting;
 using HelpModels;
@@ -142,6 +146,24 @@ namespace CydeTro.Tests
             Assert.Equal(5, page.SimultaneousDownloads);
             Assert.ThrowsAny<Exception>(() => page.EnableParallelDownloads = true);
             Assert.False(page.EnableParallelDownloads);
+        }
+
+        // The new-tab page opens a disk of up to three accounts; a fourth needs the licence (its window is WPF, can't open here).
+        [Fact]
+        public void OpeningADiskOfMoreThanThreeAccountsNeedsTheLicence()
+        {
+            Sandbox.StartQueue();
+            var disk = (DiskCollection)CloudTransfer2.TransferManager.GetInstance().GetPendingTasks().GetSession();
+            DiskCollection opened = null;
+            var item = new ClusterItemViewModel(disk, new RelayCommand<DiskCollection>(d => opened = d));
+            for (int i = 0; i < 3; i++) disk.AddAccount(new AccountInfo { Provider = "SFTP", Name = "gate" + i });
+            item.CloudOpenCommand.Execute(null);
+            Assert.Same(disk, opened);
+            opened = null;
+            disk.AddAccount(new AccountInfo { Provider = "SFTP", Name = "gate3" });
+            Assert.Equal("Dialogs2.DialogService", Assert.Throws<TypeInitializationException>(() => item.CloudOpenCommand.Execute(null)).TypeName);
+            Assert.Null(opened);
+            CloudTransfer2.TransferManager.GetInstance().AddItem(disk); // the disk page's remove
         }
 
         [Fact]
