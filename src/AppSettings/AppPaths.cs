@@ -1,3 +1,4 @@
+// The settings file that SettingsStore opens (missing from the first commit): typed values with defaults, change events, saved as XML in the data folder.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,3 +1,4 @@
+// The language engine that TransferManager keeps (missing from the first commit): the languages that have a strings file, and the current one.
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;

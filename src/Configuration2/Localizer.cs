@@ -1,3 +1,4 @@
+// The strings of the user interface (missing from the first commit), read from the embedded Strings.<lang>.xml files.
 using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;

@@ -1,3 +1,4 @@
+// Helpers of the HTTP code (missing from the first commit): JSON quoting, the encoding of stored secrets, Range requests, error bodies, app name.
 using System;
 using System.IO;
 using System.Net;

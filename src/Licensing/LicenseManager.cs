@@ -1,3 +1,4 @@
+// The Pro licence (missing from the first commit): no trial, and no key is ever made here.
 using System;
 using System.Collections.Specialized;
 using System.Globalization;

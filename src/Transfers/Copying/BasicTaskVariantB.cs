@@ -1,3 +1,4 @@
+// The copy of an item within one account (missing from the first commit).
 using System.Drawing;
 using System.Threading;
 using CloudDrive.Sync;
