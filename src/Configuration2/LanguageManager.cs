@@ -9,12 +9,10 @@ namespace Configuration2
     // Language choice: lists the languages the Localizer has and switches between them.
     public class LanguageManager
     {
-        private readonly object resources;
         private readonly string defaultLanguage;
 
         public LanguageManager(ResourceDictionary resources, string defaultLanguage, string path, string folder, string prefix)
         {
-            this.resources = resources;
             this.defaultLanguage = defaultLanguage;
         }
 

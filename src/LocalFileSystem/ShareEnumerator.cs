@@ -10,10 +10,7 @@ namespace ShareModel
     {
         public enum Type
         {
-            Disk = 0,
-            PrintQueue = 1,
-            Device = 2,
-            Ipc = 3
+            Disk = 0
         }
 
         private readonly string server;

@@ -8,10 +8,7 @@ namespace ShellOperations
     {
         public enum FileOperationType : uint
         {
-            Move = 1,
-            Copy = 2,
-            Delete = 3,
-            Rename = 4
+            Delete = 3
         }
 
         [Flags]

@@ -4,7 +4,7 @@ using System.Windows.Input;
 
 namespace GalaSoft.MvvmLight.Command
 {
-    /// <summary>ICommand over delegates; CanExecuteChanged is raised only by RaiseCanExecuteChanged.</summary>
+    /// <summary>ICommand over delegates.</summary>
     public class RelayCommand : ICommand
     {
         readonly Action execute;
@@ -19,8 +19,6 @@ namespace GalaSoft.MvvmLight.Command
         }
 
         public virtual event EventHandler CanExecuteChanged;
-
-        public virtual void RaiseCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
 
         public bool CanExecute(object parameter) => canExecute == null || canExecute();
 
@@ -45,8 +43,6 @@ namespace GalaSoft.MvvmLight.Command
         }
 
         public virtual event EventHandler CanExecuteChanged;
-
-        public virtual void RaiseCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
 
         static T Convert(object parameter) => parameter == null ? default(T) : (T)parameter;
 

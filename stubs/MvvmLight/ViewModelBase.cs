@@ -33,8 +33,6 @@ namespace GalaSoft.MvvmLight
         static bool ReadDesignMode() => (bool)DependencyPropertyDescriptor
             .FromProperty(DesignerProperties.IsInDesignModeProperty, typeof(FrameworkElement)).Metadata.DefaultValue;
 
-        public bool IsInDesignMode => IsInDesignModeStatic;
-
         /// <summary>Raises PropertyChanged; null or empty means "all properties".</summary>
         public virtual void RaisePropertyChanged([CallerMemberName] string propertyName = null)
             => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));

@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using AppSettings;
@@ -111,10 +110,7 @@ namespace CydeTro.Tests
 
             public RangeServer(byte[] data, long slowFrom = -1)
             {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
+                int port = Servers.Processes.FreePort();
                 Url = "http://127.0.0.1:" + port + "/file.bin";
                 listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
                 listener.Start();
