@@ -1,5 +1,5 @@
-// The read stream of an encrypted upload (missing from the first commit): a random 64-byte header, encrypted,
-// its MD5, then the encrypted content, the layout that SingleFileDownloadTask checks and decrypts.
+// The read stream of an encrypted upload (missing from the first commit): the 8-byte marker and 8-byte version, a random
+// 64-byte header, encrypted, its MD5, then the encrypted content, the layout that SingleFileDownloadTask checks and decrypts.
 using System;
 using System.IO;
 using System.Security.Cryptography;
@@ -10,7 +10,7 @@ namespace Streams
     {
         private readonly Stream source;
         private readonly Encryption.FileCipher cipher;
-        private readonly byte[] head = new byte[80];
+        private readonly byte[] head = new byte[96];
         private long position;
 
         public EncryptingStream(Stream source, bool encrypt, string password)
@@ -19,8 +19,10 @@ namespace Streams
             cipher = Encryption.FileCipher.ForPassword(password);
             byte[] header = new byte[64];
             new RNGCryptoServiceProvider().GetBytes(header);
-            Buffer.BlockCopy(cipher.Transform(header), 0, head, 0, 64);
-            Buffer.BlockCopy(new MD5CryptoServiceProvider().ComputeHash(header), 0, head, 64, 16);
+            Buffer.BlockCopy(BitConverter.GetBytes(58261948629778432L), 0, head, 0, 8);
+            Buffer.BlockCopy(BitConverter.GetBytes(1L), 0, head, 8, 8);
+            Buffer.BlockCopy(cipher.Transform(header), 0, head, 16, 64);
+            Buffer.BlockCopy(new MD5CryptoServiceProvider().ComputeHash(header), 0, head, 80, 16);
         }
 
         public override int Read(byte[] buffer, int offset, int count)

@@ -68,7 +68,7 @@ namespace CydeTro.Tests
 
         // Runs an explorer action and waits (bounded) for the tasks it put on the queue to finish. After queueing, the
         // explorer shows the task window, which is WPF (DialogService) and fails to load here: that failure is let pass.
-        private static void Queued(Action action)
+        private static void Queued(Action action, bool failing = false)
         {
             var tree = TransferManager.GetInstance().GetSettings();
             List<TransferTask> before;
@@ -82,11 +82,12 @@ namespace CydeTro.Tests
             // a folder task is done when its file tasks are (IsUnfinished), the others when they end
             Func<TransferTask, bool> done = t => t.SubTasks != null ? !t.IsUnfinished() : t.State == TaskState.Completed || t.State == TaskState.Error;
             while (!added.All(done) && DateTime.UtcNow < until) Thread.Sleep(100);
-            Assert.All(added, t => Assert.True(done(t) && t.State != TaskState.Error, t.GetType().Name + " " + t.State + " " + t.GetErrorMessage()));
+            Assert.All(added, t => Assert.True(done(t) && (t.State == TaskState.Error) == failing, t.GetType().Name + " " + t.State + " " + t.GetErrorMessage()));
         }
 
-        private static void Drop(Folder target, DataObject data, DragDropEffects effect) =>
-            CloudFileService.HandleDrop(target, new DragEventArgs(data, 0, 0, 0, DragDropEffects.Copy | DragDropEffects.Move, effect), false, false);
+        // As FileListView drops: the last two flags are "Encrypt uploads" and "encrypt file names".
+        private static void Drop(Folder target, DataObject data, DragDropEffects effect, bool encrypt = false) =>
+            CloudFileService.HandleDrop(target, new DragEventArgs(data, 0, 0, 0, DragDropEffects.Copy | DragDropEffects.Move, effect), encrypt, encrypt);
 
         [Fact]
         public void ConnectsListsAndReadsQuota()
@@ -194,6 +195,47 @@ namespace CydeTro.Tests
             Assert.Equal(bytes, File.ReadAllBytes(local + "/d.bin"));
             Queued(() => CloudFileService.BuildTasks(new List<StorageNode> { root.FindSubFolder("tree") }, local, false));
             Assert.Equal("e", File.ReadAllText(local + "/tree/inner/e.txt"));
+        }
+
+        // "Encrypt uploads" with encrypted names: the server holds neither the plain bytes nor the plain name. Downloaded with the
+        // account's password, the file comes back as it was; with a wrong one ("Invalid password", then the password prompt
+        // cancelled), it stays encrypted.
+        [Fact]
+        public void EncryptedUploadComesBackOnlyWithThePassword()
+        {
+            string local = Path.Combine(Sandbox.Folder, "enc-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(local + "/right");
+            Directory.CreateDirectory(local + "/wrong");
+            var bytes = Enumerable.Range(0, 200000).Select(i => (byte)(i * 3)).ToArray();
+            File.WriteAllBytes(local + "/secret.bin", bytes);
+            var service = Connect();
+            service.Account.Password = "right password";
+            Queued(() => Drop(Open(service, dir), new DataObject(DataFormats.FileDrop, new[] { local + "/secret.bin" }), DragDropEffects.Copy, true));
+            string stored = Directory.GetFiles(dir).Single();
+            Assert.DoesNotContain("secret", Path.GetFileName(stored));
+            Assert.NotEqual(bytes, File.ReadAllBytes(stored).Skip(96).ToArray());
+            var file = Open(service, dir).GetFiles().Single();
+            Queued(() => CloudFileService.BuildTasks(new List<StorageNode> { file }, local + "/right", false));
+            Assert.Equal(bytes, File.ReadAllBytes(local + "/right/secret.bin"));
+
+            service.Account.Password = "wrong password";
+            var answered = new List<string>();
+            var answering = new Thread(() =>
+            {
+                while (answered.Count < 3)
+                {
+                    foreach (Form form in Application.OpenForms.Cast<Form>().ToList().Where(x => x.Visible && x.DialogResult == DialogResult.None))
+                    {
+                        answered.Add(form.Text);
+                        form.Invoke(new Action(() => form.DialogResult = DialogResult.Cancel));
+                    }
+                    Thread.Sleep(100);
+                }
+            }) { IsBackground = true };
+            answering.Start();
+            Queued(() => CloudFileService.BuildTasks(new List<StorageNode> { file }, local + "/wrong", false), true);
+            Assert.Equal(File.ReadAllBytes(stored), File.ReadAllBytes(Directory.GetFiles(local + "/wrong").Single()));
+            Assert.Equal(3, answered.Count);
         }
 
         [Fact]

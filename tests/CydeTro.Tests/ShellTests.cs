@@ -166,6 +166,20 @@ namespace CydeTro.Tests
             CloudTransfer2.TransferManager.GetInstance().AddItem(disk); // the disk page's remove
         }
 
+        // The add-account dialog, as the disks page's addDisk opens it: its resources load and it lists the registered providers.
+        [Fact]
+        public void AddAccountDialogListsTheRegisteredProviders()
+        {
+            Sandbox.Ensure();
+            using (var form = new AddDisk.AddDiskForm())
+            {
+                var names = ((System.Windows.Forms.ListView)form.Controls[0]).Items.Cast<System.Windows.Forms.ListViewItem>().Select(i => i.Text).ToList();
+                Assert.Contains("SFTP", names);
+                Assert.Contains("WebDav", names);
+                Assert.Equal(CloudTransfer2.TransferManager.GetInstance().GetTaskEvents().GetCloudNames().Count, names.Count);
+            }
+        }
+
         [Fact]
         public void SecondInstanceIsDetectedAndItsArgumentReachesTheFirst()
         {
