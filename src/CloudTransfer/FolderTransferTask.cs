@@ -33,6 +33,7 @@ namespace CloudTransfer
 		private CloudFileService sourceService;
 
 		private bool _backgroundJob;
+		private int sourceDeleted;
 
 		private int activeFolderThreads;
 
@@ -288,6 +289,9 @@ namespace CloudTransfer
 
 			if (ChildStatusChanged != null)
 				ChildStatusChanged(fileTask.GetDestinationFolder(), null, true);
+			// a move: once all of the folder's files have moved, the source folder goes too, through the source's own delete
+			if (_backgroundJob && State == TaskState.Running && !IsUnfinished() && Interlocked.Exchange(ref sourceDeleted, 1) == 0)
+				lock (SubTasks) if (SubTasks.TrueForAll(t => t.State == TaskState.Completed)) sourceService.EnqueueItems(new StorageNode[] { SourceFolder }, false);
         }
 
         private void InternalFolderStart(object obj)

@@ -156,16 +156,17 @@ namespace SyncEngine
 		{
 			SyncTask job = SyncTaskManager.GetInstance().FindTask(jobs.Text);
 			if (job == null) return;
-			Pick(leftSide, job.LeftProvider, job.LeftAccount);
-			Pick(rightSide, job.RightProvider, job.RightAccount);
+			Pick(leftSide, job.LeftProvider, job.LeftAlias);
+			Pick(rightSide, job.RightProvider, job.RightAlias);
 			leftPath.Text = job.LeftPath;
 			rightPath.Text = job.RightPath;
 			options = job.Properties;
 		}
 
-		private static void Pick(ComboBox side, string provider, string account)
+		// A disk is known by its display name (the job's alias): disks have no account name.
+		private static void Pick(ComboBox side, string provider, string alias)
 		{
-			side.SelectedItem = provider == Local ? Local : (object)TransferManager.GetInstance().GetQueuedItems().FirstOrDefault(d => d.Name == account);
+			side.SelectedItem = provider == Local ? Local : (object)TransferManager.GetInstance().GetQueuedItems().FirstOrDefault(d => d.DisplayName == alias);
 		}
 	}
 }

@@ -103,8 +103,10 @@ namespace UserInterface
                 var boxes = new TextBox[labels.Length];
                 for (int i = 0; i < labels.Length; i++)
                 {
-                    form.Controls.Add(new Label { Text = labels[i], Left = 10, Top = top + 3, Width = 120 });
-                    boxes[i] = new TextBox { Left = 135, Top = top, Width = 235, Text = i < values.Length ? values[i] : "", UseSystemPasswordChar = i == passwordIndex };
+                    var label = new Label { Text = labels[i], Left = 10, Top = top + 3, AutoSize = true };
+                    form.Controls.Add(label);
+                    int left = Math.Max(135, label.PreferredWidth + 15); // the whole label shows, its box after it
+                    boxes[i] = new TextBox { Left = left, Top = top, Width = 370 - left, Text = i < values.Length ? values[i] : "", UseSystemPasswordChar = i == passwordIndex };
                     form.Controls.Add(boxes[i]);
                     top += 28;
                 }

@@ -28,6 +28,7 @@ namespace CydeTro.Tests
         private readonly FileTreeView tree;
         private readonly string path; // the test's folder on the server, shown in the pane
         private string asked; // the title of the last dialog answered
+        private bool labelsWhole; // and whether its labels showed whole, clear of the text boxes
 
         public ExplorerTests(ServersFixture f)
         {
@@ -94,6 +95,7 @@ namespace CydeTro.Tests
                 if (form == null) return;
                 Application.Idle -= idle;
                 asked = form.Text;
+                labelsWhole = form.Controls.OfType<Label>().All(l => l.Width >= l.PreferredWidth && form.Controls.OfType<TextBox>().All(b => b.Left >= l.Right || b.Top > l.Bottom));
                 foreach (TextBox box in form.Controls.OfType<TextBox>()) box.Text = text;
                 form.DialogResult = result;
             };
@@ -130,6 +132,7 @@ namespace CydeTro.Tests
         {
             Answer("new dir", DialogResult.OK);
             panel.NewFolderCommand();
+            Assert.True(labelsWhole);
             Assert.True(Directory.Exists(Path.Combine(path, "new dir")));
             Pump(() => Names().Contains("new dir"));
         }

@@ -240,5 +240,35 @@ namespace CydeTro.Tests
                 Assert.Equal(1, C<ComboBox>("rightSide").SelectedIndex);
             }
         }
+
+        // A job whose right side is a disk after the first (the SFTP disk of WebDavTests' setup) reopens on that disk, not the first.
+        [Fact]
+        public void SavedJobReopensOnTheDiskItWasSavedWith()
+        {
+            string left = Path.Combine(Sandbox.Folder, "j" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            Directory.CreateDirectory(left);
+            string name = Path.GetFileName(left), right = "root" + f.Ssh.NewFolder("job");
+            Assert.True(WebDavTests.sftp.GetFolder("root" + f.Ssh.Home).IsLoaded());
+            using (var window = new SyncWindow())
+            {
+                window.Show();
+                T C<T>(string control) where T : Control => (T)window.Controls.Find(control, true)[0];
+                C<TextBox>("leftPath").Text = left;
+                C<ComboBox>("rightSide").SelectedItem = WebDavTests.sftp.Account;
+                C<TextBox>("rightPath").Text = right;
+                C<ComboBox>("jobs").Text = name;
+                C<Button>("compare").PerformClick();
+                Pump(() => C<Label>("status").Text.EndsWith("changes"));
+                C<Button>("save").PerformClick();
+            }
+            using (var window = new SyncWindow())
+            {
+                window.Show();
+                T C<T>(string control) where T : Control => (T)window.Controls.Find(control, true)[0];
+                C<ComboBox>("jobs").Text = name;
+                C<Button>("load").PerformClick();
+                Assert.Equal(new object[] { "Local", WebDavTests.sftp.Account, right }, new[] { C<ComboBox>("leftSide").SelectedItem, C<ComboBox>("rightSide").SelectedItem, C<TextBox>("rightPath").Text });
+            }
+        }
     }
 }

@@ -23,7 +23,7 @@ namespace CydeTro.Tests
     [Collection("Servers")]
     public class WebDavTests
     {
-        private static CloudFileService dav, sftp;
+        internal static CloudFileService dav, sftp;
         private readonly ServersFixture f;
 
         public WebDavTests(ServersFixture f)
@@ -253,7 +253,8 @@ namespace CydeTro.Tests
             WaitFor(() => task.SubTasks != null && !task.IsUnfinished()); // the folder task is done when its file tasks are
             Assert.Equal(11, new FileInfo(Path.Combine(toPath, "tree/a.txt")).Length);
             Assert.Equal(12, new FileInfo(Path.Combine(toPath, "tree/sub/b.txt")).Length);
-            WaitFor(() => File.Exists(Path.Combine(fromPath, "tree/a.txt")) != move && File.Exists(Path.Combine(fromPath, "tree/sub/b.txt")) != move);
+            WaitFor(() => File.Exists(Path.Combine(fromPath, "tree/a.txt")) != move && File.Exists(Path.Combine(fromPath, "tree/sub/b.txt")) != move
+                && Directory.Exists(Path.Combine(fromPath, "tree")) != move); // a move ends with the source folder gone
         }
 
         [Fact]
