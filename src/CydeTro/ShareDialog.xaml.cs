@@ -68,9 +68,9 @@ namespace ShareLink
             }
         }
 
-        public string GetStatusText()
+        public string StatusText
         {
-            return "Getting link for " + _storageItem.Name;
+            get { return "Getting link for " + _storageItem.Name; }
         }
 
         public BitmapImage CloudAccountIcon

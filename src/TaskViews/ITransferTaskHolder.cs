@@ -1,5 +1,6 @@
 // The task window's view model (missing from the first commit): wraps one TransferTask or a GroupTask, reports its percent and runs an action when it ends.
 using System;
+using System.ComponentModel;
 using System.Windows.Input;
 using CloudTasks;
 using Configuration2;
@@ -9,11 +10,14 @@ using Transfers;
 
 namespace TaskViewModels
 {
-    internal class ITransferTaskHolder
+    internal class ITransferTaskHolder : INotifyPropertyChanged
     {
         private Action finishAction;
 
         public event EventHandler<int> ProgressChanged;
+
+        // The task window's bindings (Task.Progress, Task.State) read the task again on each change.
+        public event PropertyChangedEventHandler PropertyChanged;
 
         public TransferTask Task { get; private set; }
 
@@ -48,6 +52,7 @@ namespace TaskViewModels
         {
             Task.UpdateProgress();
             ProgressChanged?.Invoke(this, Task.Size > 0 ? (int)(100L * Task.GetTransferredBytes() / Task.Size) : 0);
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(""));
             if (!IsEnded(Task) && !(Task is GroupTask && Task.SubTasks.TrueForAll(IsEnded)))
                 return;
             Action a = finishAction;
