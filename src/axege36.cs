@@ -127,7 +127,7 @@ namespace MailRuCloud
             string data = "";
             try
             {
-                string url = String.Format("{0}/api/v2/folder?token={1}&home={2}&limit=4000", "https://cloud.mail.ru", ((CloudAccount)GetHost()).Token, HttpUtility.UrlEncode(Id.Length == 0 ? "/" : Id));
+                string url = String.Format("{0}/api/v2/folder?token={1}&home={2}", "https://cloud.mail.ru", ((CloudAccount)GetHost()).Token, HttpUtility.UrlEncode(Id.Length == 0 ? "/" : Id));
 
                 var folders = new List<Folders.Folder>();
                 var files = new List<FileSystem.FileEntry>();

@@ -304,6 +304,12 @@ namespace CloudMailProvider
             return new ReadStream(this);
         }
 
+        // No stream URL a player could open: the "get" server wants the session cookies.
+        public override string GetMimeType()
+        {
+            return "";
+        }
+
         #endregion STREAM
 
         #region PRIVATE
