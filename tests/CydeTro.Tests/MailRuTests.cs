@@ -78,23 +78,6 @@ namespace CydeTro.Tests
 
         private static byte[] Bytes(int size) => Enumerable.Range(0, size).Select(i => (byte)(i * 7)).ToArray();
 
-        // Runs an explorer action and waits (bounded) for the tasks it queued; the WPF task window it opens after that fails here.
-        private static void Queued(Action action)
-        {
-            var tree = TransferManager.GetInstance().GetSettings();
-            List<TransferTask> before;
-            lock (tree.RootTasks) before = tree.RootTasks.ToList();
-            try { action(); }
-            catch (TypeInitializationException e) when (e.TypeName == "Dialogs2.DialogService") { }
-            List<TransferTask> added;
-            lock (tree.RootTasks) added = tree.RootTasks.Except(before).ToList();
-            Assert.NotEmpty(added);
-            var until = DateTime.UtcNow.AddSeconds(30);
-            Func<TransferTask, bool> done = t => t.SubTasks != null ? !t.IsUnfinished() : t.State == TaskState.Completed || t.State == TaskState.Error;
-            while (!added.All(done) && DateTime.UtcNow < until) Thread.Sleep(100);
-            Assert.All(added, t => Assert.True(done(t) && t.State != TaskState.Error, t.GetType().Name + " " + t.State + " " + t.GetErrorMessage()));
-        }
-
         private static void Drop(Folder target, IEnumerable<StorageNode> items, DragDropEffects effect) =>
             CloudFileService.HandleDrop(target, new DragEventArgs((DataObject)ClipboardService.Instance.CreateDragData(items.ToList()), 0, 0, 0, DragDropEffects.Copy | DragDropEffects.Move, effect), false, false);
 
@@ -142,9 +125,9 @@ namespace CydeTro.Tests
         {
             Folder folder = Open("one/");
             store.PutFile(dir + "/one/f.txt", Bytes(5));
-            Queued(() => service.CreateFolderAt(folder.FindSubFolder("one"), "two"));
+            SftpTests.Queued(() => service.CreateFolderAt(folder.FindSubFolder("one"), "two"));
             Assert.True(folder.FindSubFolder("two").IsLoaded());
-            Queued(() => service.CreateFolderAt(service.getEntity("root" + dir + "/two/f.txt"), "g.txt"));
+            SftpTests.Queued(() => service.CreateFolderAt(service.getEntity("root" + dir + "/two/f.txt"), "g.txt"));
             Assert.Null(store.Find(dir + "/one"));
             Assert.Equal(Bytes(5), store.Read(dir + "/two/g.txt"));
             Assert.Null(store.Find(dir + "/two/f.txt"));
@@ -160,8 +143,8 @@ namespace CydeTro.Tests
             Folder src = folder.FindSubFolder("src");
             Assert.True(src.IsLoaded());
             var items = new List<StorageNode> { src.FindFile("f.txt"), src.FindSubFolder("sub") };
-            Queued(() => Drop(folder.FindSubFolder("copied"), items, DragDropEffects.Copy));
-            Queued(() => Drop(folder.FindSubFolder("moved"), items, DragDropEffects.Move));
+            SftpTests.Queued(() => Drop(folder.FindSubFolder("copied"), items, DragDropEffects.Copy));
+            SftpTests.Queued(() => Drop(folder.FindSubFolder("moved"), items, DragDropEffects.Move));
             Assert.Equal(Bytes(4), store.Read(dir + "/copied/f.txt"));
             Assert.Equal(Bytes(3), store.Read(dir + "/copied/sub/g.txt"));
             Assert.Equal(Bytes(4), store.Read(dir + "/moved/f.txt"));
@@ -175,7 +158,7 @@ namespace CydeTro.Tests
         {
             Folder folder = Open("tree/", "b.txt");
             store.PutFile(dir + "/tree/a.txt", Bytes(1));
-            Queued(() => service.EnqueueItems(new StorageNode[] { folder.FindSubFolder("tree"), folder.FindFile("b.txt") }));
+            SftpTests.Queued(() => service.EnqueueItems(new StorageNode[] { folder.FindSubFolder("tree"), folder.FindFile("b.txt") }));
             Assert.Null(store.Find(dir + "/tree"));
             Assert.Null(store.Find(dir + "/tree/a.txt"));
             Assert.Null(store.Find(dir + "/b.txt"));
@@ -190,7 +173,7 @@ namespace CydeTro.Tests
             string local = Path.Combine(Sandbox.Folder, "up-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(local);
             File.WriteAllBytes(local + "/big.bin", Bytes(200000));
-            Queued(() => CloudFileService.HandleDrop(folder, new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { local + "/big.bin" }), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy), false, false));
+            SftpTests.Queued(() => CloudFileService.HandleDrop(folder, new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { local + "/big.bin" }), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy), false, false));
             Assert.Equal(Bytes(200000), store.Read(dir + "/big.bin"));
             Assert.Equal(200000, folder.FindFile("big.bin").Size);
         }
@@ -206,7 +189,7 @@ namespace CydeTro.Tests
             string local = Path.Combine(Sandbox.Folder, "down-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(local);
             File.WriteAllBytes(local + "/d.bin.part", new byte[5000]);
-            Queued(() => CloudFileService.BuildTasks(new List<StorageNode> { folder.FindFile("d.bin") }, local, false));
+            SftpTests.Queued(() => CloudFileService.BuildTasks(new List<StorageNode> { folder.FindFile("d.bin") }, local, false));
             Assert.Equal(new byte[5000].Concat(data.Skip(5000)), File.ReadAllBytes(local + "/d.bin"));
         }
 
