@@ -179,17 +179,17 @@ public class CloudAccount : CloudDrive2
 
     public string Get(string url)
     {
-        return Retry(url, null);
+        return Call(url, null);
     }
 
     // A form POST of the web API; the callers' page data is always empty.
     public string Post(string url, string data, string pageData)
     {
-        return Retry(url, data);
+        return Call(url, data);
     }
 
     // An expired token or session (403): log in again once, and send the request with the new token.
-    private string Retry(string url, string data)
+    private string Call(string url, string data)
     {
         try
         {
