@@ -94,7 +94,7 @@ namespace DropboxProvider
             else
                 DateTime.TryParse((string)d["server_modified"], null, System.Globalization.DateTimeStyles.RoundtripKind, out modifiedTime);
 
-            En8DfQrBEVC(modifiedTime);
+            SetModifiedAt(modifiedTime);
             SetCreatedAt(modifiedTime);
 
             if (d.ContainsKey("size"))
@@ -110,7 +110,7 @@ namespace DropboxProvider
                 string newPath = Id.Substring(0, Id.LastIndexOf("/")) + "/" + a;
                 string urlParameters = "{\"from_path\": " + DropBoxPlugin.DropBoxStorage.EscapeJsonString(Id) + ",\"to_path\": " + DropBoxPlugin.DropBoxStorage.EscapeJsonString(newPath) + ",\"allow_shared_folder\": true,\"autorename\": false,\"allow_ownership_transfer\": true}";
 
-                string result = ((GetHost() as DropBoxPlugin.DropBoxStorage).j0lDlix7sVE("files/move", "POST", urlParameters, false));
+                string result = ((GetHost() as DropBoxPlugin.DropBoxStorage).SendRequest("files/move", "POST", urlParameters, false));
 
                 JavaScriptSerializer serializer = new JavaScriptSerializer() { MaxJsonLength = int.MaxValue };
                 Dictionary<string, object> metadata = serializer.Deserialize<Dictionary<string, object>>(result);
@@ -132,7 +132,7 @@ namespace DropboxProvider
             try
             {
                 string urlParameters = "{\"path\": " + DropBoxPlugin.DropBoxStorage.EscapeJsonString(Id) + "}";
-                string result = ((GetHost() as DropBoxPlugin.DropBoxStorage).j0lDlix7sVE("files/delete", "POST", urlParameters, false));
+                string result = ((GetHost() as DropBoxPlugin.DropBoxStorage).SendRequest("files/delete", "POST", urlParameters, false));
                 if (parentFolder2 != null && parentFolder2.GetFiles() != null) parentFolder2.GetFiles().Remove(this);
                 return true;
             }
@@ -147,7 +147,7 @@ namespace DropboxProvider
             {
                 string urlParameters = "{\"from_path\": " + DropBoxPlugin.DropBoxStorage.EscapeJsonString(Id) + ",\"to_path\": " + DropBoxPlugin.DropBoxStorage.EscapeJsonString(a.Id + "/" + Name) + ",\"allow_shared_folder\": true,\"autorename\": false,\"allow_ownership_transfer\": true}";
 
-                string result = ((GetHost() as DropBoxPlugin.DropBoxStorage).j0lDlix7sVE("files/move", "POST", urlParameters, false));
+                string result = ((GetHost() as DropBoxPlugin.DropBoxStorage).SendRequest("files/move", "POST", urlParameters, false));
                 
                 JavaScriptSerializer serializer = new JavaScriptSerializer() { MaxJsonLength = int.MaxValue };
                 Dictionary<string, object> metadata = serializer.Deserialize<Dictionary<string, object>>(result);
@@ -169,7 +169,7 @@ namespace DropboxProvider
             {
                 string urlParameters = "{\"from_path\": " + DropBoxPlugin.DropBoxStorage.EscapeJsonString(Id) + ",\"to_path\": " + DropBoxPlugin.DropBoxStorage.EscapeJsonString(a.Id + "/" + Name) + ",\"allow_shared_folder\": true,\"autorename\": false,\"allow_ownership_transfer\": true}";
 
-                string result = ((GetHost() as DropBoxPlugin.DropBoxStorage).j0lDlix7sVE("files/copy", "POST", urlParameters, false));
+                string result = ((GetHost() as DropBoxPlugin.DropBoxStorage).SendRequest("files/copy", "POST", urlParameters, false));
 
                 JavaScriptSerializer serializer = new JavaScriptSerializer() { MaxJsonLength = int.MaxValue };
                 Dictionary<string, object> metadata = serializer.Deserialize<Dictionary<string, object>>(result);
@@ -215,7 +215,7 @@ namespace DropboxProvider
 
         public override void Save()
         {
-            try { System.Diagnostics.Process.Start("https://www.box.com/"); }
+            try { System.Diagnostics.Process.Start("https://www.dropbox.com/home" + GetName() + "?preview=" + Uri.EscapeDataString(Name)); }
             catch { }
         }
 
@@ -332,7 +332,7 @@ namespace DropboxProvider
             try
             {
                 string urlParameters = "{\"path\": " + DropBoxPlugin.DropBoxStorage.EscapeJsonString(Id) + ",\"mode\": \"path\",\"limit\": 100}";
-                string result = ((GetHost() as DropBoxPlugin.DropBoxStorage).j0lDlix7sVE("files/list_revisions", "POST", urlParameters, false));
+                string result = ((GetHost() as DropBoxPlugin.DropBoxStorage).SendRequest("files/list_revisions", "POST", urlParameters, false));
 
                 JavaScriptSerializer serializer = new JavaScriptSerializer() { MaxJsonLength = int.MaxValue };
                 Dictionary<string, object> metadata = serializer.Deserialize<Dictionary<string, object>>(result);
@@ -363,7 +363,7 @@ namespace DropboxProvider
             try
             {
                 string urlParameters = "{\"path\": " + DropBoxPlugin.DropBoxStorage.EscapeJsonString(Id) + ",\"rev\": " + DropBoxPlugin.DropBoxStorage.EscapeJsonString(a.Id) + "}";
-                string result = ((GetHost() as DropBoxPlugin.DropBoxStorage).j0lDlix7sVE("files/restore", "POST", urlParameters, false));
+                string result = ((GetHost() as DropBoxPlugin.DropBoxStorage).SendRequest("files/restore", "POST", urlParameters, false));
 
                 return new SuccessResults.SuccessResult();
             }

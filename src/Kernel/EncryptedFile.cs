@@ -105,6 +105,8 @@ namespace MergedFileSystem
 
         public override byte[] GetContent() => realFiles.First().GetContent();
 
+        public override List<Actions.ModuleBase> GetTags() => realFiles.First().GetTags();
+
         public override Result MoveTo(Folder target)
         {
             Result r = new SuccessResult();

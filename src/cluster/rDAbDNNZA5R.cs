@@ -101,7 +101,7 @@ namespace DropboxStorage
 			if (d.ContainsKey("server_modified")) {
 				DateTime modification;
 				DateTime.TryParse((string)d["server_modified"], null, System.Globalization.DateTimeStyles.RoundtripKind, out modification);
-				SetLastWriteTime(modification);
+				SetModifiedAt(modification);
 
 				DateTime.TryParse((string)d["server_modified"], null, System.Globalization.DateTimeStyles.RoundtripKind, out modification);
 				SetCreatedAt(modification);

@@ -4,6 +4,7 @@ using System.Net;
 using System.IO;
 using FileSystem;
 using Downloads2;
+using DropBoxPlugin;
 
 namespace DropboxDownloads
 {
