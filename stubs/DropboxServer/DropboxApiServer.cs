@@ -218,7 +218,7 @@ namespace DropboxServer
             }
             catch
             {
-                try { response.Abort(); } catch { }
+                try { response.StatusCode = 500; response.Close(); } catch { response.Abort(); }
             }
         }
 

@@ -111,6 +111,22 @@ namespace CydeTro.Tests
             Assert.Equal(server.Allocated - server.Used, drive.Available);
         }
 
+        // An account as Accounts.xml keeps it loads into a disk as a Dropbox drive, which connects with the stored refresh token.
+        [Fact]
+        public void AnAccountInAccountsXmlLoadsAndConnects()
+        {
+            var xml = new System.Xml.XmlDocument();
+            xml.LoadXml("<disk><account Name='' Provider='CydeTro' DisplayName='D'/><accounts><account Name='u' Provider='Dropbox'>" +
+                "<property key='Dropbox.RefreshToken' type='string' value='" + JsonEncoder.EncodeString(server.RefreshToken) + "'/>" +
+                "<property key='Dropbox.ExpireTime' type='DateTime' value='2020-01-01T00:00:00'/></account></accounts></disk>");
+            var cluster = new AccountProvider();
+            Assert.True(cluster.LoadAccounts(xml.DocumentElement));
+            var member = ((DiskCollection)cluster.GetSession()).GetAccountsView().Single();
+            Assert.IsType<DropBoxPlugin.DropBoxStorage>(member.Key);
+            Assert.True(member.Key.Connect(member.Value));
+            Assert.True((DateTime)member.Value.FindProperty("Dropbox.ExpireTime") > DateTime.Now);
+        }
+
         [Fact]
         public void ExpiredTokenIsRefreshedAndThrottledCallsWaitRetryAfter()
         {
