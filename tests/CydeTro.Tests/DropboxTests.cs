@@ -171,12 +171,15 @@ namespace CydeTro.Tests
             server.PutFile(path + "/m.txt", Bytes(4), DateTime.UtcNow);
             server.PutFile(path + "/c.txt", Bytes(5), DateTime.UtcNow);
             server.PutFile(path + "/d/in.txt", Bytes(3), DateTime.UtcNow);
+            server.PutFile(path + "/e/x.txt", Bytes(6), DateTime.UtcNow);
             Assert.True(folder.IsLoaded());
             Folder to = folder.FindSubFolder("to");
             Run(new Transfers.Links.LinkDownloadTask(folder.FindFile("m.txt"), to, service));
+            Run(new Transfers.Links.LinkDownloadTask(folder.FindSubFolder("e"), to, service));
             Run(new Transfers.Copying.BasicTaskVariantB(folder.FindFile("c.txt"), to, service));
             Run(new Transfers.Copying.BasicTaskVariantB(folder.FindSubFolder("d"), to, service));
-            Assert.Null(server.Find(path + "/m.txt"));
+            Assert.Null(server.Find(path + "/m.txt") ?? server.Find(path + "/e"));
+            Assert.Equal(Bytes(6), server.Find(path + "/to/e/x.txt").Current.Data);
             Assert.Equal(Bytes(4), server.Find(path + "/to/m.txt").Current.Data);
             Assert.Equal(Bytes(5), server.Find(path + "/to/c.txt").Current.Data);
             Assert.NotNull(server.Find(path + "/c.txt"));
