@@ -54,7 +54,7 @@ namespace DropboxServer
         public string RefreshToken { get; } = "refresh-" + Guid.NewGuid().ToString("N");
         public string Email = "user@example.com";
         public long Allocated = 2L << 30;
-        public int PageSize = 25;
+        private const int PageSize = 25;
         // The next Throttle API calls are refused with 429 and Retry-After: 1.
         public int Throttle;
         // Each call as "<host>/<endpoint>", in order.
