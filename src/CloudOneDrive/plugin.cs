@@ -482,7 +482,7 @@ namespace OneDrive.Plugin
                 GetSession().SetProperty("OneDriveV2.RefreshToken", JsonEncoder.EncodeString(refresh_token), false);
 
                 apiBaseUrl = "https://graph.microsoft.com/v1.0/me";
-
+                _useV2 = true;
 
                 return true;
             }
@@ -640,7 +640,7 @@ namespace OneDrive.Plugin
                 if (string.IsNullOrEmpty(_rootName))
                 {
                     _rootName = "OneDrive";
-                    Dictionary = GetDictionary("/me", "");
+                    Dictionary = GetDictionary("", "");
                     _rootName = (string)Dictionary["displayName"];
                     SetUserId((string)Dictionary["id"]);
                 }
@@ -681,7 +681,6 @@ namespace OneDrive.Plugin
                 case ProviderCapability.Move:
                 case ProviderCapability.NewFolder:
                 case ProviderCapability.Rename:
-                case ProviderCapability.PublicLink:
                     return true;
                 default:
                     return false;

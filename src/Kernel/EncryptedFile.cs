@@ -163,5 +163,6 @@ namespace MergedFileSystem
 
         internal override List<HashAlgorithm> GetPermissions() => realFiles.First().GetPermissions();
         public override ScopedKey GetKeyForScope(HashAlgorithm algorithm) => realFiles.First().GetKeyForScope(algorithm);
+        public override List<Actions.ModuleBase> GetTags() => realFiles.First().GetTags();
     }
 }

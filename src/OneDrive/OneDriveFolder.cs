@@ -201,7 +201,7 @@ namespace OneDrive
             }
             DateTime dt;
             DateTime.TryParse((String)fssource["createdDateTime"], null, System.Globalization.DateTimeStyles.RoundtripKind, out dt);
-            SetCreateTime(dt);
+            SetModifiedAt(dt);
             DateTime.TryParse((String)fssource["lastModifiedDateTime"], null, System.Globalization.DateTimeStyles.RoundtripKind, out dt);
             SetCreatedAt(dt);
 
@@ -426,7 +426,7 @@ namespace OneDrive
             try
             {
                 String url = "{\"parentReference\" : {\"id\": \"" + movTo.Id + "\"}}";
-                Dictionary<String, Object> response = ((OneDriveProvider)GetHost()).PostDictionary("/drive/items/" + Id, url, "PATCH");
+                Dictionary<String, Object> response = ((OneDriveProvider)GetHost()).PostDictionary(GetItemPath(), url, "PATCH");
                 Populate(response);
 
                 if (parentFolder2 != null && parentFolder2.GetSubFolders() != null)

@@ -19,6 +19,8 @@ using OneDrive;
 using OneDrive.Plugin;
 using Results2;
 using Hashing;
+using SuccessResults;
+using Tabs;
 
 namespace OneDriveItems2
 {
@@ -142,7 +144,7 @@ namespace OneDriveItems2
 
             DateTime date;
             DateTime.TryParse((string) sd["createdDateTime"], null, DateTimeStyles.RoundtripKind, out date);
-          SetCreationTime(date);
+          SetModifiedAt(date);
             DateTime.TryParse((string) sd["lastModifiedDateTime"], null, DateTimeStyles.RoundtripKind, out date);
             SetCreatedAt(date);
             Size = long.Parse(d["size"].ToString());
@@ -463,7 +465,7 @@ namespace OneDriveItems2
                     {
                         try
                         {
-                            OneDriveFileVersion acount = new OneDriveFileVersion(item, this);
+                            ShareWithMeItem acount = new ShareWithMeItem(item, this);
                             arr.Add(acount);
                         }
                         catch

@@ -25,6 +25,7 @@ namespace Storage.Merged
 
         public IReadOnlyList<Folder> GetReadOnlyChildren() => realfolders.AsReadOnly();
         public override void Save() => realfolders.First().Save();
+        public override List<Actions.ModuleBase> GetTags() => realfolders.First().GetTags();
 
         public IEnumerable<CloudDrive2> EnumerateProviders()
         {

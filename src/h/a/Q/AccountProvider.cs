@@ -52,6 +52,8 @@ namespace Imaging2
         {
             return capability == ProviderCapability.Cluster;
         }
+
+        public override List<CloudProviders.CloudProvider> GetRevisions() => GetDisks().GetAccountsView().Select(p => p.Key.GetRevisions()).FirstOrDefault(l => l != null);
         #endregion
 
         #region d/a/t/a/ /m/a/n/a/g/e/m/e/n/t

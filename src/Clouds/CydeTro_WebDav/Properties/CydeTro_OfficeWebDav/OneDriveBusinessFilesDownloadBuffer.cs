@@ -31,10 +31,10 @@ namespace CloudDownloads
                 {
                     link = link + "/versions/" + versionId;
                 }
-                string tRequest = ((sourceFile.GetCloudProvider() as OneDriveProvider).apiBaseUrl + link + "/content");
+                string tRequest = ((sourceFile.GetHost() as OneDriveProvider).apiBaseUrl + link + "/content");
 
                 Dictionary<string, string> e = new Dictionary<string, string>();
-                e.Add("Authorization", "Bearer " + (sourceFile.GetCloudProvider() as OneDriveProvider).GetAccessToken());
+                e.Add("Authorization", "Bearer " + (sourceFile.GetHost() as OneDriveProvider).GetAccessToken());
 
                 Start(writeToStream, aStartPos, tRequest, e, sourceFile.Size);
             }

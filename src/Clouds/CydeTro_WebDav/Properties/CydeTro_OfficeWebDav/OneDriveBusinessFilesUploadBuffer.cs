@@ -42,16 +42,16 @@ namespace CloudUploads
             DateTime aDestFileLastWriteTime, string aState)
             : base(aStream, aDestFilePath, aDestFileSize, aDestFileCreationTime, aDestFileLastWriteTime, aState)
         {
-            if (destSize > 1024 * 1024 * 1024)
+            if (fileSize > 1024 * 1024 * 1024)
                 chunkSize = 50 * 1024 * 1024;
             else
-	            if (destSize > 1024 * 1024 * 512)
+	            if (fileSize > 1024 * 1024 * 512)
                     chunkSize = 20 * 1024 * 1024;
                 else
                     chunkSize = 10 * 1024 * 1024;
 
             parentFolder = aFolder;
-            userId = (parentFolder.GetCloudProvider() as OneDriveProvider).GetUserId();
+            userId = (parentFolder.GetHost() as OneDriveProvider).GetUserId();
             expires = DateTime.MaxValue;
 
             //restore state
@@ -60,7 +60,7 @@ namespace CloudUploads
             {
                 try
                 {
-                    if (stream.CanSeek)
+                    if (contentStream.CanSeek)
                     {
                         if (!RestoreSession())
                         {
@@ -95,7 +95,7 @@ namespace CloudUploads
                     Dictionary<string, object> jsonResponse = (new JavaScriptSerializer() { MaxJsonLength = Int32.MaxValue }).Deserialize<Dictionary<string, object>>(respString);
                     string nextStart = Regex.Match(((ArrayList)jsonResponse["nextExpectedRanges"])[0] as string, "(^\\d+)").Result("${1}");
                     startPos = long.Parse(nextStart);
-                    stream.Seek(startPos, SeekOrigin.Begin);
+                    contentStream.Seek(startPos, SeekOrigin.Begin);
                     uploadUrl = State;
                     return true;
                 }
@@ -131,10 +131,10 @@ namespace CloudUploads
         {
             try
             {
-                string requestString = "{\"item\": {\"@name.conflictBehavior\": \"replace\" , \"fileSystemInfo\": {\"createdDateTime\" : \"" + this.creationTime.ToString("o") + "\", \"lastModifiedDateTime\" : \"" + this.lastWriteTime.ToString("o") + "\"}}}";
-                OneDriveProvider provider = parentFolder.GetCloudProvider() as OneDriveProvider;
+                string requestString = "{\"item\": {\"@name.conflictBehavior\": \"replace\" , \"fileSystemInfo\": {\"createdDateTime\" : \"" + this.createdDate.ToString("o") + "\", \"lastModifiedDateTime\" : \"" + this.modifiedDate.ToString("o") + "\"}}}";
+                OneDriveProvider provider = parentFolder.GetHost() as OneDriveProvider;
                 // we generate uploadSesstion for every filename
-                Dictionary<string, object> jsonResponse = provider.PostDictionary((parentFolder as OneDriveFolder).GetItemPath() + ":/" + destPath + ":/" + provider.GetDrivePrefix() + "createUploadSession", requestString, "POST");
+                Dictionary<string, object> jsonResponse = provider.PostDictionary((parentFolder as OneDriveFolder).GetItemPath() + ":/" + fileName + ":/" + provider.GetDrivePrefix() + "createUploadSession", requestString, "POST");
 
                 uploadUrl = (string)jsonResponse["uploadUrl"];
                 DateTime ExpirationDateTime;
@@ -143,11 +143,11 @@ namespace CloudUploads
                 DateTime.TryParse((string)jsonResponse["expirationDateTime"], null, System.Globalization.DateTimeStyles.RoundtripKind, out ExpirationDateTime);
                 expires = ExpirationDateTime;
                 State = uploadUrl;
-                uploadSessions[parentFolder.Id + ":/" + destPath] = uploadUrl;
+                uploadSessions[parentFolder.Id + ":/" + fileName] = uploadUrl;
             }
             catch (WebException ex)
             {
-                string iHash = parentFolder.Id + ":/" + destPath;
+                string iHash = parentFolder.Id + ":/" + fileName;
                 // upload session already exists, so delete it and create a new one
                 if (!ex.Message.Contains("409") || !uploadSessions.ContainsKey(iHash) ||
                     !DeleteUploadSession(uploadSessions[iHash]))
@@ -186,8 +186,8 @@ namespace CloudUploads
             try
             {
                 endPos = startPos + chunkSize - 1;
-                if (endPos > destSize - 1)
-                    endPos = destSize - 1;
+                if (endPos > fileSize - 1)
+                    endPos = fileSize - 1;
                 bytesDone = startPos;
                 sessionBytes = startPos;
 
@@ -214,7 +214,7 @@ namespace CloudUploads
                 if (!String.IsNullOrEmpty(sLogin_proofkey))
                     request.Headers.Add("X-PROOF_TOKEN", sLogin_proofkey);
                 request.ContentLength = (endPos - startPos + 1);
-                request.Headers.Add("Content-Range", "bytes " + startPos.ToString() + "-" + endPos.ToString() + "/" + destSize.ToString());
+                request.Headers.Add("Content-Range", "bytes " + startPos.ToString() + "-" + endPos.ToString() + "/" + fileSize.ToString());
                 request.Method = "PUT";
                 request.KeepAlive = true;
                 request.ReadWriteTimeout = 260000;
@@ -231,11 +231,11 @@ namespace CloudUploads
             return true;
         }
 
-        protected override int ReadChunk()
+        protected override int ReadNextChunk()
         {
-            long bytesToCopy = endPos - stream.Position + 1;
+            long bytesToCopy = endPos - contentStream.Position + 1;
             if (bytesToCopy > 0)
-                return stream.Read(buffer, 0, bytesToCopy > 40960 ? 40960 : (int)bytesToCopy);
+                return contentStream.Read(buffer, 0, bytesToCopy > 40960 ? 40960 : (int)bytesToCopy);
             return 0;
         }
 
@@ -254,7 +254,7 @@ namespace CloudUploads
                     parentFolder.GetFiles().Add(newFile);
                 }
             }
-            ClearConnection(false);
+            SetActive(false);
             return true;
         }
 
@@ -274,10 +274,10 @@ namespace CloudUploads
                 startPos = endPos + 1;
 
                 // on 100%
-                if (startPos >= destSize)
+                if (startPos >= fileSize)
                 {
-                    if (uploadSessions.ContainsKey(parentFolder.Id + ":/" + destPath))
-                        uploadSessions.Remove(parentFolder.Id + ":/" + destPath);
+                    if (uploadSessions.ContainsKey(parentFolder.Id + ":/" + fileName))
+                        uploadSessions.Remove(parentFolder.Id + ":/" + fileName);
 
                     base.FinishUpload();
                 }
@@ -333,12 +333,12 @@ namespace CloudUploads
                 using (var client = new WebClient())
                 {
                     client.Encoding = Encoding.UTF8;
-                    client.Headers.Add("Authorization", "Bearer " + (parentFolder.GetCloudProvider() as OneDriveProvider).GetAccessToken());
+                    client.Headers.Add("Authorization", "Bearer " + (parentFolder.GetHost() as OneDriveProvider).GetAccessToken());
                     client.UploadString(
                       sessionUrl, "DELETE", "");
 
-                    if (uploadSessions.ContainsKey(parentFolder.Id + ":/" + destPath))
-                        uploadSessions.Remove(parentFolder.Id + ":/" + destPath);
+                    if (uploadSessions.ContainsKey(parentFolder.Id + ":/" + fileName))
+                        uploadSessions.Remove(parentFolder.Id + ":/" + fileName);
 
                     return true;
                 }
@@ -352,7 +352,7 @@ namespace CloudUploads
         public override void Cancel()
         {
             //delete
-            if (!stream.CanSeek)
+            if (!contentStream.CanSeek)
                 DeleteUploadSession(uploadUrl);
 
             base.Cancel();
