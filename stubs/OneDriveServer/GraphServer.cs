@@ -1,4 +1,4 @@
-// Stand-in for Microsoft's OneDrive API as the OneDrive provider calls it: Microsoft Graph (graph.microsoft.com/v1.0, "/me/drive" and "/drives/{id}")
+// Stand-in for Microsoft Graph as the OneDrive, OneDrive for Business and SharePoint providers call it (graph.microsoft.com/v1.0: "/me/drive", "/drives/{id}", "/sites")
 // and the Microsoft identity token endpoint (login.microsoftonline.com/common/oauth2/v2.0/token, refresh). A small HttpListener on 127.0.0.1
 // keeping users, drives and items in memory: ids, paged children, 404/409, a per-second request limit answered with 429 and Retry-After,
 // upload sessions in fragments (resumable), downloads with Range, versions, permissions, sharing links, the copy monitor, thumbnails, search.
@@ -25,7 +25,9 @@ namespace OneDriveServer
     public class GraphServer : IDisposable
     {
         public class User { public string Id, Name, Email; public Drive Drive; }
-        public class Drive { public string Id; public User Owner; public long Total = 5L << 30; public Item Root; }
+        public class Drive { public string Id, Name; public User Owner; public long Total = 5L << 30; public Item Root; }
+        // A SharePoint site and its document libraries (drives owned by the site).
+        public class Site { public string Id, Name; public List<Drive> Libraries = new List<Drive>(); }
         public class Version { public string Id; public byte[] Content; public DateTime Modified; public string By; }
         public class Permission { public string Id, Role, LinkUrl; public User User; public string Email; }
         public class Item
@@ -42,6 +44,8 @@ namespace OneDriveServer
         private readonly object store = new object();
         private readonly Dictionary<string, Item> items = new Dictionary<string, Item>();
         private readonly List<User> users = new List<User>();
+        private readonly List<Drive> drives = new List<Drive>();
+        private readonly List<Site> sites = new List<Site>();
         private readonly Dictionary<string, KeyValuePair<User, DateTime>> accessTokens = new Dictionary<string, KeyValuePair<User, DateTime>>();
         private readonly Dictionary<string, User> refreshTokens = new Dictionary<string, User>();
         private readonly Dictionary<string, Session> sessions = new Dictionary<string, Session>();
@@ -104,12 +108,32 @@ namespace OneDriveServer
             lock (store)
             {
                 var user = new User { Id = NewId(), Name = name, Email = email };
-                user.Drive = new Drive { Id = "d" + NewId(), Owner = user };
-                user.Drive.Root = new Item { Id = NewId(), Name = "root", Drive = user.Drive, IsFolder = true, Created = DateTime.UtcNow, Modified = DateTime.UtcNow };
-                items[user.Drive.Root.Id] = user.Drive.Root;
+                user.Drive = NewDrive("OneDrive", user);
                 users.Add(user);
                 return user;
             }
+        }
+
+        // A document library of a site (the site made on first use).
+        public Drive AddLibrary(string siteName, string name)
+        {
+            lock (store)
+            {
+                Site site = sites.FirstOrDefault(x => x.Name == siteName);
+                if (site == null) sites.Add(site = new Site { Id = "s" + NewId(), Name = siteName });
+                Drive drive = NewDrive(name, new User { Id = site.Id, Name = siteName });
+                site.Libraries.Add(drive);
+                return drive;
+            }
+        }
+
+        private Drive NewDrive(string name, User owner)
+        {
+            var drive = new Drive { Id = "d" + NewId(), Name = name, Owner = owner };
+            drive.Root = new Item { Id = NewId(), Name = "root", Drive = drive, IsFolder = true, Created = DateTime.UtcNow, Modified = DateTime.UtcNow };
+            items[drive.Root.Id] = drive.Root;
+            drives.Add(drive);
+            return drive;
         }
 
         // An access token valid for `lifetime` (negative: already expired) and a refresh token, as a sign-in gives them.
@@ -272,16 +296,20 @@ namespace OneDriveServer
                 byte[] body = ReadAll(req.InputStream);
                 Drive drive;
                 if (path == "/me") return J("id", user.Id, "displayName", user.Name, "mail", user.Email);
-                Match m = Regex.Match(path, "^(?:/me)?(/drives/([^/]+)|/drive)(.*)$");
+                if (path == "/sites")
+                {
+                    string text = query["search"] ?? "*";
+                    return J("value", sites.Where(x => text == "*" || x.Name.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0).Select(x => J("id", x.Id, "displayName", x.Name)).ToArray());
+                }
+                Match m = Regex.Match(path, "^/sites/([^/]+)/drives$");
+                Site site = m.Success ? sites.FirstOrDefault(x => x.Id == m.Groups[1].Value) : null;
+                if (site != null) return J("value", site.Libraries.Select(DriveJson).ToArray());
+                m = Regex.Match(path, "^(?:/me)?(/drives/([^/]+)|/drive)(.*)$");
                 if (!m.Success) { status = 404; return Error("itemNotFound", "No such resource"); }
-                drive = m.Groups[2].Success ? users.Select(u => u.Drive).FirstOrDefault(d => d.Id == m.Groups[2].Value) : user.Drive;
+                drive = m.Groups[2].Success ? drives.FirstOrDefault(d => d.Id == m.Groups[2].Value) : user.Drive;
                 string rest = m.Groups[3].Value;
                 if (drive == null) { status = 404; return Error("itemNotFound", "No such drive"); }
-                if (rest == "")
-                {
-                    long used = Used(drive);
-                    return J("id", drive.Id, "owner", Identity(drive.Owner), "quota", J("total", drive.Total, "used", used, "remaining", drive.Total - used));
-                }
+                if (rest == "") return DriveJson(drive);
                 if (rest == "/sharedWithMe")
                 {
                     return Page(items.Values.Where(i => i.Drive.Owner != user && i.Permissions.Any(p => p.User == user))
@@ -563,6 +591,12 @@ namespace OneDriveServer
                 answer["@odata.nextLink"] = "https://" + host + url + (url.Contains("?") ? "&" : "?") + "$skiptoken=" + (skip + PageSize);
             }
             return answer;
+        }
+
+        private Obj DriveJson(Drive drive)
+        {
+            long used = Used(drive);
+            return J("id", drive.Id, "name", drive.Name, "owner", Identity(drive.Owner), "quota", J("total", drive.Total, "used", used, "remaining", drive.Total - used));
         }
 
         private static Obj Identity(User user) =>

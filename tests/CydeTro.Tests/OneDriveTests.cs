@@ -10,6 +10,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Accounts;
 using CloudDrive.Sync;
+using CloudSearch;
 using CloudTransfer2;
 using Core;
 using DiskAccounts;
@@ -33,6 +34,7 @@ namespace CydeTro.Tests
         public static readonly GraphServer Server = new GraphServer { PageSize = 3 };
         public static readonly GraphServer.User Me = Server.AddUser("Test User", "me@example.com");
         public static readonly GraphServer.User Alice = Server.AddUser("Alice", "alice@example.com");
+        public static readonly GraphServer.User Bea = Server.AddUser("Bea Business", "bea@contoso.example"); // a work account
 
         static GraphStandIn()
         {
@@ -40,6 +42,7 @@ namespace CydeTro.Tests
             GraphServer.Item holiday = Server.Add(Alice.Drive.Root, "Holiday");
             Server.Add(holiday, "beach.jpg", new byte[] { 1, 2, 3 });
             holiday.Permissions.Add(new GraphServer.Permission { Id = "p-me", Role = "read", User = Me });
+            holiday.Permissions.Add(new GraphServer.Permission { Id = "p-bea", Role = "read", User = Bea });
         }
 
         // The properties the browser sign-in stores: the access token, its expiry and the refresh token.
@@ -52,39 +55,47 @@ namespace CydeTro.Tests
         }
     }
 
-    public class OneDriveTests
+    // A disk with one account of a Graph provider, and the helpers of its tests.
+    public abstract class GraphDiskTests
     {
-        private static CloudFileService service;
-        private static AccountProvider disk;
-        private static GraphServer Server => GraphStandIn.Server;
+        private static readonly Dictionary<Type, AccountProvider> disks = new Dictionary<Type, AccountProvider>();
+        private protected readonly AccountProvider disk;
+        private protected readonly CloudFileService service;
+        protected static GraphServer Server => GraphStandIn.Server;
 
-        public OneDriveTests()
+        protected abstract string ProviderName { get; }
+        protected abstract string TokenPrefix { get; } // where the sign-in keeps the tokens
+        protected abstract GraphServer.User User { get; }
+
+        protected GraphDiskTests()
         {
             Sandbox.Ensure();
-            lock (typeof(OneDriveTests))
+            lock (disks)
             {
-                if (service != null) return;
-                Sandbox.StartQueue();
-                var account = new AccountInfo { Provider = "OneDrive", Name = "onedrive" };
-                GraphStandIn.SignIn(account, GraphStandIn.Me, TimeSpan.FromHours(1), "OneDriveV2");
-                // as ClusterViewModel.addDisk does: the account joins a disk, then the disk's service connects
-                disk = TransferManager.GetInstance().GetPendingTasks();
-                disk.OnDriveAdded(account);
-                service = TransferManager.GetInstance().GetManagerForProvider(disk);
-                Assert.True((bool)service.Connect());
+                if (!disks.TryGetValue(GetType(), out disk))
+                {
+                    Sandbox.StartQueue();
+                    var account = new AccountInfo { Provider = ProviderName, Name = ProviderName };
+                    GraphStandIn.SignIn(account, User, TimeSpan.FromHours(1), TokenPrefix);
+                    // as ClusterViewModel.addDisk does: the account joins a disk, then the disk's service connects
+                    disk = disks[GetType()] = TransferManager.GetInstance().GetPendingTasks();
+                    disk.OnDriveAdded(account);
+                    Assert.True((bool)TransferManager.GetInstance().GetManagerForProvider(disk).Connect());
+                }
             }
+            service = TransferManager.GetInstance().GetManagerForProvider(disk);
         }
 
-        private static OneDrive.Plugin.OneDriveProvider Provider() => (OneDrive.Plugin.OneDriveProvider)((DiskCollection)disk.GetSession()).GetAccountsView().Single().Key;
+        protected CloudDrive2 Provider() => ((DiskCollection)disk.GetSession()).GetAccountsView().Single().Key;
 
-        private static void Run(TransferTask task)
+        private protected void Run(TransferTask task)
         {
             service.SubscribeTask(task);
             WaitFor(() => task.State == TaskState.Completed || task.State == TaskState.Error);
             Assert.True(task.State == TaskState.Completed, task.State + " " + task.GetErrorMessage());
         }
 
-        private static void WaitFor(Func<bool> done, bool pump = false)
+        protected static void WaitFor(Func<bool> done, bool pump = false)
         {
             for (int i = 0; i < 400 && !done(); i++)
             {
@@ -94,26 +105,46 @@ namespace CydeTro.Tests
             Assert.True(done());
         }
 
-        private static byte[] Bytes(int size, int seed = 7) => Enumerable.Range(0, size).Select(i => (byte)(i * seed)).ToArray();
+        protected static byte[] Bytes(int size, int seed = 7) => Enumerable.Range(0, size).Select(i => (byte)(i * seed)).ToArray();
 
         // A fresh folder made through the disk, and its item on the server.
-        private static Folder NewFolder(out GraphServer.Item item)
+        protected Folder NewFolder(out GraphServer.Item item)
         {
             string name = "t" + Guid.NewGuid().ToString("N").Substring(0, 8);
             Assert.True((bool)service.CreateFolder(service.GetFolder("root"), name));
-            item = Server.Find(GraphStandIn.Me.Drive.Root, name);
+            item = Server.Find(User.Drive.Root, name);
             Assert.True(item.IsFolder);
             return service.GetFolder("root/" + name);
         }
+
+        protected static string Local(byte[] data, DateTime modified)
+        {
+            string local = Path.Combine(Sandbox.Folder, "up-" + Guid.NewGuid().ToString("N"));
+            File.WriteAllBytes(local, data);
+            File.SetLastWriteTimeUtc(local, modified);
+            return local;
+        }
+
+        private protected TransferTask Upload(Folder folder, string local) =>
+            new CloudUpload2.UploadTask(folder, local, new FileCopyConflicts.CopyBatch(folder, new List<string> { local }), service, null, false, false, false, null);
+    }
+
+    // OneDriveBusinessTests runs these tests again on a OneDrive for Business account.
+    public class OneDriveTests : GraphDiskTests
+    {
+        protected override string ProviderName => "OneDrive";
+        protected override string TokenPrefix => "OneDriveV2";
+        protected override GraphServer.User User => GraphStandIn.Me;
+        protected virtual string RootName => "OneDrive [Test User]";
 
         [Fact]
         public void ConnectReadsQuotaRootAndSharedWithMe()
         {
             var provider = Provider();
             Assert.True(provider.IsOnline());
-            Assert.Equal(GraphStandIn.Me.Drive.Total - Server.Used(GraphStandIn.Me.Drive), provider.Available);
+            Assert.Equal(User.Drive.Total - Server.Used(User.Drive), provider.Available);
             Assert.True(provider.Initialize());
-            Assert.Equal(new[] { "OneDrive [Test User]", "Alice Drive" }, provider.GetChildren().Select(f => f.Name));
+            Assert.Equal(new[] { RootName, "Alice Drive" }, provider.GetChildren().Select(f => f.Name));
             Folder shared = Assert.Single(provider.GetChildren()[1].GetSubFolders());
             Assert.Equal("Holiday", shared.Name);
             Assert.True(shared.IsLoaded());
@@ -175,17 +206,6 @@ namespace CydeTro.Tests
             WaitFor(() => Server.Children(item).Count == 0);
         }
 
-        private static string Local(byte[] data, DateTime modified)
-        {
-            string local = Path.Combine(Sandbox.Folder, "up-" + Guid.NewGuid().ToString("N"));
-            File.WriteAllBytes(local, data);
-            File.SetLastWriteTimeUtc(local, modified);
-            return local;
-        }
-
-        private static TransferTask Upload(Folder folder, string local) =>
-            new CloudUpload2.UploadTask(folder, local, new FileCopyConflicts.CopyBatch(folder, new List<string> { local }), service, null, false, false, false, null);
-
         [Fact]
         public void SmallUploadPutsFileAndSetsModifiedTime()
         {
@@ -209,6 +229,7 @@ namespace CydeTro.Tests
             int size = 12 * 1024 * 1024 + 123;
             string local = Local(Bytes(size, 11), time);
             Server.BreakUploadAt(11 * 1024 * 1024);
+            int fragments = Server.Fragments.Count;
             TransferTask task = Upload(folder, local);
             var errorTime = typeof(TransferTask).GetField("errorTime", BindingFlags.NonPublic | BindingFlags.Instance);
             task.StatusChanged += t => { if (t.State == TaskState.Error) errorTime.SetValue(t, DateTime.UtcNow.AddHours(-1)); };
@@ -216,7 +237,7 @@ namespace CydeTro.Tests
             WaitFor(() => task.State == TaskState.Completed);
             Assert.Equal(File.ReadAllBytes(local), Server.Find(item, Path.GetFileName(local)).Content);
             Assert.Equal(time, Server.Find(item, Path.GetFileName(local)).Modified);
-            Assert.Equal(new[] { "0-10485759/" + size, "10485760-" + (size - 1) + "/" + size }, Server.Fragments.Where(f => f.EndsWith("/" + size)));
+            Assert.Equal(new[] { "0-10485759/" + size, "10485760-" + (size - 1) + "/" + size }, Server.Fragments.Skip(fragments));
             Assert.True(task.Retries > 1);
         }
 
@@ -273,7 +294,7 @@ namespace CydeTro.Tests
         }
 
         // The page a provider menu entry of the disk's file list opens in the node's Properties window (as FileListView does).
-        private static Form Properties<T>(StorageNode node) where T : CloudProviders.CloudProvider
+        private Form Properties<T>(StorageNode node) where T : CloudProviders.CloudProvider
         {
             string page = disk.GetRevisions().OfType<T>().Single().CreateQuery(new List<StorageNode> { node }).GetMessage();
             Form form = node is FileEntry ? new FileProperties2.FilePropertiesForm((FileEntry)node, page) : (Form)new FileProperties2.FolderPropertiesForm((Folder)node, page);
@@ -297,7 +318,7 @@ namespace CydeTro.Tests
                 FileEntry entry = folder.FindFile(name);
                 Form properties = Properties<VersionHistory.VersionHistoryProvider>(entry);
                 var list = (ListView)properties.Controls.OfType<TabControl>().Single().SelectedTab.Controls.Find("listViewCollaboratos", true).Single();
-                Assert.Equal(new[] { "Alice", "Test User" }, list.Items.Cast<ListViewItem>().Select(i => i.SubItems[3].Text));
+                Assert.Equal(new[] { "Alice", User.Name }, list.Items.Cast<ListViewItem>().Select(i => i.SubItems[3].Text));
                 list.Items[1].Selected = true; // the older version
                 list.ContextMenuStrip.Items[0].PerformClick(); // Open
                 string opened = Path.Combine(Path.GetTempPath(), Shared.Helpers.CommonHelpers.GetProductName() + "Temp", name);
@@ -333,7 +354,7 @@ namespace CydeTro.Tests
             {
                 Control Find(string name) => properties.Controls.OfType<TabControl>().Single().SelectedTab.Controls.Find(name, true).Single();
                 var list = (ListView)Find("listViewCollaboratos");
-                Assert.Equal("Test User", Assert.Single(list.Items.Cast<ListViewItem>()).Text);
+                Assert.Equal(User.Name, Assert.Single(list.Items.Cast<ListViewItem>()).Text);
 
                 Find("textBoxEmail").Text = "bob@example.com";
                 ((ComboBox)Find("comboBoxRoles")).SelectedIndex = 1; // read
@@ -358,12 +379,12 @@ namespace CydeTro.Tests
         public void AccountsXmlAccountWithExpiredTokenIsRefreshedOnce()
         {
             var account = new AccountInfo();
-            GraphStandIn.SignIn(account, GraphStandIn.Me, TimeSpan.FromHours(-1), "OneDriveV2");
-            string oldToken = (string)account.FindProperty("OneDriveV2.AccessToken");
+            GraphStandIn.SignIn(account, User, TimeSpan.FromHours(-1), TokenPrefix);
+            string oldToken = (string)account.FindProperty(TokenPrefix + ".AccessToken");
             var xml = new System.Xml.XmlDocument();
-            xml.LoadXml("<disk><account Name='' Provider='CydeTro' DisplayName='OneDrive disk'/><accounts><account Name='me' Provider='OneDrive'>" +
-                string.Join("", new[] { "AccessToken", "RefreshToken" }.Select(k => "<property key='OneDriveV2." + k + "' type='string' value='" + account.FindProperty("OneDriveV2." + k) + "'/>")) +
-                "<property key='OneDriveV2.ExpireTime' type='DateTime' value='" + ((DateTime)account.FindProperty("OneDriveV2.ExpireTime")).ToString("o") + "'/></account></accounts></disk>");
+            xml.LoadXml("<disk><account Name='' Provider='CydeTro' DisplayName='Graph disk'/><accounts><account Name='me' Provider='" + ProviderName + "'>" +
+                string.Join("", new[] { "AccessToken", "RefreshToken" }.Select(k => "<property key='" + TokenPrefix + "." + k + "' type='string' value='" + account.FindProperty(TokenPrefix + "." + k) + "'/>")) +
+                "<property key='" + TokenPrefix + ".ExpireTime' type='DateTime' value='" + ((DateTime)account.FindProperty(TokenPrefix + ".ExpireTime")).ToString("o") + "'/></account></accounts></disk>");
             var cluster = new AccountProvider();
             Assert.True(cluster.LoadAccounts(xml.DocumentElement));
             var member = ((DiskCollection)cluster.GetSession()).GetAccountsView().Single();
@@ -371,8 +392,8 @@ namespace CydeTro.Tests
             Assert.True((bool)cluster.ConnectAllProviders());
             Assert.True(member.Key.Initialize());
             Assert.Equal(refreshes + 1, Server.TokenRefreshes);
-            Assert.NotEqual(oldToken, member.Value.FindProperty("OneDriveV2.AccessToken"));
-            Assert.True((DateTime)member.Value.FindProperty("OneDriveV2.ExpireTime") > DateTime.Now);
+            Assert.NotEqual(oldToken, member.Value.FindProperty(TokenPrefix + ".AccessToken"));
+            Assert.True((DateTime)member.Value.FindProperty(TokenPrefix + ".ExpireTime") > DateTime.Now);
         }
 
         [Fact]

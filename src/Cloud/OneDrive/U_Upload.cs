@@ -115,7 +115,7 @@ namespace CloudUpload
             try
             {
                  payload = @"{""item"": {""@name.conflictBehavior"": ""replace"" , ""fileSystemInfo"": {""createdDateTime"" : """ + createdDate.ToString("o") + @""", ""lastModifiedDateTime"" : """ + modifiedDate.ToString("o") + @"""}}}";
-                res = (_folder.GetHost() as OneDriveBusinessProvider).PostJsonObject((_folder as OneDriveStorage2.OneDriveItem).GetItemPath() + ":/" + fileName + ":/createUploadSession", payload, "POST");
+                res = (_folder.GetHost() as OneDriveBusinessProvider).PostJsonObject((_folder as OneDriveStorage2.OneDriveItem).GetApiPath() + ":/" + fileName + ":/createUploadSession", payload, "POST");
                 tokenURL = (string)res["uploadUrl"];
                 DateTime.TryParse((string)res["expirationDateTime"], null, System.Globalization.DateTimeStyles.RoundtripKind, out et);
                 expiresAt = et;
@@ -204,7 +204,7 @@ namespace CloudUpload
             }
             return true;
         }
-        protected override int ReadBytes()
+        protected override int ReadNextChunk()
         {
             long bytesToRead = _chunkEnd - contentStream.Position + 1;
             if (bytesToRead > 0)

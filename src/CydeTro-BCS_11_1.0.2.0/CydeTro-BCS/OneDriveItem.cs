@@ -156,7 +156,7 @@ namespace OneDriveItems
             }
             DateTime result;
             DateTime.TryParse((String)infos["createdDateTime"], null, System.Globalization.DateTimeStyles.RoundtripKind, out result);
-            SetCreationDate(result);
+            SetModifiedAt(result);
             DateTime.TryParse((String)infos["lastModifiedDateTime"], null, System.Globalization.DateTimeStyles.RoundtripKind, out result);
             SetCreatedAt(result);
             this.Size = long.Parse(d["size"].ToString());

@@ -13,7 +13,6 @@ using Collaborators2;
 using Core;
 using Errors;
 using Folders;
-using gubwBvr62uhnHwnRu8p;
 using Http;
 using OneDriveForBusinessClient;
 using SuccessResults;
@@ -213,7 +212,7 @@ namespace SharePointPlugin
 				List<Collaborator> list = new List<Collaborator>();
 				foreach (object item in arrayList)
 				{
-					OneDrivePermission permission = new OneDrivePermission((Dictionary<string, object>)item);
+					gubwBvr62uhnHwnRu8p.Collaborator permission = new gubwBvr62uhnHwnRu8p.Collaborator((Dictionary<string, object>)item);
 					if (permission.Id != null)
 					{
 						list.Add(permission);

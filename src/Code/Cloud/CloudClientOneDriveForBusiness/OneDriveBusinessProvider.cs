@@ -422,7 +422,7 @@ namespace OneDriveForBusinessClient
                         return false;
                     }
                 }, false,
-                CloudClientOneDriveForBusiness.Properties.Resources.FaviconOneDriveIcon());
+                CloudClientOneDriveForBusiness.Properties.Resources.FaviconOneDriveIcon().ToBitmap());
 
             if (loginTokens != null && loginTokens.ContainsKey("access_token") && loginTokens.ContainsKey("refresh_token"))
             {
@@ -501,7 +501,7 @@ namespace OneDriveForBusinessClient
                         return false;
                     }
                 }, false,
-                CloudClientOneDriveForBusiness.Properties.Resources.FaviconOneDriveIcon());
+                CloudClientOneDriveForBusiness.Properties.Resources.FaviconOneDriveIcon().ToBitmap());
 
             if (loginTokens != null && loginTokens.ContainsKey("access_token") && loginTokens.ContainsKey("refresh_token") && loginTokens.ContainsKey("serviceEndpointUri") && loginTokens.ContainsKey("serviceResourceId"))
             {
@@ -721,7 +721,7 @@ namespace OneDriveForBusinessClient
                 List<Collaborator> permissions = new List<Collaborator>();
                 foreach (object item in values)
                 {
-                    Collaborator permission = new gubwBvr62uhnHwnRu8p.PermissionCollaborator((Dictionary<string, object>)item);
+                    Collaborator permission = new gubwBvr62uhnHwnRu8p.Collaborator((Dictionary<string, object>)item);
                     if (permission.Id != null)
                     {
                         permissions.Add(permission);

@@ -499,7 +499,7 @@ namespace ClusterDisks.ViewModels
                     return Color.FromRgb(117, 121, 128);
 
 
-                case "OneDriveForBusiness":
+                case "OneDrive For Business":
                     return Color.FromRgb(8, 73, 178);
 
                 case "Naver":

@@ -31,7 +31,7 @@ namespace OneDriveUpload
 
             try
             {
-                string structureId = (this.folder as OneDriveStorage2.OneDriveItem).CreateOneDriveForBusinessStructureId();
+                string structureId = (this.folder as OneDriveStorage2.OneDriveItem).GetApiPath();
                 string requestUrl = (this.folder.GetHost() as OneDriveBusinessProvider).serviceEndpointUri + structureId + "/children('" + this.fileName.Replace("'", "''").Replace("#", "%23") + "')/content?@name.conflictBehavior=replace";
                 this.request = (HttpWebRequest)WebRequest.Create(requestUrl);
                 this.request.Headers.Add("Authorization", "Bearer " + (this.folder.GetHost() as OneDriveBusinessProvider).GetValidAccessToken());
