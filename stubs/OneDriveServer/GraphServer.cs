@@ -202,7 +202,7 @@ namespace OneDriveServer
                 else if (path.StartsWith("/graph.microsoft.com/up/"))
                 {
                     answer = UploadFragment(req, resp, path.Substring(24), ref status);
-                    if (answer == null) return;
+                    if (answer == Dropped) return;
                 }
                 else if (path.StartsWith("/graph.microsoft.com/monitor/"))
                 {
@@ -269,7 +269,7 @@ namespace OneDriveServer
                 refreshTokens.Remove(form["refresh_token"]);
                 TokenRefreshes++;
                 string[] tokens = SignIn(user, TimeSpan.FromHours(1));
-                return J("token_type", "Bearer", "access_token", tokens[0], "refresh_token", tokens[1], "expires_in", 3600);
+                return J("access_token", tokens[0], "refresh_token", tokens[1], "expires_in", 3600);
             }
         }
 
@@ -295,7 +295,7 @@ namespace OneDriveServer
                 User user = token.Key;
                 byte[] body = ReadAll(req.InputStream);
                 Drive drive;
-                if (path == "/me") return J("id", user.Id, "displayName", user.Name, "mail", user.Email);
+                if (path == "/me") return J("id", user.Id, "displayName", user.Name);
                 if (path == "/sites")
                 {
                     string text = query["search"] ?? "*";
@@ -313,7 +313,7 @@ namespace OneDriveServer
                 if (rest == "/sharedWithMe")
                 {
                     return Page(items.Values.Where(i => i.Drive.Owner != user && i.Permissions.Any(p => p.User == user))
-                        .Select(i => J("id", i.Id, "name", i.Name, "remoteItem", ItemJson(i, false))), query, req);
+                        .Select(i => J("id", i.Id, "remoteItem", ItemJson(i, false))), query, req);
                 }
                 m = Regex.Match(rest, "^/root/search\\(q='(.*)'\\)$");
                 if (m.Success)
@@ -514,7 +514,9 @@ namespace OneDriveServer
 
         private object SessionState(Session s) => J("expirationDateTime", DateTime.UtcNow.AddDays(1).ToString("o"), "nextExpectedRanges", new[] { s.Data.Length + "-" });
 
-        // PUT a fragment (Content-Range: bytes a-b/N), GET the session's state, DELETE to cancel. Null: the connection was dropped.
+        private static readonly object Dropped = new object();
+
+        // PUT a fragment (Content-Range: bytes a-b/N), GET the session's state, DELETE to cancel.
         private object UploadFragment(HttpListenerRequest req, HttpListenerResponse resp, string id, ref int status)
         {
             Session s;
@@ -534,10 +536,10 @@ namespace OneDriveServer
                 {
                     breakUploadAt = -1;
                     resp.Abort();
-                    return null;
+                    return Dropped;
                 }
                 int n = req.InputStream.Read(buffer, 0, (int)Math.Min(buffer.Length, want - fragment.Length));
-                if (n <= 0) return null;
+                if (n <= 0) return Dropped;
                 fragment.Write(buffer, 0, n);
             }
             lock (store)
@@ -595,8 +597,7 @@ namespace OneDriveServer
 
         private Obj DriveJson(Drive drive)
         {
-            long used = Used(drive);
-            return J("id", drive.Id, "name", drive.Name, "owner", Identity(drive.Owner), "quota", J("total", drive.Total, "used", used, "remaining", drive.Total - used));
+            return J("id", drive.Id, "name", drive.Name, "owner", Identity(drive.Owner), "quota", J("total", drive.Total, "remaining", drive.Total - Used(drive)));
         }
 
         private static Obj Identity(User user) =>
@@ -615,7 +616,7 @@ namespace OneDriveServer
             var set = J("id", "0");
             foreach (var size in new[] { new KeyValuePair<string, int>("small", 96), new KeyValuePair<string, int>("medium", 176), new KeyValuePair<string, int>("large", 800) })
             {
-                set[size.Key] = J("width", size.Value, "height", size.Value, "url", Address + "thumb/" + item.Id + "/" + size.Value);
+                set[size.Key] = J("url", Address + "thumb/" + item.Id + "/" + size.Value);
             }
             return set;
         }
@@ -633,11 +634,11 @@ namespace OneDriveServer
 
         private Obj ItemJson(Item item, bool thumbnails)
         {
-            var json = J("id", item.Id, "name", item.Name, "size", item.IsFolder ? items.Values.Where(i => Within(i, item)).Sum(i => (long)i.Content.Length) : item.Content.Length, "createdDateTime", item.Created.ToString("o"), "lastModifiedDateTime", item.Modified.ToString("o"), "webUrl", "https://onedrive.live.com/?id=" + item.Id, "fileSystemInfo", J("createdDateTime", item.Created.ToString("o"), "lastModifiedDateTime", item.Modified.ToString("o")));
+            var json = J("id", item.Id, "name", item.Name, "size", item.IsFolder ? items.Values.Where(i => Within(i, item)).Sum(i => (long)i.Content.Length) : item.Content.Length, "webUrl", "https://onedrive.live.com/?id=" + item.Id, "fileSystemInfo", J("createdDateTime", item.Created.ToString("o"), "lastModifiedDateTime", item.Modified.ToString("o")));
             var parent = J("driveId", item.Drive.Id);
             if (item.Parent != null) parent["id"] = item.Parent.Id;
             json["parentReference"] = parent;
-            if (item.IsFolder) json["folder"] = J("childCount", Children(item).Count);
+            if (item.IsFolder) json["folder"] = J();
             else json["file"] = J("hashes", J("sha1Hash", Sha1(item.Content)));
             if (item.Permissions.Any(p => p.LinkUrl == null)) json["shared"] = J("owner", Identity(item.Drive.Owner));
             if (thumbnails && !item.IsFolder) json["thumbnails"] = new object[] { Thumbnails(item) };
