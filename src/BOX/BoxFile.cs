@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using FileSystem;
 using Downloads2;
+using BoxStorage;
 
 namespace BoxDownloads
 {

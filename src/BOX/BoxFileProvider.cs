@@ -17,6 +17,7 @@ using System.Globalization;
 using BoxDownloads;
 using Http;
 using Errors;
+using BoxStorage;
 
 namespace BoxFiles
 {
@@ -121,7 +122,7 @@ namespace BoxFiles
                 {
                     webClient.Headers.Add(HttpRequestHeader.ContentType, "application/json; charset=utf-8");
                     webClient.Headers.Add("Authorization", "Bearer " + ((BoxProvider)this.GetHost()).GetAccessToken());
-                    json = ((BoxProvider)this.GetHost()).cH3Dwabmi25(webClient, "https://api.box.com/2.0/files/" + this.Id);
+                    json = ((BoxProvider)this.GetHost()).SendGetRequest(webClient, "https://api.box.com/2.0/files/" + this.Id);
                     JavaScriptSerializer javaScriptSerializer = new JavaScriptSerializer();
                     javaScriptSerializer.MaxJsonLength = 2147483647;
                     Dictionary<string, Object> details = javaScriptSerializer.Deserialize<Dictionary<string, Object>>(json);
@@ -173,7 +174,7 @@ namespace BoxFiles
             }
             DateTime date;
             DateTime.TryParse((string)d["content_created_at"], null, DateTimeStyles.RoundtripKind, out date);
-            base.En8DfQrBEVC(date);
+            base.SetModifiedAt(date);
             DateTime.TryParse((string)d["content_modified_at"], null, DateTimeStyles.RoundtripKind, out date);
             base.SetCreatedAt(date);
             this.Size = long.Parse(d["size"].ToString());

@@ -15,6 +15,10 @@ using Events;
 using BoxFiles;
 using FileSystem;
 using Http;
+using BoxStorage;
+using Chunks;
+using Model;
+using Streams2;
 
 namespace BoxUploads {
     internal class BoxChunkedUpload : FileTransferBase {
@@ -145,7 +149,7 @@ namespace BoxUploads {
                     w.Headers.Add(HttpRequestHeader.ContentType, "application/json");
                     w.Headers.Add("Authorization", "Bearer " + ((m_parent.GetHost()) as BoxProvider).GetAccessToken());
                     /* get the upload status */
-                    string result = ((m_parent.GetHost() as BoxProvider)).cH3Dwabmi25(w, "https://upload.box.com/api/2.0/files/upload_sessions/" + State);
+                    string result = ((m_parent.GetHost() as BoxProvider)).SendGetRequest(w, "https://upload.box.com/api/2.0/files/upload_sessions/" + State);
                     ReadSessionInfo(result);
                     List<PartInfo> parts = new List<PartInfo>();
                     /* get the list of parts uploaded */
@@ -153,7 +157,7 @@ namespace BoxUploads {
                     int n_parts = 0;
                     do {
                         String options_get_parts = "?limit=" + 1000 + "&offset=" + count_parts;
-                        string results_part = ((m_parent.GetHost() as BoxProvider)).cH3Dwabmi25(w, "https://upload.box.com/api/2.0/files/upload_sessions/" + State + "/parts" + options_get_parts);
+                        string results_part = ((m_parent.GetHost() as BoxProvider)).SendGetRequest(w, "https://upload.box.com/api/2.0/files/upload_sessions/" + State + "/parts" + options_get_parts);
                         JavaScriptSerializer serializer = new JavaScriptSerializer();
                         serializer.MaxJsonLength = int.MaxValue;
                         Dictionary<string, object> data = serializer.Deserialize<Dictionary<string, object>>(results_part);
@@ -166,7 +170,7 @@ namespace BoxUploads {
                         }
                         count_parts += 1000;
                     } while (n_parts >= 1000);
-                    m_md5.YrUDYuYtyP3(parts);
+                    m_md5.SetParts(parts);
                 }
                 /* compute the missing sha1 (if computed, don't recompute it) */
                 foreach (PartInfo p in m_md5.List) {
@@ -277,8 +281,8 @@ namespace BoxUploads {
 
         void OnChunkProgress(object sender, ProgressEventArgs e) {
             lock (this) {
-                long i1 = m_md5.FjUDYViq0AN();
-                long i2 = m_uploads.Sum(c => c.Progress);
+                long i1 = m_md5.GetBytesDone();
+                long i2 = m_uploads.Sum(c => c.BytesSent);
 
                 OnProgress(this, new ProgressEventArgs(i1 + i2, fileSize, i1 + i2));
             }
@@ -303,7 +307,7 @@ namespace BoxUploads {
                     }
                     OnCompleted(new AsyncCompletedEventArgs(e.Error, false, this));
                 } else if (!e.Cancelled && e.Error == null) {/* this part is a success */
-                    m_md5.nXnDYQ0p4O0((sender as ChunkUpload).nbjDKsqPmFd());
+                    m_md5.Add((sender as ChunkUpload).GetPart());
 					if (!StartPendingUploads()) {
 						CommitUpload();
 					}
@@ -316,7 +320,7 @@ namespace BoxUploads {
                 m_simultaneous_uploads = (m_parent.GetHost() as BoxProvider).GetParallelChunks();
                 while (m_uploads.Count <= m_simultaneous_uploads) {
                     long o = 0;
-                    while (m_md5.DZbDYRDbIgp(o) || IsUploading(o)) {
+                    while (m_md5.Contains(o) || IsUploading(o)) {
                         o += m_part_size;
                         if (o >= this.fileSize) {
                             return m_uploads.Count > 0;
@@ -340,7 +344,7 @@ namespace BoxUploads {
                 w.Headers.Add(HttpRequestHeader.ContentType, "application/json");
                 w.Headers.Add("Authorization", "Bearer " + ((m_parent.GetHost()) as BoxProvider).GetAccessToken());
 
-                string body = m_md5.JWrDYaXKRZr(modifiedDate);
+                string body = m_md5.GetCommitBody(modifiedDate);
 
                 using (SHA1Managed sha1 = new SHA1Managed()) {
                     contentStream.Seek(0, SeekOrigin.Begin);

@@ -7,6 +7,7 @@ using System.Text;
 using System.Web.Script.Serialization;
 using System.Diagnostics;
 using BoxFiles;
+using BoxStorage;
 using BoxUploads;
 using Core;
 using Errors;
@@ -16,6 +17,7 @@ using Http;
 using Logging;
 using Results2;
 using Sharing;
+using SuccessResults;
 using Transfers2;
 
 namespace BoxStorage2
@@ -220,7 +222,7 @@ namespace BoxStorage2
             }
             DateTime date;
             DateTime.TryParse((string)(d["content_created_at"]), null, System.Globalization.DateTimeStyles.RoundtripKind, out date);
-            SetCreated(date);
+            SetModifiedAt(date);
             DateTime.TryParse((string)(d["content_modified_at"]), null, System.Globalization.DateTimeStyles.RoundtripKind, out date);
             SetCreatedAt(date);
             if (d.ContainsKey("size"))

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using ItemMetadata;
+using BoxStorage;
 
 namespace BoxMetadata
 {
