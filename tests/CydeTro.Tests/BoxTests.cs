@@ -242,13 +242,15 @@ namespace CydeTro.Tests
             Assert.Contains(server.Requests, r => r.StartsWith("POST /upload.box.com/api/2.0/files/content"));
         }
 
-        // Above 40 MiB the upload goes in 8 MiB parts; a part refused by the server fails the task, the queue's retry lists
-        // the parts the session holds, sends only the others and commits with the file's SHA-1.
+        // Above 40 MiB the upload goes in 8 MiB parts. The name was taken meanwhile: the pre-flight's 409 has the folder listed
+        // again and the file goes as a new version. A part refused by the server fails the task; the queue's retry lists the
+        // parts the session holds, sends only the others and commits with the file's SHA-1.
         [Fact]
         public void ChunkedUploadResumesAfterAFailedPart()
         {
             Folder folder = NewFolder(out var item);
             string local = LocalFile(41943040 + 5000, new DateTime(2022, 1, 2, 3, 4, 5, DateTimeKind.Utc));
+            var taken = server.AddFile(item.Id, Path.GetFileName(local), new byte[] { 1 });
             server.FailPartAt = 2 * BoxApiServer.PartSize;
             var task = Upload(folder, local);
             var errorTime = typeof(TransferTask).GetField("errorTime", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
@@ -258,7 +260,10 @@ namespace CydeTro.Tests
             for (int i = 0; i < 1200 && task.State != TaskState.Completed && failures < 2; i++) Thread.Sleep(100);
             Assert.True(task.State == TaskState.Completed, task.State + " " + task.GetErrorMessage());
             Assert.Equal(1, failures);
-            Assert.Equal(File.ReadAllBytes(local), server.Find(item.Id, Path.GetFileName(local)).Content);
+            Assert.Equal(File.ReadAllBytes(local), taken.Content);
+            Assert.Equal(2, taken.Versions.Count);
+            Assert.Contains("OPTIONS /api.box.com/2.0/files/content", server.Requests);
+            Assert.Contains("POST /upload.box.com/api/2.0/files/" + taken.Id + "/upload_sessions", server.Requests);
             List<string> parts;
             lock (server.Requests) parts = server.Requests.Where(r => r.StartsWith("PUT /upload.box.com/api/2.0/files/upload_sessions/")).Select(r => r.Split(' ')[3].Split('-')[0]).ToList();
             Assert.Equal(new[] { 0L, 1, 2, 2, 3, 4, 5 }.Select(n => (n * BoxApiServer.PartSize).ToString()), parts);
