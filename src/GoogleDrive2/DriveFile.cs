@@ -261,7 +261,7 @@ namespace GoogleDrive2
 			}
 			DateTime time;
 			DateTime.TryParse((string)d["createdDate"], null, System.Globalization.DateTimeStyles.RoundtripKind, out time);
-			SetCreationDate(time);
+			SetModifiedAt(time);
 			DateTime.TryParse((string)d["modifiedDate"], null, System.Globalization.DateTimeStyles.RoundtripKind, out time);
 			SetCreatedAt(time);
             if (d.ContainsKey("fileSize"))

@@ -11,6 +11,7 @@ using Errors;
 using FileSystem;
 using Folders;
 using GoogleDrive2;
+using GoogleDrivePlugin;
 using DriveUploads;
 using Logging;
 using SuccessResults;
@@ -117,7 +118,7 @@ internal class DriveFolder : Folder {
 		}
 		DateTime date;
 		DateTime.TryParse((string) data ["createdDate"], null, System.Globalization.DateTimeStyles.RoundtripKind, out date);
-		Created(date); 
+		SetModifiedAt(date); 
 
 		DateTime.TryParse((string) data ["modifiedDate"], null, System.Globalization.DateTimeStyles.RoundtripKind, out date);
 		SetCreatedAt(date); 
@@ -133,7 +134,7 @@ internal class DriveFolder : Folder {
 				Name = Name + " [" + ownerName + "]";
 				return;
 			}
-			var knownParent = ((GoogleDriveStorage)GetHost()).FindItemById (Id);
+			var knownParent = ((GoogleDriveStorage)GetHost()).FindNodeById (Id);
 			if (knownParent != null) {
 				Name = knownParent.Name;
 			}
@@ -182,7 +183,7 @@ internal class DriveFolder : Folder {
 			this.PopulateFolderOrFile (folderOrFile, folders, files);
 		}
 		MergeSubFolders (folders);
-		ReplaceFiles (files);
+		MergeFiles (files);
 	}
 
 	// GET "www.googleapis.com/drive/v2/files?q=sharedWithMe and trashed=false" 
@@ -215,7 +216,7 @@ internal class DriveFolder : Folder {
 		}
 
 		MergeSubFolders (folders);
-		ReplaceFiles (files);
+		MergeFiles (files);
 		return true;
 	}
 
@@ -241,7 +242,7 @@ internal class DriveFolder : Folder {
 		Dictionary<string, object> list = serializer.Deserialize<Dictionary<string, object>>(json);
 		if (!list.ContainsKey("items"))
 		{
-			ReplaceFolders(new List<Folder>());
+			SetSubFolders(new List<Folder>());
 			SetFiles(new List<FileEntry>());
 		}
 		ArrayList al = GoogleDriveStorage.AsArrayList ((ArrayList)list["items"]);

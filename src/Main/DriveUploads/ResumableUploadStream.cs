@@ -8,6 +8,7 @@ using System.IO;
 using System.Web.Script.Serialization;
 using System.Text;
 using GoogleDrive2;
+using GoogleDrivePlugin;
 using FileSystem;
 using System.Collections.Generic;
 
@@ -295,7 +296,7 @@ namespace DriveUploads
 		/// Fills Buffer
 		/// </summary>
 		/// <returns>Length of the data read into the buffer</returns>
-		protected override int FillBuffer()
+		protected override int ReadNextChunk()
 		{
 			long a = this.chunkEnd - this.contentStream.Position + 1;
 			if (a > 0)

@@ -3,6 +3,7 @@ using System.Net;
 using System.Threading;
 using System.IO;
 using Microsoft.Win32;
+using GoogleDrivePlugin;
 
 namespace UploadHelpers
 {
