@@ -59,7 +59,7 @@ namespace DriveUploads
 				{
 					//Determine how much data have been transferred to server
 					long a = 0;
-					using (WebClient b = new WebClient())
+					using (WebClient b = new NoRedirectWebClient())
 					{
 						b.Headers.Add("Content-Range", "bytes */" + this.fileSize.ToString());
 						b.Headers.Add("Authorization", "Bearer " + (this.folder.GetHost() as GoogleDriveStorage).GetValidAccessToken());
