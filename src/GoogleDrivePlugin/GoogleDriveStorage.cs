@@ -24,7 +24,7 @@ namespace GoogleDrivePlugin
 	{
 		internal static string ClientId = "YOUR_CLIENT_ID";
 		internal static string ClientSecret = "YOUR_CLIENT_SECRET";
-		internal static string RedirectUri = "urn:ietf:wg:oauth:2.0:oob";
+		internal static string RedirectUri = "http://localhost";
 		internal static string LoginScope = "https://www.googleapis.com/auth/drive";
 		const string TokenUrl = "https://accounts.google.com/o/oauth2/token";
 		const string ApiBase = "https://www.googleapis.com/drive/v";
@@ -211,12 +211,12 @@ namespace GoogleDrivePlugin
 			refreshToken = JsonEncoder.DecodeString(account.GetStringProperty("GoogleDrive.RefreshToken", ""));
 			if (accessToken.Length > 0 && tokenExpiry > DateTime.Now.AddMinutes(1))
 				return true;
-			if (refreshToken.Length > 0)
-				return RefreshToken();
+			if (refreshToken.Length > 0 && RefreshToken())
+				return true;
 			return LoginWithBrowser();
 		}
 
-		// Sign-in on Google's page: the page's title carries the code once the user has allowed access
+		// Sign-in on Google's page: once the user has allowed access, the page goes to the redirect address with the code
 		bool LoginWithBrowser()
 		{
 			Dictionary<string, object> answer = null;

@@ -105,6 +105,14 @@ namespace CydeTro.Tests
             Assert.True(folder.IsLoaded());
             Assert.Equal("q.bin", Assert.Single(folder.GetFiles()).Name);
             Assert.Equal(issued + 1, server.TokensIssued);
+            // the account as Accounts.xml keeps it loads into a new provider found by its name, whose stored token still serves
+            var doc = new System.Xml.XmlDocument();
+            var root = (System.Xml.XmlElement)doc.AppendChild(doc.CreateElement("accounts"));
+            var loaded = new AccountInfo();
+            Assert.True(loaded.LoadFromXml(account.ToXmlElement(root)));
+            var again = Assert.IsType<GoogleDriveStorage>(TransferManager.GetInstance().GetTaskEvents().FindDrive(loaded.Provider));
+            Assert.True(again.Connect(loaded) && again.Initialize());
+            Assert.Equal(issued + 1, server.TokensIssued);
         }
 
         [Fact]
