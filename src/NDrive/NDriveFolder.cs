@@ -63,6 +63,10 @@ namespace NDrive
             else { return Name; }
         }
 
+        // No page of the folder to open in a browser (the provider doesn't offer OpenInBrowser).
+        public override void Save()
+        {
+        }
         
 
         // if the "folder" or "file" does not exist, 
@@ -122,7 +126,7 @@ namespace NDrive
             {
                 // time comes in 2014-07-23T06:52:45.000Z which is not the same as our server display
                 DateTime.TryParse((string)d[@"creationdate"], null, System.Globalization.DateTimeStyles.RoundtripKind, out dt);
-                SetCreatedAt(dt);
+                SetModifiedAt(dt);
             }
 
             if (d.ContainsKey(@"shorturl")) { shareUrl = d[@"shorturl"] as string; }

@@ -68,7 +68,7 @@ namespace CydeTro.Tests
 
         // Runs an explorer action and waits (bounded) for the tasks it put on the queue to finish. After queueing, the
         // explorer shows the task window, which is WPF (DialogService) and fails to load here: that failure is let pass.
-        private static void Queued(Action action, bool failing = false)
+        internal static void Queued(Action action, bool failing = false)
         {
             var tree = TransferManager.GetInstance().GetSettings();
             List<TransferTask> before;

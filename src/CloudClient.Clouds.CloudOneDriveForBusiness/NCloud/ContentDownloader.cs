@@ -6,6 +6,7 @@ namespace DownloadStreams
     using Downloads2;
     using FileSystem;
     using Http;
+    using NDrive;
 
     /// <summary>
     /// Handles the downloading of the file

@@ -74,7 +74,7 @@ namespace NaverResources
             if (d.ContainsKey("creationdate"))
             {
                 DateTime.TryParse((string)d["creationdate"], null, System.Globalization.DateTimeStyles.RoundtripKind, out datetime);
-                this.SetCreationDate(datetime);
+                this.SetModifiedAt(datetime);
             }
 
             if (d.ContainsKey("getcontentlength"))
@@ -93,7 +93,7 @@ namespace NaverResources
         internal void RefreshPath()
         {
             this.SetName(this.GetParentFolder().Id);
-            this.Id = this.GetParentFolder().Id + "/" + this.Name;
+            this.Id = this.GetParentFolder().Id + this.Name;
         }
 
         public override bool IsChangedBetween(DateTime lastModified, DateTime creationDate)
@@ -137,13 +137,18 @@ namespace NaverResources
             return string.Empty;
         }
 
+        // No page of the file to open in a browser (the provider doesn't offer OpenInBrowser).
+        public override void Save()
+        {
+        }
+
         public override Result Rename(string name)
         {
             try
             {
                 string destPath = this.GetName() + name;
                 string queryString = "dummy=38404&overwrite=T&bShareFireCopy=true&orgresource=" + HttpUtility.UrlEncode(this.Id) + "&dstresource=" + HttpUtility.UrlEncode(destPath);
-                string response = (this.GetHost() as NDriveSession).GetResponseString("DoMove.ndrive", queryString, true, true, false);
+                string response = (this.GetHost() as NDriveSession).PostRequest("DoMove.ndrive", queryString, true, true, false);
                 Dictionary<string, object> responseData = new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Deserialize<Dictionary<string, object>>(response);
                 if (responseData["message"] as string == "success")
                 {
@@ -166,7 +171,7 @@ namespace NaverResources
         {
             try
             {
-                string html = (this.GetHost() as NDriveSession).DeleteFileRequest(this.Id.Substring(1));
+                string html = (this.GetHost() as NDriveSession).DeleteResource(this.Id.Substring(1));
                 Dictionary<string, object> responseData = new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Deserialize<Dictionary<string, object>>(html);
                 if (responseData["message"] as string == "success")
                 {
@@ -205,7 +210,7 @@ namespace NaverResources
                 string destPath = parent.Id + this.Name;
 
                 string queryString = "dummy=38404&overwrite=T&bShareFireCopy=true&orgresource=" + HttpUtility.UrlEncode(this.Id) + "&dstresource=" + HttpUtility.UrlEncode(destPath);
-                string response = (this.GetHost() as NDriveSession).GetResponseString("DoMove.ndrive", queryString, true, true, false);
+                string response = (this.GetHost() as NDriveSession).PostRequest("DoMove.ndrive", queryString, true, true, false);
                 Dictionary<string, object> responseData = new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Deserialize<Dictionary<string, object>>(response);
                 if (responseData["message"] as string == "success")
                 {
@@ -252,7 +257,7 @@ namespace NaverResources
                 string destPath = parent.Id + this.Name;
 
                 string queryString = "dummy=38404&overwrite=T&bShareFireCopy=true&orgresource=" + HttpUtility.UrlEncode(this.Id) + "&dstresource=" + HttpUtility.UrlEncode(destPath);
-                string response = (this.GetHost() as NDriveSession).GetResponseString("DoCopy.ndrive", queryString, true, true, false);
+                string response = (this.GetHost() as NDriveSession).PostRequest("DoCopy.ndrive", queryString, true, true, false);
                 Dictionary<string, object> responseData = new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Deserialize<Dictionary<string, object>>(response);
                 if (responseData["message"] as string == "success")
                 {
@@ -279,7 +284,7 @@ namespace NaverResources
             try
             {
                 string post = "_callback=window.__jindo_callback._8920&resourceno=" + this.resourceNo;
-                string response = (this.GetHost() as NDriveSession).GetResponseString("/api/files/createFileLink.nhn", post, true, true, true);
+                string response = (this.GetHost() as NDriveSession).PostRequest("/api/files/createFileLink.nhn", post, true, true, true);
                 Dictionary<string, object> obj = new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Deserialize<Dictionary<string, object>>(response);
                 if (obj["message"] as string == "success")
                 {
@@ -314,7 +319,7 @@ namespace NaverResources
             try
             {
                 string post = "dummy=56184&orgresource=" + HttpUtility.UrlEncode(this.Id);
-                string response = (this.GetHost() as NDriveSession).GetResponseString("GetProperty.ndrive", post, true, true, false);
+                string response = (this.GetHost() as NDriveSession).PostRequest("GetProperty.ndrive", post, true, true, false);
                 Dictionary<string, object> obj = new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Deserialize<Dictionary<string, object>>(response);
                 return obj["resultvalue"] as Dictionary<string, object>;
             }
