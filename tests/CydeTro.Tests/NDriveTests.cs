@@ -284,8 +284,9 @@ namespace CydeTro.Tests
             EventHandler idle = Answer(new[] { User, "wrong" }, new[] { User, Password });
             try
             {
-                Assert.Null(new NDriveSession().OpenSession());
-                AccountInfo account = new NDriveSession().OpenSession();
+                // as ClusterViewModel.addDisk does: the provider of that name opens a new session
+                Assert.Null(TransferManager.GetInstance().GetTaskEvents().FindDrive("Naver").OpenSession());
+                AccountInfo account = TransferManager.GetInstance().GetTaskEvents().FindDrive("Naver").OpenSession();
                 Assert.Equal(User, account.Name);
                 Assert.True(new NDriveSession().Connect(account));
                 Assert.Contains("NID_SES=", JsonEncoder.DecodeString(account.GetStringProperty("NDrive.Cookies", "")));
