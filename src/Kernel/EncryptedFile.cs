@@ -107,6 +107,8 @@ namespace MergedFileSystem
 
         public override List<Actions.ModuleBase> GetTags() => realFiles.First().GetTags();
 
+        public override Dictionary<string, object> GetDetails() => realFiles.First().GetDetails();
+
         public override Result MoveTo(Folder target)
         {
             Result r = new SuccessResult();
