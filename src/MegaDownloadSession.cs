@@ -81,7 +81,7 @@ namespace FileDownloads
 
         protected override void OnCompleted(AsyncCompletedEventArgs e)
         {
-            if (!e.Cancelled && !decryptOnTheFly)
+            if (!e.Cancelled && e.Error == null && !decryptOnTheFly)
             {
                 try
                 {
@@ -134,7 +134,7 @@ namespace FileDownloads
                 }
                 catch (Exception ex)
                 {
-                    OnError(ex);
+                    HandleError(ex);
                     return;
                 }
             }

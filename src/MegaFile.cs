@@ -9,6 +9,7 @@ using MegaStorage;
 using Results2;
 using Download2;
 using FileDownloads;
+using Utilities2;
 
 namespace fgeVWirEGUpXup9bGVC
 {
@@ -145,7 +146,7 @@ namespace fgeVWirEGUpXup9bGVC
                 var attrs = "MEGA{\"n\": \"" + newName + "\"}";
                 var key = CryptoUtils.DecryptKey(nodeKey, ((MegaProvider)GetHost()).GetMasterKey());
                 byte[] attrBytes = CryptoUtils.EncryptAttributes(attrs, key);
-                string req_data = "[{\"a\":\"a\",\"n\":\"" + Id + "\", \"attr\":\"" + Base64Helper.ToBase64Url(attrBytes) + "\", \"key\":\"" + nodeKey + "\" }]";
+                string req_data = "[{\"a\":\"a\",\"n\":\"" + Id + "\", \"attr\":\"" + Base64Helper.ToBase64(attrBytes) + "\", \"key\":\"" + nodeKey + "\" }]";
                 string response = ((MegaProvider)GetHost()).SendApiRequest(req_data);
                 if (!response.StartsWith("-") && !response.StartsWith("[-"))
                 {

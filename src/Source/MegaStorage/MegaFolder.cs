@@ -60,8 +60,8 @@ namespace MegaStorage {
             SetName((string)d["p"]);
 
             int n = (int)d["ts"]; // time stamp
-            SetModifiedAt(Utilities2.Base64Helper.LongToDateTime(n));
-            SetCreatedAt(Utilities2.Base64Helper.LongToDateTime(n));
+            SetModifiedAt(Utilities2.Base64Helper.UnixTimeToDateTime(n));
+            SetCreatedAt(Utilities2.Base64Helper.UnixTimeToDateTime(n));
             encryptedAttributes = (string)d["a"]; // encrypted attributes
 
             if (d.ContainsKey("k")) {
@@ -100,7 +100,7 @@ namespace MegaStorage {
                 }
 
                 nodeKey = Crypto.CryptoUtils.DecryptKey(s, k);
-                string o = Crypto.CryptoUtils.DecryptAttributes(Utilities2.Base64Helper.DecodeString(encryptedAttributes), nodeKey);
+                string o = Crypto.CryptoUtils.DecryptAttributes(Utilities2.Base64Helper.FromBase64(encryptedAttributes), nodeKey);
                 Name = Regex.Match(o, "MEGA{\"n\":\\s*\"([^\"]+)\"(}|,)").Result("${1}");
                 if (encodedKey == null) {
                     encodedKey = s;
@@ -263,11 +263,11 @@ namespace MegaStorage {
                 byte[] k1 = Crypto.CryptoUtils.GenerateRandomKey(); //Create Random iv and key for the folder (it needs it only for the attribute)
 
                 // Encrypt FolderName
-                byte[] encFolderName = Crypto.CryptoUtils.EncryptAttributesWithKey(folderName, k1);
+                byte[] encFolderName = Crypto.CryptoUtils.EncryptAttributes(folderName, k1);
                 //Encrypt Key
                 byte[] keyData = Crypto.CryptoUtils.EncryptKey(k1, ((MegaPlugin.MegaProvider)GetHost()).GetMasterKey());
                 //Create Folder
-                string returnData = "[{\"a\":\"p\",\"t\":\"" + Id + "\",\"n\":[{\"h\":\"xxxxxxxx\", \"t\":1, \"a\":\"" + Utilities2.Base64Helper.EncodeString(encFolderName) + "\", \"k\":\"" + Utilities2.Base64Helper.EncodeString(keyData) + "\"}] }]";
+                string returnData = "[{\"a\":\"p\",\"t\":\"" + Id + "\",\"n\":[{\"h\":\"xxxxxxxx\", \"t\":1, \"a\":\"" + Utilities2.Base64Helper.ToBase64(encFolderName) + "\", \"k\":\"" + Utilities2.Base64Helper.ToBase64(keyData) + "\"}] }]";
                 string r = ((MegaPlugin.MegaProvider)GetHost()).SendApiRequest(returnData);
                 if (r.StartsWith("-")) {
                     return false;
@@ -293,7 +293,7 @@ namespace MegaStorage {
             }
             try {
                 byte[] encName = Crypto.CryptoUtils.EncryptAttributes("MEGA{\"n\": \"" + newName + "\"}", nodeKey);
-                string returnData = "[{\"a\":\"a\",\"n\":\"" + Id + "\", \"attr\":\"" + Utilities2.Base64Helper.EncodeString(encName) + "\", \"key\":\"" + encodedKey + "\" }]";
+                string returnData = "[{\"a\":\"a\",\"n\":\"" + Id + "\", \"attr\":\"" + Utilities2.Base64Helper.ToBase64(encName) + "\", \"key\":\"" + encodedKey + "\" }]";
                 string r = ((MegaPlugin.MegaProvider)GetHost()).SendApiRequest(returnData);
                 if (!r.StartsWith("-") && !r.StartsWith("[-")) {
                     JavaScriptSerializer ser = new JavaScriptSerializer();

@@ -16,6 +16,8 @@ using KeyDerivation;
 using Logging;
 using MegaHttp;
 using MegaStorage;
+using Folders;
+using Utilities2;
 using Capabilities;
 using Capabilities;
 
@@ -209,7 +211,7 @@ namespace MegaPlugin
         private string ComputeV2Hash(string a, string b, string c, out byte[] d)
         {
             byte[] cipherData = Base64Helper.FromBase64(c);
-            byte[] array = Pbkdf2.DeriveKey(32, StringToKeyBytes(b), cipherData, 100000);
+            byte[] array = Pbkdf2.DeriveKey(32, System.Text.Encoding.UTF8.GetBytes(b), cipherData, 100000);
             byte[] array2 = new byte[array.Length / 2];
             Buffer.BlockCopy(array, array.Length / 2, array2, 0, array2.Length);
             byte[] array3 = new byte[array.Length / 2];
