@@ -299,7 +299,7 @@ namespace MegaServer
         }
 
         // New folders (t=1), files from a completion handle, or copies of an existing file (its handle): the client's
-        // attributes and key are kept as sent.
+        // attributes and key (a folder's 16 bytes, a file's 32) are kept as sent.
         private object Create(Account account, Dictionary<string, object> command)
         {
             Node parent = Owned(account, command["t"]);
@@ -309,6 +309,9 @@ namespace MegaServer
             {
                 string handle = (string)item["h"];
                 byte[] data = null;
+                int keyLength;
+                try { keyLength = FromBase64Url((string)item["k"]).Length; } catch { return -2; }
+                if (keyLength != (Convert.ToInt32(item["t"]) == 0 ? 32 : 16)) return -2;
                 if (Convert.ToInt32(item["t"]) == 0)
                 {
                     if (completed.TryGetValue(handle, out Upload upload) && upload.Account == account)

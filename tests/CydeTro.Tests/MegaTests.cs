@@ -11,9 +11,11 @@ using Accounts;
 using CloudDrive.Sync;
 using CloudTransfer2;
 using Core;
+using DiskAccounts;
 using FileSystem;
 using Folders;
 using Http;
+using Imaging2;
 using MegaPlugin;
 using MegaServer;
 using ProcessState;
@@ -131,6 +133,21 @@ namespace CydeTro.Tests
             {
                 Application.Idle -= cancel;
             }
+        }
+
+        // The disk as Accounts.xml keeps it loads into a new disk whose Mega member connects with the stored session.
+        [Fact]
+        public void TheDiskSavedInAccountsXmlLoadsAndConnectsWithItsStoredSession()
+        {
+            var xml = new System.Xml.XmlDocument();
+            xml.AppendChild(xml.CreateElement("clusters"));
+            var disk = new AccountProvider();
+            Assert.True(disk.LoadAccounts(((AccountProvider)service.Provider).CreateDiskElement(xml.DocumentElement)));
+            int logins = server.Requests.Count(r => r == "us");
+            Assert.True((bool)disk.ConnectAllProviders());
+            Assert.IsType<MegaProvider>(((DiskCollection)disk.GetSession()).GetAccountsView().Single().Key);
+            Assert.Equal(logins, server.Requests.Count(r => r == "us"));
+            Assert.Equal("Mega", ((MergedFolder)disk.GetChildren()[0]).GetReadOnlyChildren().Single().Name.Substring(0, 4));
         }
 
         // Under load the API answers -3: the call is sent again.
