@@ -10,7 +10,7 @@ namespace Utilities2
         // Reads base64url or standard base64, with or without padding.
         public static byte[] FromBase64(string text)
         {
-            text = text.Replace('-', '+').Replace('_', '/').Replace(",", "").TrimEnd('=');
+            text = text.Replace('-', '+').Replace('_', '/').TrimEnd('=');
             return Convert.FromBase64String(text + new string('=', (4 - text.Length % 4) % 4));
         }
 
