@@ -105,6 +105,8 @@ namespace MergedFileSystem
 
         public override byte[] GetContent() => realFiles.First().GetContent();
 
+        public override Dictionary<string, object> GetDetails() => realFiles.First().GetDetails();
+
         public override Result MoveTo(Folder target)
         {
             Result r = new SuccessResult();

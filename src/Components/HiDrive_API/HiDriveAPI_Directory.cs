@@ -89,7 +89,7 @@ namespace HiDriveProvider
 
             if (d.ContainsKey("ctime"))
             {
-                SetCreationTime(HiDrivePlugin.HiDriveProvider2.FromUnixTime(long.Parse(d["ctime"].ToString())));
+                SetModifiedAt(HiDrivePlugin.HiDriveProvider2.FromUnixTime(long.Parse(d["ctime"].ToString())));
             }
 
             if (d.ContainsKey("mtime"))

@@ -101,7 +101,7 @@ namespace HiDriveProvider2
                 SetName(null);
             }
 
-            SetCreationTime(HiDrivePlugin.HiDriveProvider2.FromUnixTime(long.Parse(d["ctime"].ToString())));
+            SetModifiedAt(HiDrivePlugin.HiDriveProvider2.FromUnixTime(long.Parse(d["ctime"].ToString())));
             SetCreatedAt(HiDrivePlugin.HiDriveProvider2.FromUnixTime(long.Parse(d["mtime"].ToString())));
             if (d.ContainsKey("size"))
             {
@@ -294,7 +294,7 @@ namespace HiDriveProvider2
 
         override public StreamTransfer OpenStream(ref string message)
         {
-            return new ItemStream(this);
+            return new HiDriveDownload.HiDriveDownloadStream(this);
         }
 
         override public byte[] GetContent()
