@@ -37,6 +37,10 @@ namespace GoogleDrivePlugin
 		public GoogleDriveStorage()
 		{
 			Name = "GoogleDrive";
+			// no Google Drive images in the first commit: blank ones, as the account dialogs and the file list need them
+			SetThumbnail(new System.Drawing.Bitmap(16, 16));
+			SetThumbnailLarge(new System.Drawing.Bitmap(32, 32));
+			SetPreviewImage(new System.Drawing.Bitmap(48, 48));
 		}
 
 		internal static ArrayList AsArrayList(ArrayList list)
