@@ -31,7 +31,7 @@ namespace PCloudFiles
 			this.ApplyProperties(properties);
 		}
 
-		public PCloudFile(Dictionary<string, object> properties, PCloudClient client)
+		public PCloudFile(Dictionary<string, object> properties, PCloudProvider client)
 		{
 			this.parentFolder2 = null;
 			this.SetHost(client);
@@ -48,7 +48,7 @@ namespace PCloudFiles
 		{
 			if (this.parentFolder2 == null && this.GetName() != null)
 			{
-				this.parentFolder2 = new PCloudFolder(this.GetName(), (PCloudClient)this.GetHost());
+				this.parentFolder2 = new PCloudFolder(this.GetName(), (PCloudProvider)this.GetHost());
 			}
 			if (this.parentFolder2 != null)
 			{
@@ -79,7 +79,7 @@ namespace PCloudFiles
 			{
 				DateTime date;
 				DateTime.TryParse((string)properties["created"], null, System.Globalization.DateTimeStyles.RoundtripKind, out date);
-				this.SetCreationDateTime(date);
+				this.SetModifiedAt(date);
 				DateTime.TryParse((string)properties["modified"], null, System.Globalization.DateTimeStyles.RoundtripKind, out date);
 				this.SetCreatedAt(date);
 			}
@@ -105,7 +105,7 @@ namespace PCloudFiles
 					"&toname=",
 					HttpUtility.UrlEncode(newName)
 				});
-				string json = (this.GetHost() as PCloudClient).CallApi("renamefile", data);
+				string json = (this.GetHost() as PCloudProvider).CallApi("renamefile", data);
 				this.ApplyProperties((Dictionary<string, object>)new JavaScriptSerializer
 				{
 					MaxJsonLength = int.MaxValue
@@ -136,7 +136,7 @@ namespace PCloudFiles
 				try
 				{
 					string data = "fileid=" + this.Id;
-					string text = (this.GetHost() as PCloudClient).CallApi("deletefile", data);
+					string text = (this.GetHost() as PCloudProvider).CallApi("deletefile", data);
 					if (!text.Contains("result\": 0"))
 					{
 						result = false;
@@ -168,7 +168,7 @@ namespace PCloudFiles
 			try
 			{
 				string data = "fileid=" + this.Id + "&tofolderid=" + target.Id;
-				string json = (this.GetHost() as PCloudClient).CallApi("renamefile", data);
+				string json = (this.GetHost() as PCloudProvider).CallApi("renamefile", data);
 				Dictionary<string, object> properties = (Dictionary<string, object>)new JavaScriptSerializer
 				{
 					MaxJsonLength = int.MaxValue
@@ -202,7 +202,7 @@ namespace PCloudFiles
 			try
 			{
 				string data = "fileid=" + this.Id + "&tofolderid=" + target.Id;
-				string json = (this.GetHost() as PCloudClient).CallApi("copyfile", data);
+				string json = (this.GetHost() as PCloudProvider).CallApi("copyfile", data);
 				PCloudFile value = new PCloudFile((Dictionary<string, object>)new JavaScriptSerializer
 				{
 					MaxJsonLength = int.MaxValue
@@ -236,7 +236,7 @@ namespace PCloudFiles
 			{
 				using (System.Net.WebClient webClient = new System.Net.WebClient())
 				{
-					this.thumbnail = webClient.DownloadData("https://api.pcloud.com/getthumb?fileid=" + this.Id + "&size=256x256&" + (this.GetHost() as PCloudClient).GetAuthQuery());
+					this.thumbnail = webClient.DownloadData("https://api.pcloud.com/getthumb?fileid=" + this.Id + "&size=256x256&" + (this.GetHost() as PCloudProvider).GetAuthQuery());
 					result = this.thumbnail;
 				}
 			}
@@ -256,13 +256,13 @@ namespace PCloudFiles
 			try
 			{
 				string data = "fileid=" + this.Id;
-				string json = (this.GetHost() as PCloudClient).CallApi("getfilelink", data);
+				string json = (this.GetHost() as PCloudProvider).CallApi("getfilelink", data);
 				Dictionary<string, object> dictionary = (Dictionary<string, object>)new JavaScriptSerializer
 				{
 					MaxJsonLength = int.MaxValue
 				}.Deserialize<Dictionary<string, object>>(json);
 				string arg = dictionary["path"] as string;
-				ArrayList arrayList = PCloudClient.AsArrayList((ArrayList)dictionary["hosts"]);
+				ArrayList arrayList = PCloudProvider.AsArrayList((ArrayList)dictionary["hosts"]);
 				return "https://" + arrayList[0] + arg;
 			}
 			catch
@@ -276,7 +276,7 @@ namespace PCloudFiles
 			try
 			{
 				string data = "fileid=" + this.Id;
-				string json = (this.GetHost() as PCloudClient).CallApi("getfilepublink", data);
+				string json = (this.GetHost() as PCloudProvider).CallApi("getfilepublink", data);
 				return new JavaScriptSerializer
 				{
 					MaxJsonLength = int.MaxValue
@@ -293,7 +293,7 @@ namespace PCloudFiles
 			try
 			{
 				string data = "fileid=" + this.Id;
-				string json = (this.GetHost() as PCloudClient).CallApi("checksumfile", data);
+				string json = (this.GetHost() as PCloudProvider).CallApi("checksumfile", data);
 				Dictionary<string, object> dictionary = (Dictionary<string, object>)new JavaScriptSerializer
 				{
 					MaxJsonLength = int.MaxValue

@@ -12,6 +12,7 @@ using System.Resources;
 using System.Runtime.CompilerServices;
 using System.Web;
 using System.Web.Script.Serialization;
+using FileSystem;
 using Folders;
 using P1kYEIihhq4FEZQEnj1;
 using PCloudFiles;
@@ -33,7 +34,7 @@ namespace PCloudUpload
 		{
 			request = null;
 			requestStream = null;
-			string url = "https://api.pcloud.com/uploadfile?nopartial=1&folderid=" + folder.Id + "&filename=" + HttpUtility.UrlEncode(fileName) + "&" + (folder.GetHost() as PCloudClient).GetAuthQuery();
+			string url = "https://api.pcloud.com/uploadfile?nopartial=1&folderid=" + folder.Id + "&filename=" + HttpUtility.UrlEncode(fileName) + "&" + (folder.GetHost() as PCloudProvider).GetAuthQuery();
 			try
 			{
 				HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(url);
@@ -66,7 +67,7 @@ namespace PCloudUpload
 			request = null;
 			requestStream = null;
 			string method = "PUT";
-			string text = "https://api.pcloud.com/uploadfile?nopartial=1&folderid=" + folder.Id + "&filename=" + HttpUtility.UrlEncode(fileName) + "&" + (folder.GetHost() as PCloudClient).GetAuthQuery();
+			string text = "https://api.pcloud.com/uploadfile?nopartial=1&folderid=" + folder.Id + "&filename=" + HttpUtility.UrlEncode(fileName) + "&" + (folder.GetHost() as PCloudProvider).GetAuthQuery();
 			try
 			{
 				request = (HttpWebRequest)WebRequest.Create(text);
@@ -94,7 +95,7 @@ namespace PCloudUpload
 			{
 				MaxJsonLength = int.MaxValue
 			}.Deserialize<Dictionary<string, object>>(response);
-			dictionary = PCloudClient.AsArrayList((ArrayList)dictionary["metadata"])[0] as Dictionary<string, object>;
+			dictionary = PCloudProvider.AsArrayList((ArrayList)dictionary["metadata"])[0] as Dictionary<string, object>;
 			if (folder.GetFiles() != null)
 			{
 				lock (folder.GetFiles())
@@ -166,6 +167,12 @@ namespace CloudPCloud.Properties
 		internal static Bitmap FaviconBitmap()
 		{
 			return (Bitmap)ResourceManager.GetObject("favicon_pcloud", resourceCulture);
+		}
+
+		[SpecialName]
+		internal static Bitmap LogoBitmap()
+		{
+			return (Bitmap)ResourceManager.GetObject("logo_pcloud", resourceCulture);
 		}
 
 		[SpecialName]

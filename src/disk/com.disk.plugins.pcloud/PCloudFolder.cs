@@ -10,6 +10,7 @@ using Results2;
 using P1kYEIihhq4FEZQEnj1;
 using Folders;
 using PCloudUpload;
+using PCloudFiles;
 using FileSystem;
 using Errors;
 using Logging;
@@ -81,7 +82,7 @@ namespace PCloudFolders
             {
                 DateTime ts;
                 DateTime.TryParse((string)d["created"], null, DateTimeStyles.RoundtripKind, out ts);
-                SetCreated(ts);
+                SetModifiedAt(ts);
                 DateTime.TryParse((string)d["modified"], null, DateTimeStyles.RoundtripKind, out ts);
                 SetCreatedAt(ts);
             }
@@ -298,7 +299,7 @@ namespace PCloudFolders
 
         public override void Save()
         {
-            string url = folderProperties["url"] as string;
+            string url = "https://my.pcloud.com/#page=filemanager&folder=" + Id;
             try
             {
                 System.Diagnostics.Process.Start(url);

@@ -77,7 +77,7 @@ namespace P1kYEIihhq4FEZQEnj1
         {
             this.Name = @"pCloud";
             base.SetThumbnail(Resources.FaviconBitmap());
-            base.SetThumbnailLarge(Resources.AppShadeBitmap());
+            base.SetThumbnailLarge(Resources.Favicon32Bitmap());
             base.SetPreviewImage(Resources.Favicon48Bitmap());
 
             this.authExpires = DateTime.MinValue;
