@@ -300,35 +300,13 @@ namespace PCloudServer
         {
             byte[] data;
             lock (this) data = fileLinks.TryGetValue(path, out long id) && Files.TryGetValue(id, out Item file) ? file.Data : null;
-            var response = context.Response;
             if (data == null)
             {
-                response.StatusCode = 410;
-                response.Close();
+                context.Response.StatusCode = 410;
+                context.Response.Close();
                 return;
             }
-            long from = 0, to = data.LongLength - 1;
-            string range = context.Request.Headers["Range"];
-            if (range != null && range.StartsWith("bytes="))
-            {
-                string[] ends = range.Substring(6).Split('-');
-                from = long.Parse(ends[0]);
-                if (ends[1].Length > 0) to = Math.Min(to, long.Parse(ends[1]));
-                if (from > to)
-                {
-                    response.StatusCode = 416;
-                    response.AddHeader("Content-Range", "bytes */" + data.LongLength);
-                    response.Close();
-                    return;
-                }
-                response.StatusCode = 206;
-                response.AddHeader("Content-Range", "bytes " + from + "-" + to + "/" + data.LongLength);
-            }
-            response.AddHeader("Accept-Ranges", "bytes");
-            response.ContentType = "application/octet-stream";
-            response.ContentLength64 = to - from + 1;
-            response.OutputStream.Write(data, (int)from, (int)(to - from + 1));
-            response.Close();
+            StandIns.RangeReply.Send(context, data);
         }
 
         private static string Date(DateTime t) => t.ToUniversalTime().ToString("ddd, dd MMM yyyy HH:mm:ss '+0000'", CultureInfo.InvariantCulture);

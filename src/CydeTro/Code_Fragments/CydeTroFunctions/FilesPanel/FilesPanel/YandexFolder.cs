@@ -69,7 +69,7 @@ namespace YandexDisk
             SetName(Id.Substring(0, Id.LastIndexOf("/")));
             DateTime timestamp=new DateTime();
             DateTime.TryParse((string)d["created"], null, System.Globalization.DateTimeStyles.RoundtripKind, out timestamp);
-            SetTimestamp(timestamp);
+            SetModifiedAt(timestamp);
             DateTime.TryParse((string)d["modified"], null, System.Globalization.DateTimeStyles.RoundtripKind, out timestamp);
             SetCreatedAt(timestamp);
 
@@ -202,6 +202,12 @@ namespace YandexDisk
             }
             if (flag && parentFolder2 != null && parentFolder2.GetSubFolders() != null) { parentFolder2.GetSubFolders().Remove(this); }
             return flag;
+        }
+
+        // Opens the folder on Yandex Disk's web page.
+        public override void Save()
+        {
+            try { System.Diagnostics.Process.Start("https://disk.yandex.com/client/disk" + Id); } catch { }
         }
 
         public override string GetDisplayName()
