@@ -294,6 +294,7 @@ namespace CydeTro.Tests
             Assert.True(folder.IsLoaded());
             var page = (Tabs.VersionsTab)folder.FindFile(name).GetTags().Single();
             ListView list = page.GetView().Controls.OfType<ListView>().Single();
+            Assert.NotEqual(IntPtr.Zero, list.Handle); // created as when the Properties window shows the page: Mono's ListView has no selection without one
             Assert.Equal(new[] { 3000L, 2000, 1000 }, list.Items.Cast<ListViewItem>().Select(i => ((Documents2.DocumentInfo)i.Tag).Size));
             string temp = Path.Combine(Path.GetTempPath(), Shared.Helpers.CommonHelpers.GetProductName() + "Temp", name);
             if (File.Exists(temp)) File.Delete(temp);
