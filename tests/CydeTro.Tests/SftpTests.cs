@@ -219,15 +219,15 @@ namespace CydeTro.Tests
             Assert.Equal(bytes, File.ReadAllBytes(local + "/right/secret.bin"));
 
             service.Account.Password = "wrong password";
-            var answered = new List<string>();
+            var answered = new List<Form>(); // the dialogs that the queue's thread shows, each answered on that thread
             var answering = new Thread(() =>
             {
                 while (answered.Count < 3)
                 {
-                    foreach (Form form in Application.OpenForms.Cast<Form>().ToList().Where(x => x.Visible && x.DialogResult == DialogResult.None))
+                    foreach (Form form in Application.OpenForms.Cast<Form>().ToList().Where(x => x.Modal && !answered.Contains(x)))
                     {
-                        answered.Add(form.Text);
-                        form.Invoke(new Action(() => form.DialogResult = DialogResult.Cancel));
+                        answered.Add(form);
+                        form.BeginInvoke(new Action(() => form.DialogResult = DialogResult.Cancel));
                     }
                     Thread.Sleep(100);
                 }
