@@ -1,13 +1,10 @@
 namespace Scripting
 {
-    // Added: the base of Script2, holding the language it is written in.
+    // Added: the base of Script2, with the constructor it calls.
     public abstract class ScriptBase
     {
-        protected readonly string language;
-
         protected ScriptBase(string language)
         {
-            this.language = language;
         }
     }
 }
