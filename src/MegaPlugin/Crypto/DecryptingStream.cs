@@ -22,9 +22,7 @@ namespace Streams
             this.size = size;
             this.metaMac = metaMac;
             cipher = new CtrCipher(key, iv);
-            byte[] nonce = new byte[8];
-            Buffer.BlockCopy(iv, 0, nonce, 0, 8);
-            mac = new FileMac(key, nonce);
+            mac = new FileMac(key, iv); // the MAC takes the nonce, the counter block's first 8 bytes
         }
 
         public override int Read(byte[] buffer, int offset, int count)

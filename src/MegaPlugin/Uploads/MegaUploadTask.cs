@@ -45,9 +45,7 @@ namespace Uploads
                 {
                     return false;
                 }
-                byte[] iv = new byte[16];
-                Buffer.BlockCopy(nonce, 0, iv, 0, 8);
-                contentStream = new EncryptingReader(contentStream, new CtrCipher(key, iv), mac);
+                contentStream = new EncryptingReader(contentStream, new CtrCipher(key, nonce), mac);
                 ServicePointManager.Expect100Continue = false;
                 request = (HttpWebRequest)WebRequest.Create(url.Groups[1].Value + "/0");
                 request.Method = "POST";

@@ -19,7 +19,6 @@ using MegaStorage;
 using Folders;
 using Utilities2;
 using Capabilities;
-using Capabilities;
 
 namespace MegaPlugin
 {
