@@ -203,17 +203,7 @@ namespace DropBoxPlugin
         // A root folder of this account by its id (path).
         internal Folder FindFileById(string id)
         {
-            if (Children != null)
-            {
-                foreach (Folder folder in Children)
-                {
-                    if (folder.Id == id)
-                    {
-                        return folder;
-                    }
-                }
-            }
-            return null;
+            return Children?.Find(folder => folder.Id == id);
         }
 
         // An RPC call: the endpoint's JSON answer. Retried (unless noRetry) after a 429 (waiting its Retry-After), a 5xx, or a 401 (with a refreshed token).

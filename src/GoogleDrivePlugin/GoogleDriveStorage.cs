@@ -309,9 +309,7 @@ namespace GoogleDrivePlugin
 		// One of the roots by its id
 		internal Folder FindNodeById(string id)
 		{
-			if (Children == null)
-				return null;
-			return Children.Find(folder => folder.Id == id);
+			return Children?.Find(folder => folder.Id == id);
 		}
 
 		public override bool ValidateToken(ProviderCapability capability)

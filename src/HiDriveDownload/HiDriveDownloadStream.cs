@@ -1,3 +1,4 @@
+// Added: the download of a HiDrive or Google Drive file (missing from the first commit; both file classes return it), from the address its GetMimeType() gives.
 using System;
 using System.Collections.Generic;
 using System.IO;

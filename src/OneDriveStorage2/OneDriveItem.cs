@@ -14,6 +14,7 @@ using Core;
 using Errors;
 using FileSystem;
 using Folders;
+using Http;
 using Logging;
 using OneDriveForBusinessClient;
 using OneDriveUpload;
@@ -238,7 +239,7 @@ namespace OneDriveStorage2
             }
             try
             {
-                Populate(Provider.PostJsonObject(GetApiPath(), "{\"name\": " + new JavaScriptSerializer().Serialize(newName) + "}", "PATCH"));
+                Populate(Provider.PostJsonObject(GetApiPath(), "{\"name\": " + JsonEncoder.Quote(newName) + "}", "PATCH"));
                 return true;
             }
             catch (Exception e)
@@ -275,7 +276,7 @@ namespace OneDriveStorage2
             }
             try
             {
-                Dictionary<string, object> json = Provider.PostJsonObject(GetApiPath() + "/children", "{\"name\": " + new JavaScriptSerializer().Serialize(name) + ",\"folder\": {}}", "POST");
+                Dictionary<string, object> json = Provider.PostJsonObject(GetApiPath() + "/children", "{\"name\": " + JsonEncoder.Quote(name) + ",\"folder\": {}}", "POST");
                 GetSubFolders()?.Add(new OneDriveItem(json, this));
                 return true;
             }
