@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -40,12 +39,11 @@ namespace BoxServer
             public bool Polled;
         }
 
-        private readonly HttpListener listener = new HttpListener();
+        private readonly StandIns.LoopbackHost loopback;
         private readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
         private readonly Dictionary<string, Item> items = new Dictionary<string, Item>();
         private readonly Dictionary<string, Session> sessions = new Dictionary<string, Session>();
         private int nextId = 1000;
-        public int Port { get; }
         public const long SpaceAmount = 10L << 30;
         public const long PartSize = 8 << 20;
 
@@ -60,31 +58,11 @@ namespace BoxServer
         public BoxApiServer()
         {
             items["0"] = new Item { Id = "0", Name = "All Files", Type = "folder", Created = DateTime.UtcNow, Modified = DateTime.UtcNow };
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            listener.Prefixes.Add("http://127.0.0.1:" + Port + "/");
-            listener.Start();
-            new Thread(() =>
-            {
-                while (listener.IsListening)
-                {
-                    HttpListenerContext c;
-                    try { c = listener.GetContext(); } catch { return; }
-                    ThreadPool.QueueUserWorkItem(_ => Serve(c));
-                }
-            }) { IsBackground = true }.Start();
+            loopback = new StandIns.LoopbackHost(c => ThreadPool.QueueUserWorkItem(_ => Serve(c)));
         }
 
         // Points Box's https hosts at this server for WebRequest and WebClient.
-        public void Redirect(params string[] hosts)
-        {
-            foreach (string host in hosts)
-            {
-                WebRequest.RegisterPrefix("https://" + host + "/", new Creator("http://127.0.0.1:" + Port + "/" + host));
-            }
-        }
+        public void Redirect(params string[] hosts) => loopback.Redirect(hosts);
 
         // The current access token stops being accepted (as when it expires early).
         public void RevokeAccessToken() { lock (items) AccessToken = "revoked-" + AccessToken; }
@@ -474,13 +452,6 @@ namespace BoxServer
             return -1;
         }
 
-        public void Dispose() => listener.Close();
-
-        private class Creator : IWebRequestCreate
-        {
-            private readonly string target;
-            public Creator(string target) { this.target = target; }
-            public WebRequest Create(Uri uri) { return WebRequest.CreateHttp(target + uri.PathAndQuery); }
-        }
+        public void Dispose() => loopback.Dispose();
     }
 }

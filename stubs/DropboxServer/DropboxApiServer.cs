@@ -10,7 +10,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -41,7 +40,7 @@ namespace DropboxServer
             public ApiError(string summary) : base(summary) { }
         }
 
-        private readonly HttpListener listener = new HttpListener();
+        private readonly StandIns.LoopbackHost loopback;
         private readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
         private readonly Dictionary<string, Entry> items = new Dictionary<string, Entry>(); // by lower-case path
         private readonly Dictionary<string, DateTime> tokens = new Dictionary<string, DateTime>();
@@ -50,7 +49,6 @@ namespace DropboxServer
         private readonly Dictionary<string, string> tempLinks = new Dictionary<string, string>();
         private int counter;
 
-        public int Port { get; }
         public string RefreshToken { get; } = "refresh-" + Guid.NewGuid().ToString("N");
         public string Email = "user@example.com";
         public long Allocated = 2L << 30;
@@ -68,23 +66,11 @@ namespace DropboxServer
 
         public DropboxApiServer()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            listener.Prefixes.Add("http://127.0.0.1:" + Port + "/");
-            listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
+            loopback = new StandIns.LoopbackHost(c => ThreadPool.QueueUserWorkItem(_ => Handle(c)));
         }
 
         // Points Dropbox's https hosts at this server for WebRequest and WebClient.
-        public void Redirect(params string[] hosts)
-        {
-            foreach (string host in hosts)
-            {
-                WebRequest.RegisterPrefix("https://" + host + "/", new Creator("http://127.0.0.1:" + Port + "/" + host));
-            }
-        }
+        public void Redirect(params string[] hosts) => loopback.Redirect(hosts);
 
         // An access token as a sign-in would give, valid for 'life'.
         public string IssueToken(TimeSpan life)
@@ -136,16 +122,6 @@ namespace DropboxServer
                     blocks.Write(sha.ComputeHash(data, i, Math.Min(4 << 20, data.Length - i)), 0, 32);
                 }
                 return string.Concat(sha.ComputeHash(blocks.ToArray()).Select(b => b.ToString("x2")));
-            }
-        }
-
-        private void Serve()
-        {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = listener.GetContext(); } catch { return; }
-                ThreadPool.QueueUserWorkItem(_ => Handle(context));
             }
         }
 
@@ -496,14 +472,7 @@ namespace DropboxServer
 
         public void Dispose()
         {
-            listener.Close();
-        }
-
-        private class Creator : IWebRequestCreate
-        {
-            private readonly string target;
-            public Creator(string target) { this.target = target; }
-            public WebRequest Create(Uri uri) { return WebRequest.CreateHttp(target + uri.PathAndQuery); }
+            loopback.Dispose();
         }
     }
 }

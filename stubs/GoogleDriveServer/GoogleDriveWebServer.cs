@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -42,12 +41,11 @@ namespace GoogleDriveServer
             public MemoryStream Data = new MemoryStream();
         }
 
-        private readonly HttpListener listener = new HttpListener();
+        private readonly StandIns.LoopbackHost loopback;
         private readonly Dictionary<string, Session> sessions = new Dictionary<string, Session>();
         private readonly HashSet<string> accessTokens = new HashSet<string>();
         private int counter;
 
-        public int Port { get; }
         public string RootId { get; } = "0AROOTFOLDER";
         public Dictionary<string, Item> Items { get; } = new Dictionary<string, Item>();
         // The refresh token a sign-in gave; the token endpoint hands out access tokens for it.
@@ -65,23 +63,11 @@ namespace GoogleDriveServer
         public GoogleDriveWebServer()
         {
             Items[RootId] = new Item { Id = RootId, Title = "My Drive", MimeType = FolderMime, Created = DateTime.UtcNow, Modified = DateTime.UtcNow };
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            listener.Prefixes.Add("http://127.0.0.1:" + Port + "/");
-            listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
+            loopback = new StandIns.LoopbackHost(c => ThreadPool.QueueUserWorkItem(_ => Handle(c)));
         }
 
         // Points Google's https hosts at this server for WebRequest and WebClient.
-        public void Redirect()
-        {
-            foreach (string host in new[] { "www.googleapis.com", "accounts.google.com", "docs.google.com", "lh3.googleusercontent.com" })
-            {
-                WebRequest.RegisterPrefix("https://" + host + "/", new Creator("http://127.0.0.1:" + Port + "/" + host));
-            }
-        }
+        public void Redirect() => loopback.Redirect("www.googleapis.com", "accounts.google.com", "docs.google.com", "lh3.googleusercontent.com");
 
         // An access token that the server no longer takes, as after its hour.
         public void ExpireTokens()
@@ -103,16 +89,6 @@ namespace GoogleDriveServer
         }
 
         private string NewId() => "0B" + Interlocked.Increment(ref counter).ToString("D6") + Guid.NewGuid().ToString("N").Substring(0, 10);
-
-        private void Serve()
-        {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = listener.GetContext(); } catch { return; }
-                ThreadPool.QueueUserWorkItem(_ => Handle(context));
-            }
-        }
 
         private void Handle(HttpListenerContext c)
         {
@@ -424,14 +400,7 @@ namespace GoogleDriveServer
 
         public void Dispose()
         {
-            listener.Close();
-        }
-
-        private class Creator : IWebRequestCreate
-        {
-            private readonly string target;
-            public Creator(string target) { this.target = target; }
-            public WebRequest Create(Uri uri) { return WebRequest.CreateHttp(target + uri.PathAndQuery); }
+            loopback.Dispose();
         }
     }
 }

@@ -11,7 +11,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Web;
@@ -40,37 +39,24 @@ namespace HiDriveServer
         private const string Api = "/api.hidrive.strato.com/2.1";
         private const string OAuth = "/www.hidrive.strato.com/oauth2";
 
-        private readonly HttpListener listener = new HttpListener();
+        private readonly StandIns.LoopbackHost loopback;
         private readonly Dictionary<string, Node> nodes = new Dictionary<string, Node>();
         private readonly Dictionary<string, DateTime> accessTokens = new Dictionary<string, DateTime>();
         private readonly HashSet<string> refreshTokens = new HashSet<string>();
         private readonly Dictionary<string, string> streams = new Dictionary<string, string>();
         private int next;
 
-        public int Port { get; }
         public Node Root { get; }
         public List<Share> Shares { get; } = new List<Share>();
 
         public HiDriveApiServer()
         {
             Root = Add(null, "", null);
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            listener.Prefixes.Add("http://127.0.0.1:" + Port + "/");
-            listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
+            loopback = new StandIns.LoopbackHost(c => ThreadPool.QueueUserWorkItem(_ => Handle(c)));
         }
 
         // Points HiDrive's https hosts at this server for WebRequest and WebClient.
-        public void Redirect(params string[] hosts)
-        {
-            foreach (string host in hosts)
-            {
-                WebRequest.RegisterPrefix("https://" + host + "/", new Creator("http://127.0.0.1:" + Port + "/" + host));
-            }
-        }
+        public void Redirect(params string[] hosts) => loopback.Redirect(hosts);
 
         // The tokens a sign-in would give: an access token valid for an hour and a refresh token.
         public void IssueTokens(out string access, out string refresh)
@@ -114,16 +100,6 @@ namespace HiDriveServer
         }
 
         private static long Now() => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-
-        private void Serve()
-        {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = listener.GetContext(); } catch { return; }
-                ThreadPool.QueueUserWorkItem(_ => Handle(context));
-            }
-        }
 
         private class ApiError : Exception
         {
@@ -412,14 +388,7 @@ namespace HiDriveServer
 
         public void Dispose()
         {
-            listener.Close();
-        }
-
-        private class Creator : IWebRequestCreate
-        {
-            private readonly string target;
-            public Creator(string target) { this.target = target; }
-            public WebRequest Create(Uri uri) { return WebRequest.CreateHttp(target + uri.PathAndQuery); }
+            loopback.Dispose();
         }
     }
 }

@@ -11,7 +11,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -33,36 +32,23 @@ namespace MailRuServer
             public string Weblink;
         }
 
-        private readonly HttpListener listener = new HttpListener();
+        private readonly StandIns.LoopbackHost loopback;
         private readonly object gate = new object();
         private readonly SortedDictionary<string, Item> items = new SortedDictionary<string, Item>(StringComparer.Ordinal) { { "/", new Item { IsFolder = true } } };
         private readonly Dictionary<string, byte[]> blobs = new Dictionary<string, byte[]>();
         private readonly Dictionary<string, string> sessions = new Dictionary<string, string>(); // cookie -> token (null before the csrf call)
         private readonly string email, password;
         public const long Total = 8L << 30;
-        public int Port { get; }
 
         public MailRuWebServer(string email, string password)
         {
             this.email = email;
             this.password = password;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            listener.Prefixes.Add("http://127.0.0.1:" + Port + "/");
-            listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
+            loopback = new StandIns.LoopbackHost(c => ThreadPool.QueueUserWorkItem(_ => Answer(c)));
         }
 
         // Points the Mail.ru https hosts at this server for WebRequest and WebClient.
-        public void Redirect(params string[] hosts)
-        {
-            foreach (string host in hosts)
-            {
-                WebRequest.RegisterPrefix("https://" + host + "/", new Creator("http://127.0.0.1:" + Port + "/" + host));
-            }
-        }
+        public void Redirect(params string[] hosts) => loopback.Redirect(hosts);
 
         // The store, for the tests: the item at a path, the bytes of a file, a file or folder put there directly.
         public Item Find(string path) { lock (gate) return items.TryGetValue(path, out Item item) ? item : null; }
@@ -72,16 +58,6 @@ namespace MailRuServer
 
         // Every session ends (as when its token expires): the next API call is refused until the client logs in again.
         public void ExpireSessions() { lock (gate) sessions.Clear(); }
-
-        private void Serve()
-        {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = listener.GetContext(); } catch { return; }
-                ThreadPool.QueueUserWorkItem(_ => Answer(context));
-            }
-        }
 
         private void Answer(HttpListenerContext c)
         {
@@ -299,14 +275,7 @@ namespace MailRuServer
 
         public void Dispose()
         {
-            listener.Close();
-        }
-
-        private class Creator : IWebRequestCreate
-        {
-            private readonly string target;
-            public Creator(string target) { this.target = target; }
-            public WebRequest Create(Uri uri) { return WebRequest.CreateHttp(target + uri.PathAndQuery); }
+            loopback.Dispose();
         }
     }
 }

@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -21,7 +20,7 @@ namespace MegaServer
     public class MegaApiServer : IDisposable
     {
         public const string ApiHost = "g.api.mega.co.nz", StorageHost = "gfs1.userstorage.mega.co.nz";
-        private readonly HttpListener listener = new HttpListener();
+        private readonly StandIns.LoopbackHost loopback;
         private readonly object store = new object();
         private readonly Dictionary<string, Account> accounts = new Dictionary<string, Account>();
         private readonly Dictionary<string, Account> sessions = new Dictionary<string, Account>();
@@ -29,7 +28,6 @@ namespace MegaServer
         private readonly Dictionary<string, Upload> uploads = new Dictionary<string, Upload>();
         private readonly Dictionary<string, Upload> completed = new Dictionary<string, Upload>();
         private readonly Dictionary<string, string> downloads = new Dictionary<string, string>();
-        public int Port { get; }
         public long Quota { get; set; } = 50L << 30;
         // The next Busy API requests are answered -3 (EAGAIN), as the API does under load.
         public int Busy { get; set; }
@@ -60,23 +58,11 @@ namespace MegaServer
 
         public MegaApiServer()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            listener.Prefixes.Add("http://127.0.0.1:" + Port + "/");
-            listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
+            loopback = new StandIns.LoopbackHost(c => ThreadPool.QueueUserWorkItem(_ => Answer(c)));
         }
 
         // Points the API's and the storage server's https hosts at this server for WebRequest and WebClient.
-        public void Redirect(params string[] hosts)
-        {
-            foreach (string host in hosts)
-            {
-                WebRequest.RegisterPrefix("https://" + host + "/", new Creator("http://127.0.0.1:" + Port + "/" + host));
-            }
-        }
+        public void Redirect(params string[] hosts) => loopback.Redirect(hosts);
 
         // What a sign-up sends: the user hash (v1) or the SHA-256 of it with the salt (v2), the master key encrypted with the
         // password key, the RSA private key encrypted with the master key, and the public key. The account gets its root.
@@ -136,16 +122,6 @@ namespace MegaServer
         {
             text = text.Replace('-', '+').Replace('_', '/');
             return Convert.FromBase64String(text + new string('=', (4 - text.Length % 4) % 4));
-        }
-
-        private void Serve()
-        {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = listener.GetContext(); } catch { return; }
-                ThreadPool.QueueUserWorkItem(_ => Answer(context));
-            }
         }
 
         private void Answer(HttpListenerContext context)
@@ -379,14 +355,7 @@ namespace MegaServer
 
         public void Dispose()
         {
-            listener.Close();
-        }
-
-        private class Creator : IWebRequestCreate
-        {
-            private readonly string target;
-            public Creator(string target) { this.target = target; }
-            public WebRequest Create(Uri uri) { return WebRequest.CreateHttp(target + uri.PathAndQuery); }
+            loopback.Dispose();
         }
     }
 }

@@ -12,7 +12,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Web;
@@ -35,36 +34,23 @@ namespace NDriveServer
             public string ShareUrl, SharePassword, FileLink;
         }
 
-        private readonly HttpListener listener = new HttpListener();
+        private readonly StandIns.LoopbackHost loopback;
         private readonly object gate = new object();
         private readonly SortedDictionary<string, Item> items = new SortedDictionary<string, Item>(StringComparer.Ordinal) { { "/", new Item { IsFolder = true } } };
         private readonly HashSet<string> sessions = new HashSet<string>(), tokens = new HashSet<string>();
         private readonly string userId, password;
         private long lastNo = 1000;
         private string callback; // the JSONP callback of the request being answered (one at a time, under the gate)
-        public int Port { get; }
 
         public NDriveWebServer(string userId, string password)
         {
             this.userId = userId;
             this.password = password;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            listener.Prefixes.Add("http://127.0.0.1:" + Port + "/");
-            listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
+            loopback = new StandIns.LoopbackHost(c => ThreadPool.QueueUserWorkItem(_ => Answer(c)));
         }
 
         // Points the Naver https hosts at this server for WebRequest and WebClient.
-        public void Redirect(params string[] hosts)
-        {
-            foreach (string host in hosts)
-            {
-                WebRequest.RegisterPrefix("https://" + host + "/", new Creator("http://127.0.0.1:" + Port + "/" + host));
-            }
-        }
+        public void Redirect(params string[] hosts) => loopback.Redirect(hosts);
 
         // The cookies of a new session, as the browser log-in leaves them.
         public string NewSession()
@@ -81,16 +67,6 @@ namespace NDriveServer
         public Item Find(string path) { lock (gate) return items.TryGetValue(path, out Item item) ? item : null; }
         public void PutFile(string path, byte[] data) { lock (gate) items[path] = new Item { Data = data, No = ++lastNo }; }
         public void PutFolder(string path) { lock (gate) items[path] = new Item { IsFolder = true, No = ++lastNo }; }
-
-        private void Serve()
-        {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = listener.GetContext(); } catch { return; }
-                ThreadPool.QueueUserWorkItem(_ => Answer(context));
-            }
-        }
 
         private void Answer(HttpListenerContext c)
         {
@@ -305,14 +281,7 @@ namespace NDriveServer
 
         public void Dispose()
         {
-            listener.Close();
-        }
-
-        private class Creator : IWebRequestCreate
-        {
-            private readonly string target;
-            public Creator(string target) { this.target = target; }
-            public WebRequest Create(Uri uri) { return WebRequest.CreateHttp(target + uri.PathAndQuery); }
+            loopback.Dispose();
         }
     }
 }

@@ -12,7 +12,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -40,7 +39,7 @@ namespace OneDriveServer
         }
         private class Session { public string Id; public Item Parent; public string Name; public User User; public MemoryStream Data = new MemoryStream(); public DateTime Created, Modified; }
 
-        private readonly HttpListener listener = new HttpListener();
+        private readonly StandIns.LoopbackHost loopback;
         private readonly object store = new object();
         private readonly Dictionary<string, Item> items = new Dictionary<string, Item>();
         private readonly List<User> users = new List<User>();
@@ -55,8 +54,7 @@ namespace OneDriveServer
         private long breakUploadAt = -1;
         private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
 
-        public int Port { get; }
-        public string Address => "http://127.0.0.1:" + Port + "/";
+        public string Address => loopback.Address;
         // Children per page (Graph's default is 200).
         public int PageSize { get; set; } = 200;
         // Graph API requests allowed per second (0: no limit); above it the answer is 429 with Retry-After.
@@ -70,38 +68,11 @@ namespace OneDriveServer
 
         public GraphServer()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            listener.Prefixes.Add(Address);
-            listener.Start();
-            new Thread(() =>
-            {
-                while (listener.IsListening)
-                {
-                    HttpListenerContext context;
-                    try { context = listener.GetContext(); } catch { return; }
-                    ThreadPool.QueueUserWorkItem(_ => Handle(context));
-                }
-            }) { IsBackground = true }.Start();
+            loopback = new StandIns.LoopbackHost(c => ThreadPool.QueueUserWorkItem(_ => Handle(c)));
         }
 
         // Points the API's https hosts at this server for WebRequest and WebClient.
-        public void Redirect(params string[] hosts)
-        {
-            foreach (string host in hosts)
-            {
-                WebRequest.RegisterPrefix("https://" + host + "/", new Creator(Address + host));
-            }
-        }
-
-        private class Creator : IWebRequestCreate
-        {
-            private readonly string target;
-            public Creator(string target) { this.target = target; }
-            public WebRequest Create(Uri uri) { return WebRequest.CreateHttp(target + uri.PathAndQuery); }
-        }
+        public void Redirect(params string[] hosts) => loopback.Redirect(hosts);
 
         public User AddUser(string name, string email)
         {
@@ -657,6 +628,6 @@ namespace OneDriveServer
             return ms.ToArray();
         }
 
-        public void Dispose() { listener.Close(); }
+        public void Dispose() { loopback.Dispose(); }
     }
 }

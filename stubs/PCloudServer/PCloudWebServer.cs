@@ -11,7 +11,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -34,12 +33,11 @@ namespace PCloudServer
             public byte[] Data;
         }
 
-        private readonly HttpListener listener = new HttpListener();
+        private readonly StandIns.LoopbackHost loopback;
         private readonly string email, password;
         private readonly HashSet<string> auths = new HashSet<string>();
         private readonly Dictionary<string, long> fileLinks = new Dictionary<string, long>();
         private long nextId = 1;
-        public int Port { get; }
         public Dictionary<long, Item> Folders { get; } = new Dictionary<long, Item>();
         public Dictionary<long, Item> Files { get; } = new Dictionary<long, Item>();
 
@@ -48,23 +46,11 @@ namespace PCloudServer
             this.email = email;
             this.password = password;
             Folders[0] = new Item { Id = 0, IsFolder = true, Name = "", Created = DateTime.UtcNow, Modified = DateTime.UtcNow };
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            listener.Prefixes.Add("http://127.0.0.1:" + Port + "/");
-            listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
+            loopback = new StandIns.LoopbackHost(c => new Thread(() => Handle(c)) { IsBackground = true }.Start());
         }
 
         // Points pCloud's https hosts (the API and the file hosts) at this server for WebRequest and WebClient.
-        public void Redirect(params string[] hosts)
-        {
-            foreach (string host in hosts)
-            {
-                WebRequest.RegisterPrefix("https://" + host + "/", new Creator("http://127.0.0.1:" + Port + "/" + host));
-            }
-        }
+        public void Redirect(params string[] hosts) => loopback.Redirect(hosts);
 
         // The auth token that an earlier log-in of the account left (what the provider keeps in the account).
         public string NewAuth()
@@ -102,16 +88,6 @@ namespace PCloudServer
         private IEnumerable<Item> Children(long folder) => Folders.Values.Where(f => f.Id != 0 && f.ParentId == folder).Concat(Files.Values.Where(f => f.ParentId == folder)).ToList();
 
         private bool Within(long folder, long ancestor) => folder == ancestor || (folder != 0 && Within(Folders[folder].ParentId, ancestor));
-
-        private void Serve()
-        {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = listener.GetContext(); } catch { return; }
-                new Thread(() => Handle(context)) { IsBackground = true }.Start();
-            }
-        }
 
         private void Handle(HttpListenerContext context)
         {
@@ -360,14 +336,7 @@ namespace PCloudServer
 
         public void Dispose()
         {
-            listener.Close();
-        }
-
-        private class Creator : IWebRequestCreate
-        {
-            private readonly string target;
-            public Creator(string target) { this.target = target; }
-            public WebRequest Create(Uri uri) { return WebRequest.CreateHttp(target + uri.PathAndQuery); }
+            loopback.Dispose();
         }
     }
 }

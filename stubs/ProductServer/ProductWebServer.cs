@@ -5,16 +5,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 
 namespace ProductServer
 {
     public class ProductWebServer : IDisposable
     {
-        private readonly HttpListener listener = new HttpListener();
-        public int Port { get; }
+        private readonly StandIns.LoopbackHost loopback;
         public List<KeyValuePair<string, string>> Received { get; } = new List<KeyValuePair<string, string>>();
 
         // The version check's answer: null means "ok" (up to date), else this update URL.
@@ -22,54 +19,31 @@ namespace ProductServer
 
         public ProductWebServer()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            listener.Prefixes.Add("http://127.0.0.1:" + Port + "/");
-            listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
+            loopback = new StandIns.LoopbackHost(Serve);
         }
 
         // Points the product's https hosts at this server for WebRequest and WebClient.
-        public void Redirect(params string[] hosts)
-        {
-            foreach (string host in hosts)
-            {
-                WebRequest.RegisterPrefix("https://" + host + "/", new Creator("http://127.0.0.1:" + Port + "/" + host));
-            }
-        }
+        public void Redirect(params string[] hosts) => loopback.Redirect(hosts);
 
-        private void Serve()
+        // Answers each request in turn, on the listener's thread.
+        private void Serve(HttpListenerContext context)
         {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = listener.GetContext(); } catch { return; }
-                string body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
-                string path = context.Request.Url.AbsolutePath;
-                lock (Received) Received.Add(new KeyValuePair<string, string>(path + context.Request.Url.Query, body));
-                string answer = "";
-                if (path.EndsWith("/store/checklic.php") || path.EndsWith("/store/activate.php")) answer = "Invalid license key";
-                else if (path.EndsWith("/checkversion/")) answer = LatestVersionUrl ?? "ok";
-                else if (path.StartsWith("/download.filesync-app.example/")) answer = "MZ update of " + path;
-                byte[] bytes = Encoding.UTF8.GetBytes(answer);
-                context.Response.ContentType = "text/plain";
-                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                context.Response.Close();
-            }
+            string body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
+            string path = context.Request.Url.AbsolutePath;
+            lock (Received) Received.Add(new KeyValuePair<string, string>(path + context.Request.Url.Query, body));
+            string answer = "";
+            if (path.EndsWith("/store/checklic.php") || path.EndsWith("/store/activate.php")) answer = "Invalid license key";
+            else if (path.EndsWith("/checkversion/")) answer = LatestVersionUrl ?? "ok";
+            else if (path.StartsWith("/download.filesync-app.example/")) answer = "MZ update of " + path;
+            byte[] bytes = Encoding.UTF8.GetBytes(answer);
+            context.Response.ContentType = "text/plain";
+            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            context.Response.Close();
         }
 
         public void Dispose()
         {
-            listener.Close();
-        }
-
-        private class Creator : IWebRequestCreate
-        {
-            private readonly string target;
-            public Creator(string target) { this.target = target; }
-            public WebRequest Create(Uri uri) { return WebRequest.CreateHttp(target + uri.PathAndQuery); }
+            loopback.Dispose();
         }
     }
 }

@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Web;
@@ -31,14 +30,13 @@ namespace YandexServer
             public byte[] Data;
         }
 
-        private readonly HttpListener listener = new HttpListener();
+        private readonly StandIns.LoopbackHost loopback;
         private readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
         private readonly string login;
         private readonly Dictionary<string, DateTime> accessTokens = new Dictionary<string, DateTime>();
         private readonly HashSet<string> refreshTokens = new HashSet<string>();
         private readonly Dictionary<string, string> links = new Dictionary<string, string>(); // download/upload token -> path
         private readonly Dictionary<string, string> operations = new Dictionary<string, string>(); // id -> status
-        public int Port { get; }
         public Dictionary<string, Item> Items { get; } = new Dictionary<string, Item>();
         public int OperationPolls { get; private set; }
 
@@ -46,23 +44,11 @@ namespace YandexServer
         {
             this.login = login;
             Items["/"] = new Item { Path = "/", IsDir = true, Created = DateTime.UtcNow, Modified = DateTime.UtcNow };
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            listener.Prefixes.Add("http://127.0.0.1:" + Port + "/");
-            listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
+            loopback = new StandIns.LoopbackHost(c => new Thread(() => Handle(c)) { IsBackground = true }.Start());
         }
 
         // Points Yandex's https hosts at this server for WebRequest and WebClient.
-        public void Redirect(params string[] hosts)
-        {
-            foreach (string host in hosts)
-            {
-                WebRequest.RegisterPrefix("https://" + host + "/", new Creator("http://127.0.0.1:" + Port + "/" + host));
-            }
-        }
+        public void Redirect(params string[] hosts) => loopback.Redirect(hosts);
 
         // The tokens that an earlier sign-in of the account left: an access token valid for the given time, and a refresh token.
         public string IssueTokens(TimeSpan life, out string refresh)
@@ -108,16 +94,6 @@ namespace YandexServer
         private static string Clean(string path) => path == null ? null : path.StartsWith("disk:") ? path.Substring(5) : path;
 
         private List<Item> Tree(string path) => Items.Values.Where(i => i.Path == path || i.Path.StartsWith(path + "/")).ToList();
-
-        private void Serve()
-        {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = listener.GetContext(); } catch { return; }
-                new Thread(() => Handle(context)) { IsBackground = true }.Start();
-            }
-        }
 
         private void Handle(HttpListenerContext context)
         {
@@ -331,14 +307,7 @@ namespace YandexServer
 
         public void Dispose()
         {
-            listener.Close();
-        }
-
-        private class Creator : IWebRequestCreate
-        {
-            private readonly string target;
-            public Creator(string target) { this.target = target; }
-            public WebRequest Create(Uri uri) { return WebRequest.CreateHttp(target + uri.PathAndQuery); }
+            loopback.Dispose();
         }
     }
 }
