@@ -12,7 +12,6 @@ using System.Windows.Forms;
 using Accounts;
 using BoxServer;
 using BoxStorage;
-using CloudClipboard;
 using CloudDrive.Sync;
 using CloudTransfer2;
 using Core;
@@ -46,10 +45,7 @@ namespace CydeTro.Tests
                 account.SetProperty("Box.AccessToken", JsonEncoder.EncodeString("expired"));
                 account.SetProperty("Box.RefreshToken", JsonEncoder.EncodeString(server.RefreshToken));
                 account.SetProperty("Box.ExpireTime", DateTime.Now.AddHours(-1));
-                var disk = TransferManager.GetInstance().GetPendingTasks();
-                disk.OnDriveAdded(account);
-                service = TransferManager.GetInstance().GetManagerForProvider(disk);
-                Assert.True((bool)service.Connect());
+                service = Jobs.Disk(account);
             }
         }
 
@@ -69,43 +65,12 @@ namespace CydeTro.Tests
         private static T Real<T>(StorageNode merged) where T : StorageNode =>
             (T)(merged is MergedFolder d ? (StorageNode)d.GetReadOnlyChildren()[0] : ((MergedFile)merged).Files()[0]);
 
-        // Runs an explorer action and waits (bounded) for the tasks it queued; the WPF task window it opens after is let fail.
-        private static void Queued(Action action)
-        {
-            var tree = TransferManager.GetInstance().GetSettings();
-            List<TransferTask> before;
-            lock (tree.RootTasks) before = tree.RootTasks.ToList();
-            try { action(); }
-            catch (TypeInitializationException e) when (e.TypeName == "Dialogs2.DialogService") { }
-            List<TransferTask> added;
-            lock (tree.RootTasks) added = tree.RootTasks.Except(before).ToList();
-            Assert.NotEmpty(added);
-            Func<TransferTask, bool> done = t => t.SubTasks != null ? !t.IsUnfinished() : t.State == TaskState.Completed || t.State == TaskState.Error;
-            var until = DateTime.UtcNow.AddSeconds(60);
-            while (!added.All(done) && DateTime.UtcNow < until) Thread.Sleep(100);
-            Assert.All(added, t => Assert.True(done(t) && t.State != TaskState.Error, t.GetType().Name + " " + t.State + " " + t.GetErrorMessage()));
-        }
-
-        private static void Drop(Folder target, List<StorageNode> items, DragDropEffects effect) =>
-            CloudFileService.HandleDrop(target, new DragEventArgs((DataObject)ClipboardService.Instance.CreateDragData(items), 0, 0, 0, DragDropEffects.Copy | DragDropEffects.Move, effect), false, false);
-
-        private static string LocalFile(int size, DateTime modified)
-        {
-            string path = Path.Combine(Sandbox.Folder, "box-" + Guid.NewGuid().ToString("N"));
-            File.WriteAllBytes(path, Enumerable.Range(0, size).Select(i => (byte)(i * 31 + i / 7)).ToArray());
-            File.SetLastWriteTimeUtc(path, modified);
-            return path;
-        }
+        private static string LocalFile(int size, DateTime modified) => Jobs.Local(Enumerable.Range(0, size).Select(i => (byte)(i * 31 + i / 7)).ToArray(), modified);
 
         private static TransferTask Upload(Folder folder, string local) =>
             new CloudUpload2.UploadTask(folder, local, new FileCopyConflicts.CopyBatch(folder, new List<string> { local }), service, null, false, false, false, null);
 
-        private static void Run(TransferTask task)
-        {
-            service.SubscribeTask(task);
-            for (int i = 0; i < 1200 && task.State != TaskState.Completed && task.State != TaskState.Error; i++) Thread.Sleep(100);
-            Assert.True(task.State == TaskState.Completed, task.State + " " + task.GetErrorMessage());
-        }
+        private static void Run(TransferTask task) => Jobs.Run(service, task);
 
         [Fact]
         public void ConnectRefreshesTheStoredTokenAndReadsQuotaAndRoot()
@@ -187,8 +152,8 @@ namespace CydeTro.Tests
             var sub = server.AddFolder(item.Id, "one");
             var file = server.AddFile(item.Id, "f.txt", new byte[] { 1 });
             Assert.True(folder.IsLoaded());
-            Queued(() => service.CreateFolderAt(folder.FindSubFolder("one"), "two"));
-            Queued(() => service.CreateFolderAt(folder.FindFile("f.txt"), "g.txt"));
+            SftpTests.Queued(() => service.CreateFolderAt(folder.FindSubFolder("one"), "two"));
+            SftpTests.Queued(() => service.CreateFolderAt(folder.FindFile("f.txt"), "g.txt"));
             Assert.Equal("two", sub.Name);
             Assert.Equal("g.txt", file.Name);
         }
@@ -207,10 +172,10 @@ namespace CydeTro.Tests
             Folder from = service.GetFolder("root/" + item.Name + "/src");
             Assert.True(from.IsLoaded());
             var items = new List<StorageNode> { from.FindFile("f.txt"), from.FindSubFolder("sub") };
-            Queued(() => Drop(folder.FindSubFolder("copied"), items, DragDropEffects.Copy));
+            SftpTests.Queued(() => Jobs.Drop(folder.FindSubFolder("copied"), items, DragDropEffects.Copy));
             Assert.Equal(new byte[] { 1, 2 }, server.Find(copied.Id, "f.txt").Content);
             Assert.Equal(new byte[] { 7 }, server.Find(server.Find(copied.Id, "sub").Id, "inner.txt").Content);
-            Queued(() => Drop(folder.FindSubFolder("moved"), items, DragDropEffects.Move));
+            SftpTests.Queued(() => Jobs.Drop(folder.FindSubFolder("moved"), items, DragDropEffects.Move));
             Assert.Equal(moved.Id, file.ParentId);
             Assert.Equal(moved.Id, sub.ParentId);
             Assert.Empty(server.Children(src.Id));
@@ -224,7 +189,7 @@ namespace CydeTro.Tests
             var inner = server.AddFile(server.AddFolder(tree.Id, "deeper").Id, "a.txt", new byte[1]);
             server.AddFile(item.Id, "b.txt", new byte[1]);
             Assert.True(folder.IsLoaded());
-            Queued(() => service.EnqueueItems(new StorageNode[] { folder.FindSubFolder("tree"), folder.FindFile("b.txt") }));
+            SftpTests.Queued(() => service.EnqueueItems(new StorageNode[] { folder.FindSubFolder("tree"), folder.FindFile("b.txt") }));
             Assert.Empty(server.Children(item.Id));
             Assert.Null(server.Get(inner.Id));
         }
@@ -280,7 +245,7 @@ namespace CydeTro.Tests
             Assert.True(folder.IsLoaded());
             string local = Path.Combine(Sandbox.Folder, "boxdown-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(local);
-            Queued(() => CloudFileService.BuildTasks(new List<StorageNode> { folder.FindFile("d.bin") }, local, false));
+            SftpTests.Queued(() => CloudFileService.BuildTasks(new List<StorageNode> { folder.FindFile("d.bin") }, local, false));
             Assert.Equal(second, File.ReadAllBytes(Path.Combine(local, "d.bin")));
             var box = Real<FileEntry>(folder.FindFile("d.bin"));
             Assert.Equal(second, Fetch(new BoxDownloads.BoxFileDownloader(box), second.Take(20000).ToArray()));

@@ -21,6 +21,7 @@ using Imaging2;
 using ProcessState;
 using Transfers;
 using Xunit;
+using static CydeTro.Tests.Jobs;
 
 namespace CydeTro.Tests
 {
@@ -43,10 +44,7 @@ namespace CydeTro.Tests
                 account.SetProperty("Dropbox.AccessToken", JsonEncoder.EncodeString(server.IssueToken(TimeSpan.Zero)));
                 account.SetProperty("Dropbox.RefreshToken", JsonEncoder.EncodeString(server.RefreshToken));
                 account.SetProperty("Dropbox.ExpireTime", DateTime.Now.AddHours(-1));
-                AccountProvider disk = TransferManager.GetInstance().GetPendingTasks();
-                disk.OnDriveAdded(account);
-                service = TransferManager.GetInstance().GetManagerForProvider(disk);
-                Assert.True((bool)service.Connect());
+                service = Jobs.Disk(account);
             }
         }
 
@@ -63,30 +61,13 @@ namespace CydeTro.Tests
             return folder;
         }
 
-        private static byte[] Bytes(int size, int seed = 7) => Enumerable.Range(0, size).Select(i => (byte)(i * seed)).ToArray();
+        private static void Run(TransferTask task) => Jobs.Run(service, task);
 
-        private static void Run(TransferTask task)
-        {
-            service.SubscribeTask(task);
-            for (int i = 0; i < 300 && task.State != TaskState.Completed && task.State != TaskState.Error; i++) Thread.Sleep(100);
-            Assert.True(task.State == TaskState.Completed, task.State + " " + task.GetErrorMessage());
-        }
-
-        private static void WaitFor(Func<bool> done)
-        {
-            for (int i = 0; i < 300 && !done(); i++)
-            {
-                Application.DoEvents();
-                Thread.Sleep(50);
-            }
-            Assert.True(done());
-        }
+        private static void WaitFor(Func<bool> done) => Jobs.WaitFor(done, true);
 
         private static string Upload(Folder folder, byte[] data, DateTime modified)
         {
-            string local = Path.Combine(Sandbox.Folder, "up-" + Guid.NewGuid().ToString("N"));
-            File.WriteAllBytes(local, data);
-            File.SetLastWriteTimeUtc(local, modified);
+            string local = Local(data, modified);
             Run(new CloudUpload2.UploadTask(folder, local, new FileCopyConflicts.CopyBatch(folder, new List<string> { local }), service, null, false, false, false, null));
             return Path.GetFileName(local);
         }

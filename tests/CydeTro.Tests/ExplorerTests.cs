@@ -73,15 +73,7 @@ namespace CydeTro.Tests
             SynchronizationContext.SetSynchronizationContext(before);
         }
 
-        private static void Pump(Func<bool> done)
-        {
-            for (int i = 0; i < 300 && !done(); i++)
-            {
-                Application.DoEvents();
-                Thread.Sleep(50);
-            }
-            Assert.True(done());
-        }
+        private static void Pump(Func<bool> done) => Jobs.WaitFor(done, true);
 
         private string[] Names() => Enumerable.Range(0, list.VirtualListSize).Select(i => list.Items[i].Text).ToArray();
 

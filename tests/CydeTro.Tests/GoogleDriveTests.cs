@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Accounts;
 using CloudDrive.Sync;
 using CloudTransfer2;
@@ -23,6 +22,7 @@ using Storage.Merged;
 using SyncEngine;
 using Transfers;
 using Xunit;
+using static CydeTro.Tests.Jobs;
 using Item = GoogleDriveServer.GoogleDriveWebServer.Item;
 
 namespace CydeTro.Tests
@@ -51,10 +51,7 @@ namespace CydeTro.Tests
                 // what the sign-in stored: the refresh token, and no access token that is still valid
                 account = new AccountInfo { Provider = "GoogleDrive", Name = "google" };
                 account.SetProperty("GoogleDrive.RefreshToken", JsonEncoder.EncodeString(server.RefreshToken));
-                AccountProvider disk = TransferManager.GetInstance().GetPendingTasks();
-                disk.OnDriveAdded(account);
-                service = TransferManager.GetInstance().GetManagerForProvider(disk);
-                Assert.True((bool)service.Connect());
+                service = Jobs.Disk(account);
                 drive = (GoogleDriveStorage)((MergedFolder)service.GetFolder("root")).EnumerateProviders().Single();
             }
         }
@@ -70,20 +67,7 @@ namespace CydeTro.Tests
             return folder;
         }
 
-        private static byte[] Bytes(int size, int seed = 7) => Enumerable.Range(0, size).Select(i => (byte)(i * seed)).ToArray();
-
-        private static void Run(TransferTask task, int seconds = 30)
-        {
-            service.SubscribeTask(task);
-            for (int i = 0; i < seconds * 10 && task.State != TaskState.Completed && task.State != TaskState.Error; i++) Thread.Sleep(100);
-            Assert.True(task.State == TaskState.Completed, task.State + " " + task.GetErrorMessage());
-        }
-
-        private static void WaitFor(Func<bool> done, int seconds = 30)
-        {
-            for (int i = 0; i < seconds * 10 && !done(); i++) Thread.Sleep(100);
-            Assert.True(done());
-        }
+        private static void Run(TransferTask task) => Jobs.Run(service, task);
 
         private static List<Item> Children(Item parent) => server.Items.Values.Where(i => i.Parents.Contains(parent.Id)).ToList();
 
@@ -218,9 +202,9 @@ namespace CydeTro.Tests
             server.BreakUploadAt = breakAt;
             TransferTask task = Upload(folder, local, false);
             service.SubscribeTask(task);
-            WaitFor(() => task.State == TaskState.Error, 60);
+            WaitFor(() => task.State == TaskState.Error);
             task.Retries = 0; // as if the queue's wait after a failure (40 s per try) were over
-            WaitFor(() => task.State == TaskState.Completed, 60);
+            WaitFor(() => task.State == TaskState.Completed);
             Assert.Equal(data, server.Find(item.Id, Path.GetFileName(local)).Content);
             Assert.Contains(server.Log, l => l.EndsWith("bytes 10485760-11534335/11534336"));
             Assert.Contains(server.Log, l => l.EndsWith("bytes */11534336"));

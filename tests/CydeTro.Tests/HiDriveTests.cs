@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Accounts;
 using CloudDrive.Sync;
 using CloudTransfer2;
@@ -20,6 +19,7 @@ using Http;
 using ProcessState;
 using Transfers;
 using Xunit;
+using static CydeTro.Tests.Jobs;
 
 namespace CydeTro.Tests
 {
@@ -35,10 +35,7 @@ namespace CydeTro.Tests
                 if (hd != null) return;
                 Server.Redirect("api.hidrive.strato.com", "www.hidrive.strato.com");
                 Sandbox.StartQueue();
-                AccountProvider disk = TransferManager.GetInstance().GetPendingTasks();
-                disk.OnDriveAdded(Account(false, out _));
-                hd = TransferManager.GetInstance().GetManagerForProvider(disk);
-                Assert.True((bool)hd.Connect());
+                hd = Jobs.Disk(Account(false, out _));
             }
         }
 
@@ -61,20 +58,7 @@ namespace CydeTro.Tests
             return hd.GetFolder("root/" + node.Name);
         }
 
-        private static void Run(TransferTask task)
-        {
-            hd.SubscribeTask(task);
-            for (int i = 0; i < 300 && task.State != TaskState.Completed && task.State != TaskState.Error; i++) Thread.Sleep(100);
-            Assert.True(task.State == TaskState.Completed, task.State + " " + task.GetErrorMessage());
-        }
-
-        private static void WaitFor(Func<bool> done)
-        {
-            for (int i = 0; i < 300 && !done(); i++) Thread.Sleep(100);
-            Assert.True(done());
-        }
-
-        private static byte[] Bytes(int size) => Enumerable.Range(0, size).Select(i => (byte)(i * 7)).ToArray();
+        private static void Run(TransferTask task) => Jobs.Run(hd, task);
 
         private static string Names(HiDriveApiServer.Node dir) => string.Join(",", Server.Children(dir).Select(n => n.Name));
 

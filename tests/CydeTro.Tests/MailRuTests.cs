@@ -9,7 +9,6 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Accounts;
-using CloudClipboard;
 using CloudDrive.Sync;
 using CloudTransfer2;
 using DiskAccounts;
@@ -22,6 +21,7 @@ using MailRuServer;
 using ProcessState;
 using Transfers;
 using Xunit;
+using static CydeTro.Tests.Jobs;
 
 namespace CydeTro.Tests
 {
@@ -45,10 +45,7 @@ namespace CydeTro.Tests
             {
                 if (service != null) return;
                 // as ClusterViewModel.addDisk does: the account joins a new disk, then the disk's service connects
-                AccountProvider disk = TransferManager.GetInstance().GetPendingTasks();
-                disk.OnDriveAdded(Account(Password));
-                service = TransferManager.GetInstance().GetManagerForProvider(disk);
-                Assert.True((bool)service.Connect());
+                service = Jobs.Disk(Account(Password));
             }
         }
 
@@ -75,11 +72,6 @@ namespace CydeTro.Tests
             Assert.True(folder.IsLoaded());
             return folder;
         }
-
-        private static byte[] Bytes(int size) => Enumerable.Range(0, size).Select(i => (byte)(i * 7)).ToArray();
-
-        private static void Drop(Folder target, IEnumerable<StorageNode> items, DragDropEffects effect) =>
-            CloudFileService.HandleDrop(target, new DragEventArgs((DataObject)ClipboardService.Instance.CreateDragData(items.ToList()), 0, 0, 0, DragDropEffects.Copy | DragDropEffects.Move, effect), false, false);
 
         // An account stored in Accounts.xml loads into a disk as the Mail.ru provider, logs in and lists its root.
         // A folder of 4001 files comes in two pages (limit 4000); the quota is the store's.

@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Windows.Forms;
 using Accounts;
 using CloudDrive.Sync;
@@ -22,6 +21,7 @@ using ProcessState;
 using Storage.Merged;
 using Transfers;
 using Xunit;
+using static CydeTro.Tests.Jobs;
 
 namespace CydeTro.Tests
 {
@@ -46,10 +46,7 @@ namespace CydeTro.Tests
             {
                 if (service != null) return;
                 Sandbox.StartQueue();
-                var disk = TransferManager.GetInstance().GetPendingTasks();
-                disk.OnDriveAdded(Account(User, Password));
-                service = TransferManager.GetInstance().GetManagerForProvider(disk);
-                Assert.True((bool)service.Connect());
+                service = Jobs.Disk(Account(User, Password));
             }
         }
 
@@ -74,18 +71,7 @@ namespace CydeTro.Tests
 
         private static byte[] Bytes(int size, int seed) => Enumerable.Range(0, size).Select(i => (byte)(i * seed + i / 256)).ToArray();
 
-        private static void Run(TransferTask task)
-        {
-            service.SubscribeTask(task);
-            for (int i = 0; i < 300 && task.State != TaskState.Completed && task.State != TaskState.Error; i++) Thread.Sleep(100);
-            Assert.True(task.State == TaskState.Completed, task.State + " " + task.GetErrorMessage());
-        }
-
-        private static void WaitFor(Func<bool> done)
-        {
-            for (int i = 0; i < 300 && !done(); i++) Thread.Sleep(100);
-            Assert.True(done());
-        }
+        private static void Run(TransferTask task) => Jobs.Run(service, task);
 
         private static string Download(FileEntry file, string part = null)
         {

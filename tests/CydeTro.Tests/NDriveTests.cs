@@ -10,7 +10,6 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Accounts;
-using CloudClipboard;
 using CloudDrive.Sync;
 using CloudTransfer2;
 using DiskAccounts;
@@ -22,6 +21,7 @@ using Imaging2;
 using NDrive;
 using NDriveServer;
 using Xunit;
+using static CydeTro.Tests.Jobs;
 
 namespace CydeTro.Tests
 {
@@ -45,10 +45,7 @@ namespace CydeTro.Tests
             {
                 if (service != null) return;
                 // as ClusterViewModel.addDisk does: the account joins a new disk, then the disk's service connects
-                AccountProvider disk = TransferManager.GetInstance().GetPendingTasks();
-                disk.OnDriveAdded(Account(store.NewSession()));
-                service = TransferManager.GetInstance().GetManagerForProvider(disk);
-                Assert.True((bool)service.Connect());
+                service = Jobs.Disk(Account(store.NewSession()));
             }
         }
 
@@ -75,11 +72,6 @@ namespace CydeTro.Tests
             Assert.True(folder.IsLoaded());
             return folder;
         }
-
-        private static byte[] Bytes(int size) => Enumerable.Range(0, size).Select(i => (byte)(i * 7)).ToArray();
-
-        private static void Drop(Folder target, IEnumerable<StorageNode> items, DragDropEffects effect) =>
-            CloudFileService.HandleDrop(target, new DragEventArgs((DataObject)ClipboardService.Instance.CreateDragData(items.ToList()), 0, 0, 0, DragDropEffects.Copy | DragDropEffects.Move, effect), false, false);
 
         // Answers the next modal dialogs as the user would: each gets its texts typed in, then OK.
         private static EventHandler Answer(params string[][] answers)

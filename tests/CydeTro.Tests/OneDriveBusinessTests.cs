@@ -9,6 +9,7 @@ using Core;
 using Folders;
 using OneDriveServer;
 using Xunit;
+using static CydeTro.Tests.Jobs;
 
 namespace CydeTro.Tests
 {

@@ -25,6 +25,7 @@ using ProcessState;
 using Storage.Merged;
 using Transfers;
 using Xunit;
+using static CydeTro.Tests.Jobs;
 
 namespace CydeTro.Tests
 {
@@ -79,8 +80,7 @@ namespace CydeTro.Tests
                     GraphStandIn.SignIn(account, User, TimeSpan.FromHours(1), TokenPrefix);
                     // as ClusterViewModel.addDisk does: the account joins a disk, then the disk's service connects
                     disk = disks[GetType()] = TransferManager.GetInstance().GetPendingTasks();
-                    disk.OnDriveAdded(account);
-                    Assert.True((bool)TransferManager.GetInstance().GetManagerForProvider(disk).Connect());
+                    Jobs.Disk(disk, account);
                 }
             }
             service = TransferManager.GetInstance().GetManagerForProvider(disk);
@@ -88,24 +88,7 @@ namespace CydeTro.Tests
 
         protected CloudDrive2 Provider() => ((DiskCollection)disk.GetSession()).GetAccountsView().Single().Key;
 
-        private protected void Run(TransferTask task)
-        {
-            service.SubscribeTask(task);
-            WaitFor(() => task.State == TaskState.Completed || task.State == TaskState.Error);
-            Assert.True(task.State == TaskState.Completed, task.State + " " + task.GetErrorMessage());
-        }
-
-        protected static void WaitFor(Func<bool> done, bool pump = false)
-        {
-            for (int i = 0; i < 400 && !done(); i++)
-            {
-                if (pump) Application.DoEvents();
-                Thread.Sleep(50);
-            }
-            Assert.True(done());
-        }
-
-        protected static byte[] Bytes(int size, int seed = 7) => Enumerable.Range(0, size).Select(i => (byte)(i * seed)).ToArray();
+        private protected void Run(TransferTask task) => Jobs.Run(service, task);
 
         // A fresh folder made through the disk, and its item on the server.
         protected Folder NewFolder(out GraphServer.Item item)
@@ -115,14 +98,6 @@ namespace CydeTro.Tests
             item = Server.Find(User.Drive.Root, name);
             Assert.True(item.IsFolder);
             return service.GetFolder("root/" + name);
-        }
-
-        protected static string Local(byte[] data, DateTime modified)
-        {
-            string local = Path.Combine(Sandbox.Folder, "up-" + Guid.NewGuid().ToString("N"));
-            File.WriteAllBytes(local, data);
-            File.SetLastWriteTimeUtc(local, modified);
-            return local;
         }
 
         private protected TransferTask Upload(Folder folder, string local) =>

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Windows.Forms;
 using Accounts;
 using CloudDrive.Sync;
@@ -22,6 +21,7 @@ using ProcessState;
 using SyncEngine;
 using Transfers;
 using Xunit;
+using static CydeTro.Tests.Jobs;
 using Item = PCloudServer.PCloudWebServer.Item;
 
 namespace CydeTro.Tests
@@ -41,10 +41,7 @@ namespace CydeTro.Tests
                 Server.Redirect(PCloudWebServer.FileHosts.Concat(new[] { PCloudWebServer.ApiHost }).ToArray());
                 Sandbox.StartQueue();
                 // a disk of its own holding the account, as ClusterViewModel.addDisk adds it; then the disk's service connects
-                AccountProvider disk = TransferManager.GetInstance().GetPendingTasks();
-                disk.OnDriveAdded(Account(Password, Server.NewAuth()));
-                service = TransferManager.GetInstance().GetManagerForProvider(disk);
-                Assert.True((bool)service.Connect());
+                service = Jobs.Disk(Account(Password, Server.NewAuth()));
             }
         }
 
@@ -62,20 +59,7 @@ namespace CydeTro.Tests
 
         private static AccountInfo Member() => ((DiskCollection)((AccountProvider)service.Provider).GetSession()).GetAccountsView().Single().Value;
 
-        private static void Run(TransferTask task)
-        {
-            service.SubscribeTask(task);
-            for (int i = 0; i < 300 && task.State != TaskState.Completed && task.State != TaskState.Error; i++) Thread.Sleep(100);
-            Assert.True(task.State == TaskState.Completed, task.State + " " + task.GetErrorMessage());
-        }
-
-        private static void WaitFor(Func<bool> done)
-        {
-            for (int i = 0; i < 300 && !done(); i++) Thread.Sleep(100);
-            Assert.True(done());
-        }
-
-        private static byte[] Bytes(int size) => Enumerable.Range(0, size).Select(i => (byte)(i * 7)).ToArray();
+        private static void Run(TransferTask task) => Jobs.Run(service, task);
 
         // A fresh folder made through the disk (createfolder), with the given files and subfolders put on the server, listed.
         private static Folder NewFolder(out Item item, params string[] files)

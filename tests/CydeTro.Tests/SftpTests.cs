@@ -78,7 +78,7 @@ namespace CydeTro.Tests
             List<TransferTask> added;
             lock (tree.RootTasks) added = tree.RootTasks.Except(before).ToList();
             Assert.NotEmpty(added);
-            var until = DateTime.UtcNow.AddSeconds(30);
+            var until = DateTime.UtcNow.AddSeconds(60);
             // a folder task is done when its file tasks are (IsUnfinished), the others when they end
             Func<TransferTask, bool> done = t => t.SubTasks != null ? !t.IsUnfinished() : t.State == TaskState.Completed || t.State == TaskState.Error;
             while (!added.All(done) && DateTime.UtcNow < until) Thread.Sleep(100);

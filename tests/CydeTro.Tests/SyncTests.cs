@@ -199,11 +199,7 @@ namespace CydeTro.Tests
             }
         }
 
-        private static void Pump(Func<bool> done)
-        {
-            for (int i = 0; i < 1200 && !done(); i++) { Application.DoEvents(); Thread.Sleep(50); }
-            Assert.True(done());
-        }
+        private static void Pump(Func<bool> done) => Jobs.WaitFor(done, true);
 
         // The sync window from the main window's Sync button: local folder against the disk's WebDAV folder, compare, one action turned, run, job saved and loaded.
         [Fact]

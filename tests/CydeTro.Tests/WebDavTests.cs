@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Accounts;
 using CloudDrive.Sync;
 using CloudTransfer2;
@@ -15,6 +14,7 @@ using Imaging2;
 using ProcessState;
 using Transfers;
 using Xunit;
+using static CydeTro.Tests.Jobs;
 
 namespace CydeTro.Tests
 {
@@ -59,22 +59,6 @@ namespace CydeTro.Tests
             return account;
         }
 
-        // As ClusterViewModel.addDisk does: the account joins the disk, then the disk's service connects.
-        private static CloudFileService Disk(AccountProvider disk, AccountInfo account)
-        {
-            disk.OnDriveAdded(account);
-            CloudFileService service = TransferManager.GetInstance().GetManagerForProvider(disk);
-            Assert.True((bool)service.Connect());
-            return service;
-        }
-
-        private static void Run(CloudFileService service, TransferTask task)
-        {
-            service.SubscribeTask(task);
-            for (int i = 0; i < 300 && task.State != TaskState.Completed && task.State != TaskState.Error; i++) Thread.Sleep(100);
-            Assert.True(task.State == TaskState.Completed, task.State + " " + task.GetErrorMessage());
-        }
-
         // A fresh folder on the WebDAV server, listed in the disk; its path on disk under f.Dav.Root.
         private Folder NewDavFolder(out string path)
         {
@@ -85,19 +69,13 @@ namespace CydeTro.Tests
             return dav.GetFolder("root/" + name);
         }
 
-        private static void WaitFor(Func<bool> done)
-        {
-            for (int i = 0; i < 300 && !done(); i++) Thread.Sleep(100);
-            Assert.True(done());
-        }
-
         // Files the test writes belong to the server's user, as if uploaded.
         private static void Own(string path, string user) => Processes.Run("chown", "-R " + user + " " + path);
 
         private static string Put(string folder, string name, int size)
         {
             string path = Path.Combine(folder, name);
-            File.WriteAllBytes(path, Enumerable.Range(0, size).Select(i => (byte)(i * 7)).ToArray());
+            File.WriteAllBytes(path, Bytes(size));
             return path;
         }
 

@@ -17,6 +17,7 @@ using Imaging2;
 using ProcessState;
 using Transfers;
 using Xunit;
+using static CydeTro.Tests.Jobs;
 using YandexServer;
 
 namespace CydeTro.Tests
@@ -36,10 +37,7 @@ namespace CydeTro.Tests
                 Server.Redirect(YandexWebServer.Hosts);
                 Sandbox.StartQueue();
                 // a disk of its own holding the account, as ClusterViewModel.addDisk adds it; then the disk's service connects
-                AccountProvider disk = TransferManager.GetInstance().GetPendingTasks();
-                disk.OnDriveAdded(Account(TimeSpan.FromDays(365)));
-                service = TransferManager.GetInstance().GetManagerForProvider(disk);
-                Assert.True((bool)service.Connect());
+                service = Jobs.Disk(Account(TimeSpan.FromDays(365)));
             }
         }
 
@@ -56,14 +54,7 @@ namespace CydeTro.Tests
 
         private static string Token(AccountInfo account) => JsonEncoder.DecodeString(account.GetStringProperty("Yandex.Token", ""));
 
-        private static void Run(TransferTask task)
-        {
-            service.SubscribeTask(task);
-            for (int i = 0; i < 300 && task.State != TaskState.Completed && task.State != TaskState.Error; i++) Thread.Sleep(100);
-            Assert.True(task.State == TaskState.Completed, task.State + " " + task.GetErrorMessage());
-        }
-
-        private static byte[] Bytes(int size) => Enumerable.Range(0, size).Select(i => (byte)(i * 7)).ToArray();
+        private static void Run(TransferTask task) => Jobs.Run(service, task);
 
         // A fresh folder made through the disk (PUT /disk/resources), with the given files and folders ("x/") put on the server, listed.
         private static Folder NewFolder(out string path, params string[] items)
