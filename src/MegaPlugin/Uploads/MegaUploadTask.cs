@@ -67,7 +67,7 @@ namespace Uploads
         // The storage server answers the last chunk with the completion handle (or a negative error code).
         protected override bool IsValidResponse(string response)
         {
-            if (response.Length == 0 || response.StartsWith("-"))
+            if (response.Length == 0 || (int.TryParse(response, out int code) && code < 0)) // an error number; a completion handle may start with "-" too
             {
                 return false;
             }
