@@ -213,7 +213,7 @@ namespace fgeVWirEGUpXup9bGVC
         {
             try
             {
-                string rnew = "[{\"h\":\"" + Id + "\",\"t\":0,\"a\":\"" + attributes + "\",\"k\":\":" + nodeKey + "\"}]";
+                string rnew = "[{\"h\":\"" + Id + "\",\"t\":0,\"a\":\"" + attributes + "\",\"k\":\"" + nodeKey + "\"}]";
                 string req = "[{\"a\":\"p\",\"t\":\"" + folder.Id + "\",\"n\":" + rnew + "}]";
                 string response = ((MegaProvider)GetHost()).SendApiRequest(req);
                 if (!response.StartsWith("-") && !response.StartsWith("[-"))

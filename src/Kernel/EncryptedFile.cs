@@ -107,6 +107,10 @@ namespace MergedFileSystem
 
         public override List<Actions.ModuleBase> GetTags() => realFiles.First().GetTags();
 
+        public override CollaborationRole GetKind() => realFiles.First().GetKind();
+
+        public override string GetDescription() => realFiles.First().GetDescription();
+
         public override Dictionary<string, object> GetDetails() => realFiles.First().GetDetails();
 
         public override Result MoveTo(Folder target)

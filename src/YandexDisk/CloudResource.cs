@@ -1,5 +1,5 @@
 // The Yandex Disk file (missing from the first commit): a resource of type "file" in a YandexFolder listing; rename, move, copy
-// and delete through the REST API (polling what it hands back), the download link, the public link.
+// and delete through the REST API (polling what it hands back), the download link, the public link, the preview as thumbnail.
 using System;
 using System.Collections.Generic;
 using System.Web;
@@ -17,6 +17,7 @@ namespace YandexDisk
     class CloudResource : FileEntry
     {
         private string publicUrl;
+        private string preview;
 
         public CloudResource(Dictionary<string, object> properties, Folder parent)
         {
@@ -38,6 +39,7 @@ namespace YandexDisk
             SetCreatedAt(timestamp);
             if (d.ContainsKey("size")) { Size = long.Parse(d["size"].ToString()); }
             if (d.ContainsKey("public_url")) { publicUrl = (string)d["public_url"]; }
+            if (d.ContainsKey("preview")) { preview = (string)d["preview"]; }
         }
 
         // The path after the parent folder moved or was renamed.
@@ -135,9 +137,18 @@ namespace YandexDisk
             return false;
         }
 
+        // The thumbnail: the preview link of the listing (images only), read with the account's token.
         public override byte[] GetContent()
         {
-            return null;
+            if (string.IsNullOrEmpty(preview)) return null;
+            try
+            {
+                return ((YandexDiskProvider)GetHost()).Download(preview);
+            }
+            catch
+            {
+                return null;
+            }
         }
 
         public override StreamTransfer OpenStream(ref string fileid)

@@ -189,6 +189,16 @@ namespace YandexDisk
             }
         }
 
+        // The bytes at a link of the API's (an image's preview), read with the account's token.
+        internal byte[] Download(string url)
+        {
+            using (WebClient client = new WebClient())
+            {
+                client.Headers[HttpRequestHeader.Authorization] = "OAuth " + accessToken;
+                return client.DownloadData(url);
+            }
+        }
+
         // Polls an operation (href from a 202 reply) until it succeeds (true) or fails (false).
         internal bool PollUntilDone(string href)
         {

@@ -207,18 +207,7 @@ namespace MailRuServer
         private void Thumb(HttpListenerContext c, string hash)
         {
             if (!blobs.TryGetValue(hash, out byte[] data)) { Json(c, 404, "\"not_exists\""); return; }
-            using (var image = Image.FromStream(new MemoryStream(data)))
-            {
-                double scale = Math.Min(1, Math.Min(160.0 / image.Width, 120.0 / image.Height));
-                using (var thumb = new Bitmap(image, Math.Max(1, (int)(image.Width * scale)), Math.Max(1, (int)(image.Height * scale))))
-                using (var ms = new MemoryStream())
-                {
-                    thumb.Save(ms, ImageFormat.Jpeg);
-                    byte[] jpeg = ms.ToArray();
-                    if (jpeg[13] == 0) { jpeg[13] = 1; jpeg[15] = jpeg[17] = 96; } // 96 dpi in the JFIF header, as GDI+ writes it (libgdiplus leaves it out)
-                    Text(c, 200, jpeg, "image/jpeg");
-                }
-            }
+            Text(c, 200, StandIns.Thumbnail.Scaled(data, 160, 120, ImageFormat.Jpeg), "image/jpeg");
         }
 
         // Moves (or copies) an item and everything under it to another path.

@@ -223,16 +223,7 @@ namespace NDriveServer
         private void Thumbnail(HttpListenerContext c, Item item, int width, int height, ImageFormat format)
         {
             if (item == null || !IsImage(item)) { Reply(c, 404, "Not Found", null); return; }
-            using (var image = Image.FromStream(new MemoryStream(item.Data)))
-            {
-                double scale = Math.Min(1, Math.Min((double)width / image.Width, (double)height / image.Height));
-                using (var thumb = new Bitmap(image, Math.Max(1, (int)(image.Width * scale)), Math.Max(1, (int)(image.Height * scale))))
-                using (var ms = new MemoryStream())
-                {
-                    thumb.Save(ms, format);
-                    Bytes(c, 200, ms.ToArray(), format == ImageFormat.Png ? "image/png" : "image/jpeg");
-                }
-            }
+            Bytes(c, 200, StandIns.Thumbnail.Scaled(item.Data, width, height, format), format == ImageFormat.Png ? "image/png" : "image/jpeg");
         }
 
         // The properties the API gives for an item: photos (jpg) are media of the thumbnail host, other images have a

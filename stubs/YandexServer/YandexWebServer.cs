@@ -2,9 +2,11 @@
 // (oauth.yandex.com/token, refresh grant) and its download and upload hosts: an HttpListener on 127.0.0.1 answering only the calls
 // CydeTro's Yandex provider makes, over one disk's folders and files kept in memory by path. As Yandex does: 401 for a refused token,
 // 404 and 409 with an "error" reply, 201 for what is done at once, 202 with an operation to poll for folder moves, copies and deletes,
-// which run in the background; listings paged by offset and limit; Range reads on the download host.
+// which run in the background; listings paged by offset and limit; Range reads on the download host; an image's preview link
+// (scaled to the asked preview_size) on the download host, read with the account's token.
 using System;
 using System.Collections.Generic;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -102,6 +104,11 @@ namespace YandexServer
                 string[] parts = context.Request.Url.AbsolutePath.Split(new[] { '/' }, 3);
                 var body = new MemoryStream();
                 context.Request.InputStream.CopyTo(body);
+                if (parts[1] == DownloadHost && parts[2].StartsWith("preview/"))
+                {
+                    Preview(context, parts[2].Substring(8));
+                    return;
+                }
                 if (parts[1] == DownloadHost)
                 {
                     Download(context, parts[2]);
@@ -167,12 +174,12 @@ namespace YandexServer
             {
                 case "GET /v1/disk/resources":
                     if (item == null) return NotFound(out status);
-                    var resource = Resource(item);
+                    var resource = Resource(item, q["preview_size"]);
                     if (item.IsDir)
                     {
                         int offset = int.Parse(q["offset"] ?? "0"), limit = int.Parse(q["limit"] ?? "20");
                         var children = Items.Values.Where(i => i.Path != "/" && Parent(i.Path) == item.Path).OrderBy(i => i.Path, StringComparer.Ordinal).ToList();
-                        resource["_embedded"] = new Dictionary<string, object> { ["items"] = children.Skip(offset).Take(limit).Select(Resource).ToList(),
+                        resource["_embedded"] = new Dictionary<string, object> { ["items"] = children.Skip(offset).Take(limit).Select(i => Resource(i, q["preview_size"])).ToList(),
                             ["total"] = children.Count, ["offset"] = offset, ["limit"] = limit, ["path"] = "disk:" + item.Path, ["sort"] = "" };
                     }
                     return resource;
@@ -277,18 +284,48 @@ namespace YandexServer
             return new Dictionary<string, object> { ["access_token"] = access, ["refresh_token"] = refresh, ["expires_in"] = 31536000, ["token_type"] = "bearer" };
         }
 
-        private Dictionary<string, object> Resource(Item i)
+        private Dictionary<string, object> Resource(Item i, string previewSize = null)
         {
             string name = i.Path == "/" ? "disk" : i.Path.Substring(i.Path.LastIndexOf('/') + 1);
             var r = new Dictionary<string, object> { ["name"] = name, ["path"] = "disk:" + i.Path, ["type"] = i.IsDir ? "dir" : "file",
                 ["created"] = i.Created.ToString("yyyy-MM-dd'T'HH:mm:ss'+00:00'"), ["modified"] = i.Modified.ToString("yyyy-MM-dd'T'HH:mm:ss'+00:00'") };
             if (!i.IsDir) r["size"] = i.Data.LongLength;
+            if (!i.IsDir && previewSize != null && PreviewWidths.ContainsKey(previewSize) && IsImage(i))
+            {
+                string key = Guid.NewGuid().ToString("N");
+                links[key] = i.Path;
+                r["preview"] = "https://" + DownloadHost + "/preview/" + key + "?size=" + previewSize;
+            }
             if (i.PublicKey != null)
             {
                 r["public_key"] = i.PublicKey;
                 r["public_url"] = "https://yadi.sk/d/" + i.PublicKey;
             }
             return r;
+        }
+
+        private static readonly Dictionary<string, int> PreviewWidths = new Dictionary<string, int> { ["S"] = 150, ["M"] = 300, ["L"] = 500, ["XL"] = 800 };
+
+        private static bool IsImage(Item i)
+        {
+            try { using (System.Drawing.Image.FromStream(new MemoryStream(i.Data))) return true; } catch { return false; }
+        }
+
+        // The download host's preview of an image: a JPEG of the asked size's width at most, for the account's token only.
+        private void Preview(HttpListenerContext context, string key)
+        {
+            byte[] data;
+            string auth = context.Request.Headers["Authorization"] ?? "";
+            lock (this) data = auth.StartsWith("OAuth ") && IsValidToken(auth.Substring(6)) && links.TryGetValue(key, out string path) && Items.TryGetValue(path, out Item file) ? file.Data : null;
+            context.Response.StatusCode = data == null ? 404 : 200;
+            if (data != null)
+            {
+                int width = PreviewWidths[context.Request.QueryString["size"]];
+                byte[] jpeg = StandIns.Thumbnail.Scaled(data, width, width, ImageFormat.Jpeg);
+                context.Response.ContentType = "image/jpeg";
+                context.Response.OutputStream.Write(jpeg, 0, jpeg.Length);
+            }
+            context.Response.Close();
         }
 
         // The download host: the link's file, with Range reads.

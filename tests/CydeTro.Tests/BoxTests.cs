@@ -135,6 +135,14 @@ namespace CydeTro.Tests
             Assert.Equal(CollaborationRole.SharedWithMe, Real<Folder>(folder.FindSubFolder("theirs")).GetKind());
             Assert.Equal(CollaborationRole.SharedByMe, Real<Folder>(folder.FindSubFolder("mine")).GetKind());
             Assert.Equal(CollaborationRole.None, Real<Folder>(folder.FindSubFolder("plain")).GetKind());
+            using (var list = new CloudExplorer.FileListView()) // its rows show the disk's items with their real items' state
+            {
+                list.SetCurrentFolder(folder);
+                var rows = Enumerable.Range(0, list.VirtualListSize).Select(i => list.Items[i]).ToDictionary(row => row.Text);
+                Assert.Equal((int)CollaborationRole.WriteLocked, rows["locked.doc"].ImageIndex);
+                Assert.Contains("Ann", rows["locked.doc"].ToolTipText);
+                Assert.Equal((int)CollaborationRole.SharedByMe, rows["mine"].ImageIndex);
+            }
         }
 
         [Fact]

@@ -155,6 +155,18 @@ namespace CydeTro.Tests
             Assert.Equal("in.txt", Names(Server.Find("/" + node.Name + "/to/e")));
         }
 
+        // Into a folder listed but never opened: the server's copy is all there is to do.
+        [Fact]
+        public void CopiesFolderIntoFolderNotYetOpened()
+        {
+            Folder folder = NewFolder(out var node);
+            Server.Add(node, "to", null);
+            Server.Add(Server.Add(node, "d", null), "in.txt", new byte[3]);
+            Assert.True(folder.IsLoaded());
+            Run(new Transfers.Copying.BasicTaskVariantB(folder.FindSubFolder("d"), folder.FindSubFolder("to"), hd));
+            Assert.Equal("in.txt", Names(Server.Find("/" + node.Name + "/to/d")));
+        }
+
         [Fact]
         public void DeletesFileAndFolder()
         {

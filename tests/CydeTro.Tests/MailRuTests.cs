@@ -201,20 +201,9 @@ namespace CydeTro.Tests
         public void LoadsAThumbnail()
         {
             Folder folder = Open();
-            using (var image = new Bitmap(320, 200))
-            using (var png = new MemoryStream())
-            {
-                using (var g = Graphics.FromImage(image)) g.Clear(Color.Red);
-                image.Save(png, ImageFormat.Png);
-                store.PutFile(dir + "/pic.png", png.ToArray());
-            }
+            store.PutFile(dir + "/pic.png", Picture(320, 200, ImageFormat.Png));
             Assert.True(folder.IsLoaded());
-            var cache = new ThumbnailCache.IconCache2(SizeModel.IconSize.Large);
-            var loaded = new ManualResetEventSlim();
-            cache.IconLoaded += (node, ok, index) => loaded.Set();
-            cache.GetIconIndex(folder.FindFile("pic.png"));
-            for (int i = 0; i < 200 && !loaded.IsSet; i++) { Application.DoEvents(); Thread.Sleep(50); } // its worker reports on this thread's message loop
-            Assert.True(loaded.IsSet);
+            Assert.True(ThumbnailShown(folder.FindFile("pic.png")));
             Assert.Equal(new Size(160, 100), Image.FromStream(new MemoryStream(folder.FindFile("pic.png").GetContent())).Size);
         }
 

@@ -191,6 +191,21 @@ namespace CydeTro.Tests
             Assert.Equal(to, server.Find(d).Parent);
         }
 
+        // A file's node is added again under the target with its key; a folder is made there and its files copied the same way.
+        [Fact]
+        public void CopiesAFileAndAFolderWithinTheAccount()
+        {
+            Folder folder = NewFolder(out string handle);
+            string to = web.AddFolder(handle, "to"), d = web.AddFolder(handle, "d");
+            web.AddFile(d, "in.txt", Bytes(300, 3));
+            web.AddFile(handle, "c.txt", Bytes(200, 2));
+            Assert.True(folder.IsLoaded());
+            Run(new Transfers.Copying.BasicTaskVariantB(folder.FindFile("c.txt"), folder.FindSubFolder("to"), service));
+            Run(new Transfers.Copying.BasicTaskVariantB(folder.FindSubFolder("d"), folder.FindSubFolder("to"), service));
+            Assert.Equal(Bytes(200, 2), web.Read(Child(to, "c.txt")));
+            Assert.Equal(Bytes(300, 3), web.Read(Child(Child(to, "d").Handle, "in.txt")));
+        }
+
         [Fact]
         public void DeletesAFileAndAFolderTree()
         {

@@ -235,21 +235,11 @@ namespace CydeTro.Tests
         public void LoadsThumbnails()
         {
             Folder folder = Open();
-            foreach (var (name, format) in new[] { ("pic.png", ImageFormat.Png), ("photo.jpg", ImageFormat.Jpeg) })
-            using (var image = new Bitmap(320, 200))
-            using (var bytes = new MemoryStream())
-            {
-                using (var g = Graphics.FromImage(image)) g.Clear(Color.Red);
-                image.Save(bytes, format);
-                store.PutFile(dir + "/" + name, bytes.ToArray());
-            }
+            store.PutFile(dir + "/pic.png", Picture(320, 200, ImageFormat.Png));
+            store.PutFile(dir + "/photo.jpg", Picture(320, 200, ImageFormat.Jpeg));
             Assert.True(folder.IsLoaded());
-            var cache = new ThumbnailCache.IconCache2(SizeModel.IconSize.Large);
-            var loaded = new ManualResetEventSlim();
-            cache.IconLoaded += (node, ok, index) => loaded.Set();
-            cache.GetIconIndex(folder.FindFile("pic.png"));
-            for (int i = 0; i < 200 && !loaded.IsSet; i++) { Application.DoEvents(); Thread.Sleep(50); } // its worker reports on this thread's message loop
-            Assert.True(loaded.IsSet);
+            Assert.True(ThumbnailShown(folder.FindFile("pic.png")));
+            Assert.True(ThumbnailShown(folder.FindFile("photo.jpg"))); // the photo host's JPEG
             Assert.Equal(new Size(160, 100), Image.FromStream(new MemoryStream(folder.FindFile("pic.png").GetContent())).Size);
             Assert.Equal(new Size(200, 125), Image.FromStream(new MemoryStream(folder.FindFile("photo.jpg").GetContent())).Size);
         }

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -8,6 +10,7 @@ using Accounts;
 using CloudClipboard;
 using CloudDrive.Sync;
 using CloudTransfer2;
+using FileSystem;
 using Folders;
 using Core;
 using Imaging2;
@@ -87,6 +90,28 @@ namespace CydeTro.Tests
             service.SubscribeTask(task);
             Until(() => task.State == TaskState.Completed || task.State == TaskState.Error, 120, false);
             Assert.True(task.State == TaskState.Completed, task.State + " " + task.GetErrorMessage());
+        }
+
+        // A red picture of that size, saved in that format.
+        public static byte[] Picture(int width, int height, ImageFormat format)
+        {
+            using (var image = new Bitmap(width, height))
+            using (var bytes = new MemoryStream())
+            {
+                using (var g = Graphics.FromImage(image)) g.Clear(Color.Red);
+                image.Save(bytes, format);
+                return bytes.ToArray();
+            }
+        }
+
+        // Whether the file list's thumbnail cache shows the file's picture (its worker reports on this thread's message loop).
+        public static bool ThumbnailShown(FileEntry file)
+        {
+            var cache = new ThumbnailCache.IconCache2(SizeModel.IconSize.Large);
+            bool shown = false;
+            cache.IconLoaded += (node, ok, index) => shown = ok;
+            cache.GetIconIndex(file);
+            return Until(() => shown, 10, true);
         }
 
         public static byte[] Bytes(int size, int seed = 7) => Enumerable.Range(0, size).Select(i => (byte)(i * seed)).ToArray();

@@ -194,6 +194,18 @@ namespace CydeTro.Tests
         }
 
         // The share dialog's link: the item is published, and its public link read back.
+        // The listing's preview link of an image (size M, 300 wide), read with the account's token, is its thumbnail.
+        [Fact]
+        public void ShowsAnImagesPreviewAsItsThumbnail()
+        {
+            Folder folder = NewFolder(out string path, "f.txt");
+            Server.Add(path + "/pic.png", Picture(800, 400, System.Drawing.Imaging.ImageFormat.Png));
+            Assert.True(folder.IsLoaded());
+            Assert.True(ThumbnailShown(folder.FindFile("pic.png")));
+            Assert.Equal(new System.Drawing.Size(300, 150), System.Drawing.Image.FromStream(new MemoryStream(folder.FindFile("pic.png").GetContent())).Size);
+            Assert.Null(folder.FindFile("f.txt").GetContent());
+        }
+
         [Fact]
         public void PublishesLinksOfAFileAndAFolder()
         {

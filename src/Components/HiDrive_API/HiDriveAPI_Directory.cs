@@ -412,7 +412,10 @@ namespace HiDriveProvider
 
                         HiDriveFolder newDir = new HiDriveFolder(array, destinyFolder);
 
-                        destinyFolder.GetSubFolders().Add(newDir);
+                        if (destinyFolder.GetSubFolders() != null)
+                        {
+                            destinyFolder.GetSubFolders().Add(newDir);
+                        }
 
                         return true;
                     }

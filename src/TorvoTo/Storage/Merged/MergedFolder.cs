@@ -26,6 +26,9 @@ namespace Storage.Merged
         public IReadOnlyList<Folder> GetReadOnlyChildren() => realfolders.AsReadOnly();
         public override void Save() => realfolders.First().Save();
         public override List<Actions.ModuleBase> GetTags() => realfolders.First().GetTags();
+        public override CollaborationRole GetKind() => realfolders.First().GetKind();
+        public override string GetDescription() => realfolders.First().GetDescription();
+        public override bool IsShared() => realfolders.Any(f => f.IsShared());
 
         public IEnumerable<CloudDrive2> EnumerateProviders()
         {
