@@ -68,9 +68,9 @@ namespace MainWindows
 
         private void Window_Closing(object sender, CancelEventArgs e)
         {
-            CloudTransfer2.TransferManager.GetInstance().GetScheduler().PromptUpgrade(); // the newer version that the check found is offered as the program closes
             Model.SaveOpenTabs();
             Model.Cleanup();
+            CloudTransfer2.TransferManager.GetInstance().GetScheduler().PromptUpgrade(); // the newer version that the check found is offered as the program closes
         }
     }
 

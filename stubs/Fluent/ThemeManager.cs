@@ -51,20 +51,20 @@ namespace Fluent
         /// <summary>The themes that can be applied: the built-in Light/Dark/Colorful accents and those added.</summary>
         public static ObservableCollection<Theme> Themes { get; } = new ObservableCollection<Theme>();
 
-        /// <summary>Resource keys CydeTro reads: Fluent.Ribbon.Colors.X and Fluent.Ribbon.Brushes.XBrush.</summary>
+        /// <summary>Resource keys CydeTro reads: Fluent.Ribbon.Colors.X and Fluent.Ribbon.Brushes.XBrush (AccentColorBrushN for AccentColorN).</summary>
         static ResourceDictionary BuildAccentResources(Color accent)
         {
             var dict = new ResourceDictionary();
-            void Add(string name, Color color)
+            void Add(string name, Color color, string brushName = null)
             {
                 dict["Fluent.Ribbon.Colors." + name] = color;
                 var brush = new SolidColorBrush(color);
                 brush.Freeze();
-                dict["Fluent.Ribbon.Brushes." + name + "Brush"] = brush;
+                dict["Fluent.Ribbon.Brushes." + (brushName ?? name + "Brush")] = brush;
             }
             Add("AccentBaseColor", accent);
             foreach (var percent in new[] { 80, 60, 40, 20 })
-                Add("AccentColor" + percent, Color.FromArgb((byte)(255 * percent / 100), accent.R, accent.G, accent.B));
+                Add("AccentColor" + percent, Color.FromArgb((byte)(255 * percent / 100), accent.R, accent.G, accent.B), "AccentColorBrush" + percent);
             Add("HighlightColor", accent);
             Add("IdealForegroundColor", Colors.White);
             return dict;
