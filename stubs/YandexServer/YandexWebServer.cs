@@ -3,7 +3,7 @@
 // CydeTro's Yandex provider makes, over one disk's folders and files kept in memory by path. As Yandex does: 401 for a refused token,
 // 404 and 409 with an "error" reply, 201 for what is done at once, 202 with an operation to poll for folder moves, copies and deletes,
 // which run in the background; listings paged by offset and limit; Range reads on the download host; an image's preview link
-// (scaled to the asked preview_size) on the download host, read with the account's token.
+// (size M, as the provider asks: 300 pixels wide at most) on the download host, read with the account's token.
 using System;
 using System.Collections.Generic;
 using System.Drawing.Imaging;
@@ -290,7 +290,7 @@ namespace YandexServer
             var r = new Dictionary<string, object> { ["name"] = name, ["path"] = "disk:" + i.Path, ["type"] = i.IsDir ? "dir" : "file",
                 ["created"] = i.Created.ToString("yyyy-MM-dd'T'HH:mm:ss'+00:00'"), ["modified"] = i.Modified.ToString("yyyy-MM-dd'T'HH:mm:ss'+00:00'") };
             if (!i.IsDir) r["size"] = i.Data.LongLength;
-            if (!i.IsDir && previewSize != null && PreviewWidths.ContainsKey(previewSize) && IsImage(i))
+            if (!i.IsDir && previewSize == "M" && IsImage(i))
             {
                 string key = Guid.NewGuid().ToString("N");
                 links[key] = i.Path;
@@ -304,14 +304,12 @@ namespace YandexServer
             return r;
         }
 
-        private static readonly Dictionary<string, int> PreviewWidths = new Dictionary<string, int> { ["S"] = 150, ["M"] = 300, ["L"] = 500, ["XL"] = 800 };
-
         private static bool IsImage(Item i)
         {
             try { using (System.Drawing.Image.FromStream(new MemoryStream(i.Data))) return true; } catch { return false; }
         }
 
-        // The download host's preview of an image: a JPEG of the asked size's width at most, for the account's token only.
+        // The download host's preview of an image: a JPEG of 300 pixels at most, for the account's token only.
         private void Preview(HttpListenerContext context, string key)
         {
             byte[] data;
@@ -320,8 +318,7 @@ namespace YandexServer
             context.Response.StatusCode = data == null ? 404 : 200;
             if (data != null)
             {
-                int width = PreviewWidths[context.Request.QueryString["size"]];
-                byte[] jpeg = StandIns.Thumbnail.Scaled(data, width, width, ImageFormat.Jpeg);
+                byte[] jpeg = StandIns.Thumbnail.Scaled(data, 300, 300, ImageFormat.Jpeg);
                 context.Response.ContentType = "image/jpeg";
                 context.Response.OutputStream.Write(jpeg, 0, jpeg.Length);
             }
