@@ -294,6 +294,7 @@ namespace CloudUpload
                     }
                     catch (WebException e)
                     {
+                        if (e.Response == null) throw;
                         using (Stream stream = e.Response.GetResponseStream())
                         {
                             using (StreamReader sr = new StreamReader(stream))
