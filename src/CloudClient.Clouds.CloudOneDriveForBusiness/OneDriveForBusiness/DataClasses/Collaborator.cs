@@ -20,7 +20,12 @@ namespace gubwBvr62uhnHwnRu8p
             this.Role = o[0] as string;
 
             Dictionary<string, object> user = keyValues["grantedTo"] as Dictionary<string, object>;
-            user = user["user"] as Dictionary<string, object>;
+            user = user != null && user.ContainsKey("user") ? user["user"] as Dictionary<string, object> : null;
+            if (user == null)
+            {
+                return;
+            }
+
             if (user.ContainsKey("displayName"))
             {
                 this.Name = user["displayName"].ToString();
