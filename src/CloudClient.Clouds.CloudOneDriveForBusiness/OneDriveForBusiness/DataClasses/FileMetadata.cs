@@ -36,8 +36,12 @@ namespace FileProperties
             this.Date = lastModDate;
 
             Dictionary<string, object> lastModByObject = properties["lastModifiedBy"] as Dictionary<string, object>;
-            lastModByObject = lastModByObject["user"] as Dictionary<string, object>;
-            this.User = lastModByObject["displayName"] as string;
+            object lastModByUser;
+            if (lastModByObject != null && lastModByObject.TryGetValue("user", out lastModByUser) && lastModByUser is Dictionary<string, object>)
+            {
+                lastModByObject = (Dictionary<string, object>)lastModByUser;
+                this.User = lastModByObject["displayName"] as string;
+            }
         }
     }
 }
