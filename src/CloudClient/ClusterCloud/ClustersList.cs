@@ -210,7 +210,7 @@ namespace CloudClient.ClusterCloud
 
                 this.DocumentVersion = doc.DocumentElement.Attributes["version"].InnerText;
 
-                foreach (XmlElement e in doc.DocumentElement["disks"].ChildNodes)
+                foreach (XmlElement e in doc.DocumentElement["disks"].ChildNodes.OfType<XmlElement>())
                 {
                     if (e.Name == "disk")
                     {
