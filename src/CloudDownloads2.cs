@@ -136,7 +136,7 @@ namespace CloudDownloads2
 
         public override bool CanRetry()
         {
-            if (this.State != TaskState.Completed && this.State != TaskState.GettingLink)
+            if (this.State != TaskState.Completed && this.State != TaskState.GettingLink && this.State != TaskState.Transferring)
             {
                 return true;
             }
