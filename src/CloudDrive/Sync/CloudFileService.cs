@@ -214,7 +214,7 @@ namespace CloudDrive.Sync {
 				}
 			} catch (FileNotFoundException fnfEx) {
 				AppLogger.GetInstance().WriteEntry(AppLogger.LogLevel.Normal, fnfEx.Message + " " + fnfEx.FileName);
-				return null;
+				return localTasks;
 			}
 			return localTasks;
 		}
