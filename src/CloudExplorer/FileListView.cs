@@ -930,7 +930,7 @@ namespace CloudExplorer
             {
                 ListViewExtensions2.SetDefaultTileViewInfo(this);
             }
-            if ((a.KeyData == (Keys.C | Keys.Control)) || (a.KeyData == (Keys.Insert | Keys.Shift)))
+            if ((a.KeyData == (Keys.C | Keys.Control)) || (a.KeyData == (Keys.Insert | Keys.Control)))
             {
                 this.CopyFiles(this, a);
             }
@@ -938,7 +938,7 @@ namespace CloudExplorer
             {
                 this.CutFiles(this, a);
             }
-            if ((a.KeyData == (Keys.V | Keys.Control)) || (a.KeyData == (Keys.Insert | Keys.Control)))
+            if ((a.KeyData == (Keys.V | Keys.Control)) || (a.KeyData == (Keys.Insert | Keys.Shift)))
             {
                 this.PasteFiles(this, a);
             }
