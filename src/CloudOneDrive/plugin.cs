@@ -705,7 +705,7 @@ namespace OneDrive.Plugin
 
         public override void Search(ResultsNotifier search)
         {
-            string srch_Act = "/drive/root/" + GetDrivePrefix() + "search(q='" + HttpUtility.UrlEncode(search.Text) + "')";
+            string srch_Act = "/drive/root/" + GetDrivePrefix() + "search(q='" + Uri.EscapeDataString(search.Text.Replace("'", "''")) + "')";
 
             List<StorageNode> results = new List<StorageNode>();
 
