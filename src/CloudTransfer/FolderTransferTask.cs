@@ -394,6 +394,8 @@ namespace CloudTransfer
 							task.Pause();
 					}
 				}
+				State = TaskState.Paused;
+				NotifyChanged();
 			}
 		}
 
@@ -409,6 +411,8 @@ namespace CloudTransfer
 							task.Resume();
 					}
 				}
+				State = TaskState.Running;
+				NotifyChanged();
 			}
 		}
 
