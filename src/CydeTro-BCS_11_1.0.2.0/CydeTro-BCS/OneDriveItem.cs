@@ -322,7 +322,11 @@ namespace OneDriveItems
                                 System.Threading.Thread.Sleep(2000);
                                 monitorResponse = monitor.DownloadString(returnUrl);
                                 tryTimes--;
-                            }while (!monitorResponse.Contains("status\":\"completed") && tryTimes > 0);
+                            }while (!monitorResponse.Contains("status\":\"completed") && !monitorResponse.Contains("status\":\"failed") && tryTimes > 0);
+                            if (monitorResponse.Contains("status\":\"failed"))
+                            {
+                                return new FailureResult("Copy failed");
+                            }
                             System.Threading.Thread.Sleep(1500);
                         }
                     }
