@@ -224,6 +224,7 @@ namespace App.TaskTree
 
         internal void RemoveTaskEverywhere(TransferTask task)
         {
+            lock (RootTasks)
             foreach (var i in this.RootTasks)
             {
                 if (i.SubTasks != null)
@@ -338,6 +339,7 @@ namespace App.TaskTree
 
         public void RecalculateTotals()
         {
+            if (list == null) RebuildFlatList();
             lock (list)
             {
                 TotalSize = list.Sum(t => t.Size);
@@ -374,6 +376,7 @@ namespace App.TaskTree
             completed = 0;
             failed = 0;
             pending = 0;
+            if (list == null) RebuildFlatList();
             lock (list)
             {
                 foreach (var item in list)
