@@ -308,7 +308,7 @@ namespace BoxUploads {
                     OnCompleted(new AsyncCompletedEventArgs(e.Error, false, this));
                 } else if (!e.Cancelled && e.Error == null) {/* this part is a success */
                     m_md5.Add((sender as ChunkUpload).GetPart());
-					if (!StartPendingUploads()) {
+					if (!m_canceled && !StartPendingUploads()) {
 						CommitUpload();
 					}
                 }
@@ -331,7 +331,13 @@ namespace BoxUploads {
                     }
 
                     if (o < this.fileSize) {
-                        StartChunkUpload(o);/* starts a new upload */
+                        if (!StartChunkUpload(o)) {/* starts a new upload */
+                            if (m_uploads.Count == 0) { /* no part in flight will call back: fail so the queue retries */
+                                m_canceled = true;
+                                OnCompleted(new AsyncCompletedEventArgs(new WebException(Configuration2.Localizer.GetInstance()["ERRORCONNECTING"]), false, this));
+                            }
+                            break;
+                        }
                     }
                 }
             }
