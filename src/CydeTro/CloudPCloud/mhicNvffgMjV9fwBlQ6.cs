@@ -41,9 +41,12 @@ namespace PCloudUpload
 				httpWebRequest.Timeout = 3000;
 				httpWebRequest.ReadWriteTimeout = 3000;
 				httpWebRequest.Method = "PUT";
+				httpWebRequest.ContentLength = 0L; // sent as "Content-Length: 0" (Mono sends no length otherwise, and is refused with 411)
 				using (WebResponse webResponse = httpWebRequest.GetResponse())
 				{
-					new StreamReader(webResponse.GetResponseStream()).ReadToEnd();
+					string response = new StreamReader(webResponse.GetResponseStream()).ReadToEnd();
+					IsValidResponse(response);
+					OnCompleted(new AsyncCompletedEventArgs(null, cancelled: false, this));
 				}
 			}
 			catch (Exception ex)
