@@ -173,7 +173,7 @@ namespace CloudSearch
             {
                 lock (pending)
                 {
-                    num = pending.Count;
+                    num = pending.Count + threads;
                 }
                 Thread.Sleep(300);
             }
@@ -215,10 +215,11 @@ namespace CloudSearch
                         System.Threading.Thread.Sleep((int)Math.Pow(3, i) * 300);
                 }
 
-                Interlocked.Decrement(ref threads);
-
                 if (searchHandler.Cancelled)
+                {
+                    Interlocked.Decrement(ref threads);
                     return;
+                }
 
                 if (success)
                 {
@@ -242,6 +243,8 @@ namespace CloudSearch
                         }
                     }
                 }
+
+                Interlocked.Decrement(ref threads);
 
                 FetchMetaForSearch(pending, searchHandler);
             });
