@@ -43,6 +43,11 @@ namespace Controls
 
             restoreMenuItem = new ToolStripMenuItem(Localizer.GetInstance()["RESTOREVERSION"], DpiScaler.GetScaledImage("revisons16x16.png", 16, this, null), RestoreVersion);
             ctxMenuStrip.Items.Add(restoreMenuItem);
+            ctxMenuStrip.Opening += (s, args) =>
+            {
+                DocumentInfo selected = versionList.SelectedItems.Count > 0 ? versionList.SelectedItems[0].Tag as DocumentInfo : null;
+                restoreMenuItem.Visible = selected != null && selected.GetIsHidden();
+            };
             versionList.ContextMenuStrip = ctxMenuStrip;
 
             if (shared)
