@@ -278,7 +278,10 @@ namespace BoxStorage2
             if ((string)folderOrFile["type"] == "folder")
             {
                 BoxFolder folder = new BoxFolder(folderOrFile, this);
-                folders.Add(folder);
+                if (folders != null)
+                {
+                    folders.Add(folder);
+                }
             }
             else if ((string)folderOrFile["type"] == "file")
             {
