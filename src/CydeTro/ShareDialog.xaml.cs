@@ -116,11 +116,11 @@ namespace ShareLink
                     {
                         try
                         {
-                            Process.Start("mailto:?subject=" + _storageItem.Name
+                            Process.Start("mailto:?subject=" + Uri.EscapeDataString(_storageItem.Name)
                             + "&body=" + Configuration2.Localizer.GetInstance()["IHAVESHARED"] + ":%0D%0A"
-                            + _storageItem.Name + "%0D%0A%0D%0A"
+                            + Uri.EscapeDataString(_storageItem.Name) + "%0D%0A%0D%0A"
                             + Configuration2.Localizer.GetInstance()["CLICKONLINK"] + ":%0D%0A"
-                            + Link + "%0D%0A%0D%0A"
+                            + Uri.EscapeDataString(Link) + "%0D%0A%0D%0A"
                             + Configuration2.Localizer.GetInstance()["SHAREDUSING"]);
                         }
                         catch
