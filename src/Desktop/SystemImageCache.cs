@@ -302,7 +302,7 @@ namespace IconCache
                     if (NativeMethods.SHGetFileInfoByPidl(pidl, FILE_ATTRIBUTE_NORMAL, out shellInformation,
                         (uint)Marshal.SizeOf(typeof(NativeMethods.ShellFileInfo)), SHGFI_SYSICONINDEX | SHGFI_TYPENAME | SHGFI_PIDL) == 0)
                     {
-                        cache.Add(key, null);
+                        return null;
                     }
 
                     int iconIndex = shellInformation.iIcon;
