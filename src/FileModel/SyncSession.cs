@@ -319,11 +319,13 @@ namespace SyncEngine {
 				pendingFolders.Push(rootFolder);
 				runningRefreshes = 0;
 				ProcessPending(root, isLeft, pendingFolders);
-				int pending = pendingFolders.Count;
-				while (runningRefreshes > 0 || pending > 0) {
+				int pending, running;
+				while (true) {
 					lock (pendingFolders) {
 						pending = pendingFolders.Count;
+						running = Volatile.Read(ref runningRefreshes);
 					}
+					if (running == 0 && pending == 0) break;
 					if (cancelled) {
 						return true;
 					}
