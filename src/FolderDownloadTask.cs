@@ -118,7 +118,7 @@ namespace CloudDownload
 
         private void QueueFolderScan(Folder cloudFolder, Stack<Folder> pending)
         {
-            this.activeScans++;
+            Interlocked.Increment(ref this.activeScans);
             System.Threading.ThreadPool.QueueUserWorkItem((object x) =>
             {
                 bool loaded = false;
@@ -146,17 +146,20 @@ namespace CloudDownload
                 {
                     if (this.State == TaskState.Canceled)
                     {
-                        this.activeScans--;
+                        Interlocked.Decrement(ref this.activeScans);
                         return;
                     }
 
-                    foreach (Folder childFolder in cloudFolder.GetSubFolders())
+                    lock (pending)
                     {
-                        pending.Push(childFolder);
+                        foreach (Folder childFolder in cloudFolder.GetSubFolders())
+                        {
+                            pending.Push(childFolder);
+                        }
                     }
                 }
 
-                this.activeScans--;
+                Interlocked.Decrement(ref this.activeScans);
                 this.ProcessPending(pending);
             });
         }
@@ -212,8 +215,10 @@ namespace CloudDownload
 
                 this.CollectFolderTasks(destination, folder, downloadFileTasks);
             }
-            catch
+            catch (Exception ex)
             {
+                this.SetErrorMessage(ex.ToString());
+                this.State = TaskState.Error;
             }
         }
 
@@ -437,6 +442,8 @@ namespace CloudDownload
                         }
                     }
                 }
+                this.State = TaskState.Paused;
+                this.NotifyChanged();
             }
         }
 
@@ -454,6 +461,8 @@ namespace CloudDownload
                         }
                     }
                 }
+                this.State = TaskState.InProgress;
+                this.NotifyChanged();
             }
         }
 
