@@ -425,7 +425,7 @@ namespace FolderUpload
 
         public override void Pause()
         {
-            if (CanPause())
+            if (CanPause() && this.SubTasks != null)
             {
                 lock (this.SubTasks)
                 {
