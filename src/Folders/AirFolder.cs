@@ -33,7 +33,7 @@ namespace Folders
         public Folder FindSubFolder(string a)
         {
             if (!IsReady()) return null;
-            foreach (Folder f in GetSubFolders()) if (f.Name == a) return f;
+            lock (GetSubFolders()) foreach (Folder f in GetSubFolders()) if (f.Name == a) return f;
             return null;
         }
         public FileEntry FindFile(string a)
