@@ -116,7 +116,7 @@ namespace WebDavClient
                 {
                     Name = fold;
                 }
-                Name = HttpUtility.UrlDecode(Name);
+                Name = Uri.UnescapeDataString(Name);
             }
             XmlNode s = node.SelectSingleNode(".//d:getcontentlength", nsmgr);
             if (s != null)
@@ -217,7 +217,8 @@ namespace WebDavClient
         internal void UpdatePaths()
         {
             SetName(GetParentFolder().Id);
-            Id = GetParentFolder().Id + Name + "/";
+            string segment = Id.TrimEnd('/');
+            Id = GetParentFolder().Id + segment.Substring(segment.LastIndexOf('/') + 1) + "/";
             if (GetFiles() != null)
             {
                 foreach (DavResource file in GetFiles())
