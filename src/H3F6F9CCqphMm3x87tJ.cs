@@ -141,7 +141,7 @@ namespace App.ImageScaling
             {
                 global::System.Drawing.Image image = FindScaledResource(scale, fileName);
                 int width = (int)(size * scale);
-                if (image == null || image.Width != width)
+                if (image != null && image.Width != width)
                 {
                     global::System.Drawing.Image resized = ResizeImage(image, width);
                     image.Dispose();
@@ -149,7 +149,7 @@ namespace App.ImageScaling
                 }
                 else
                 {
-                    return image;
+                    return image ?? fallback;
                 }
             }
         }
