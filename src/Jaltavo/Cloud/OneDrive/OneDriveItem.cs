@@ -307,7 +307,9 @@ namespace OneDriveItems2
                                 System.Threading.Thread.Sleep(2000);
                                 dc = wp.DownloadString(loc);
                                 mn--;
-                            } while (!dc.Contains("status\":\"completed") && mn > 0);
+                            } while (!dc.Contains("status\":\"completed") && !dc.Contains("status\":\"failed") && mn > 0);
+                            if (dc.Contains("status\":\"failed"))
+                                return new FailureResult("Copy failed");
                             System.Threading.Thread.Sleep(1500);
                         }
                     }
