@@ -26,7 +26,13 @@ namespace LazyCryptography
 
         public byte[] TransformFinalBlock(byte[] inputBuffer, int inputOffset, int inputCount)
         {
-            return WithTransform(x => x.TransformFinalBlock(inputBuffer, inputOffset, inputCount));
+            var result = WithTransform(x => x.TransformFinalBlock(inputBuffer, inputOffset, inputCount));
+            if (!cachedTransform.CanReuseTransform)
+            {
+                cachedTransform.Dispose();
+                cachedTransform = null;
+            }
+            return result;
         }
 
         public int InputBlockSize => WithTransform(x => x.InputBlockSize);
@@ -43,10 +49,7 @@ namespace LazyCryptography
             }
             finally
             {
-                if (!transform.CanReuseTransform)
-                    transform.Dispose();
-                else
-                    cachedTransform = transform;
+                cachedTransform = transform;
             }
         }
     }
