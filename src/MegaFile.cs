@@ -144,7 +144,7 @@ namespace fgeVWirEGUpXup9bGVC
             try
             {
                 var attrs = "MEGA{\"n\": \"" + newName + "\"}";
-                var key = CryptoUtils.DecryptKey(nodeKey, ((MegaProvider)GetHost()).GetMasterKey());
+                var key = Convert.FromBase64String(encodedKey);
                 byte[] attrBytes = CryptoUtils.EncryptAttributes(attrs, key);
                 string req_data = "[{\"a\":\"a\",\"n\":\"" + Id + "\", \"attr\":\"" + Base64Helper.ToBase64(attrBytes) + "\", \"key\":\"" + nodeKey + "\" }]";
                 string response = ((MegaProvider)GetHost()).SendApiRequest(req_data);
@@ -174,7 +174,7 @@ namespace fgeVWirEGUpXup9bGVC
             {
                 string data = "[{\"a\":\"d\",\"n\":\"" + Id + "\"}]";
                 string response = ((MegaProvider)GetHost()).SendApiRequest(data);
-                if (response.StartsWith("-")) return false;
+                if (response.StartsWith("-") || response.StartsWith("[-")) return false;
                 if (parentFolder2 != null && parentFolder2.GetFiles() != null)
                     parentFolder2.GetFiles().Remove((FileSystem.FileEntry)this);
                 return true;
@@ -195,7 +195,7 @@ namespace fgeVWirEGUpXup9bGVC
             {
                 string data = "[{\"a\":\"m\",\"n\":\"" + Id + "\",\"t\":\"" + folder.Id + "\"}]";
                 string response = ((MegaProvider)GetHost()).SendApiRequest(data);
-                if (response.StartsWith("-")) return false;
+                if (response.StartsWith("-") || response.StartsWith("[-")) return false;
                 if (parentFolder2 != null && parentFolder2.GetFiles() != null)
                     parentFolder2.GetFiles().Remove((FileSystem.FileEntry)this);
                 parentFolder2 = folder;
