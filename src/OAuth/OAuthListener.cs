@@ -108,6 +108,11 @@ namespace OAuth
                     {
                         int httpIndex = request.IndexOf("HTTP", 1);
                         string path = request.Substring(method.Length + 1, httpIndex - method.Length - 1 - 1);
+                        if (method == "POST" && body.Length > 0)
+                        {
+                            int queryIndex = path.IndexOf('?');
+                            path = (queryIndex >= 0 ? path.Substring(0, queryIndex) : path) + "?" + body;
+                        }
                         string httpVersion = request.Substring(httpIndex, 8);
                         Uri uri = new Uri("http://127.0.0.1:" + port.ToString() + path);
                         urlReceived?.Invoke(this, uri.ToString());
