@@ -246,7 +246,7 @@ namespace OneDrive
             if (folderOrFile.ContainsKey("folder"))
             {
                 OneDriveFolder folder = new OneDriveFolder(folderOrFile, this);
-                folders.Add(folder);
+                if (folders != null) folders.Add(folder);
             }
             else if (folderOrFile.ContainsKey("remoteItem"))
             {
@@ -254,7 +254,7 @@ namespace OneDrive
                 if ((folderOrFile["remoteItem"] as Dictionary<String, Object>).ContainsKey("folder"))
                 {
                     Folder folder = new OneDriveFolder(folderOrFile, this);
-                    folders.Add(folder);
+                    if (folders != null) folders.Add(folder);
                 }
             }
             else
@@ -527,6 +527,8 @@ namespace OneDrive
                             {
                                 System.Threading.Thread.Sleep(2000);
                                 results = wc2.DownloadString(loc);
+                                if (results.Contains("status\":\"failed"))
+                                    return new FailureResult("Copy failed");
                                 maxN--;
                             } while (!results.Contains("status\":\"completed") && maxN > 0);
                             System.Threading.Thread.Sleep(1500);// Wait a bit more. 
