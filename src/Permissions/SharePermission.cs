@@ -16,7 +16,8 @@ internal class SharePermission: Collaborator
         Role = roles[0] as String;
 
         var grantedTo = keyValues["grantedTo"] as Dictionary<String, Object>;
-        grantedTo = grantedTo["user"] as Dictionary<String, Object>;
+        grantedTo = grantedTo.ContainsKey("user") ? grantedTo["user"] as Dictionary<String, Object> : null;
+        if (grantedTo == null) return;
 
         if (grantedTo.ContainsKey("displayName"))
         {
