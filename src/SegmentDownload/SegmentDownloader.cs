@@ -136,7 +136,7 @@ namespace SegmentDownload
             {
                 BeginReadResponse();
             }
-            else if (currentPosition >= rangeEnd)
+            else if (currentPosition > rangeEnd)
             {
                 Status = DownloadStatus.Completed;
                 if (completed != null)
@@ -268,7 +268,7 @@ namespace SegmentDownload
                     response.Close();
                     responseStream.Close();
                     responseStream = null;
-                    if ((long)num + currentPosition < rangeEnd)
+                    if ((long)num + currentPosition <= rangeEnd)
                     {
                         if ((long)num + currentPosition < rangeStart + 50000)
                         {
@@ -291,7 +291,7 @@ namespace SegmentDownload
             }
             catch (Exception ex)
             {
-                if (currentPosition >= rangeEnd)
+                if (currentPosition > rangeEnd)
                 {
                     Status = DownloadStatus.Completed;
                     if (completed != null)
