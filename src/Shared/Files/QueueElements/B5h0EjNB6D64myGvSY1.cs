@@ -94,7 +94,13 @@ namespace CloudUpload2
 						m_EncryptFileNames = dlgPassword.EncryptFileNames;
 					}
 					else
-						m_Encrypt = false;
+					{
+						dlgPassword.Dispose();
+						State = ProcessState.TaskState.Cancelled;
+						NotifyChanged();
+						OnCompleted();
+						return;
+					}
 
 					dlgPassword.Dispose();
 				}
@@ -302,7 +308,8 @@ namespace CloudUpload2
 					State = ProcessState.TaskState.Finished;
 					NotifyChanged();
 
-					GetService().ReportBytesTransferred(Size, m_Transfer.GetOwner().GetHost());
+					if (m_Transfer.GetOwner() != null)
+						GetService().ReportBytesTransferred(Size, m_Transfer.GetOwner().GetHost());
 				}
 				else
 				{
