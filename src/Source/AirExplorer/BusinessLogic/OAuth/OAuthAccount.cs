@@ -464,6 +464,13 @@ namespace Accounts
             descriptionAttribute.Value = Description;
             accountElement.Attributes.Append(descriptionAttribute);
 
+            if (Id.HasValue)
+            {
+                XmlAttribute idAttribute = parentNode.OwnerDocument.CreateAttribute("Id");
+                idAttribute.Value = Id.ToString();
+                accountElement.Attributes.Append(idAttribute);
+            }
+
             XmlDocument document = parentNode.OwnerDocument;
             foreach (KeyValuePair<string, object> property in _properties)
                 if (property.Value != null)
