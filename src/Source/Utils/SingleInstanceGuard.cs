@@ -98,7 +98,7 @@ namespace SingleInstance
         private void PipeServerListener()
         {
             PipeSecurity ps = new PipeSecurity();
-            PipeAccessRule par = new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow);
+            PipeAccessRule par = new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.ReadWrite, AccessControlType.Allow);
 
 
             ps.AddAccessRule(par);
