@@ -65,8 +65,9 @@ namespace SyncEngine.Tasks
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                AppLogger.GetInstance().WriteEntry(AppLogger.LogLevel.Normal, "Sync tasks could not be loaded: " + ex.ToString());
             }
         }
 
