@@ -40,6 +40,8 @@ namespace ThumbnailCache
         public void SetHost(Folder paletteStyle)
         {
             Images.Images.Clear();
+            thumbnailIndexes.Clear();
+            iconIndexes.Clear();
             folder = paletteStyle;
         }
 
