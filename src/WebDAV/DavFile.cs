@@ -67,10 +67,9 @@ namespace WebDavResources
                     Name = url.Substring(url.LastIndexOf('/') + 1);
                 else
                     Name = url;
-                Name = System.Web.HttpUtility.UrlDecode(Name);
+                Name = Uri.UnescapeDataString(Name);
             }
 
-            Name = System.Web.HttpUtility.UrlDecode(Name);
             XmlNode itemSize = node.SelectSingleNode(".//d:getcontentlength", xmlnsManager);
             if (itemSize != null)
             {
@@ -309,7 +308,7 @@ namespace WebDavResources
         internal void UpdatePathFromParent()
         {
             SetName(GetParentFolder().Id);
-            Id = GetParentFolder().Id + Name;
+            Id = GetParentFolder().Id + Id.Substring(Id.LastIndexOf('/') + 1);
         }
     }
 
