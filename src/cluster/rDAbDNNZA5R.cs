@@ -324,7 +324,9 @@ namespace DropboxStorage
 					d[".tag"] = "folder";
 				}
 
-				AddEntry(d);
+				if (GetSubFolders() != null) {
+					AddEntry(d);
+				}
 
 				return true;
 			} catch (Exception e) { 
