@@ -249,7 +249,7 @@ namespace PCloudFolders
                     if (Convert.ToString(r["result"]) != "0") return (false);
                     r = (Dictionary<string, object>)r["metadata"];
                     PCloudFolder newFolder = new PCloudFolder(r, this);
-                    GetSubFolders().Add(newFolder);
+                    if (GetSubFolders() != null) GetSubFolders().Add(newFolder);
                     return (true);
                 }
                 catch
@@ -267,17 +267,18 @@ namespace PCloudFolders
                 if (parentFolder2 == null) return (false);
                 if (target == this.GetParentFolder()) return (false);
                 if ((GetFiles() == null) || (GetSubFolders() == null)) IsLoaded();
-                if (!target.HasSubFolder(Name)) target.CreateFolder(Name);
+                if (!target.HasSubFolder(Name) && !(bool)target.CreateFolder(Name)) return (false);
                 Folder copy = target.FindSubFolder(Name);
+                if (copy == null) return (false);
                 bool ok;
+                ok = true;
                 foreach (FileEntry file in GetFiles())
                 {
-                    file.CopyTo(copy);
+                    ok = (bool)file.CopyTo(copy) && ok;
                 }
-                ok = true;
                 foreach (PCloudFolder sub in GetSubFolders())
                 {
-                    ok = ok && (bool)sub.CopyTo(copy);
+                    ok = (bool)sub.CopyTo(copy) && ok;
                 }
                 return (ok);
             }
