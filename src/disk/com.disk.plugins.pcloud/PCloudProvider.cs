@@ -107,6 +107,7 @@ namespace P1kYEIihhq4FEZQEnj1
         {
             string url = @"https://api.pcloud.com/" + command;
             if (query.Length > 0) query += "&";
+            string originalQuery = query;
             if (!String.IsNullOrEmpty(this.accessToken))
             {
                 query += @"access_token=" + this.accessToken;
@@ -124,7 +125,11 @@ namespace P1kYEIihhq4FEZQEnj1
                 {
                     authToken = "";
                     GetSession().SetProperty(@"PCLoud.Token", JsonEncoder.EncodeString(authToken), false);
-                    Connect(GetSession());
+                    if (Connect(GetSession()))
+                    {
+                        string auth = !String.IsNullOrEmpty(this.accessToken) ? @"access_token=" + this.accessToken : @"auth=" + authToken;
+                        result = Client.DownloadString(url + "?" + originalQuery + auth);
+                    }
                 }
 
                 return result;
