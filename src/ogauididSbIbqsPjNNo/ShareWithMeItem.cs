@@ -36,9 +36,12 @@ internal class ShareWithMeItem: DocumentInfo
         Date = lastModified;
 
         var lastModifiedBy = properties["lastModifiedBy"] as Dictionary<String, Object>;
-        lastModifiedBy = lastModifiedBy["user"] as Dictionary<String, Object>;
+        lastModifiedBy = lastModifiedBy != null && lastModifiedBy.ContainsKey("user") ? lastModifiedBy["user"] as Dictionary<String, Object> : null;
 
-        User = lastModifiedBy["displayName"] as String;
+        if (lastModifiedBy != null)
+        {
+            User = lastModifiedBy["displayName"] as String;
+        }
     }
 
 }
