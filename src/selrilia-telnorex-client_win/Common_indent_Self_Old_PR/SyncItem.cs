@@ -424,6 +424,7 @@ namespace FileSync.Comparison
                             var type1fullpath_oaz = cpsitem_copy_type_source.Name;
                             fullpath_a = fullpath_a.Substring(0, fullpath_a.LastIndexOf('/'));
                             Folder remoteFolderPPB = object_remote_target_sis.GetFile(fullpath_a);
+                            if (remoteFolderPPB == null) { remoteFolderPPB = object_remote_target_sis.GetFolder(fullpath_a); }
                             CreateRemoteFolder(object_remote_target_sis, remoteFolderPPB, type1fullpath_oaz);
                             return null;
                         }
@@ -497,6 +498,7 @@ namespace FileSync.Comparison
                         var foldername_miyu = cpsitem_copy_type_source.Name;
                         fullpath_or = fullpath_or.Substring(0, fullpath_or.LastIndexOf('/'));
                         Folder remoteFolder_create = object_target_spp_a.GetFile(fullpath_or);
+                        if (remoteFolder_create == null) { remoteFolder_create = object_target_spp_a.GetFolder(fullpath_or); }
                         CreateRemoteFolder(object_target_spp_a, remoteFolder_create, foldername_miyu);
                         return null;
                     }
@@ -504,6 +506,7 @@ namespace FileSync.Comparison
                     {
                         fullpath_or = fullpath_or.Substring(0, fullpath_or.LastIndexOf('/'));
                         Folder remoteFolder_remppa = object_target_spp_a.GetFile(fullpath_or);
+                        if (remoteFolder_remppa == null) { remoteFolder_remppa = object_target_spp_a.GetFolder(fullpath_or); }
                         CopyBatch parentitem_for_itemqueue = new CopyBatch(fullpath_or);
                         UploadTask copyprogschedulepeertoremote_crv = new UploadTask(remoteFolder_remppa, cpsitem_copy_type_source.GetDisplayPath(), parentitem_for_itemqueue, object_target_spp_a, null, false, false, false, null);
                         _LocalRemoteProcess4 = copyprogschedulepeertoremote_crv;
