@@ -268,6 +268,7 @@ namespace DriveUploads
 					}
 					catch (WebException e)
 					{
+						if (e.Response == null) throw;
 						using (Stream h = e.Response.GetResponseStream())
 						{
 							using (StreamReader j = new StreamReader(h))

@@ -304,6 +304,7 @@ namespace CloudUploads
                     }
                     catch (WebException webEx)
                     {
+                        if (webEx.Response == null) throw;
                         using (Stream errorStream = webEx.Response.GetResponseStream())
                         {
                             using (StreamReader reader = new StreamReader(errorStream))
