@@ -162,7 +162,7 @@ namespace SharePointPlugin
 				string query = (notifier.Text ?? "").Replace("'", "''");
 				foreach (Folder item in Children)
 				{
-					ArrayList collection = ToArrayList((ArrayList)GetJsonObject("/drives/" + (item as OneDriveStorage2.OneDriveItem).GetDriveId() + "/root/search(q='" + HttpUtility.UrlEncode(query) + "')", "")["value"]);
+					ArrayList collection = ToArrayList((ArrayList)GetJsonObject("/drives/" + (item as OneDriveStorage2.OneDriveItem).GetDriveId() + "/root/search(q='" + Uri.EscapeDataString(query) + "')", "")["value"]);
 					arrayList.AddRange(collection);
 				}
 				foreach (Dictionary<string, object> item2 in arrayList)

@@ -680,7 +680,7 @@ namespace OneDriveForBusinessClient
             List<StorageNode> results = new List<StorageNode>();
             try
             {
-                Dictionary<string, object> search = GetJsonObject("/me/drive/root/search(q='" + HttpUtility.UrlEncode(notifier.Text) + "')", "");
+                Dictionary<string, object> search = GetJsonObject("/me/drive/root/search(q='" + Uri.EscapeDataString(notifier.Text.Replace("'", "''")) + "')", "");
                 foreach (Dictionary<string, object> json in (ArrayList)search["value"])
                 {
                     if (json.ContainsKey("folder"))
