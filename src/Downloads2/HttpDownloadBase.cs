@@ -271,7 +271,7 @@ namespace Downloads2
 						int num2 = 0;
 						foreach (SegmentDownloader current in this.segments)
 						{
-							if (current.GetCurrentPosition() < current.GetRangeEnd())
+							if (current.GetCurrentPosition() <= current.GetRangeEnd())
 							{
 								stringBuilder.AppendLine(current.GetRangeStart().ToString());
 								stringBuilder.AppendLine(current.GetRangeEnd().ToString());
