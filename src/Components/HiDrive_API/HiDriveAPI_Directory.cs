@@ -136,7 +136,7 @@ namespace HiDriveProvider
             if ((string)folderOrFile["type"] == "dir")
             {
                 HiDriveFolder f = new HiDriveFolder(folderOrFile, (Folder)this);
-                folders.Add(f);
+                if (folders != null) folders.Add(f);
             }
             else if ((string)folderOrFile["type"] == "file")
             {

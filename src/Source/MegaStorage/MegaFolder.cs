@@ -216,7 +216,7 @@ namespace MegaStorage {
             try {
                 string returnData = "[{\"a\":\"d\",\"n\":\"" + Id + "\"}]";
                 string r = ((MegaPlugin.MegaProvider)GetHost()).SendApiRequest(returnData);
-                if (r.StartsWith("-")) {
+                if (r.StartsWith("-") || r.StartsWith("[-")) {
                     return false;
                 }
                 if (parentFolder2 != null && parentFolder2.GetSubFolders() != null) {
@@ -238,7 +238,7 @@ namespace MegaStorage {
             try {
                 string returnData = "[{\"a\":\"m\",\"n\":\"" + Id + "\",\"t\":\"" + target.Id + "\"}]";
                 string r = ((MegaPlugin.MegaProvider)GetHost()).SendApiRequest(returnData);
-                if (r.StartsWith("-")) {
+                if (r.StartsWith("-") || r.StartsWith("[-")) {
                     return false;
                 }
                 if (parentFolder2 != null && parentFolder2.GetSubFolders() != null) {
@@ -279,7 +279,7 @@ namespace MegaStorage {
                 d = ((object[])d["f"])[0] as Dictionary<string, object>;
                 if ((int)d["t"] == 1) {
                     MegaFolder newFolder = new MegaFolder((string)d["h"], MegaPlugin.MegaProvider.BuildNodeLookups(new object[] { d }), this);
-                    GetSubFolders().Add(newFolder);
+                    if (GetSubFolders() != null) GetSubFolders().Add(newFolder);
                 }
                 return true;
             } catch {
