@@ -88,10 +88,19 @@ namespace Native
             public uint state;
         }
 
+        // An LVITEM: message 4139 (LVM_SETITEMSTATE) reads its state and state mask, which SetTileViewInfo sets as left and top.
         public struct LVITEMPOS
         {
+            public int mask;
+            public int item;
+            public int subItem;
             public int left;
             public int top;
+            public IntPtr text;
+            public int textMax;
+            public int image;
+            public IntPtr param;
+            public int indent;
         }
 
         [DllImport("user32.dll")]
