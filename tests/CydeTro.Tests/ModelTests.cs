@@ -49,6 +49,10 @@ namespace CydeTro.Tests
 
             string file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CydeTro", "Accounts.xml");
             Assert.Equal(File.ReadAllText(file + ".backup"), File.ReadAllText(file));
+            var stored = new System.Xml.XmlDocument();
+            stored.Load(file);
+            stored.DocumentElement["disks"].PrependChild(stored.CreateComment("a note among the disks is passed over"));
+            stored.Save(file);
             var loaded = (DiskCollection)new ClustersList().FindById(cluster.Id.Value).GetSession();
             Assert.Equal(new object[] { disk.DisplayName, WritePolicy.Balanced, true, "/Backups" }, new object[] { loaded.DisplayName, loaded.WritePolicy, loaded.UseBaseFolder, loaded.BaseFolder });
             var member = loaded.GetAccountsView().Single();

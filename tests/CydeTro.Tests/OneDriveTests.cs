@@ -168,6 +168,9 @@ namespace CydeTro.Tests
             Assert.NotNull(Server.Find(item, "c.txt"));
             Assert.NotNull(Server.Find(item, "d/in.txt"));
             Assert.Contains(Server.Requests.ToArray(), r => r.StartsWith("GET graph.microsoft.com/monitor/"));
+            // a copy that the copy monitor reports failed (the name is taken in the target) fails at once
+            Assert.False((bool)folder.FindFile("c.txt").CopyTo(target));
+            Assert.False((bool)folder.FindSubFolder("d").CopyTo(target));
         }
 
         [Fact]

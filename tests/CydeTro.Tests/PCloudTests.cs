@@ -130,7 +130,7 @@ namespace CydeTro.Tests
             Folder folder = NewFolder(out Item item, "a.txt");
             string before = JsonEncoder.DecodeString(Member().GetStringProperty("PCLoud.Token", ""));
             Server.RevokeAuths();
-            folder.IsLoaded();
+            Assert.True(folder.IsLoaded());
             string after = JsonEncoder.DecodeString(Member().GetStringProperty("PCLoud.Token", ""));
             Assert.NotEqual(before, after);
             Assert.NotEqual("", after);
@@ -204,6 +204,11 @@ namespace CydeTro.Tests
             Run(new CloudUpload2.UploadTask(folder, local, new FileCopyConflicts.CopyBatch(folder, new List<string> { local }), service, null, false, false, false, null));
             Assert.Equal(Bytes(70000), At(item, Path.GetFileName(local)).Data);
             Assert.Equal(70000, folder.FindFile(Path.GetFileName(local)).Size);
+            // an empty file goes up in one request and completes too
+            string empty = Path.Combine(Sandbox.Folder, "empty-" + Guid.NewGuid().ToString("N"));
+            File.WriteAllBytes(empty, new byte[0]);
+            Run(new CloudUpload2.UploadTask(folder, empty, new FileCopyConflicts.CopyBatch(folder, new List<string> { empty }), service, null, false, false, false, null));
+            Assert.Empty(At(item, Path.GetFileName(empty)).Data);
         }
 
         // The download asks for the file link (getfilelink), then reads from the host it names, only the part not yet had (Range).

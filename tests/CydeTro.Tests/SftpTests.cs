@@ -238,6 +238,34 @@ namespace CydeTro.Tests
             Assert.Equal(3, answered.Count);
         }
 
+        // An encrypted upload with no password kept whose password dialog is dismissed is cancelled: nothing goes up in plain form.
+        [Fact]
+        public void AnEncryptedUploadIsCancelledWhenNoPasswordIsGiven()
+        {
+            string local = Path.Combine(Sandbox.Folder, "nopass-" + Guid.NewGuid().ToString("N"));
+            File.WriteAllBytes(local, new byte[] { 1, 2, 3 });
+            var service = Connect();
+            service.Account.Password = "";
+            var tree = TransferManager.GetInstance().GetSettings();
+            List<TransferTask> before;
+            lock (tree.RootTasks) before = tree.RootTasks.ToList();
+            new Thread(() =>
+            {
+                for (int i = 0; i < 600; i++, Thread.Sleep(100))
+                    foreach (Form form in Application.OpenForms.Cast<Form>().Where(x => x.Modal).ToList())
+                    {
+                        form.BeginInvoke(new Action(() => form.DialogResult = DialogResult.Cancel));
+                        return;
+                    }
+            }) { IsBackground = true }.Start();
+            try { Drop(Open(service, dir), new DataObject(DataFormats.FileDrop, new[] { local }), DragDropEffects.Copy, true); }
+            catch (TypeInitializationException e) when (e.TypeName == "Dialogs2.DialogService") { } // the WPF task window
+            TransferTask task;
+            lock (tree.RootTasks) task = tree.RootTasks.Except(before).Single();
+            Jobs.WaitFor(() => task.State == TaskState.Cancelled);
+            Assert.Empty(Directory.GetFiles(dir));
+        }
+
         [Fact]
         public void LogsInWithAKeyFile()
         {

@@ -210,6 +210,24 @@ namespace CydeTro.Tests
             }
         }
 
+        // A segment saved with only its last byte missing (position at its inclusive end) fetches that byte.
+        [Fact]
+        public void ASegmentMissingOnlyItsLastByteFetchesIt()
+        {
+            byte[] data = Bytes(300000);
+            string part = Path.GetTempFileName();
+            var file = data.ToArray();
+            Array.Clear(file, 40000, 110000);
+            file[299999] = 0;
+            File.WriteAllBytes(part, file);
+            File.WriteAllText(part + ".segments", "2\n0\n149999\n40000\n150000\n299999\n299999\n");
+            using (var server = new RangeServer(data))
+            {
+                Assert.Equal(data, Download(server.Url, part, 0, data.Length));
+                Assert.Contains("bytes=299999-299999", server.Ranges);
+            }
+        }
+
         [Fact]
         public void ResolversApplyTheirPresetToAConflictWithoutAsking()
         {

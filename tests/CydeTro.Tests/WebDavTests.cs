@@ -139,12 +139,20 @@ namespace CydeTro.Tests
             Folder folder = NewDavFolder(out string path);
             Directory.CreateDirectory(Path.Combine(path, "d"));
             Put(path, "f.txt", 5);
+            Put(Path.Combine(path, "d"), "x+1 #1.txt", 1);
             Own(path, "www-data");
             Assert.True(folder.IsLoaded());
             dav.CreateFolderAt(folder.FindFile("f.txt"), "g #1.txt");
             dav.CreateFolderAt(folder.FindSubFolder("d"), "e 2");
             WaitFor(() => File.Exists(Path.Combine(path, "g #1.txt")) && Directory.Exists(Path.Combine(path, "e 2")));
             Assert.False(File.Exists(Path.Combine(path, "f.txt")) || Directory.Exists(Path.Combine(path, "d")));
+            // a renamed folder and its files keep the server's escaping in their paths; a '+' in a name stays a '+'
+            WaitFor(() => folder.FindSubFolder("e 2") != null);
+            Folder e = folder.FindSubFolder("e 2");
+            Assert.True(e.IsLoaded());
+            Assert.True((bool)e.Rename("e #3"));
+            Assert.True((bool)e.FindFile("x+1 #1.txt").Rename("y.txt"));
+            Assert.True(File.Exists(Path.Combine(path, "e #3", "y.txt")));
         }
 
         [Fact]
@@ -218,7 +226,7 @@ namespace CydeTro.Tests
         }
 
         // A folder with a file and a subfolder with a file, copied (or moved) into another account's folder.
-        private void TransferFolder(Folder from, string fromPath, CloudFileService target, Folder to, string toPath, bool move)
+        private CloudTransfer.FolderTransferTask TransferFolder(Folder from, string fromPath, CloudFileService target, Folder to, string toPath, bool move)
         {
             Directory.CreateDirectory(Path.Combine(fromPath, "tree/sub"));
             Put(Path.Combine(fromPath, "tree"), "a.txt", 11);
@@ -233,6 +241,7 @@ namespace CydeTro.Tests
             Assert.Equal(12, new FileInfo(Path.Combine(toPath, "tree/sub/b.txt")).Length);
             WaitFor(() => File.Exists(Path.Combine(fromPath, "tree/a.txt")) != move && File.Exists(Path.Combine(fromPath, "tree/sub/b.txt")) != move
                 && Directory.Exists(Path.Combine(fromPath, "tree")) != move); // a move ends with the source folder gone
+            return task;
         }
 
         [Fact]
@@ -240,7 +249,11 @@ namespace CydeTro.Tests
         {
             Folder from = NewSftpFolder(out string sshPath);
             Folder to = NewDavFolder(out string davPath);
-            TransferFolder(from, sshPath, dav, to, davPath, false);
+            var task = TransferFolder(from, sshPath, dav, to, davPath, false);
+            task.Pause(); // a paused folder task shows it, and resumes
+            Assert.True(task.CanResume());
+            task.Resume();
+            Assert.Equal(TaskState.Running, task.State);
         }
 
         [Fact]
