@@ -340,7 +340,7 @@ namespace DropboxProvider
                 {
                     foreach(Dictionary<string,object> dict in DropBoxPlugin.DropBoxStorage.AsArrayList((ArrayList)metadata["entries"]))
                     {
-                        try { OsZwDtYlH5c9Ba90YvY.RevisionEntry ver = new OsZwDtYlH5c9Ba90YvY.RevisionEntry(dict, this); list.Add(ver as Documents2.DocumentInfo); }
+                        try { DropBoxPlugin.RevisionEntry ver = new DropBoxPlugin.RevisionEntry(dict, this); list.Add(ver as Documents2.DocumentInfo); }
                         catch { }
                     }
                 }

@@ -10,7 +10,7 @@ using FileSystem;
 using Folders;
 using Hashing;
 using Identity;
-using P1kYEIihhq4FEZQEnj1;
+using PCloudPlugin;
 using PCloudDownloads;
 using PCloudFolders;
 using Results2;

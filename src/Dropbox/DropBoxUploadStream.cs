@@ -9,7 +9,6 @@ using System.Web.Script.Serialization;
 using DropBoxPlugin;
 using Folders;
 using Http;
-using ImVVqJYSgNcvmk5EOdw;
 using Uploads2;
 
 namespace DropBoxUpload

@@ -6,7 +6,7 @@ using System.Globalization;
 using Documents2;
 using DropboxProvider;
 
-namespace OsZwDtYlH5c9Ba90YvY
+namespace DropBoxPlugin
 {
     internal class RevisionEntry : DocumentInfo
     {

@@ -12,7 +12,7 @@ using Folders;
 using Http;
 using Uploads2;
 
-namespace ImVVqJYSgNcvmk5EOdw
+namespace DropBoxUpload
 {
     internal class SimpleUpload : HttpUploadBase
     {

@@ -389,7 +389,7 @@ namespace DropboxStorage
 					return new DropBoxUpload.DropBoxUploadStream(this, data, filename, filelength, lastwrite, lastaccess, me);
 				}
 			}
-			return new ImVVqJYSgNcvmk5EOdw.SimpleUpload(this, data, filename, filelength, lastwrite, lastaccess);
+			return new DropBoxUpload.SimpleUpload(this, data, filename, filelength, lastwrite, lastaccess);
 		}
 
 		public override void Save() {

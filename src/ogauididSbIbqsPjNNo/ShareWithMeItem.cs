@@ -4,7 +4,7 @@ using System.Globalization;
 using Documents2;
 using FileSystem;
 
-namespace ogauididSbIbqsPjNNo {
+namespace OneDriveItems2 {
 internal class ShareWithMeItem: DocumentInfo
 {
     public ShareWithMeItem(Dictionary<String, Object> properties, FileEntry parentItem)

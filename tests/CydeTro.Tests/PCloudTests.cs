@@ -94,7 +94,7 @@ namespace CydeTro.Tests
             var cluster = new AccountProvider();
             Assert.True(cluster.LoadAccounts(xml.DocumentElement));
             var member = ((DiskCollection)cluster.GetSession()).GetAccountsView().Single();
-            Assert.IsType<P1kYEIihhq4FEZQEnj1.PCloudProvider>(member.Key);
+            Assert.IsType<PCloudPlugin.PCloudProvider>(member.Key);
             Assert.True(member.Key.Connect(member.Value));
             Assert.NotEqual("", JsonEncoder.DecodeString(member.Value.GetStringProperty("PCLoud.Token", "")));
             Assert.InRange((DateTime)member.Value.FindProperty("PCLoud.ExpireTime"), DateTime.Now.AddDays(364), DateTime.Now.AddDays(366));

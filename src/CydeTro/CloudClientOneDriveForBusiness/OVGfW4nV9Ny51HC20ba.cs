@@ -212,7 +212,7 @@ namespace SharePointPlugin
 				List<Collaborator> list = new List<Collaborator>();
 				foreach (object item in arrayList)
 				{
-					gubwBvr62uhnHwnRu8p.Collaborator permission = new gubwBvr62uhnHwnRu8p.Collaborator((Dictionary<string, object>)item);
+					OneDriveForBusiness.Collaborator permission = new OneDriveForBusiness.Collaborator((Dictionary<string, object>)item);
 					if (permission.Id != null)
 					{
 						list.Add(permission);

@@ -14,7 +14,7 @@ using System.Web;
 using System.Web.Script.Serialization;
 using FileSystem;
 using Folders;
-using P1kYEIihhq4FEZQEnj1;
+using PCloudPlugin;
 using PCloudFiles;
 using Uploads2;
 

@@ -7,7 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Web.Script.Serialization;
 using Results2;
-using P1kYEIihhq4FEZQEnj1;
+using PCloudPlugin;
 using Folders;
 using PCloudUpload;
 using PCloudFiles;

@@ -12,14 +12,13 @@ using Hashing;
 using App.Labels;
 using App.Metadata;
 using Accounts;
-using P1kYEIihhq4FEZQEnj1;
 using Folders;
 using Http;
 using PCloudFolders;
 using CloudPCloud.Properties;
 using Capabilities;
 
-namespace P1kYEIihhq4FEZQEnj1
+namespace PCloudPlugin
 {
     /// <summary>
     /// Provider plugin for pCloud

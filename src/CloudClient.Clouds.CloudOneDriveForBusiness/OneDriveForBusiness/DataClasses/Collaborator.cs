@@ -1,4 +1,4 @@
-namespace gubwBvr62uhnHwnRu8p
+namespace OneDriveForBusiness
 {
     using OneDriveForBusinessClient;
     using System.Collections;

@@ -721,7 +721,7 @@ namespace OneDriveForBusinessClient
                 List<Collaborator> permissions = new List<Collaborator>();
                 foreach (object item in values)
                 {
-                    Collaborator permission = new gubwBvr62uhnHwnRu8p.Collaborator((Dictionary<string, object>)item);
+                    Collaborator permission = new OneDriveForBusiness.Collaborator((Dictionary<string, object>)item);
                     if (permission.Id != null)
                     {
                         permissions.Add(permission);

@@ -14,7 +14,6 @@ using FileSystem;
 using Folders;
 using Http;
 using Identity;
-using ogauididSbIbqsPjNNo;
 using OneDrive;
 using OneDrive.Plugin;
 using Results2;
