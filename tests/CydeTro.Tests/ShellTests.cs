@@ -129,7 +129,7 @@ namespace CydeTro.Tests
             page.SimultaneousDownloads = 4;
             page.SimultaneousUploads = 3;
             page.Retries = 7;
-            var file = new AppPaths("", "cydetro.xml"); // the file as the next start reads it; keys and defaults as 1Kernel's ProcessQueue reads them
+            var file = new AppPaths("", "cydetro.xml"); // the file as the next start reads it; keys and defaults as TransferManager's ProcessQueue reads them
             Assert.Equal(4, file.GetInt("ConcurrentDownloads", 5));
             Assert.Equal(3, file.GetInt("ConcurrentUploads"));
             Assert.Equal(7, file.GetInt("Retries", 6));
