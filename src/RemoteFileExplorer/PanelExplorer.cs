@@ -137,8 +137,8 @@ namespace RemoteFileExplorer
             }
             a.Completed += OnFolderLoaded;
             a.ItemChanged += OnItemChanged;
+            a.ItemRenamed += OnItemChanged;
             a.ItemDeleted += OnItemChanged;
-            a.ItemsCreated += OnItemChanged;
             a.ItemMoved += OnItemChanged;
             a.ItemCopied += OnItemChanged;
             a.SyncFinished += OnSyncFinished;
@@ -181,8 +181,8 @@ namespace RemoteFileExplorer
             {
                 cloud.Completed -= OnFolderLoaded;
                 cloud.ItemChanged -= OnItemChanged;
+                cloud.ItemRenamed -= OnItemChanged;
                 cloud.ItemDeleted -= OnItemChanged;
-                cloud.ItemsCreated -= OnItemChanged;
                 cloud.ItemMoved -= OnItemChanged;
                 cloud.ItemCopied -= OnItemChanged;
                 cloud.SyncFinished -= OnSyncFinished;

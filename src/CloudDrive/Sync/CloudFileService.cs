@@ -80,8 +80,8 @@ namespace CloudDrive.Sync {
 
 		public event ChildStatusHandler Completed;
 		public event IconLoadedHandler ItemChanged;
+		public event IconLoadedHandler ItemRenamed;
 		public event IconLoadedHandler ItemDeleted;
-		public event IconLoadedHandler ItemsCreated;
 		public event IconLoadedHandler ItemMoved;
 		public event IconLoadedHandler ItemCopied;
 		public event ProgressEventHandler ProgressChanged;
@@ -271,16 +271,16 @@ namespace CloudDrive.Sync {
         public void addTaskChangedStatus(TransferTask status)
 		{
 			if (status.Operation == TransferOperation.Remove) {
-				if (ItemsCreated != null) {
+				if (ItemDeleted != null) {
 					foreach (var item in ((BatchDownloadTask)status).GetCompletedFiles())
-						ItemsCreated(item, true, null);
+						ItemDeleted(item, true, null);
 				}
 			}
 			else if (status.Operation == TransferOperation.Rename) {
-				if (ItemDeleted != null) {
+				if (ItemRenamed != null) {
 					var item = ((DeferredTransferTask) status).GetSourceItem();
 					var done = status.State == TaskState.Completed;
-					ItemDeleted(item, done, null);
+					ItemRenamed(item, done, null);
 					return;
 				}
 			}

@@ -215,8 +215,8 @@ namespace FileExplorer.Lists {
 			}
 
 			CloudFileService service = TransferManager.GetInstance().GetManagerForReference(items[0]);
-			service.ItemsCreated -= this.OnDeleteCompleted;
-			service.ItemsCreated += this.OnDeleteCompleted;
+			service.ItemDeleted -= this.OnDeleteCompleted;
+			service.ItemDeleted += this.OnDeleteCompleted;
 			service.EnqueueItems(items.ToArray(), true);
 			SelectedIndices.Clear();
 		}
@@ -264,7 +264,7 @@ namespace FileExplorer.Lists {
 
 			var file = (StorageNode)Items[e.Item].Tag;
 			var provider = TransferManager.GetInstance().GetManagerForReference(file);
-			provider.ItemDeleted += this.OnRenameCompleted;
+			provider.ItemRenamed += this.OnRenameCompleted;
 
 			provider.CreateFolderAt(file, e.Label);
 
@@ -279,7 +279,7 @@ namespace FileExplorer.Lists {
 				return;
 			}
 
-			TransferManager.GetInstance().GetManagerForReference(item).ItemDeleted -= this.OnRenameCompleted;
+			TransferManager.GetInstance().GetManagerForReference(item).ItemRenamed -= this.OnRenameCompleted;
 
 			foreach (ListViewItem i in Items) {
 				if ((StorageNode)i.Tag == item) {
