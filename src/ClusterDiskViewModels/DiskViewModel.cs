@@ -86,14 +86,14 @@ namespace ClusterDiskViewModels
         {
             get
             {                
-                return (clusterPoolNode.GetSession() as DiskCollection).IsFirstAccount(acount);
+                return (clusterPoolNode.GetSession() as DiskCollection).IsNotFirstAccount(acount);
             }
         }
         public bool DownButtonVisible
         {
             get
             {              
-                return (clusterPoolNode.GetSession() as DiskCollection).IsLastAccount(acount);
+                return (clusterPoolNode.GetSession() as DiskCollection).IsNotLastAccount(acount);
             }
         }
         public GalaSoft.MvvmLight.Command.RelayCommand Remove
@@ -148,7 +148,7 @@ namespace ClusterDiskViewModels
         }
         bool NextVisibleNode()
         {
-            return (clusterPoolNode.GetSession() as DiskCollection).IsLastAccount(acount);
+            return (clusterPoolNode.GetSession() as DiskCollection).IsNotLastAccount(acount);
         }
         void MoveCloudUp()
         {
@@ -158,7 +158,7 @@ namespace ClusterDiskViewModels
         }
         bool PrevVisibleNode()
         {
-            return (clusterPoolNode.GetSession() as DiskCollection).IsFirstAccount(acount);
+            return (clusterPoolNode.GetSession() as DiskCollection).IsNotFirstAccount(acount);
         }
     }
 }

@@ -94,7 +94,7 @@ namespace DiskAccounts
             return drive != null;
         }
 
-        public bool IsLastAccount(AccountInfo account)
+        public bool IsNotLastAccount(AccountInfo account)
         {
             if (accounts.ElementAtOrDefault(accounts.Count - 1).Value == account)
             {
@@ -107,7 +107,7 @@ namespace DiskAccounts
         public void MoveDown(AccountInfo account)
         {
             AccountInfo disk = account;
-            if (!IsLastAccount(disk))
+            if (!IsNotLastAccount(disk))
             {
                 return;
             }
@@ -116,7 +116,7 @@ namespace DiskAccounts
             CommonHelpers.MoveObservableItem(accounts, item, CloudClient.MoveDirection.Down);
         }
 
-        public bool IsFirstAccount(AccountInfo account)
+        public bool IsNotFirstAccount(AccountInfo account)
         {
             if (accounts.ElementAtOrDefault(0).Value == account)
             {
@@ -129,7 +129,7 @@ namespace DiskAccounts
         public void MoveUp(AccountInfo account)
         {
             AccountInfo disk = account;
-            if (!IsFirstAccount(disk))
+            if (!IsNotFirstAccount(disk))
             {
                 return;
             }
