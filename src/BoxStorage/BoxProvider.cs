@@ -150,7 +150,7 @@ namespace BoxStorage
             return false;
         }
 
-        // The user's quota: the total through SetUsedSpace (as the other providers), the free space in Available.
+        // The user's quota: the total through SetTotalSpace (as the other providers), the free space in Available.
         public override bool IsOnline()
         {
             try
@@ -160,7 +160,7 @@ namespace BoxStorage
                     client.Headers.Add("Authorization", "Bearer " + GetAccessToken());
                     Dictionary<string, object> me = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(SendGetRequest(client, "https://api.box.com/2.0/users/me?fields=name,login,space_amount,space_used"));
                     long total = long.Parse(me["space_amount"].ToString());
-                    SetUsedSpace(total);
+                    SetTotalSpace(total);
                     Available = total - long.Parse(me["space_used"].ToString());
                     rootName = (me["name"] as string) ?? (me["login"] as string) ?? "Box";
                 }

@@ -612,7 +612,7 @@ namespace OneDrive.Plugin
                 Dictionary = GetDictionary("/drive", "");
                 Dictionary<string, object> quotaD = (Dictionary<string, object>)Dictionary["quota"];
 
-                SetUsedSpace(long.Parse(quotaD["total"].ToString()));
+                SetTotalSpace(long.Parse(quotaD["total"].ToString()));
                 Available = long.Parse(quotaD["remaining"].ToString());
 
                 if (Dictionary.ContainsKey("owner"))

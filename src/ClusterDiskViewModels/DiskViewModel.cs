@@ -68,7 +68,7 @@ namespace ClusterDiskViewModels
             get
             {
                 if (cloud != null)
-                    return cloud.GetUsedSpace();
+                    return cloud.GetTotalSpace();
                 return -1;
             }
         }

@@ -165,7 +165,7 @@ namespace DropBoxPlugin
             {
                 Dictionary<string, object> usage = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(SendRequest("users/get_space_usage", "POST", "null", false));
                 long allocated = long.Parse(((Dictionary<string, object>)usage["allocation"])["allocated"].ToString());
-                SetUsedSpace(allocated);
+                SetTotalSpace(allocated);
                 Available = allocated - long.Parse(usage["used"].ToString());
                 return true;
             }

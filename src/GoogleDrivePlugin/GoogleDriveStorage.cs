@@ -263,7 +263,7 @@ namespace GoogleDrivePlugin
 			{
 				Dictionary<string, object> about = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(ApiGet("about?fields=quotaBytesTotal,quotaBytesUsed,name,user", false, "2"));
 				long total = long.Parse(about["quotaBytesTotal"].ToString());
-				SetUsedSpace(total);
+				SetTotalSpace(total);
 				Available = total - long.Parse(about["quotaBytesUsed"].ToString());
 				rootName = about.ContainsKey("name") ? (string)about["name"] : "Google Drive";
 				return true;

@@ -183,7 +183,7 @@ namespace HiDrivePlugin
                     Dictionary<string, object> quota = (Dictionary<string, object>)d["quota"];
                     long limit = long.Parse(quota["limit"].ToString());
                     long used = long.Parse(quota["used"].ToString());
-                    SetUsedSpace(limit);
+                    SetTotalSpace(limit);
                     Available = limit - used;
                 }
             }

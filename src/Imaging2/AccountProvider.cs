@@ -139,10 +139,10 @@ namespace Imaging2
                 foreach (var provider in GetDisks().GetAccountsView())
                 {
                     available += provider.Key.Available;
-                    used += provider.Key.GetUsedSpace();
+                    used += provider.Key.GetTotalSpace();
                 }
                 Available = available;
-                SetUsedSpace(used);
+                SetTotalSpace(used);
             }
         }
         #endregion

@@ -119,14 +119,14 @@ public class CloudAccount : CloudDrive2
         return false;
     }
 
-    // The quota: SetUsedSpace holds the total, Available the free bytes.
+    // The quota: SetTotalSpace holds the total, Available the free bytes.
     public override bool IsOnline()
     {
         try
         {
             var space = (Dictionary<string, object>)Deserialize(Get("https://cloud.mail.ru/api/v2/user/space?api=2&token=" + Token + "&email=" + HttpUtility.UrlEncode(email)))["body"];
             long total = Convert.ToInt64(space["bytes_total"]);
-            SetUsedSpace(total);
+            SetTotalSpace(total);
             Available = total - Convert.ToInt64(space["bytes_used"]);
         }
         catch

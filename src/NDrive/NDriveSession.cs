@@ -131,13 +131,13 @@ namespace NDrive
             return false;
         }
 
-        // The quota: SetUsedSpace holds the total, Available the free bytes.
+        // The quota: SetTotalSpace holds the total, Available the free bytes.
         public override bool IsOnline()
         {
             try
             {
                 var space = (Dictionary<string, object>)Deserialize(PostRequest("GetDiskSpace.ndrive", "userid=" + HttpUtility.UrlEncode(userId)))["resultvalue"];
-                SetUsedSpace(Convert.ToInt64(space["totalspace"]));
+                SetTotalSpace(Convert.ToInt64(space["totalspace"]));
                 Available = Convert.ToInt64(space["unusedspace"]);
             }
             catch

@@ -137,7 +137,7 @@ namespace WebDavProviders
                     long f, u;
                     if (free != null && used != null && long.TryParse(free.InnerText, out f) && long.TryParse(used.InnerText, out u))
                     {
-                        SetUsedSpace(f + u);
+                        SetTotalSpace(f + u);
                         Available = f;
                     }
                 }

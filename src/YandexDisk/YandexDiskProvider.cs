@@ -135,8 +135,8 @@ namespace YandexDisk
             try
             {
                 Dictionary<string, object> disk = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(CallApi("/disk/", "", "GET"));
-                SetUsedSpace(Convert.ToInt64(disk["total_space"]));
-                Available = GetUsedSpace() - Convert.ToInt64(disk["used_space"]);
+                SetTotalSpace(Convert.ToInt64(disk["total_space"]));
+                Available = GetTotalSpace() - Convert.ToInt64(disk["used_space"]);
                 login = (string)((Dictionary<string, object>)disk["user"])["login"];
             }
             catch

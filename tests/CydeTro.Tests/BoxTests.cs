@@ -80,7 +80,7 @@ namespace CydeTro.Tests
             Assert.Equal("All Files [Test User]", Root.Name);
             server.AddFile("0", "q" + Guid.NewGuid().ToString("N"), new byte[1234]);
             Assert.True(Box.IsOnline());
-            Assert.Equal(BoxApiServer.SpaceAmount, Box.GetUsedSpace());
+            Assert.Equal(BoxApiServer.SpaceAmount, Box.GetTotalSpace());
             Func<string, long> used = null;
             used = id => server.Children(id).Sum(i => i.Type == "file" ? i.Content.LongLength : used(i.Id));
             Assert.Equal(BoxApiServer.SpaceAmount - used("0"), Box.Available);

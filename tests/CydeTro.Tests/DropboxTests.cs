@@ -88,7 +88,7 @@ namespace CydeTro.Tests
             Assert.Contains("api.dropboxapi.com/files/list_folder/continue", server.Calls); // 31 items, pages of 25
             DropBoxPlugin.DropBoxStorage drive = Drive();
             Assert.True(drive.IsOnline());
-            Assert.Equal(server.Allocated, drive.GetUsedSpace());
+            Assert.Equal(server.Allocated, drive.GetTotalSpace());
             Assert.Equal(server.Allocated - server.Used, drive.Available);
         }
 

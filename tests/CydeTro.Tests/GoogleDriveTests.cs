@@ -81,7 +81,7 @@ namespace CydeTro.Tests
             server.Add(item.Id, "q.bin", Bytes(1000));
             Assert.True(drive.IsOnline());
             long used = server.Items.Values.Where(i => i.Owner == "me").Sum(i => (long)i.Content.Length);
-            Assert.Equal(GoogleDriveWebServer.QuotaTotal, drive.GetUsedSpace());
+            Assert.Equal(GoogleDriveWebServer.QuotaTotal, drive.GetTotalSpace());
             Assert.Equal(GoogleDriveWebServer.QuotaTotal - used, drive.Available);
             // the server stops taking the token: the call is refused (401), a new token is fetched, the call goes through
             server.ExpireTokens();

@@ -73,7 +73,7 @@ namespace CydeTro.Tests
             Assert.True(Server.IsValidRefreshToken(refresh));
             Assert.True((DateTime)account.FindProperty("HiDrive.ExpireTime") > DateTime.Now.AddMinutes(50));
             Assert.True(drive.IsOnline()); // with the new access token: the old one has expired
-            Assert.Equal(HiDriveApiServer.QuotaLimit, drive.GetUsedSpace());
+            Assert.Equal(HiDriveApiServer.QuotaLimit, drive.GetTotalSpace());
             Assert.Equal(HiDriveApiServer.QuotaLimit - Server.Children(Server.Root).Sum(Size), drive.Available);
 
             var list = new ClustersList();

@@ -99,7 +99,7 @@ namespace CydeTro.Tests
             Assert.Equal(4001, folder.GetFiles().Count);
             Assert.Equal(1, folder.FindFile("f4000.txt").Size);
             Assert.True(drive.IsOnline());
-            Assert.Equal(MailRuWebServer.Total, drive.GetUsedSpace());
+            Assert.Equal(MailRuWebServer.Total, drive.GetTotalSpace());
             Assert.InRange(drive.Available, 1, MailRuWebServer.Total - 4000);
         }
 

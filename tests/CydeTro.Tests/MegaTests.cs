@@ -152,7 +152,7 @@ namespace CydeTro.Tests
             Assert.True(service.Provider.IsOnline());
             Assert.Equal(0, server.Busy);
             long stored = server.Children(handle).Sum(n => n.Data?.Length ?? 0);
-            Assert.Equal(server.Quota, service.Provider.GetUsedSpace()); // the provider keeps the total there
+            Assert.Equal(server.Quota, service.Provider.GetTotalSpace()); // the provider keeps the total there
             Assert.InRange(server.Quota - service.Provider.Available, stored, stored + (10 << 20));
         }
 

@@ -118,7 +118,7 @@ namespace CydeTro.Tests
             Assert.Equal(500, folder.GetFiles().Count);
             Assert.Equal(2, folder.FindFile("f497.txt").Size);
             Assert.True(drive.IsOnline());
-            Assert.Equal(NDriveWebServer.Total, drive.GetUsedSpace());
+            Assert.Equal(NDriveWebServer.Total, drive.GetTotalSpace());
             Assert.InRange(drive.Available, 1, NDriveWebServer.Total - 499);
         }
 

@@ -99,7 +99,7 @@ namespace CydeTro.Tests
             Assert.NotEqual("", JsonEncoder.DecodeString(member.Value.GetStringProperty("PCLoud.Token", "")));
             Assert.InRange((DateTime)member.Value.FindProperty("PCLoud.ExpireTime"), DateTime.Now.AddDays(364), DateTime.Now.AddDays(366));
             Assert.True(member.Key.IsOnline()); // a call with the kept token
-            Assert.Equal(PCloudWebServer.Quota, member.Key.GetUsedSpace()); // the total, as every provider keeps it
+            Assert.Equal(PCloudWebServer.Quota, member.Key.GetTotalSpace()); // the total, as every provider keeps it
             Assert.Equal(PCloudWebServer.Quota - Server.Files.Values.Sum(f => f.Data.LongLength), member.Key.Available);
 
             var wrong = new AccountInfo { Provider = "pCloud" };

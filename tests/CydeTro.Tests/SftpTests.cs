@@ -101,7 +101,7 @@ namespace CydeTro.Tests
             Assert.Equal(new[] { "sub" }, folder.GetSubFolders().Select(x => x.Name));
             Assert.Equal(5, folder.GetFiles()[0].Size);
             var disk = new DriveInfo(dir);
-            Assert.Equal(disk.TotalSize, service.Provider.GetUsedSpace());
+            Assert.Equal(disk.TotalSize, service.Provider.GetTotalSpace());
             Assert.InRange(service.Provider.Available, disk.AvailableFreeSpace - (1 << 26), disk.AvailableFreeSpace + (1 << 26));
         }
 

@@ -91,7 +91,7 @@ namespace CydeTro.Tests
             Assert.True(member.Key.Connect(member.Value));
             Assert.Equal(Token(stored), Token(member.Value));
             Assert.True(member.Key.IsOnline());
-            Assert.Equal(YandexWebServer.TotalSpace, member.Key.GetUsedSpace()); // the total, as every provider keeps it
+            Assert.Equal(YandexWebServer.TotalSpace, member.Key.GetTotalSpace()); // the total, as every provider keeps it
             Assert.Equal(YandexWebServer.TotalSpace - Server.Items.Values.Where(i => !i.IsDir).Sum(i => i.Data.LongLength), member.Key.Available);
 
             AccountInfo expired = Account(TimeSpan.FromSeconds(-1));

@@ -69,7 +69,7 @@ namespace SharePointPlugin
 					}
 				}
 				Available = available;
-				SetUsedSpace(largestTotal);
+				SetTotalSpace(largestTotal);
 			}
 			catch
 			{

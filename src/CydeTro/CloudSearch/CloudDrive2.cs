@@ -30,7 +30,7 @@ namespace CloudSearch
 
         protected List<Folder> Children;
 
-        private long usedSpace;
+        private long totalSpace;
 
         public long Available { get; protected set; }
 
@@ -70,14 +70,14 @@ namespace CloudSearch
             previewImage = value;
         }
 
-        public long GetUsedSpace()
+        public long GetTotalSpace()
         {
-            return usedSpace;
+            return totalSpace;
         }
 
-        protected void SetUsedSpace(long value)
+        protected void SetTotalSpace(long value)
         {
-            usedSpace = value;
+            totalSpace = value;
         }
 
         public string GetSourcePath()

@@ -305,11 +305,11 @@ namespace PCloudPlugin
         {
             var serializer = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
             Dictionary<string, object> metadata = serializer.Deserialize<Dictionary<string, object>>(result);
-            this.SetUsedSpace(
+            this.SetTotalSpace(
                 long.Parse(metadata["quota"].ToString()));
             long used = long.Parse(metadata["usedquota"].ToString());
             this.Available =
-                this.GetUsedSpace() - used;
+                this.GetTotalSpace() - used;
             this.userEmail = (string)metadata["email"];
         }
 

@@ -606,7 +606,7 @@ namespace OneDriveForBusinessClient
                 Dictionary<string, object> drive = GetJsonObject("/me/drive", "");
                 Dictionary<string, object> details = (Dictionary<string, object>)drive["quota"];
 
-                this.SetUsedSpace(long.Parse(details["total"].ToString()));
+                this.SetTotalSpace(long.Parse(details["total"].ToString()));
                 this.Available = long.Parse(details["remaining"].ToString());
 
                 if (drive.ContainsKey("owner"))

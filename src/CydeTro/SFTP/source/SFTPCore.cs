@@ -180,7 +180,7 @@ namespace SftpConnector {
 		public override bool IsOnline() {
 			try {
 				SftpFileSystemInformation fs = sftpClient.GetStatus("/");
-				SetUsedSpace((long)(fs.TotalBlocks * fs.BlockSize));
+				SetTotalSpace((long)(fs.TotalBlocks * fs.BlockSize));
 				Available = (long)(fs.AvailableBlocks * fs.BlockSize);
 			} catch {
 				return false;

@@ -92,7 +92,7 @@ namespace ClusterDisks.ViewModels
                     new PieSeries
                     {
                         Title = Configuration2.Localizer.GetInstance()["USED"],
-                        Values = new ChartValues<ObservableValue> {new ObservableValue(clusterProvider.GetUsedSpace()-clusterProvider.Available)},
+                        Values = new ChartValues<ObservableValue> {new ObservableValue(clusterProvider.GetTotalSpace()-clusterProvider.Available)},
                         DataLabels = true,
                         Fill =Shared.Helpers.CommonHelpers.GetThemeBrush("AccentBaseColorBrush"),
                         Foreground = Brushes.Black,
@@ -108,7 +108,7 @@ namespace ClusterDisks.ViewModels
                 PieCloudsValues.Add(new PieSeries
                 {
                     Title = cloud.Key.Name,
-                    Values = new ChartValues<ObservableValue> { new ObservableValue(cloud.Key.GetUsedSpace()) },
+                    Values = new ChartValues<ObservableValue> { new ObservableValue(cloud.Key.GetTotalSpace()) },
                     DataLabels = true,
                     Fill = new SolidColorBrush(getCloudColor(cloud.Key.Name)),
                     Foreground = Brushes.Black,
@@ -206,7 +206,7 @@ namespace ClusterDisks.ViewModels
             get
             {
                 if (clusterProvider != null)
-                    return Configuration2.Localizer.GetInstance()["TOTAL"] + ": " + Shared.Helpers.CommonHelpers.FormatByteSize(clusterProvider.GetUsedSpace());
+                    return Configuration2.Localizer.GetInstance()["TOTAL"] + ": " + Shared.Helpers.CommonHelpers.FormatByteSize(clusterProvider.GetTotalSpace());
                 else return "";
             }
         }

@@ -396,9 +396,9 @@ namespace MegaPlugin
                 {
                     MaxJsonLength = int.MaxValue
                 }.DeserializeObject(a))[0] as Dictionary<string, object>;
-                SetUsedSpace((long)dictionary["mstrg"]);
+                SetTotalSpace((long)dictionary["mstrg"]);
                 long b = long.Parse(dictionary["cstrg"].ToString());
-                Available = GetUsedSpace() - b;
+                Available = GetTotalSpace() - b;
             }
             catch
             {
