@@ -260,8 +260,8 @@ namespace CloudFileDownloads
                 this.NotifyChanged();
                 try
                 {
-                    File.SetCreationTime(base.Destination, this.sourceFile.GetCreatedAt());
-                    File.SetLastWriteTime(base.Destination, this.sourceFile.GetCreatedAt());
+                    File.SetCreationTime(base.Destination, this.sourceFile.GetModifiedAt());
+                    File.SetLastWriteTime(base.Destination, this.sourceFile.GetModifiedAt());
                 }
                 catch
                 {

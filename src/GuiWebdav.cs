@@ -134,8 +134,8 @@ namespace WebDavClient
             {
                 DateTime ct;
                 DateTime.TryParse(m.InnerText, null, System.Globalization.DateTimeStyles.RoundtripKind, out ct);
-                SetModifiedAt(ct);
                 SetCreatedAt(ct);
+                SetModifiedAt(ct);
             }
 
             if (GetName() == null || GetName().Length == 0)

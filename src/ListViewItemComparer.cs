@@ -40,7 +40,7 @@ namespace ListViewSorting3
                 result = itemAItemData.Size.CompareTo(itemBItemData.Size);               
                 break;
             case 2: //Date
-                result = itemAItemData.GetCreatedAt().CompareTo(itemBItemData.GetCreatedAt());
+                result = itemAItemData.GetModifiedAt().CompareTo(itemBItemData.GetModifiedAt());
                 break;
             case 3:
                 string a1 = IconCache.ShellIconProvider.GetInstance().GetDisplayName(itemAItemData.Name);

@@ -63,8 +63,8 @@ namespace fgeVWirEGUpXup9bGVC
             Id = (string)properties["h"];
             SetName((string)properties["p"]);
             int date_added = (int)properties["ts"];
-            SetModifiedAt(Base64Helper.UnixTimeToDateTime(date_added));
             SetCreatedAt(Base64Helper.UnixTimeToDateTime(date_added));
+            SetModifiedAt(Base64Helper.UnixTimeToDateTime(date_added));
             string key = (string)properties["k"];
             string user = null;
             if (key.Contains("/"))

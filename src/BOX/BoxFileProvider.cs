@@ -174,9 +174,9 @@ namespace BoxFiles
             }
             DateTime date;
             DateTime.TryParse((string)d["content_created_at"], null, DateTimeStyles.RoundtripKind, out date);
-            base.SetModifiedAt(date);
-            DateTime.TryParse((string)d["content_modified_at"], null, DateTimeStyles.RoundtripKind, out date);
             base.SetCreatedAt(date);
+            DateTime.TryParse((string)d["content_modified_at"], null, DateTimeStyles.RoundtripKind, out date);
+            base.SetModifiedAt(date);
             this.Size = long.Parse(d["size"].ToString());
             this.isLocked = false;
             bool hasLock = d.ContainsKey("lock") && d["lock"] != null;

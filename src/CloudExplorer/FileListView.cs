@@ -676,14 +676,14 @@ namespace CloudExplorer
                 size = CommonHelpers.FormatByteSize(a.Size);
             }
             string text = "";
-            a.GetCreatedAt();
-            if ((a.GetCreatedAt() == DateTime.MinValue) && (a is Folder))
+            a.GetModifiedAt();
+            if ((a.GetModifiedAt() == DateTime.MinValue) && (a is Folder))
             {
                 text = "";
             }
             else
             {
-                DateTime time = a.GetCreatedAt();
+                DateTime time = a.GetModifiedAt();
                 time = time.ToLocalTime();
                 text = time.ToString();
             }

@@ -75,8 +75,8 @@ namespace CloudMailProvider
             long mtime;
             long.TryParse(d["mtime"].ToString(), out mtime);
             DateTime mtme = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(mtime);
-            SetModifiedAt(mtme.ToLocalTime());
-            SetCreatedAt(mtme);
+            SetCreatedAt(mtme.ToLocalTime());
+            SetModifiedAt(mtme);
             this.Size = long.Parse(d["size"].ToString());
         }
 

@@ -94,8 +94,8 @@ namespace DropboxProvider
             else
                 DateTime.TryParse((string)d["server_modified"], null, System.Globalization.DateTimeStyles.RoundtripKind, out modifiedTime);
 
-            SetModifiedAt(modifiedTime);
             SetCreatedAt(modifiedTime);
+            SetModifiedAt(modifiedTime);
 
             if (d.ContainsKey("size"))
                 Size = Int64.Parse(d["size"].ToString());

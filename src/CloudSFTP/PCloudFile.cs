@@ -79,9 +79,9 @@ namespace PCloudFiles
 			{
 				DateTime date;
 				DateTime.TryParse((string)properties["created"], null, System.Globalization.DateTimeStyles.RoundtripKind, out date);
-				this.SetModifiedAt(date);
-				DateTime.TryParse((string)properties["modified"], null, System.Globalization.DateTimeStyles.RoundtripKind, out date);
 				this.SetCreatedAt(date);
+				DateTime.TryParse((string)properties["modified"], null, System.Globalization.DateTimeStyles.RoundtripKind, out date);
+				this.SetModifiedAt(date);
 			}
 			if (properties.ContainsKey("size"))
 			{

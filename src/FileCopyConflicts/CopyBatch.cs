@@ -164,11 +164,11 @@ namespace FileCopyConflicts
             {
                 remoteSizeNote = " (" + Localizer.GetInstance()["BIGGER"] + ")";
             }
-            if (fileInfo.LastWriteTime > existing.GetCreatedAt())
+            if (fileInfo.LastWriteTime > existing.GetModifiedAt())
             {
                 localDateNote = " (" + Localizer.GetInstance()["NEWER"] + ")";
             }
-            else if (fileInfo.LastWriteTime < existing.GetCreatedAt())
+            else if (fileInfo.LastWriteTime < existing.GetModifiedAt())
             {
                 remoteDateNote = " (" + Localizer.GetInstance()["NEWER"] + ")";
             }
@@ -201,7 +201,7 @@ namespace FileCopyConflicts
                 "\n",
                 Localizer.GetInstance()["FILEDATE"],
                 ": ",
-                existing.GetCreatedAt().ToString(),
+                existing.GetModifiedAt().ToString(),
                 remoteDateNote
             });
             string renamedName = CommonHelpers.GetUniqueItemName(conflict.TargetFolder, fileInfo.Name);

@@ -100,15 +100,15 @@ namespace FileCopyResolution {
             else if (conflict.Source.Size < FileInfo.Length)
                 text2 = " (" + Configuration2.Localizer.GetInstance()["BIGGER"] + ")";
 
-            if (conflict.Source.GetCreatedAt() > FileInfo.LastWriteTime)
+            if (conflict.Source.GetModifiedAt() > FileInfo.LastWriteTime)
                 text3 = " (" + Configuration2.Localizer.GetInstance()["NEWER"] + ")";
-            else if (conflict.Source.GetCreatedAt() < FileInfo.LastWriteTime)
+            else if (conflict.Source.GetModifiedAt() < FileInfo.LastWriteTime)
                 text4 = " (" + Configuration2.Localizer.GetInstance()["NEWER"] + ")";
 
             string text6 = conflict.Source.Name
                            + "\n" + conflict.Source.GetDisplayPath()
                            + "\n" + Configuration2.Localizer.GetInstance()["FILESIZE"] + ": " + Shared.Helpers.CommonHelpers.FormatByteSize(conflict.Source.Size) + text
-                           + "\n" + Configuration2.Localizer.GetInstance()["FILEDATE"] + ": " + conflict.Source.GetCreatedAt() + text3;
+                           + "\n" + Configuration2.Localizer.GetInstance()["FILEDATE"] + ": " + conflict.Source.GetModifiedAt() + text3;
             string text7 = FileInfo.Name
                            + "\n" + FileInfo.Directory.FullName
                            + "\n" + Configuration2.Localizer.GetInstance()["FILESIZE"] + ": " + Shared.Helpers.CommonHelpers.FormatByteSize(FileInfo.Length) + text2

@@ -31,9 +31,9 @@ namespace FileProperties2
             {
                 details.Items.Add(new ListViewItem(new[] { Localizer.GetInstance()["SIZE"], CommonHelpers.FormatByteSize(a.Size) }));
             }
-            if (a.GetCreatedAt() != DateTime.MinValue)
+            if (a.GetModifiedAt() != DateTime.MinValue)
             {
-                details.Items.Add(new ListViewItem(new[] { Localizer.GetInstance()["DATE"], a.GetCreatedAt().ToLocalTime().ToString() }));
+                details.Items.Add(new ListViewItem(new[] { Localizer.GetInstance()["DATE"], a.GetModifiedAt().ToLocalTime().ToString() }));
             }
             details.Items.Add(new ListViewItem(new[] { Localizer.GetInstance()["FOLDER"], a.GetParentFolder()?.GetDisplayPath() ?? "" }));
             if (!string.IsNullOrEmpty(a.GetDescription()))

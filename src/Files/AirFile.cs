@@ -54,8 +54,8 @@ namespace Core
             this.parentFolder2 = a.GetParentFolder();
             this.SetName(a.GetName());
             Size = a.Size;
-            this.SetCreatedAt(a.GetCreatedAt());
             this.SetModifiedAt(a.GetModifiedAt());
+            this.SetCreatedAt(a.GetCreatedAt());
         }
         #endregion
         #region File Management

@@ -103,19 +103,19 @@ namespace FolderCopyResolution {
             else if (conflict.Source.Size < existing.Size)
                 text2 = " (" + Configuration2.Localizer.GetInstance()["BIGGER"] + ")";
 
-            if (conflict.Source.GetCreatedAt() > existing.GetCreatedAt())
+            if (conflict.Source.GetModifiedAt() > existing.GetModifiedAt())
                 text3 = " (" + Configuration2.Localizer.GetInstance()["NEWER"] + ")";
-            else if (conflict.Source.GetCreatedAt() < existing.GetCreatedAt())
+            else if (conflict.Source.GetModifiedAt() < existing.GetModifiedAt())
                 text4 = " (" + Configuration2.Localizer.GetInstance()["NEWER"] + ")";
 
             string text6 = conflict.Source.Name
                            + "\n" + conflict.Source.GetDisplayPath()
                            + "\n" + Configuration2.Localizer.GetInstance()["FILESIZE"] + ": " + Shared.Helpers.CommonHelpers.FormatByteSize(conflict.Source.Size) + text
-                           + "\n" + Configuration2.Localizer.GetInstance()["FILEDATE"] + ": " + conflict.Source.GetCreatedAt() + text3;
+                           + "\n" + Configuration2.Localizer.GetInstance()["FILEDATE"] + ": " + conflict.Source.GetModifiedAt() + text3;
             string text7 = existing.Name
                            + "\n" + existing.GetDisplayPath()
                            + "\n" + Configuration2.Localizer.GetInstance()["FILESIZE"] + ": " + Shared.Helpers.CommonHelpers.FormatByteSize(existing.Size) + text2
-                           + "\n" + Configuration2.Localizer.GetInstance()["FILEDATE"] + ": " + existing.GetCreatedAt() + text4;
+                           + "\n" + Configuration2.Localizer.GetInstance()["FILEDATE"] + ": " + existing.GetModifiedAt() + text4;
             string text8 = Shared.Helpers.CommonHelpers.GetUniqueItemName(conflict.TargetFolder, conflict.Source.Name);
             PSTaskDialog.cTaskDialog.ForceEmulationMode = emulate;
             int num = PSTaskDialog.cTaskDialog.ShowCommandBox(

@@ -261,9 +261,9 @@ namespace GoogleDrive2
 			}
 			DateTime time;
 			DateTime.TryParse((string)d["createdDate"], null, System.Globalization.DateTimeStyles.RoundtripKind, out time);
-			SetModifiedAt(time);
-			DateTime.TryParse((string)d["modifiedDate"], null, System.Globalization.DateTimeStyles.RoundtripKind, out time);
 			SetCreatedAt(time);
+			DateTime.TryParse((string)d["modifiedDate"], null, System.Globalization.DateTimeStyles.RoundtripKind, out time);
+			SetModifiedAt(time);
             if (d.ContainsKey("fileSize"))
             {
                 this.Size = long.Parse(d["fileSize"].ToString());
@@ -355,7 +355,7 @@ namespace GoogleDrive2
 			}
 			try
 			{
-				string arg = "{\"parents\": [{\"id\":\"" + a.Id + "\"}], \"modifiedDate\": \"" + GetCreatedAt().ToString("o") + "\" }";
+				string arg = "{\"parents\": [{\"id\":\"" + a.Id + "\"}], \"modifiedDate\": \"" + GetModifiedAt().ToString("o") + "\" }";
 				string content = ((GoogleDrivePlugin.GoogleDriveStorage)GetHost()).SendApiRequest("files/" + Id + "?supportsAllDrives=true&setModifiedDate=true", "PUT", arg, false, "2");
 				JavaScriptSerializer javaScriptSerializer = new JavaScriptSerializer();
 				javaScriptSerializer.MaxJsonLength = 2147483647;
@@ -393,7 +393,7 @@ namespace GoogleDrive2
 			}
 			try
 			{
-				string arg = "{\"parents\": [{\"id\":\"" + a.Id + "\"}], \"modifiedDate\": \"" + GetCreatedAt().ToString("o") + "\" }";
+				string arg = "{\"parents\": [{\"id\":\"" + a.Id + "\"}], \"modifiedDate\": \"" + GetModifiedAt().ToString("o") + "\" }";
 				string content = ((GoogleDrivePlugin.GoogleDriveStorage)GetHost()).SendApiRequest("files/" + Id + "/copy?supportsAllDrives=true", "POST", arg, false, "2");
 				JavaScriptSerializer javaScriptSerializer = new JavaScriptSerializer();
 				javaScriptSerializer.MaxJsonLength = 2147483647;

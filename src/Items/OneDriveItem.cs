@@ -51,8 +51,8 @@ internal class OneDriveItem: FileEntry
     private void LoadFrom(ISftpFile graphItem)
     {
         Name = graphItem.Name;
-        SetModifiedAt(graphItem.LastWriteTime);
         SetCreatedAt(graphItem.LastWriteTime);
+        SetModifiedAt(graphItem.LastWriteTime);
         Size = graphItem.Length;
         Id = graphItem.FullName;
     }

@@ -36,8 +36,8 @@ namespace MergedFileSystem
             Name = realfiles.First().Name;
             Size = realfiles.First().Size;
 
-            SetCreatedAt(realfiles.First().GetCreatedAt());
             SetModifiedAt(realfiles.First().GetModifiedAt());
+            SetCreatedAt(realfiles.First().GetCreatedAt());
         }
 
         public override void CopyFrom(StorageNode source)

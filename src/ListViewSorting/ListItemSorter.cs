@@ -49,7 +49,7 @@ namespace ListViewSorting
                         }
                     case 2:
                         {
-                            result = x.GetCreatedAt().CompareTo(y.GetCreatedAt());
+                            result = x.GetModifiedAt().CompareTo(y.GetModifiedAt());
                             break;
                         }
                     case 3: //type

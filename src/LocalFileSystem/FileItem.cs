@@ -16,8 +16,8 @@ namespace FileModel
             path = fileInfo.FullName;
             Name = fileInfo.Name;
             Size = fileInfo.Length;
-            SetCreatedAt(fileInfo.LastWriteTime);
-            SetModifiedAt(fileInfo.CreationTime);
+            SetModifiedAt(fileInfo.LastWriteTime);
+            SetCreatedAt(fileInfo.CreationTime);
             hashEntries = new List<Identity.ScopedKey>();
         }
 

@@ -194,7 +194,7 @@ namespace FolderModel
                             foreach (DirectoryInfo directoryInfo2 in enumerable)
                             {
                                 FolderItem folderItem = new FolderItem(directoryInfo2.FullName, this);
-                                folderItem.SetCreatedAt(directoryInfo2.LastWriteTime);
+                                folderItem.SetModifiedAt(directoryInfo2.LastWriteTime);
                                 list.Add(folderItem);
                             }
                         }

@@ -120,13 +120,13 @@ namespace NDrive
             {
                 // time comes in 2014-07-23T06:52:45.000Z which is not the same as our server display
                 DateTime.TryParse((string)d[@"getlastmodified"], null, System.Globalization.DateTimeStyles.RoundtripKind, out dt);
-                SetCreatedAt(dt);
+                SetModifiedAt(dt);
             }
             if (d.ContainsKey(@"creationdate"))
             {
                 // time comes in 2014-07-23T06:52:45.000Z which is not the same as our server display
                 DateTime.TryParse((string)d[@"creationdate"], null, System.Globalization.DateTimeStyles.RoundtripKind, out dt);
-                SetModifiedAt(dt);
+                SetCreatedAt(dt);
             }
 
             if (d.ContainsKey(@"shorturl")) { shareUrl = d[@"shorturl"] as string; }

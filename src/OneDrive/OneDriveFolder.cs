@@ -201,9 +201,9 @@ namespace OneDrive
             }
             DateTime dt;
             DateTime.TryParse((String)fssource["createdDateTime"], null, System.Globalization.DateTimeStyles.RoundtripKind, out dt);
-            SetModifiedAt(dt);
-            DateTime.TryParse((String)fssource["lastModifiedDateTime"], null, System.Globalization.DateTimeStyles.RoundtripKind, out dt);
             SetCreatedAt(dt);
+            DateTime.TryParse((String)fssource["lastModifiedDateTime"], null, System.Globalization.DateTimeStyles.RoundtripKind, out dt);
+            SetModifiedAt(dt);
 
             if (d.ContainsKey("size")) {
                 Size = long.Parse(d["size"].ToString());

@@ -156,9 +156,9 @@ namespace OneDriveItems
             }
             DateTime result;
             DateTime.TryParse((String)infos["createdDateTime"], null, System.Globalization.DateTimeStyles.RoundtripKind, out result);
-            SetModifiedAt(result);
-            DateTime.TryParse((String)infos["lastModifiedDateTime"], null, System.Globalization.DateTimeStyles.RoundtripKind, out result);
             SetCreatedAt(result);
+            DateTime.TryParse((String)infos["lastModifiedDateTime"], null, System.Globalization.DateTimeStyles.RoundtripKind, out result);
+            SetModifiedAt(result);
             this.Size = long.Parse(d["size"].ToString());
             if (d.ContainsKey("webUrl"))
             {

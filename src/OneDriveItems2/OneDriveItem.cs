@@ -143,9 +143,9 @@ namespace OneDriveItems2
 
             DateTime date;
             DateTime.TryParse((string) sd["createdDateTime"], null, DateTimeStyles.RoundtripKind, out date);
-          SetModifiedAt(date);
+          SetCreatedAt(date);
             DateTime.TryParse((string) sd["lastModifiedDateTime"], null, DateTimeStyles.RoundtripKind, out date);
-            SetCreatedAt(date);
+            SetModifiedAt(date);
             Size = long.Parse(d["size"].ToString());
             if (d.ContainsKey("webUrl"))
             {

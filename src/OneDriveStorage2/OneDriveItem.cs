@@ -116,9 +116,9 @@ namespace OneDriveStorage2
             Dictionary<string, object> times = d.ContainsKey("fileSystemInfo") ? (Dictionary<string, object>)d["fileSystemInfo"] : d;
             DateTime date;
             DateTime.TryParse((string)times["createdDateTime"], null, System.Globalization.DateTimeStyles.RoundtripKind, out date);
-            SetModifiedAt(date);
-            DateTime.TryParse((string)times["lastModifiedDateTime"], null, System.Globalization.DateTimeStyles.RoundtripKind, out date);
             SetCreatedAt(date);
+            DateTime.TryParse((string)times["lastModifiedDateTime"], null, System.Globalization.DateTimeStyles.RoundtripKind, out date);
+            SetModifiedAt(date);
             if (d.ContainsKey("size"))
             {
                 Size = long.Parse(d["size"].ToString());

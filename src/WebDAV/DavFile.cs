@@ -80,8 +80,8 @@ namespace WebDavResources
 
             DateTime date;
             DateTime.TryParse(node.SelectSingleNode(".//d:getlastmodified", xmlnsManager).InnerText, null, System.Globalization.DateTimeStyles.RoundtripKind, out date);
-            SetModifiedAt(date);
             SetCreatedAt(date);
+            SetModifiedAt(date);
         }
 
         public override Result Rename(string name)

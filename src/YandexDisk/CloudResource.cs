@@ -34,9 +34,9 @@ namespace YandexDisk
             SetName(Id.Substring(0, Id.LastIndexOf("/")));
             DateTime timestamp;
             DateTime.TryParse((string)d["created"], null, System.Globalization.DateTimeStyles.RoundtripKind, out timestamp);
-            SetModifiedAt(timestamp);
-            DateTime.TryParse((string)d["modified"], null, System.Globalization.DateTimeStyles.RoundtripKind, out timestamp);
             SetCreatedAt(timestamp);
+            DateTime.TryParse((string)d["modified"], null, System.Globalization.DateTimeStyles.RoundtripKind, out timestamp);
+            SetModifiedAt(timestamp);
             if (d.ContainsKey("size")) { Size = long.Parse(d["size"].ToString()); }
             if (d.ContainsKey("public_url")) { publicUrl = (string)d["public_url"]; }
             if (d.ContainsKey("preview")) { preview = (string)d["preview"]; }

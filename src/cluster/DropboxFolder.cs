@@ -101,10 +101,10 @@ namespace DropboxStorage
 			if (d.ContainsKey("server_modified")) {
 				DateTime modification;
 				DateTime.TryParse((string)d["server_modified"], null, System.Globalization.DateTimeStyles.RoundtripKind, out modification);
-				SetModifiedAt(modification);
+				SetCreatedAt(modification);
 
 				DateTime.TryParse((string)d["server_modified"], null, System.Globalization.DateTimeStyles.RoundtripKind, out modification);
-				SetCreatedAt(modification);
+				SetModifiedAt(modification);
 			}
 
 			if (d.ContainsKey("size")) {

@@ -104,8 +104,8 @@ namespace CydeTro.Tests
             Assert.Equal(0, first.Size);
             Assert.Equal(0, last.Size);
             Assert.Equal(4, folder.FindFile("f0004 +%&.txt").Size);
-            Assert.Equal(new DateTime(2017, 7, 14, 2, 40, 0, DateTimeKind.Utc), first.GetCreatedAt());
-            Assert.Equal(new DateTime(2001, 9, 9, 1, 46, 40, DateTimeKind.Utc), first.GetModifiedAt());
+            Assert.Equal(new DateTime(2017, 7, 14, 2, 40, 0, DateTimeKind.Utc), first.GetModifiedAt());
+            Assert.Equal(new DateTime(2001, 9, 9, 1, 46, 40, DateTimeKind.Utc), first.GetCreatedAt());
         }
 
         // A new folder is made on the server; a name the server already has (not yet listed) is refused there (409).

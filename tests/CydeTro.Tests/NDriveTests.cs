@@ -114,7 +114,7 @@ namespace CydeTro.Tests
             folder = folder.FindSubFolder(dir.Substring(1));
             Assert.True(folder.IsLoaded());
             Assert.Equal(new[] { "sub" }, folder.GetSubFolders().Select(x => x.Name));
-            Assert.Equal(new DateTime(2014, 7, 23, 6, 52, 45), folder.GetSubFolders()[0].GetCreatedAt());
+            Assert.Equal(new DateTime(2014, 7, 23, 6, 52, 45), folder.GetSubFolders()[0].GetModifiedAt());
             Assert.Equal(500, folder.GetFiles().Count);
             Assert.Equal(2, folder.FindFile("f497.txt").Size);
             Assert.True(drive.IsOnline());

@@ -147,7 +147,7 @@ namespace CydeTro.Tests
             Assert.Equal("f.bin", file.Name);
             Assert.Equal(5, file.Size);
             Item stored = At(item, "f.bin");
-            Assert.Equal(stored.Modified.ToLocalTime().ToString("s"), file.GetCreatedAt().ToLocalTime().ToString("s")); // the modified time
+            Assert.Equal(stored.Modified.ToLocalTime().ToString("s"), file.GetModifiedAt().ToLocalTime().ToString("s")); // the modified time
             Assert.True((bool)service.CreateFolder(folder, "made"));
             Assert.True(At(item, "made").IsFolder);
             Assert.NotNull(folder.FindSubFolder("made"));

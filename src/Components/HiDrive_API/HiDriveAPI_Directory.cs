@@ -89,12 +89,12 @@ namespace HiDriveProvider
 
             if (d.ContainsKey("ctime"))
             {
-                SetModifiedAt(HiDrivePlugin.HiDriveProvider2.FromUnixTime(long.Parse(d["ctime"].ToString())));
+                SetCreatedAt(HiDrivePlugin.HiDriveProvider2.FromUnixTime(long.Parse(d["ctime"].ToString())));
             }
 
             if (d.ContainsKey("mtime"))
             {
-                SetCreatedAt(HiDrivePlugin.HiDriveProvider2.FromUnixTime(long.Parse(d["mtime"].ToString())));
+                SetModifiedAt(HiDrivePlugin.HiDriveProvider2.FromUnixTime(long.Parse(d["mtime"].ToString())));
             }
 
             if (d.ContainsKey("size"))

@@ -9,25 +9,15 @@ namespace FileEntries
     {
         #region Properties
 
-        private DateTime createdAt;
-
         private DateTime modifiedAt;
+
+        private DateTime createdAt;
 
         public abstract string GetDisplayPath();
 
         public string Name { get; protected set; }
 
         public long Size { get; protected set; }
-
-        public DateTime GetCreatedAt()
-        {
-            return createdAt;
-        }
-
-        protected void SetCreatedAt(DateTime value)
-        {
-            createdAt = value;
-        }
 
         public DateTime GetModifiedAt()
         {
@@ -37,6 +27,16 @@ namespace FileEntries
         protected void SetModifiedAt(DateTime value)
         {
             modifiedAt = value;
+        }
+
+        public DateTime GetCreatedAt()
+        {
+            return createdAt;
+        }
+
+        protected void SetCreatedAt(DateTime value)
+        {
+            createdAt = value;
         }
 
         #endregion

@@ -355,7 +355,7 @@ namespace FileExplorer.Lists {
 				label = string.Join(", ", folder.EnumerateProviders().Select(f => f.Name + " " + f.GetSession().DisplayName));
 			}
 
-			var item = new ListViewItem(new string[] { node.Name, CommonHelpers.FormatByteSize(node.Size), node.GetCreatedAt().ToString(), node is Folder ? ShellIconProvider.GetInstance().GetDisplayName(".FOLDER") : ShellIconProvider.GetInstance().GetDisplayName(node.Name), label, Configuration2.Localizer.GetInstance()["VIEWFOLDER"] });
+			var item = new ListViewItem(new string[] { node.Name, CommonHelpers.FormatByteSize(node.Size), node.GetModifiedAt().ToString(), node is Folder ? ShellIconProvider.GetInstance().GetDisplayName(".FOLDER") : ShellIconProvider.GetInstance().GetDisplayName(node.Name), label, Configuration2.Localizer.GetInstance()["VIEWFOLDER"] });
 
 			item.SubItems[5].Text = node.GetParentFolder().GetDisplayPath();
 

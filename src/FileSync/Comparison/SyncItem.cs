@@ -66,8 +66,8 @@ namespace FileSync.Comparison
 
         public TaskState State { get { if (_LocalRemoteProcess4 == null) { return _State; } else { return _LocalRemoteProcess4.State; } } set { _State = value; try { if (PropertyChanged != null) { PropertyChanged(this, new PropertyChangedEventArgs("StateStr")); } } catch { } } }
         public string StateStr { get { if (_LocalRemoteProcess4 != null) { if (_LocalRemoteProcess4.State == TaskState.Working) { string r_Fu = _LocalRemoteProcess4.Progress.ToString() + "%"; if (_LocalRemoteProcess4.GetSpeed() > 0) { r_Fu = r_Fu + " - " + CommonHelpers.FormatSpeed(_LocalRemoteProcess4.GetSpeed()); } return r_Fu; } else if (_LocalRemoteProcess4.State == TaskState.Error) { return CommonHelpers.GetStatusText(State) + " -" + _LocalRemoteProcess4.GetErrorMessage(); } } else if (State == TaskState.Error && !string.IsNullOrEmpty(RemoteErrorMessage)) { return CommonHelpers.GetStatusText(State) + " -" + RemoteErrorMessage; } if (State == TaskState.Done && _SizeDifferenceDetected) { return Localizer.GetInstance()["FILESARESAME"]; } return CommonHelpers.GetStatusText(State); } }
-        public string ModifiedLeft { get { if (CpsItemLeft != null && !(CpsItemLeft is FolderItem) && !(CpsItemLeft is Folder)) { DateTime dtimeLastModified = CpsItemLeft.GetCreatedAt(); dtimeLastModified = dtimeLastModified.ToLocalTime(); return dtimeLastModified.ToString(); } return null; } }
-        public string ModifiedRight { get { if (CpsItemRight != null && !(CpsItemRight is FolderItem) && !(CpsItemRight is Folder)) { DateTime dtimeLastModified = CpsItemRight.GetCreatedAt(); dtimeLastModified = dtimeLastModified.ToLocalTime(); return dtimeLastModified.ToString(); } return null; } }
+        public string ModifiedLeft { get { if (CpsItemLeft != null && !(CpsItemLeft is FolderItem) && !(CpsItemLeft is Folder)) { DateTime dtimeLastModified = CpsItemLeft.GetModifiedAt(); dtimeLastModified = dtimeLastModified.ToLocalTime(); return dtimeLastModified.ToString(); } return null; } }
+        public string ModifiedRight { get { if (CpsItemRight != null && !(CpsItemRight is FolderItem) && !(CpsItemRight is Folder)) { DateTime dtimeLastModified = CpsItemRight.GetModifiedAt(); dtimeLastModified = dtimeLastModified.ToLocalTime(); return dtimeLastModified.ToString(); } return null; } }
         public long GetSize() { if (_SyncAction == SyncAction.SyncToLeft) { if (CpsItemRight != null) { if (CpsItemRight is FileItem || CpsItemRight is FileEntry) { return CpsItemRight.Size; } } } else if (_SyncAction == SyncAction.SyncToRight) { if (CpsItemLeft != null) { if (CpsItemLeft is FileItem || CpsItemLeft is FileEntry) { return CpsItemLeft.Size; } } } return 0; }
         public long Size { get { if (_SyncAction == SyncAction.SyncToLeft) { if (CpsItemRight != null) { if (CpsItemRight is FileItem || CpsItemRight is FileEntry) { return CpsItemRight.Size; } } return 0; } else if (_SyncAction == SyncAction.SyncToRight) { if (CpsItemLeft != null) { if (CpsItemLeft is FileItem || CpsItemLeft is FileEntry) { return CpsItemLeft.Size; } } return 0; } else { if (CpsItemRight != null) { if (CpsItemRight is FileItem || CpsItemRight is FileEntry) { return CpsItemRight.Size; } } if (CpsItemLeft != null) { if (CpsItemLeft is FileItem || CpsItemLeft is FileEntry) { return CpsItemLeft.Size; } } } return 0; } }
         public string SizeLeft { get { if (CpsItemLeft != null) { if (CpsItemLeft is FileItem || CpsItemLeft is FileEntry) { return CommonHelpers.FormatByteSize(CpsItemLeft.Size); } } return null; } }
@@ -172,14 +172,14 @@ namespace FileSync.Comparison
                 _State = TaskState.Done;
                 return;
             }
-            else if (CpsItemLeft != null && syncsettings_a.DontSyncOldFiles && (DateTime.Now - CpsItemLeft.GetCreatedAt()) > syncsettings_a.GetOldFilesSpan())
+            else if (CpsItemLeft != null && syncsettings_a.DontSyncOldFiles && (DateTime.Now - CpsItemLeft.GetModifiedAt()) > syncsettings_a.GetOldFilesSpan())
             {
                 _Equal = true;
                 _SyncAction = SyncAction.NoSyncAction;
                 _State = TaskState.Done;
                 return;
             }
-            else if (CpsItemRight != null && syncsettings_a.DontSyncOldFiles && (DateTime.Now - CpsItemRight.GetCreatedAt()) > syncsettings_a.GetOldFilesSpan())
+            else if (CpsItemRight != null && syncsettings_a.DontSyncOldFiles && (DateTime.Now - CpsItemRight.GetModifiedAt()) > syncsettings_a.GetOldFilesSpan())
             {
                 _Equal = true;
                 _SyncAction = SyncAction.NoSyncAction;
@@ -211,11 +211,11 @@ namespace FileSync.Comparison
                         }
                     }
                 }
-                if ((CpsItemLeft.GetCreatedAt().AddTicks(-(CpsItemLeft.GetCreatedAt().Ticks % TimeSpan.TicksPerSecond))).ToLocalTime() > (CpsItemRight.GetCreatedAt().AddTicks(-(CpsItemRight.GetCreatedAt().Ticks % TimeSpan.TicksPerSecond))).ToLocalTime())
+                if ((CpsItemLeft.GetModifiedAt().AddTicks(-(CpsItemLeft.GetModifiedAt().Ticks % TimeSpan.TicksPerSecond))).ToLocalTime() > (CpsItemRight.GetModifiedAt().AddTicks(-(CpsItemRight.GetModifiedAt().Ticks % TimeSpan.TicksPerSecond))).ToLocalTime())
                 {
                     _SyncAction = syncsettings_a.LeftIsNewer;
                 }
-                else if ((CpsItemRight.GetCreatedAt().AddTicks(-(CpsItemRight.GetCreatedAt().Ticks % TimeSpan.TicksPerSecond))).ToLocalTime() > (CpsItemLeft.GetCreatedAt().AddTicks(-(CpsItemLeft.GetCreatedAt().Ticks % TimeSpan.TicksPerSecond))).ToLocalTime())
+                else if ((CpsItemRight.GetModifiedAt().AddTicks(-(CpsItemRight.GetModifiedAt().Ticks % TimeSpan.TicksPerSecond))).ToLocalTime() > (CpsItemLeft.GetModifiedAt().AddTicks(-(CpsItemLeft.GetModifiedAt().Ticks % TimeSpan.TicksPerSecond))).ToLocalTime())
                 {
                     _SyncAction = syncsettings_a.RightIsNewer;
                 }

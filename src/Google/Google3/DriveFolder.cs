@@ -118,10 +118,10 @@ internal class DriveFolder : Folder {
 		}
 		DateTime date;
 		DateTime.TryParse((string) data ["createdDate"], null, System.Globalization.DateTimeStyles.RoundtripKind, out date);
-		SetModifiedAt(date); 
+		SetCreatedAt(date); 
 
 		DateTime.TryParse((string) data ["modifiedDate"], null, System.Globalization.DateTimeStyles.RoundtripKind, out date);
-		SetCreatedAt(date); 
+		SetModifiedAt(date); 
 		if (data.ContainsKey("fileSize"))
 		    Size = long.Parse(data["fileSize"].ToString());
 		

@@ -334,7 +334,7 @@ namespace DriveUploads
 			}
 
 			//chop off milliseconds and microseconds from the dates
-			DateTime u = c.GetCreatedAt();
+			DateTime u = c.GetModifiedAt();
 			u = u.AddTicks(-u.Ticks % TimeSpan.TicksPerSecond);
 			//Google Drive may return the same dates as were requested
 			//In this case we can spare one (and costly) request to server

@@ -60,8 +60,8 @@ namespace MegaStorage {
             SetName((string)d["p"]);
 
             int n = (int)d["ts"]; // time stamp
-            SetModifiedAt(Utilities2.Base64Helper.UnixTimeToDateTime(n));
             SetCreatedAt(Utilities2.Base64Helper.UnixTimeToDateTime(n));
+            SetModifiedAt(Utilities2.Base64Helper.UnixTimeToDateTime(n));
             encryptedAttributes = (string)d["a"]; // encrypted attributes
 
             if (d.ContainsKey("k")) {

@@ -139,8 +139,8 @@ namespace Storage.Merged
             Name = name;
             if (realfolders.Count >= 1)
             {
-                SetCreatedAt(realfolders[0].GetCreatedAt());
                 SetModifiedAt(realfolders[0].GetModifiedAt());
+                SetCreatedAt(realfolders[0].GetCreatedAt());
             }
         }
 

@@ -179,7 +179,7 @@ namespace Transfers.Copying
                     writer.SetLength(sourceFile.Size);
 
                     uploadOperation = destinationFolder.AddFile(writer, destFileName,
-                        sourceFile.Size, sourceFile.GetModifiedAt(), sourceFile.GetCreatedAt(), "");
+                        sourceFile.Size, sourceFile.GetCreatedAt(), sourceFile.GetModifiedAt(), "");
 
                     if (uploadOperation == null)
                     {

@@ -82,9 +82,9 @@ namespace PCloudFolders
             {
                 DateTime ts;
                 DateTime.TryParse((string)d["created"], null, DateTimeStyles.RoundtripKind, out ts);
-                SetModifiedAt(ts);
-                DateTime.TryParse((string)d["modified"], null, DateTimeStyles.RoundtripKind, out ts);
                 SetCreatedAt(ts);
+                DateTime.TryParse((string)d["modified"], null, DateTimeStyles.RoundtripKind, out ts);
+                SetModifiedAt(ts);
             }
             if (d.ContainsKey("size")) Size = long.Parse(d["size"].ToString());
         }

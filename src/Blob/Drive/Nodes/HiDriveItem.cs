@@ -101,8 +101,8 @@ namespace HiDriveProvider2
                 SetName(null);
             }
 
-            SetModifiedAt(HiDrivePlugin.HiDriveProvider2.FromUnixTime(long.Parse(d["ctime"].ToString())));
-            SetCreatedAt(HiDrivePlugin.HiDriveProvider2.FromUnixTime(long.Parse(d["mtime"].ToString())));
+            SetCreatedAt(HiDrivePlugin.HiDriveProvider2.FromUnixTime(long.Parse(d["ctime"].ToString())));
+            SetModifiedAt(HiDrivePlugin.HiDriveProvider2.FromUnixTime(long.Parse(d["mtime"].ToString())));
             if (d.ContainsKey("size"))
             {
                 Size = long.Parse(d["size"].ToString());
@@ -160,7 +160,7 @@ namespace HiDriveProvider2
                     wc.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
                     wc.UploadString("https://api.hidrive.strato.com/2.1/meta", "PATCH", csd);
 
-                    SetCreatedAt(end);
+                    SetModifiedAt(end);
                     return true;
                 }
                 catch

@@ -68,13 +68,13 @@ namespace NaverResources
             if (d.ContainsKey("getlastmodified"))
             {
                 DateTime.TryParse((string)d["getlastmodified"], null, System.Globalization.DateTimeStyles.RoundtripKind, out datetime);
-                this.SetCreatedAt(datetime);
+                this.SetModifiedAt(datetime);
             }
 
             if (d.ContainsKey("creationdate"))
             {
                 DateTime.TryParse((string)d["creationdate"], null, System.Globalization.DateTimeStyles.RoundtripKind, out datetime);
-                this.SetModifiedAt(datetime);
+                this.SetCreatedAt(datetime);
             }
 
             if (d.ContainsKey("getcontentlength"))

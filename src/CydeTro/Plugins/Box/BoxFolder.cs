@@ -222,9 +222,9 @@ namespace BoxStorage2
             }
             DateTime date;
             DateTime.TryParse((string)(d["content_created_at"]), null, System.Globalization.DateTimeStyles.RoundtripKind, out date);
-            SetModifiedAt(date);
-            DateTime.TryParse((string)(d["content_modified_at"]), null, System.Globalization.DateTimeStyles.RoundtripKind, out date);
             SetCreatedAt(date);
+            DateTime.TryParse((string)(d["content_modified_at"]), null, System.Globalization.DateTimeStyles.RoundtripKind, out date);
+            SetModifiedAt(date);
             if (d.ContainsKey("size"))
             {
                 Size = long.Parse(d["size"].ToString());

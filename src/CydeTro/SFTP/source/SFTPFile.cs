@@ -30,8 +30,8 @@ namespace SftpTree {
 			if (this.Id == "/") {
 				SetName (null);
 				this.Size = 0;
-				SetModifiedAt (DateTime.Now);
 				SetCreatedAt (DateTime.Now);
+				SetModifiedAt (DateTime.Now);
 
 				Name = "ROOT";
 			}
@@ -74,15 +74,15 @@ namespace SftpTree {
 			if (this.Id == "/") {
 				SetName (null);
 				this.Size = 0;
-				SetModifiedAt (DateTime.Now);
 				SetCreatedAt (DateTime.Now);
+				SetModifiedAt (DateTime.Now);
 
 				Name = "";
 				return;
 			}
 			Name = FileInformation.Name;
-			SetModifiedAt (FileInformation.LastWriteTime);
 			SetCreatedAt (FileInformation.LastWriteTime);
+			SetModifiedAt (FileInformation.LastWriteTime);
 			Size = FileInformation.Length;
 			Id = FileInformation.FullName;
 		}
