@@ -52,9 +52,9 @@ namespace App.Forms.Extensions
 			}
 		}
 
-		public static void SetDefaultTileViewInfo(this ListView listView)
+		public static void SelectAllItems(this ListView listView)
 		{
-			SetTileViewInfo(listView, -1, 2, 2);
+			SetItemState(listView, -1, 2, 2);
 		}
 
 		public static void InvertSelection(this ListView listView)
@@ -73,12 +73,12 @@ namespace App.Forms.Extensions
 			}
 		}
 
-		public static void SetTileViewInfo(this ListView listView, int itemIndex, int x, int y)
+		public static void SetItemState(this ListView listView, int itemIndex, int state, int stateMask)
 		{
-			NativeMethods.LVITEMPOS position = default(NativeMethods.LVITEMPOS);
-			position.left = x;
-			position.top = y;
-			NativeMethods.SendMessageLVITEMPOS(new System.Runtime.InteropServices.HandleRef((object)listView, listView.Handle), 4139, itemIndex, ref position);
+			NativeMethods.LVITEMPOS item = default(NativeMethods.LVITEMPOS);
+			item.state = state;
+			item.stateMask = stateMask;
+			NativeMethods.SendMessageLVITEMPOS(new System.Runtime.InteropServices.HandleRef((object)listView, listView.Handle), 4139, itemIndex, ref item);
 		}
 	}
 }

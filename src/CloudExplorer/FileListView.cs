@@ -928,7 +928,7 @@ namespace CloudExplorer
         {
             if (a.KeyData == (Keys.E | Keys.Control))
             {
-                ListViewExtensions2.SetDefaultTileViewInfo(this);
+                ListViewExtensions2.SelectAllItems(this);
             }
             if ((a.KeyData == (Keys.C | Keys.Control)) || (a.KeyData == (Keys.Insert | Keys.Control)))
             {

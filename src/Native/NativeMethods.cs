@@ -88,14 +88,14 @@ namespace Native
             public uint state;
         }
 
-        // An LVITEM: message 4139 (LVM_SETITEMSTATE) reads its state and state mask, which SetTileViewInfo sets as left and top.
+        // An LVITEM: message 4139 (LVM_SETITEMSTATE) reads its state and state mask.
         public struct LVITEMPOS
         {
             public int mask;
             public int item;
             public int subItem;
-            public int left;
-            public int top;
+            public int state;
+            public int stateMask;
             public IntPtr text;
             public int textMax;
             public int image;

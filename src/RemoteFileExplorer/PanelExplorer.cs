@@ -344,7 +344,7 @@ namespace RemoteFileExplorer
 
         internal void PasteCommand() => listView.PasteFiles(this, EventArgs.Empty);
 
-        internal void SelectAllCommand() => listView.SetDefaultTileViewInfo();
+        internal void SelectAllCommand() => listView.SelectAllItems();
 
         internal void UnSelectAllCommand() => listView.SelectedIndices.Clear();
 

@@ -585,7 +585,7 @@ namespace FileExplorer.Lists {
 		}
 		protected override void OnKeyDown(KeyEventArgs e) {
 			if (e.KeyData == (Keys.Control | Keys.E)) {
-				ListViewExtensions2.SetDefaultTileViewInfo(this);
+				ListViewExtensions2.SelectAllItems(this);
 			}
 
 			if (e.KeyData == (Keys.Control | Keys.C)) {
