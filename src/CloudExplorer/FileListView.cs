@@ -780,7 +780,7 @@ namespace CloudExplorer
             if (a.Label != null)
             {
                 StorageNode tag = (StorageNode) base.Items[a.Item].Tag;
-                this.GetCloud().CreateFolderAt(tag, a.Label);
+                this.GetCloud().RenameItem(tag, a.Label);
                 base.Items[a.Item].ForeColor = Color.Gray;
                 base.OnAfterLabelEdit(a);
             }

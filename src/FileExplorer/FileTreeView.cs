@@ -380,7 +380,7 @@ namespace FileExplorer {
             if (a.Label != null && a.Label != a.Node.Text)
             {
                 Folder folder = (Folder)a.Node.Tag;
-                GetOperations().CreateFolderAt(folder, a.Label);
+                GetOperations().RenameItem(folder, a.Label);
                 a.Node.ForeColor = Color.Gray;
             }
             else

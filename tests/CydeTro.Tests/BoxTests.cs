@@ -160,8 +160,8 @@ namespace CydeTro.Tests
             var sub = server.AddFolder(item.Id, "one");
             var file = server.AddFile(item.Id, "f.txt", new byte[] { 1 });
             Assert.True(folder.IsLoaded());
-            SftpTests.Queued(() => service.CreateFolderAt(folder.FindSubFolder("one"), "two"));
-            SftpTests.Queued(() => service.CreateFolderAt(folder.FindFile("f.txt"), "g.txt"));
+            SftpTests.Queued(() => service.RenameItem(folder.FindSubFolder("one"), "two"));
+            SftpTests.Queued(() => service.RenameItem(folder.FindFile("f.txt"), "g.txt"));
             Assert.Equal("two", sub.Name);
             Assert.Equal("g.txt", file.Name);
         }

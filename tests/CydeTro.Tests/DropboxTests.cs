@@ -138,8 +138,8 @@ namespace CydeTro.Tests
             server.PutFile(path + "/f.txt", Bytes(5), DateTime.UtcNow);
             server.PutFile(path + "/d/in.txt", Bytes(2), DateTime.UtcNow);
             Assert.True(folder.IsLoaded());
-            service.CreateFolderAt(folder.FindFile("f.txt"), "g #1.txt");
-            service.CreateFolderAt(folder.FindSubFolder("d"), "e 2");
+            service.RenameItem(folder.FindFile("f.txt"), "g #1.txt");
+            service.RenameItem(folder.FindSubFolder("d"), "e 2");
             WaitFor(() => server.Find(path + "/g #1.txt") != null && server.Find(path + "/e 2/in.txt") != null);
             Assert.Null(server.Find(path + "/f.txt") ?? server.Find(path + "/d"));
         }

@@ -129,8 +129,8 @@ namespace CydeTro.Tests
             Folder folder = NewFolder(out Item item);
             Item file = server.Add(item.Id, "f.txt", Bytes(5)), sub = server.Add(item.Id, "d", null);
             Assert.True(folder.IsLoaded());
-            service.CreateFolderAt(folder.FindFile("f.txt"), "g \"1\".txt");
-            service.CreateFolderAt(folder.FindSubFolder("d"), "e 2");
+            service.RenameItem(folder.FindFile("f.txt"), "g \"1\".txt");
+            service.RenameItem(folder.FindSubFolder("d"), "e 2");
             WaitFor(() => file.Title == "g \"1\".txt" && sub.Title == "e 2");
         }
 

@@ -127,8 +127,8 @@ namespace CydeTro.Tests
             Server.Add(Server.Add(node, "d", null), "in.txt", new byte[2]);
             Server.Add(node, "f.txt", new byte[3]);
             Assert.True(folder.IsLoaded());
-            hd.CreateFolderAt(folder.FindFile("f.txt"), "g #1.txt");
-            hd.CreateFolderAt(folder.FindSubFolder("d"), "e 2+");
+            hd.RenameItem(folder.FindFile("f.txt"), "g #1.txt");
+            hd.RenameItem(folder.FindSubFolder("d"), "e 2+");
             WaitFor(() => Names(node) == "e 2+,g #1.txt");
             Assert.Equal("in.txt", Names(Server.Find("/" + node.Name + "/e 2+")));
         }

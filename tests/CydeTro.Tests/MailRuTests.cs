@@ -117,9 +117,9 @@ namespace CydeTro.Tests
         {
             Folder folder = Open("one/");
             store.PutFile(dir + "/one/f.txt", Bytes(5));
-            SftpTests.Queued(() => service.CreateFolderAt(folder.FindSubFolder("one"), "two"));
+            SftpTests.Queued(() => service.RenameItem(folder.FindSubFolder("one"), "two"));
             Assert.True(folder.FindSubFolder("two").IsLoaded());
-            SftpTests.Queued(() => service.CreateFolderAt(service.getEntity("root" + dir + "/two/f.txt"), "g.txt"));
+            SftpTests.Queued(() => service.RenameItem(service.getEntity("root" + dir + "/two/f.txt"), "g.txt"));
             Assert.Null(store.Find(dir + "/one"));
             Assert.Equal(Bytes(5), store.Read(dir + "/two/g.txt"));
             Assert.Null(store.Find(dir + "/two/f.txt"));

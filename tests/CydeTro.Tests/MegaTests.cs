@@ -173,8 +173,8 @@ namespace CydeTro.Tests
             Folder folder = NewFolder(out string handle);
             string d = web.AddFolder(handle, "d"), f = web.AddFile(handle, "f.txt", Bytes(10, 1));
             Assert.True(folder.IsLoaded());
-            service.CreateFolderAt(folder.FindFile("f.txt"), "g 1.txt");
-            service.CreateFolderAt(folder.FindSubFolder("d"), "e 2");
+            service.RenameItem(folder.FindFile("f.txt"), "g 1.txt");
+            service.RenameItem(folder.FindSubFolder("d"), "e 2");
             WaitFor(() => web.Name(server.Find(f)) == "g 1.txt" && web.Name(server.Find(d)) == "e 2");
             Assert.Equal(Bytes(10, 1), web.Read(server.Find(f)));
         }

@@ -139,8 +139,8 @@ namespace CydeTro.Tests
             store.PutFile(dir + "/one/f.txt", Bytes(5));
             Folder one = folder.FindSubFolder("one");
             Assert.True(one.IsLoaded());
-            SftpTests.Queued(() => service.CreateFolderAt(one, "two"));
-            SftpTests.Queued(() => service.CreateFolderAt(folder.FindSubFolder("two").FindFile("f.txt"), "g.txt"));
+            SftpTests.Queued(() => service.RenameItem(one, "two"));
+            SftpTests.Queued(() => service.RenameItem(folder.FindSubFolder("two").FindFile("f.txt"), "g.txt"));
             Assert.Null(store.Find(dir + "/one/"));
             Assert.Equal(Bytes(5), store.Find(dir + "/two/g.txt").Data);
             Assert.Null(store.Find(dir + "/two/f.txt"));

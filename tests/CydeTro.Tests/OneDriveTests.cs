@@ -144,8 +144,8 @@ namespace CydeTro.Tests
             Folder folder = NewFolder(out var item);
             GraphServer.Item file = Server.Add(item, "f.txt", Bytes(5)), sub = Server.Add(item, "d");
             Assert.True(folder.IsLoaded());
-            service.CreateFolderAt(folder.FindFile("f.txt"), "g #1.txt");
-            service.CreateFolderAt(folder.FindSubFolder("d"), "e 2");
+            service.RenameItem(folder.FindFile("f.txt"), "g #1.txt");
+            service.RenameItem(folder.FindSubFolder("d"), "e 2");
             WaitFor(() => file.Name == "g #1.txt" && sub.Name == "e 2");
         }
 

@@ -157,8 +157,8 @@ namespace CydeTro.Tests
         public void RenamesAFileAndAFolder()
         {
             Folder folder = NewFolder(out Item item, "f.txt", "d/in.txt");
-            service.CreateFolderAt(folder.FindFile("f.txt"), "g #1.txt");
-            service.CreateFolderAt(folder.FindSubFolder("d"), "e 2");
+            service.RenameItem(folder.FindFile("f.txt"), "g #1.txt");
+            service.RenameItem(folder.FindSubFolder("d"), "e 2");
             WaitFor(() => At(item, "g #1.txt") != null && At(item, "e 2/in.txt") != null);
             Assert.Null(At(item, "f.txt"));
             Assert.Null(At(item, "d"));

@@ -121,9 +121,9 @@ namespace CydeTro.Tests
             File.WriteAllText(dir + "/one/f.txt", "x");
             var service = Connect();
             Folder folder = Open(service, dir).FindSubFolder("one");
-            Queued(() => service.CreateFolderAt(folder, "two"));
-            Queued(() => service.CreateFolderAt(folder, "three"));
-            Queued(() => service.CreateFolderAt(service.getEntity("root" + dir + "/three/f.txt"), "g.txt"));
+            Queued(() => service.RenameItem(folder, "two"));
+            Queued(() => service.RenameItem(folder, "three"));
+            Queued(() => service.RenameItem(service.getEntity("root" + dir + "/three/f.txt"), "g.txt"));
             Assert.Equal(new[] { dir + "/three" }, Directory.GetDirectories(dir));
             Assert.Equal("x", File.ReadAllText(dir + "/three/g.txt"));
         }

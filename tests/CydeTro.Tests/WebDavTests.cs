@@ -142,8 +142,8 @@ namespace CydeTro.Tests
             Put(Path.Combine(path, "d"), "x+1 #1.txt", 1);
             Own(path, "www-data");
             Assert.True(folder.IsLoaded());
-            dav.CreateFolderAt(folder.FindFile("f.txt"), "g #1.txt");
-            dav.CreateFolderAt(folder.FindSubFolder("d"), "e 2");
+            dav.RenameItem(folder.FindFile("f.txt"), "g #1.txt");
+            dav.RenameItem(folder.FindSubFolder("d"), "e 2");
             WaitFor(() => File.Exists(Path.Combine(path, "g #1.txt")) && Directory.Exists(Path.Combine(path, "e 2")));
             Assert.False(File.Exists(Path.Combine(path, "f.txt")) || Directory.Exists(Path.Combine(path, "d")));
             // a renamed folder and its files keep the server's escaping in their paths; a '+' in a name stays a '+'

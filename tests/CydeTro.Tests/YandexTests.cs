@@ -122,8 +122,8 @@ namespace CydeTro.Tests
         public void RenamesAFileAndAFolder()
         {
             Folder folder = NewFolder(out string path, "f.txt", "d/in.txt");
-            service.CreateFolderAt(folder.FindFile("f.txt"), "g #1.txt");
-            service.CreateFolderAt(folder.FindSubFolder("d"), "e 2");
+            service.RenameItem(folder.FindFile("f.txt"), "g #1.txt");
+            service.RenameItem(folder.FindSubFolder("d"), "e 2");
             for (int i = 0; i < 300 && (Server.Find(path + "/g #1.txt") == null || Server.Find(path + "/e 2/in.txt") == null); i++) Thread.Sleep(100);
             Assert.Equal(Bytes(5), Server.Find(path + "/g #1.txt").Data);
             Assert.NotNull(Server.Find(path + "/e 2/in.txt"));

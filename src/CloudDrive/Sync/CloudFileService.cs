@@ -169,8 +169,8 @@ namespace CloudDrive.Sync {
 			}
 		}
 
-		public void CreateFolderAt(StorageNode source, string destination) {
-			DeferredTransferTask task = new DeferredTransferTask(source, destination, this);
+		public void RenameItem(StorageNode source, string newName) {
+			DeferredTransferTask task = new DeferredTransferTask(source, newName, this);
 			task.StatusChanged += new TaskEventHandler(addTaskChangedStatus);
             TransferManager.GetInstance().GetSettings().InsertTask(task, null);
 		}

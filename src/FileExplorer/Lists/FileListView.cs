@@ -266,7 +266,7 @@ namespace FileExplorer.Lists {
 			var provider = TransferManager.GetInstance().GetManagerForReference(file);
 			provider.ItemRenamed += this.OnRenameCompleted;
 
-			provider.CreateFolderAt(file, e.Label);
+			provider.RenameItem(file, e.Label);
 
 			Items[e.Item].ForeColor = Color.Gray;
 
