@@ -320,29 +320,21 @@ namespace OneDriveStorage2
                     client.Headers.Add(HttpRequestHeader.ContentType, "application/json; charset=utf-8");
                     client.UploadString(Provider.serviceEndpointUri + GetApiPath() + "/copy", "POST", ParentReference(target));
                     string monitor = client.ResponseHeaders["Location"];
-                    bool completed = false;
                     using (WebClient poll = new WebClient())
                     {
                         for (int i = 0; i < 1200; i++)
                         {
                             System.Threading.Thread.Sleep(2000);
-                            Dictionary<string, object> state = new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Deserialize<Dictionary<string, object>>(poll.DownloadString(monitor));
-                            object status;
-                            state.TryGetValue("status", out status);
-                            if ("completed".Equals(status))
+                            string state = poll.DownloadString(monitor);
+                            if (state.Contains("status\":\"completed"))
                             {
-                                completed = true;
                                 break;
                             }
-                            if ("failed".Equals(status))
+                            if (state.Contains("status\":\"failed"))
                             {
-                                break;
+                                return new FailureResult("Copy failed");
                             }
                         }
-                    }
-                    if (!completed)
-                    {
-                        return new FailureResult("The copy did not complete.");
                     }
                 }
                 target.IsLoaded();
