@@ -40,17 +40,23 @@ namespace CydeTro.Tests
         private CloudFileService Connect(string password = SshServer.Password, string keyFile = "")
         {
             Processes.Run("chown", "-R " + SshServer.User + ": " + dir);
+            var disk = TransferManager.GetInstance().GetPendingTasks();
+            disk.OnDriveAdded(Account(password, keyFile));
+            var service = TransferManager.GetInstance().GetManagerForProvider(disk);
+            service.Connect();
+            return service;
+        }
+
+        // The account with the login a sign-in stores.
+        private AccountInfo Account(string password = SshServer.Password, string keyFile = "")
+        {
             var account = new AccountInfo { Provider = "SFTP", Name = SshServer.User };
             account.SetProperty("SFTP.Server", JsonEncoder.EncodeString("127.0.0.1"));
             account.SetProperty("SFTP.Port", f.Ssh.Port.ToString());
             account.SetProperty("SFTP.Login", JsonEncoder.EncodeString(SshServer.User));
             account.SetProperty("SFTP.Password", JsonEncoder.EncodeString(password));
             account.SetProperty("SFTP.KeyFile", JsonEncoder.EncodeString(keyFile));
-            var disk = TransferManager.GetInstance().GetPendingTasks();
-            disk.OnDriveAdded(account);
-            var service = TransferManager.GetInstance().GetManagerForProvider(disk);
-            service.Connect();
-            return service;
+            return account;
         }
 
         // Opens a folder as the explorer pane does: loaded in the background, shown when the service reports back.
@@ -273,6 +279,25 @@ namespace CydeTro.Tests
             var service = Connect("", f.Ssh.KeyFile);
             Assert.True(service.Connected);
             Assert.Equal("k.txt", Open(service, dir).GetFiles().Single().Name);
+        }
+
+        // The server's key is kept with the account at the first login and taken again; the same server showing another
+        // key is refused, and the login dialog that follows is cancelled.
+        [Fact]
+        public void AServerShowingAnotherHostKeyIsRefused()
+        {
+            AccountInfo account = Account();
+            Assert.True(TransferManager.GetInstance().GetTaskEvents().FindDrive("SFTP").Connect(account));
+            string key = account.GetStringProperty("SFTP.HostKey", "");
+            Assert.StartsWith("127.0.0.1:" + f.Ssh.Port + " ", key);
+            Assert.True(TransferManager.GetInstance().GetTaskEvents().FindDrive("SFTP").Connect(account));
+            account.SetProperty("SFTP.HostKey", key + "x");
+            EventHandler cancel = (s, e) => Application.OpenForms.OfType<App.Sftp.SftpLoginForm>().FirstOrDefault(x => x.Visible && x.DialogResult == DialogResult.None)
+                ?.Controls.OfType<Button>().Single(b => b.Name == "buttonCancel").PerformClick();
+            Application.Idle += cancel;
+            try { Assert.False(TransferManager.GetInstance().GetTaskEvents().FindDrive("SFTP").Connect(account)); }
+            finally { Application.Idle -= cancel; }
+            Assert.Equal(key + "x", account.GetStringProperty("SFTP.HostKey", ""));
         }
 
         // Adding the account: its login is typed into SftpLoginForm. A refused password adds no account; the right one

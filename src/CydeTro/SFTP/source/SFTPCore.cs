@@ -67,9 +67,20 @@ namespace SftpConnector {
 			if(sftpClient == null) {
 				ConnectionInfo connectionInfo = GetConnectionInfo();
 				sftpClient = new SftpClient(connectionInfo);
+				sftpClient.HostKeyReceived += CheckHostKey;
 				sftpClient.Connect();
 			}
 			return sftpClient;
+		}
+
+		// The server's key as first seen is kept with the account; the same server showing another key is refused.
+		void CheckHostKey(object sender, Renci.SshNet.Common.HostKeyEventArgs e) {
+			string server = ServerAddress + ":" + Port + " ";
+			string known = GetSession().GetStringProperty(Name + ".HostKey", "");
+			e.CanTrust = !known.StartsWith(server) || known == server + e.FingerPrintSHA256;
+			if(e.CanTrust) {
+				GetSession().SetProperty(Name + ".HostKey", server + e.FingerPrintSHA256, false);
+			}
 		}
 
 		public SshClient GetScpSession() {
@@ -84,6 +95,7 @@ namespace SftpConnector {
 			if(shellClient == null) {
 				ConnectionInfo connectionInfo = GetConnectionInfo();
 				shellClient = new SshClient(connectionInfo);
+				shellClient.HostKeyReceived += CheckHostKey;
 				shellClient.Connect();
 			}
 			return shellClient;
