@@ -202,6 +202,12 @@ internal class DriveFolder : Folder {
 			serializer.MaxJsonLength = Int32.MaxValue;
 			Dictionary<string, object> list = serializer.Deserialize<Dictionary<string, object>>(json);
 			ArrayList al = GoogleDriveStorage.AsArrayList((ArrayList)list["items"]);
+			// follow "nextLink" as the folder listing does
+			while (list.ContainsKey("nextLink"))
+			{
+				list = serializer.Deserialize<Dictionary<string, object>>(((GoogleDriveStorage)GetHost()).ApiGet(list["nextLink"] as string, true, "2"));
+				al.AddRange(GoogleDriveStorage.AsArrayList((ArrayList)list["items"]));
+			}
 
 			foreach (Dictionary <string, object> folderOrFile in al)
 			{
@@ -258,7 +264,7 @@ internal class DriveFolder : Folder {
 				al.AddRange(pageAl);
 			}
 		}
-		catch {}
+		catch { return false; }
 
 		PopulateFoldersAndFiles (al);
 		} catch(Exception ex) {

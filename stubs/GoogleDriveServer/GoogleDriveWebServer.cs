@@ -59,6 +59,8 @@ namespace GoogleDriveServer
         public long BreakUploadAt { get; set; } = -1;
         // Most items in one page of a listing, whatever maxResults asks.
         public int PageLimit { get; set; } = 100;
+        // A listing's later pages are refused (400), as for a page token that has expired.
+        public bool RefusePages { get; set; }
 
         public GoogleDriveWebServer()
         {
@@ -177,6 +179,7 @@ namespace GoogleDriveServer
             }
             found = found.OrderBy(i => i.Id).ToList();
             int start = query["pageToken"] != null ? int.Parse(query["pageToken"]) : 0;
+            if (RefusePages && start > 0) { Error(c, 400, "invalid", "Invalid Value"); return; }
             int size = Math.Min(query["maxResults"] != null ? int.Parse(query["maxResults"]) : 100, PageLimit);
             var answer = new Dictionary<string, object> { ["kind"] = "drive#fileList", ["items"] = found.Skip(start).Take(size).Select(ToJson).ToList() };
             if (start + size < found.Count)

@@ -110,6 +110,11 @@ namespace CydeTro.Tests
             Assert.Equal(57, folder.FindFile("f57.txt").Size);
             Assert.Equal(new[] { "sub" }, folder.GetSubFolders().Select(f => f.Name));
             Assert.Contains(server.Log, l => l.Contains(item.Id) && l.Contains("pageToken=200"));
+            // a later page refused: the listing fails and the folder keeps what it held
+            server.RefusePages = true;
+            try { Assert.False(folder.IsLoaded()); }
+            finally { server.RefusePages = false; }
+            Assert.Equal(230, folder.GetFiles().Count);
         }
 
         [Fact]
@@ -117,7 +122,9 @@ namespace CydeTro.Tests
         {
             Folder alice = drive.GetChildren().Single(f => f.Id == "-Friend-Alice");
             Assert.Single(drive.GetChildren(), f => f.Id == "-Friend-Bob");
-            Assert.True(alice.IsLoaded());
+            server.PageLimit = 1; // one shared item a page: the listing follows nextLink
+            try { Assert.True(alice.IsLoaded()); }
+            finally { server.PageLimit = 100; }
             Assert.Equal("Alice Drive", alice.Name);
             Assert.Equal(2, alice.GetFiles().Count);
             Assert.All(alice.GetFiles(), f => Assert.StartsWith("Alice's notes", f.Name));
